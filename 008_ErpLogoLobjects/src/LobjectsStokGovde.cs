@@ -1,0 +1,77 @@
+namespace Erp.Logo.Lobjects;
+
+/// <summary>Stok kartını worker'ın <c>lobjects.item.upsert</c> gövdesine çevirir.</summary>
+public static class LobjectsStokGovde
+{
+    /// <summary>
+    /// Optional text fields pass through B, so empty or whitespace-only values are sent as null and
+    /// the rest are trimmed.
+    /// </summary>
+    public static object Stok(LogoStokKart k) => new
+    {
+        code = k.Kod,
+        name = k.Ad,
+        name2 = B(k.Ad2),
+        itemType = k.Tur,
+        unitSetCode = B(k.BirimSetiKodu),
+        vatRate = k.KdvOrani,
+        specialCode1 = B(k.OzelKod1),
+        authorizationCode = B(k.YetkiKodu),
+        passive = k.Pasif != false ? 1 : 0,
+        mainUnitCode = B(k.AnaBirimKodu),
+        salesVatRate = k.SatisKdvOrani,
+        purchaseVatRate = k.IadeKdvOrani,
+        groupCode = B(k.GrupKodu),
+        specialCode2 = B(k.OzelKod2), specialCode3 = B(k.OzelKod3), specialCode4 = B(k.OzelKod4), specialCode5 = B(k.OzelKod5),
+        producerCode = B(k.UreticiKodu), gtipCode = B(k.GtipKodu),
+        trackingType = k.TakipTuru, locationTrackingType = k.LokasyonTakibi,
+        barcodes = k.Barkodlar.Count == 0 ? null : k.Barkodlar.Select(b => new { barcode = b.Barkod.Trim(), unitCode = B(b.BirimKodu) }).ToArray(),
+        salesPrice = Fiyat(k.SatisFiyati), purchasePrice = Fiyat(k.AlisFiyati),
+        variants = k.Varyantlar.Count == 0 ? null : k.Varyantlar.Select(v => new
+        {
+            code = v.Kod, name = v.Ad,
+            traits = v.Ozellikler.Select(o => new { traitCode = o.OzellikKodu, value = o.Deger }).ToArray(),
+        }).ToArray(),
+        udf = LobjectsHazirlik.BosUzanti(),
+        detailFields = (object?)null,
+    };
+
+    private static object? Fiyat(LogoStokFiyati? f) => f is null ? null : new { amount = f.Tutar, currencyType = f.DovizTuru, vatIncluded = f.KdvDahil, unitCode = B(f.BirimKodu) };
+    private static string? B(string? s) => string.IsNullOrWhiteSpace(s) ? null : s.Trim();
+}
+
+/// <summary>Stok kartı yazma, bulma ve silme çağrıları.</summary>
+public static class LobjectsStokCagrilari
+{
+    public static async Task<LobjectsYazimSonucu> StokYazAsync(this ILobjectsCagirici c, LogoBaglantiAyari a, LogoStokKart k, CancellationToken ct = default)
+    {
+        var y = await c.CagirAsync(a, "lobjects.item.upsert", new { item = LobjectsStokGovde.Stok(k) }, ct);
+        // If Success is false, the logical ref is left null and only the worker's error text is
+        // returned.
+        if (!LobjectsJson.Bool(y, "Success"))
+            return new LobjectsYazimSonucu(false, null, null, LobjectsJson.Hata(y));
+        var stok = LobjectsJson.Obj(y, "Item");
+        return new LobjectsYazimSonucu(true, LobjectsJson.LogicalRef(stok), null, null)
+        {
+            Guncellendi = LobjectsJson.Bool(y, "WasUpdate"),
+            AtlananAlanlar = LobjectsCagriUzantilari.Atlananlar(stok),
+            AtlamaNedenleri = LobjectsCagriUzantilari.AtlamaNedenleri(stok),
+        };
+    }
+
+    public static async Task<LobjectsBulmaSonucu> StokBulAsync(this ILobjectsCagirici c, LogoBaglantiAyari a, string kod, CancellationToken ct = default)
+    {
+        var y = await c.CagirAsync(a, "lobjects.item.get", new { code = kod }, ct);
+        return LobjectsJson.Bool(y, "Found")
+            ? new LobjectsBulmaSonucu(true, LobjectsJson.LogicalRef(LobjectsJson.Obj(y, "Item")))
+            : new LobjectsBulmaSonucu(false, null);
+    }
+
+    public static async Task<LobjectsYazimSonucu> StokSilAsync(this ILobjectsCagirici c, LogoBaglantiAyari a, string kod, bool bagliKayitlar = false, CancellationToken ct = default)
+    {
+        var y = await c.CagirAsync(a, "lobjects.item.delete", new { code = kod, deleteChildren = bagliKayitlar }, ct);
+        return LobjectsJson.Bool(y, "Success")
+            ? new LobjectsYazimSonucu(true, null, null, null)
+            : new LobjectsYazimSonucu(false, null, null, LobjectsJson.Hata(y));
+    }
+}

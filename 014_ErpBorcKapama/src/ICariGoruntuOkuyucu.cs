@@ -1,0 +1,8 @@
+namespace Erp.BorcKapama;
+
+/// <summary>Bir carinin PAYTRANS hareketlerini okur.</summary>
+public interface ICariGoruntuOkuyucu
+{
+    /// <summary>Carinin hareketlerini referans sńĪrasńĪyla d√∂nd√ľr√ľr.</summary>
+    Task<IReadOnlyList<PaytransSatiri>> OkuAsync(long cariRef, CancellationToken ct);
+}

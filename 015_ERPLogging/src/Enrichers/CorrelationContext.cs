@@ -1,0 +1,51 @@
+namespace ERP.Logging.Enrichers;
+
+/// <summary>
+/// Ambient correlation scope propagated across async calls via <see cref="AsyncLocal{T}"/>. Wrap a request, job, or
+/// transaction in a <see cref="BeginScope(string)"/> call and every log event emitted inside the scope carries the id.
+/// </summary>
+public static class CorrelationContext
+{
+    /// <summary>
+    /// Each async flow gets its own reference, but the Stack object itself is shared by child flows
+    /// that started after the first push.
+    /// </summary>
+    private static readonly AsyncLocal<Stack<string>?> _stack = new();
+
+    public static string? Current =>
+        _stack.Value is { Count: > 0 } stack ? stack.Peek() : null;
+
+    public static IDisposable BeginScope(string correlationId)
+    {
+        ArgumentException.ThrowIfNullOrWhiteSpace(correlationId);
+        // The stack is created lazily per flow. Without it, Current stays null.
+        _stack.Value ??= new Stack<string>();
+        _stack.Value.Push(correlationId);
+        return new PopOnDispose();
+    }
+
+    public static IDisposable BeginScope() => BeginScope(Guid.NewGuid().ToString("N"));
+
+    private sealed class PopOnDispose : IDisposable
+    {
+        public void Dispose()
+        {
+            // Each dispose pops the top entry whatever it is, so scopes must be disposed in
+            // reverse order.
+            if (_stack.Value is { Count: > 0 } stack)
+                stack.Pop();
+        }
+    }
+}
+
+/// <summary>Adds the ambient correlation id (if any) to every log event.</summary>
+public sealed class CorrelationEnricher : IErpLogEnricher
+{
+    public void Enrich(IDictionary<string, object> properties)
+    {
+        ArgumentNullException.ThrowIfNull(properties);
+        var id = CorrelationContext.Current;
+        if (id is not null)
+            properties["correlationId"] = id;
+    }
+}

@@ -1,0 +1,60 @@
+namespace ERP.Logging;
+
+using System.Collections.Generic;
+using System.Threading;
+
+/// <summary>
+/// Async-aware log scope yigini (AsyncLocal).
+/// Scope'lar ToString ile serilesen etiketler olarak per-log yakalanir (Design Spec §4.1).
+/// </summary>
+internal sealed class ErpLoggerScope
+{
+    /// <summary>
+    /// Each async flow sees its own value, but a child flow inherits the same Stack instance, so
+    /// pushes and pops in one flow are seen by the other.
+    /// </summary>
+    private static readonly AsyncLocal<Stack<object>?> _stack = new();
+
+    /// <summary>Suanki yigindan snapshot — her log olayi kendi kopyasini tasir.</summary>
+    public static IReadOnlyList<string> CurrentSnapshot()
+    {
+        Stack<object>? stack = _stack.Value;
+        if (stack is null || stack.Count == 0)
+        {
+            return Array.Empty<string>();
+        }
+
+        var snapshot = new string[stack.Count];
+        int index = 0;
+        foreach (object scope in stack)
+        {
+            // Scope state is turned into text at log time, so later changes to a mutable scope
+            // object do not reach records already written.
+            snapshot[index++] = scope.ToString() ?? string.Empty;
+        }
+
+        return snapshot;
+    }
+
+    public static IDisposable Push(object state)
+    {
+        _stack.Value ??= new Stack<object>();
+        _stack.Value.Push(state);
+        // The disposer pops whatever is on top, not the state it pushed, so scopes must be
+        // disposed in reverse order.
+        return new PopOnDispose();
+    }
+
+    private sealed class PopOnDispose : IDisposable
+    {
+        public void Dispose()
+        {
+            Stack<object>? stack = _stack.Value;
+            // Extra or late disposals on an empty or missing stack are ignored.
+            if (stack is not null && stack.Count > 0)
+            {
+                stack.Pop();
+            }
+        }
+    }
+}

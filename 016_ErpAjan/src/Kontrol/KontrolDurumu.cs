@@ -1,0 +1,4 @@
+namespace Erp.Ajan.Kontrol;
+
+/// <summary>Denetimin o anki sonucu.</summary>
+public enum KontrolDurumu { Tamam, Uyari, Eksik, Bilgi }

@@ -1,0 +1,4 @@
+namespace Erp.Ajan.Rapor;
+
+/// <summary>Sütunun içeriği.</summary>
+public enum ExcelKolonTuru { Metin, Sayi, Tutar, Tarih }

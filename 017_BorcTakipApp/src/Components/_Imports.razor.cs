@@ -1,0 +1,6 @@
+namespace BorcTakip.App.Components;
+
+/// <summary>
+/// Declared empty, with no members.
+/// </summary>
+public class _Imports;

@@ -1,0 +1,17 @@
+using Calsalor.Blazor.Auth;
+
+namespace Calsalor.Blazor.Auth;
+
+/// <summary>Giriş denemesinin sonucu.</summary>
+public sealed record CalsalorGirisSonucu(
+    bool Basarili,
+    string? Hata,
+    CalsalorKullanici? Kullanici,
+    DateTimeOffset? KilitBitisUtc = null)
+{
+    /// <summary>
+    /// Derived from the user rather than stored, so it can never disagree with the user's own flag;
+    /// a failed attempt with no user reads as false.
+    /// </summary>
+    public bool ParolaDegismeli => Kullanici?.ParolaDegismeli ?? false;
+}

@@ -1,0 +1,223 @@
+using System.Data;
+using System.Globalization;
+using ERP.Core.Contracts;
+using ERP.Core.Exceptions;
+using ERP.Core.Options;
+using ERP.Providers.Lobjects.FieldMap;
+using ERP.Providers.Lobjects.Mapping;
+using ERP.Providers.Lobjects.Profile;
+using ERP.Providers.Lobjects.Trace;
+using ERP.Providers.Lobjects.Unity;
+using ERP.Providers.Lobjects.Worker;
+using ERP.Shared.Contracts.Enums;
+using ERP.Shared.Contracts.Ipc;
+using Microsoft.Data.SqlClient;
+
+namespace ERP.Providers.Lobjects;
+
+internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
+{
+    public async Task<DispatchDeleteResult> DeleteDispatchAsync(DispatchDeleteRequest request, CancellationToken cancellationToken)
+    {
+        if (request.DispatchRefs == null || request.DispatchRefs.Count == 0)
+            return new DispatchDeleteResult { Success = false, Outcomes = Array.Empty<DispatchDeleteOutcome>(), ErrorMessage = "DispatchRefs bos." };
+        // Duplicates are removed and non-positive references are skipped. Processing stops at the
+        // first failing reference, so any earlier references stay deleted.
+        foreach (var r in request.DispatchRefs.Distinct())
+        {
+            if (r <= 0) continue;
+            try
+            {
+                // The accounting package is reached only through the worker thread. Each reference
+                // is a separate submission, tagged with its reference for tracing.
+                await _sta.Submit<int>(
+                    $"lobjects.dispatch.delete[{r}]",
+                    () =>
+                    {
+                        const string ph = LobjectsDispatchDelete.DeletePh;
+                        dynamic unity = _unity;
+                        unity.Pack(0, "Field1", "", ""); unity.Pack(0, "Length1", "", "");
+                        unity.Pack(0, "Field2", "Length2", "Value2", "");
+                        unity.Pack(0, "Field3", "Length3", "Value3", "");
+                        unity.Pack(0, "Field4", "Length4", "Value4", "");
+                        // The reference is passed as a double among the numeric BillsSave
+                        // arguments. A false return is turned into an exception carrying the
+                        // package's last error.
+                        bool ok = unity.BillsSave(ph, 0.0, 0.0, 0.0, 0.0, (double)r, 0.0, 0.0);
+                        if (!ok)
+                            throw new ErpProviderException($"BillsSave(PH={ph}) basarisiz ref={r}: {SafeGetLastError(_unity)}");
+                        return 0;
+                    }, cancellationToken).ConfigureAwait(false);
+            }
+            catch (ErpProviderException ex)
+            {
+                // Only provider errors become a failed result. Cancellation and other exceptions
+                // pass on to the caller.
+                return new DispatchDeleteResult { Success = false, Outcomes = Array.Empty<DispatchDeleteOutcome>(), ErrorMessage = $"[ref={r}] {ex.Message}" };
+            }
+        }
+        return new DispatchDeleteResult { Success = true, Outcomes = Array.Empty<DispatchDeleteOutcome>() };
+    }
+
+    public async Task<DispatchInvoicePreviewResult> PreviewDispatchInvoiceAsync(
+        DispatchInvoicePreviewRequest request, CancellationToken cancellationToken)
+    {
+        ThrowIfDisposed();
+        ArgumentNullException.ThrowIfNull(request);
+        EnsureSqlHelper();
+        string kind;
+        try { kind = LobjectsDispatchInvoice.Kind(request.Kind); }
+        catch (ArgumentException ex)
+        {
+            return new DispatchInvoicePreviewResult { Success = false, Dispatches = Array.Empty<DispatchInfo>(), ErrorMessage = ex.Message };
+        }
+        // A null reference list is treated as empty. The preview always allows several dispatches
+        // on one invoice, while creation uses the request's AllowMulti setting.
+        return await BuildPreviewAsync(kind, request.DispatchRefs ?? Array.Empty<long>(), true, cancellationToken)
+            .ConfigureAwait(false);
+    }
+
+    private async Task<DispatchInvoicePreviewResult> BuildPreviewAsync(
+        string kind, IReadOnlyList<long> refs, bool allowMulti, CancellationToken ct)
+    {
+        var found = await ReadDispatchesAsync(refs, ct).ConfigureAwait(false);
+        // Each distinct reference is matched to the row read for it, so the preview keeps the
+        // caller's order and a repeated reference shows up only once.
+        var dispatches = refs.Distinct().Select(r => found.First(x => x.Ref == r)).ToList();
+        var problems = LobjectsDispatchInvoice.RequestProblems(refs, dispatches, allowMulti).ToList();
+        // Zero counts as "no type" and is left out, so only two different non-zero types make the
+        // set mixed. The common type must be unique because a single invoice carries one TRCODE.
+        if (dispatches.Select(x => x.MultiType).Distinct().Where(t => t > 0).Count() > 1)
+            problems.Add("Irsaliye turleri karisik (ayni faturada tek TRCODE olmali).");
+        return new DispatchInvoicePreviewResult
+        {
+            Success = problems.Count == 0 && dispatches.All(d => d.HasAmount),
+            Dispatches = dispatches,
+            Problems = problems,
+            NetTotal = dispatches.Sum(d => d.Net),
+            VatTotal = dispatches.Sum(d => d.VatTotal),
+            GrossTotal = dispatches.Sum(d => d.Gross),
+        };
+    }
+
+    public async Task<DispatchInvoiceCreateResult> CreateDispatchInvoiceAsync(
+        DispatchInvoiceCreateRequest request, CancellationToken cancellationToken)
+    {
+        ThrowIfDisposed();
+        ArgumentNullException.ThrowIfNull(request);
+
+        string kind;
+        try { kind = LobjectsDispatchInvoice.Kind(request.Kind); }
+        catch (ArgumentException ex) { return Fail(ex.Message); }
+
+        if (request.Dispatches == null || request.Dispatches.Count == 0)
+            return Fail("Faturalanacak irsaliye secilmedi.");
+        // Only draft creation is accepted. Any request without CreateDraft is rejected before the
+        // database is touched.
+        if (!request.CreateDraft)
+            return Fail("Lobjects'te aktarim hen\u00fcz desteklenmiyor; sadece taslak olusturulabilir.");
+        if (request.InvoiceDate == default)
+            return Fail("Fatura tarihi girilmelidir.");
+
+        EnsureSqlHelper();
+
+        var preview = await BuildPreviewAsync(kind, request.Dispatches, request.AllowMulti, cancellationToken)
+            .ConfigureAwait(false);
+        if (!preview.Success)
+            return Fail(string.Join(" ", preview.Problems));
+
+        // The document number is checked before the invoice number is built and validated, so a
+        // taken document number fails without a database lookup.
+        try { LobjectsDispatchInvoice.EnsureInvoiceNumberAvailable(request.DocumentNumber); }
+        catch (ArgumentException ex) { return Fail(ex.Message); }
+
+        int multiType = LobjectsDispatchInvoice.CommonMultiType(preview.Dispatches);
+        var refs = preview.Dispatches.Select(d => d.Ref).ToList();
+        string number = LobjectsDispatchInvoice.InvoiceNumber(request.InvoiceNo);
+
+        var numberCheck = await ValidateInvoiceNumberAsync(number, cancellationToken).ConfigureAwait(false);
+        // A non-null result from the validation is already a complete failure response and is
+        // returned unchanged.
+        if (numberCheck != null) return numberCheck;
+
+        var trace = IpcTrace.Current();
+        if (trace.Enabled)
+            trace.Log($"mal_fatura arsiv={request.ArchiveMonth} ptype={kind} mt={multiType} orders=[{string.Join(",", refs)}]");
+
+        var notes = LobjectsDispatchInvoice.Notes(request);
+        for (int i = 0; i < refs.Count; i++)
+        {
+            long dispatchRef = refs[i];
+            // The last dispatch is tracked so that the header fields are written exactly once.
+            bool last = i == refs.Count - 1;
+            var logoFicheRef = await DispatchBillingAsync(dispatchRef, number, request.InvoiceDate, request, notes, cancellationToken);
+            if (logoFicheRef == null || logoFicheRef.Value <= 0)
+                return Fail($"Fatura header ref alinamadi (irsaliye ref {dispatchRef}).");
+            var udfRaw = new Dictionary<string, object?>();
+            if (request.CariUdf != null)
+                foreach (var kv in request.CariUdf)
+                    if (!string.IsNullOrWhiteSpace(kv.Key))
+                        udfRaw[kv.Key.Trim().ToUpperInvariant()] = kv.Value;
+            // The custom field map is rebuilt for every dispatch, but header fields are written
+            // only after the last dispatch is billed, against the header reference that call
+            // returned.
+            if (!last) continue;
+            if (udfRaw.Count == 0 && request.CariFatura == null)
+            {
+                if (trace.Enabled) trace.Log($"fatura_sonrasi: header#{logoFicheRef} icin UDF/cari alani yok");
+                continue;
+            }
+            try
+            {
+                // A failure while writing header fields is logged and swallowed. The invoice is
+                // already billed at this point, so the result still reports success.
+                var wrote = await WriteHeaderDataPanelAsync(
+                    kind, logoFicheRef.Value, udfRaw, request.CariFatura, 0,
+                    LogoDataPanelLayout.CariFlng(request.CariFatura), cancellationToken);
+                await WarnHeaderDuplicateRowsAsync(kind, logoFicheRef.Value, "fatura_sonrasi", trace, cancellationToken);
+                if (!wrote.Applied && trace.Enabled)
+                    trace.Log($"fatura_sonrasi: header#{logoFicheRef} icin UDF/cari yaz\u0131lamad\u0131");
+            }
+            catch (Exception ex)
+            {
+                if (trace.Enabled) trace.Log($"fatura_sonrasi: UDF/cari ba\u015far\u0131s\u0131z: {ex.Message}");
+            }
+        }
+        return new DispatchInvoiceCreateResult { Success = true, InvoiceNumber = number, Numbers = new[] { number }, HeaderCount = refs.Count };
+    }
+
+    private Task<long?> DispatchBillingAsync(
+        long dispatchRef, string number, DateOnly date, DispatchInvoiceCreateRequest r, string[] notes, CancellationToken ct)
+    {
+        return _sta.Submit<long?>(
+            $"lobjects.dispatch_invoice.billing[{dispatchRef}]",
+            () =>
+            {
+                dynamic unity = _unity;
+                bool ok;
+                try
+                {
+                    // The checked cast throws OverflowException for references beyond the int
+                    // range. That exception is caught below and rewrapped as a provider error.
+                    ok = unity.DispatchBilling(checked((int)dispatchRef), number,
+                        LobjectsDispatchInvoice.PackDate(date),
+                        r.DocumentNumber ?? "", r.SpecialCode ?? "", r.AuthCode ?? "",
+                        notes[0], notes[1], notes[2], notes[3], r.CheckRights);
+                }
+                catch (Exception ex)
+                {
+                    throw new ErpProviderException($"DispatchBilling hata (irsaliye ref {dispatchRef}): {ex.Message}", ex);
+                }
+                if (!(bool)ok)
+                {
+                    string code = "";
+                    // Reading the error code must not hide the original failure, so any exception
+                    // it raises is ignored and the code is left empty.
+                    try { code = Convert.ToString(unity.GetLastError(), CultureInfo.InvariantCulture) ?? ""; } catch { }
+                    throw new ErpProviderException(
+                        $"DispatchBilling basarisiz (irsaliye ref {dispatchRef}): [{code}] {SafeGetLastError(_unity)}");
+                }
+                return default(long?);
+            }, ct);
+    }
+}

@@ -1,0 +1,73 @@
+using ERP.Core.Contracts;
+using ERP.Shared.Contracts.Models;
+using Microsoft.CSharp.RuntimeBinder;
+using Microsoft.Extensions.Configuration;
+
+namespace ERP.Providers.Lobjects;
+
+internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
+{
+    /// <summary>
+    /// Clears every characteristic assignment on one variant and posts it. Returns (lines before,
+    /// lines after, error); -1 in both counts means the variant or collection could not be reached.
+    /// </summary>
+    private (int PostResult, int Count, string? PostError) ClearVariantAssigns(long variantRef)
+    {
+        dynamic? unity = null;
+        try
+        {
+            unity = ((dynamic)_unity).NewDataObject(DoVariant);
+            if (!(bool)unity.Read(variantRef))
+                return (-1, -1, "Read: " + SafeGetLastError(this._unity));
+
+            dynamic? assigns = LobjectsDataAccess.TryGetSubLines(unity, "VRNT_ASSIGNS", "CHARACTERISTICS", "CHAR_ASSIGNS");
+            if (assigns is null)
+                return (-1, -1, "VRNT_ASSIGNS koleksiyonu yok");
+
+            int before = (int)assigns.Count;
+            // Deletes from the last index down so removing a line never shifts the indexes still
+            // to visit.
+            for (int i = before - 1; i >= 0; i--)
+            {
+                // Tries DeleteLine first and falls back to Delete when that call throws.
+                try { assigns.DeleteLine(i); }
+                catch { assigns.Delete(i); }
+            }
+            int after = (int)assigns.Count;
+
+            // Posts only when something was removed; an empty collection returns (0, 0, null)
+            // without saving.
+            if (before > 0 && !(bool)unity.Post())
+                return (before, after, "Post: " + ComCrudHelper.PostErrorDetail(unity, this._unity));
+
+            return (before, after, null);
+        }
+        catch (Exception ex) { return (-1, -1, Ozet(ex)); }
+        finally { Release(unity); }
+    }
+
+    /// <summary>
+    /// Best-effort delete: a missing record or any COM error is swallowed and nothing is reported.
+    /// </summary>
+    private void TryDeleteDataObject(int type, long logicalRef)
+    {
+        dynamic? unity = null;
+        try
+        {
+            unity = ((dynamic)_unity).NewDataObject(type);
+            if ((bool)unity.Read(logicalRef))
+            {
+                unity.Delete();
+                try { unity.Post(); } catch { }
+            }
+        }
+        catch { }
+        finally { Release(unity); }
+    }
+
+    private static void Skip(List<string> skipped, List<string> details, string field, string reason)
+    {
+        skipped.Add(field);
+        details.Add(field + ": " + reason);
+    }
+}

@@ -1,0 +1,229 @@
+using System.Data;
+using System.Runtime.CompilerServices;
+using ERP.Core.Adapters;
+using ERP.Core.Adapters.BillOfMaterials;
+using ERP.Core.Adapters.Noop;
+using ERP.Core.Adapters.WorkOrders;
+using ERP.Core.Admin;
+using ERP.Core.Contracts;
+using ERP.Core.Data;
+using ERP.Core.Exceptions;
+using ERP.Core.Models;
+using ERP.Core.Models.Entities;
+using ERP.Shared.Contracts.Ipc;
+using Microsoft.Data.SqlClient;
+using Microsoft.Extensions.Logging;
+using ERP.Providers.Lobjects.Mapping;
+using ERP.Providers.Lobjects.Options;
+using ERP.Providers.Lobjects.Persistence;
+
+namespace ERP.Providers.Lobjects;
+
+/// <summary>Logo Objects implementation of the mutation surface.</summary>
+internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
+{
+    /// <summary>An async stream that fails with <see cref="ErpUnsupportedFeatureException" /> on first read.</summary>
+    private static async IAsyncEnumerable<T> UnsupportedStream<T>(ErpFeature feature)
+    {
+        // Awaiting a completed task keeps the method asynchronous without changing when the
+        // exception is raised.
+        await Task.CompletedTask.ConfigureAwait(false);
+        throw new ErpUnsupportedFeatureException(feature);
+#pragma warning disable CS0162
+        // Unreachable, but the yield makes this an iterator, so the exception surfaces on the
+        // first MoveNextAsync rather than when the stream is created.
+        yield break;
+#pragma warning restore CS0162
+    }
+
+    /// <summary>
+    /// The per-content-kind dispatch-invoice undo on the STA: resolve the invoice, undo it, then re-read
+    /// and verify every dispatch row (verify-after-undo).
+    /// </summary>
+    private async Task<DispatchInvoiceUndoResult> UndoDispatchInvoiceOnStaAsync(
+        DispatchInvoiceUndoRequest request, CancellationToken cancellationToken)
+    {
+        ThrowIfDisposed();
+        ArgumentNullException.ThrowIfNull(request);
+        EnsureSqlHelper();
+
+        string kind;
+        try
+        {
+            // An unrecognised kind is reported as a failed result instead of propagating the
+            // ArgumentException to the caller.
+            kind = LobjectsDispatchInvoice.Kind(request.Kind);
+        }
+        catch (ArgumentException exception)
+        {
+            return new DispatchInvoiceUndoResult
+            {
+                Success = false,
+                Outcome = "failed",
+                ErrorMessage = exception.Message
+            };
+        }
+
+        // A null ref list is treated as empty, so the gate and the verification pass trivially and
+        // no intact-dispatch check is added.
+        var dispatchRefs = request.DispatchRefs ?? [];
+        var checks = new List<string>();
+
+        // negative gate: dispatches that point at ANOTHER invoice stay intact
+        var before = await ReadDispatchesAsync(dispatchRefs, cancellationToken).ConfigureAwait(false);
+        // Only positive invoice refs count as bound; zero or null means unbilled, and a ref equal
+        // to the target invoice is the expected binding.
+        var otherInvoices = before
+            .Where(d => d.InvoiceRef is > 0 && d.InvoiceRef != request.InvoiceRef)
+            .ToList();
+        if (otherInvoices.Count > 0)
+        {
+            return new DispatchInvoiceUndoResult
+            {
+                Success = false,
+                Outcome = "failed",
+                Dispatches = before,
+                ErrorMessage = $"Irsaliye(ler) baska faturaya bagli ({string.Join(", ", otherInvoices.Select(d => $"{d.Number}→{d.InvoiceRef}"))}); fatura {request.InvoiceRef} silinmedi."
+            };
+        }
+
+        // Existence is checked by SQL before touching the object service, so an already removed
+        // invoice reports "missing" instead of failing on resolve.
+        var invoiceExists = await _logoSql!.ExecuteScalarAsync<long?>(
+            $"SELECT TOP 1 LOGICALREF FROM {LobjectsTableNames.Invoice(Firm.Number, Period.Number)} WHERE LOGICALREF = @r",
+            [ErpSqlParameter.Of("@r", request.InvoiceRef, DbType.Int64)],
+            commandTimeoutSeconds: 10, ct: cancellationToken).ConfigureAwait(false);
+
+        string outcome;
+        string? errorMessage = null;
+        if (invoiceExists is null)
+        {
+            outcome = "missing";
+            checks.Add($"Fatura ref {request.InvoiceRef} zaten yok.");
+        }
+        else
+        {
+            var dataType = LobjectsDispatchInvoice.InvoiceDataObjectType(kind);
+
+            (string Outcome, string? Error) undo = await _sta.Submit<(string Outcome, string? Error)>($"lobjects.dispatch_invoice.undo[{request.InvoiceRef}]", () =>
+            {
+                // Counts tries across the loop; only transient SQL errors below
+                // TobjectsUndoAttempts loop again, every other path returns.
+                var attempts = 0;
+                for (; ; )
+                {
+                    attempts++;
+                    ILogoObjectsClient? probe = null;
+                    try
+                    {
+                        probe = _clientFactory.CreateClient();
+                        if (!probe.Invoice(dataType, (int)request.InvoiceRef).Get())
+                        {
+                            return ("failed",
+                                $"Fatura {request.InvoiceRef} OBJECTREF'i {dataType} olarak cozulmedi.");
+                        }
+
+                        var dataReference = probe.DynamicProps.GetInt32("DATA_REFERENCE");
+
+                        // documents without a data reference go straight to the data-object path
+                        bool hard;
+                        (string Outcome, string? Error) structureUndo;
+                        // A non-positive DATA_REFERENCE selects the hard-delete path; anything
+                        // else goes through the structure update.
+                        if (dataReference <= 0)
+                        {
+                            hard = true;
+                            structureUndo = UndoDataObjectFirst(probe, dataType, request.InvoiceRef);
+                        }
+                        else
+                        {
+                            hard = false;
+                            structureUndo = UpdateStructureFirst();
+                        }
+
+                        // Logoff failures are swallowed so the re-read and result below still run.
+                        try
+                        {
+                            probe.Logoff();
+                        }
+                        catch
+                        {
+                            /* never logged off — the instance dies with its STA job */
+                        }
+
+                        // the hard delete is verified against a re-read, not decided inside the catch
+                        var afterHard = probe.Invoice(dataType, (int)request.InvoiceRef).Get();
+                        // On the hard path a still-readable invoice means the delete did not take
+                        // effect, whatever UndoDataObjectFirst reported.
+                        if (hard && afterHard)
+                        {
+                            return ("failed",
+                                structureUndo.Error ?? $"Fatura {request.InvoiceRef} sabit silme sonrasi hala okunuyor.");
+                        }
+
+                        // On the structure path a still-readable invoice is taken as cancelled; an
+                        // unreadable one as deleted.
+                        return (afterHard ? "cancelled" : "deleted", null);
+                    }
+                    catch (NotSupportedException exception)
+                    {
+                        return ("failed", exception.Message);
+                    }
+                    catch (SqlException exception) when (attempts < TobjectsUndoAttempts && IsTransient(exception))
+                    {
+                        // The shared _objects instance is dropped as well so the next attempt
+                        // starts from a fresh client.
+                        probe?.Dispose();
+                        _objects?.Dispose();
+                        _objects = null;
+                        continue;
+                    }
+                    catch (Exception exception)
+                    {
+                        return ("failed", $"{exception.GetType().Name}: {exception.Message}");
+                    }
+                    finally
+                    {
+                        // Runs on every exit, including after the transient branch has already
+                        // disposed the probe, so Dispose is called twice there.
+                        probe?.Dispose();
+                    }
+                }
+            }, cancellationToken).ConfigureAwait(false);
+
+            outcome = undo.Outcome;
+            errorMessage = undo.Error;
+            checks.Add($"Fatura ref {request.InvoiceRef}: {outcome}");
+        }
+
+        // verify-after-undo on re-read dispatch rows — hard-deleted or summary-cancelled invoices must
+        // leave intact, unbilled, uninvoiced dispatch rows
+        var after = await ReadDispatchesAsync(dispatchRefs, cancellationToken).ConfigureAwait(false);
+        // The dispatches are re-read and verified even when the undo failed, so the result always
+        // reflects their current state.
+        var problems = LobjectsDispatchInvoice.VerifyAfterUndo(dispatchRefs, after);
+        checks.AddRange(problems);
+        if (problems.Count == 0 && dispatchRefs.Count > 0)
+        {
+            checks.Add("Irsaliyeler duruyor ve faturalanmamis (BILLED=0, INVOICEREF=0).");
+        }
+
+        // "deleted" and "missing" succeed only when every dispatch row verifies clean; "cancelled"
+        // succeeds regardless of problems; any other outcome fails.
+        var success = outcome is "deleted" or "missing"
+            ? problems.Count == 0
+            : outcome == "cancelled";
+
+        _logger.LogInformation("dispatch_invoice.undo {Kind} ref {Ref}: {Outcome}, {Problems} sorun.",
+            kind, request.InvoiceRef, outcome, problems.Count);
+
+        return new DispatchInvoiceUndoResult
+        {
+            Success = success,
+            Outcome = outcome,
+            Dispatches = after,
+            Checks = checks,
+            ErrorMessage = errorMessage ?? (problems.Count == 0 ? null : string.Join(" | ", problems))
+        };
+    }
+}
