@@ -20,8 +20,8 @@ public sealed record ActivationResult(SignedGrant Signed, DeviceCredentials? Dev
     /// <summary>Imzali grant'in yuku.</summary>
     public GrantPayload Grant => Signed.Grant;
 
-    /// <summary>Cihaz kimlik bilgileri alindiysa ve grant durumu <see cref="LicenseState.Entitles"/> ise <c>true</c>.</summary>
-    public bool Succeeded => Device is not null && Grant.State == LicenseState.Entitles;
+    /// <summary>Cihaz kimlik bilgileri alindiysa ve grant durumu <see cref="LicenseState.Valid"/> ise <c>true</c>.</summary>
+    public bool Succeeded => Device is not null && Grant.State == LicenseState.Valid;
 }
 
 /// <summary>

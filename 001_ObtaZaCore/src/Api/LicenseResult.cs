@@ -22,6 +22,8 @@ public enum LicenseState
     UsageLimitExceeded = 10, // Kullanım sınırı aşıldı
     NotFound = 11, // Lisans Bulunamadı
     Tampered = 12, // İmza Kırılmış / Verisi Tahrif Edilmiş
+    InstallationPending = 13, // Kurulum kaydı onay bekliyor
+    Locked = 14, // Kilitli (ek süre bitti ya da sunucu reddetti)
 }
 /// <summary>
 /// GET /v1/update-check yanıtındaki "reason" değerleri.
