@@ -25,7 +25,7 @@ public static class LogoKartGuncellemeKurallari
     }
 
     /// <summary>
-    /// Every type other than Arp maps to "item".
+    /// Every type other than Cari maps to "item".
     /// </summary>
-    public static string TurAdi(LogoKartTuru t) => t == LogoKartTuru.Arp ? "arp" : "item";
+    public static string TurAdi(LogoKartTuru t) => t == LogoKartTuru.Cari ? "arp" : "item";
 }

@@ -54,3 +54,14 @@ public sealed record LogoFaturaDurumu(
     string Ettn,
     IReadOnlyList<LogoFaturaSatirDurumu> Satirlar,
     string BaslikProjesi = null);
+
+/// <summary>Bir fatura satirinin okuyucu ozeti: satir no, tur, kodlar ve KDV tutarlari.</summary>
+public sealed record LogoFaturaSatirDurumu(
+    int Ref,
+    int SatirNo,
+    int SatirTuru,
+    string? HesapKodu,
+    string? MasrafMerkeziKodu,
+    string? ProjeKodu,
+    decimal KdvMatrahi,
+    decimal KdvTutari);
