@@ -5,8 +5,8 @@ namespace Calsalor.Blazor.Auth;
 /// <summary>Giriş denemesinin sonucu.</summary>
 public sealed record CalsalorGirisSonucu(
     bool Basarili,
-    string? Hata,
-    CalsalorKullanici? Kullanici,
+    string? Hata = null,
+    CalsalorKullanici? Kullanici = null,
     DateTimeOffset? KilitBitisUtc = null)
 {
     /// <summary>

@@ -3,6 +3,27 @@ namespace Calsalor.Blazor.Auth;
 /// <summary>Authentication sayfalarının Türkçe / İngilizce metinleri. Dil, geçerli UI kültüründen çözülür.</summary>
 public static class CalsalorKimlikMetinleri
 {
+    /// <summary>Yönetici rolünün adı; uygulamanın "Admin" politikası bu rolü ister.</summary>
+    public const string YONETICI = "Admin";
+
+    /// <summary>Hesabı kilitleyen üst üste hatalı deneme sayısı.</summary>
+    public const int KILIT_ESIGI = 5;
+
+    /// <summary>Kilidin süresi.</summary>
+    public static readonly TimeSpan KILIT_SURESI = TimeSpan.FromMinutes(15);
+
+    /// <summary>Parola sıfırlama bağlantısının ömrü.</summary>
+    public static readonly TimeSpan SIFIRLAMA_JETONU = TimeSpan.FromMinutes(30);
+
+    /// <summary>Pencere başına en çok sıfırlama isteği.</summary>
+    public const int SIFIRLAMA_HIZ_SAYISI = 3;
+
+    /// <summary>Sıfırlama isteklerinin sayıldığı pencere.</summary>
+    public static readonly TimeSpan SIFIRLAMA_HIZ_PENCERESI = TimeSpan.FromHours(1);
+
+    /// <summary>Yeni parolanın en az uzunluğu.</summary>
+    public const int MIN_PAROLA_UZUNLUK = 8;
+
     /// <summary>Aktif dil İngilizce ise <c>true</c>; aksi halde Türkçe.</summary>
     public static bool Ingilizce =>
         !System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName

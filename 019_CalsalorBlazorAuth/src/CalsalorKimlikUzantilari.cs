@@ -222,7 +222,7 @@ public static class CalsalorKimlikUzantilari
                 ? $"{ctx.Request.Scheme}://{ctx.Request.Host}{ctx.Request.PathBase}"
                 : secenekler.GenelAdres.TrimEnd('/');
             var kanal = string.Equals((string?)form["kanal"], "whatsapp", StringComparison.OrdinalIgnoreCase)
-                ? CalsalorSifirlamaKanali.WhatsApp : CalsalorSifirlamaKanali.Email;
+                ? CalsalorSifirlamaKanali.WhatsApp : CalsalorSifirlamaKanali.Eposta;
             await servis.SifremiUnuttumAsync(form["identity"], kanal, Ip(ctx),
                 jeton => kok + "/sifre-sifirla?t=" + Uri.EscapeDataString(jeton), ctx.RequestAborted);
             // The same "sent" result is shown whatever the service did, so the page gives no hint
