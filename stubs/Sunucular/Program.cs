@@ -7,6 +7,8 @@ var builder = WebApplication.CreateBuilder(args);
 var app = builder.Build();
 
 app.MapLogYukleme();
+app.MapPostaApi();
+app.MapWApi();
 
 app.Run();
 
