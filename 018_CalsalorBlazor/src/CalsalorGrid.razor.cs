@@ -1346,13 +1346,13 @@ public partial class CalsalorGrid<TItem> : ComponentBase, IDisposable
         if (EnableTree && TreeKeyOf != null && TreeParentOf != null)
         {
             var gr = CalsalorGridEngine.GroupTree(_filtered, TreeKeyOf, TreeParentOf, specs,
-                TreeLabelOf, _collapsed, expandAll: true);
+                TreeLabelOf, _collapsed, showTotals: true);
             _visuals = gr.Visuals;
             _pathsByLevel = gr.PathsByLevel;
         }
         else if (EnableGrouping && _groups.Count > 0)
         {
-            var gr = CalsalorGridEngine.Group(_filtered, _groups, specs, _collapsed, expandAll: true);
+            var gr = CalsalorGridEngine.Group(_filtered, _groups, specs, _collapsed, showTotals: true);
             _visuals = gr.Visuals;
             _pathsByLevel = gr.PathsByLevel;
         }

@@ -20,6 +20,8 @@ public sealed record CalsalorGridSablon(
 /// <summary>Aynı ekranda aynı ada sahip iki şablonu önlemek için atılır.</summary>
 public sealed class CalsalorGridSablonAdCakismasi : InvalidOperationException
 {
+    public CalsalorGridSablonAdCakismasi(string ad) : base($"«{ad}» adında bir görünüm zaten var.") => Ad = ad;
+
     public string Ad { get; }
 }
 

@@ -348,8 +348,8 @@ public static partial class CalsalorGirdiTemizleyici
         var yanlisSay = t.Length switch
         {
             9 => CalsalorGirdiHatasi.KimlikBastakiSifir, // Baştaki sıfır düşmüş
-            10 => CalsalorKimlikDogrulayici.VknGecerli(t) ? CalsalorGirdiHatasi.Yok : CalsalorGirdiHatasi.YanlisVkn,
-            11 => CalsalorKimlikDogrulayici.TcknGecerli(t) ? CalsalorGirdiHatasi.Yok : CalsalorGirdiHatasi.YanlisTckn,
+            10 => CalsalorKimlikDogrulayici.VknGecerli(t) ? CalsalorGirdiHatasi.Yok : CalsalorGirdiHatasi.VknSaglama,
+            11 => CalsalorKimlikDogrulayici.TcknGecerli(t) ? CalsalorGirdiHatasi.Yok : CalsalorGirdiHatasi.TcknSaglama,
             _ => CalsalorGirdiHatasi.KimlikUzunluk,
         };
         return (t, yanlisSay);
@@ -375,7 +375,7 @@ public static partial class CalsalorGirdiTemizleyici
 
         return !s.Dogrula || t.Length == 0
             ? (t, CalsalorGirdiHatasi.Yok)
-            : (t, CalsalorKimlikDogrulayici.IbanGecerli(t) ? CalsalorGirdiHatasi.Yok : CalsalorGirdiHatasi.YanlisIban);
+            : (t, CalsalorKimlikDogrulayici.IbanGecerli(t) ? CalsalorGirdiHatasi.Yok : CalsalorGirdiHatasi.IbanGecersiz);
     }
     // E-posta
 
@@ -398,7 +398,7 @@ public static partial class CalsalorGirdiTemizleyici
 
         return !s.Dogrula || t.Length == 0
             ? (t, CalsalorGirdiHatasi.Yok)
-            : (t, CalsalorKimlikDogrulayici.EpostaGecerli(t) ? CalsalorGirdiHatasi.Yok : CalsalorGirdiHatasi.YanlisEposta);
+            : (t, CalsalorKimlikDogrulayici.EpostaGecerli(t) ? CalsalorGirdiHatasi.Yok : CalsalorGirdiHatasi.EpostaGecersiz);
     }
     // ---------------------------------------------------------------------
 
@@ -432,7 +432,7 @@ public static partial class CalsalorGirdiTemizleyici
         {
             // On failure the original text is returned unchanged, with its spaces and parentheses
             // intact.
-            return (t, s.Dogrula ? CalsalorGirdiHatasi.SayiHatasi : CalsalorGirdiHatasi.Yok);
+            return (t, s.Dogrula ? CalsalorGirdiHatasi.SayiGecersiz : CalsalorGirdiHatasi.Yok);
         }
 
         var x = neg ? -sayi.Value : sayi.Value;
@@ -544,7 +544,7 @@ public static partial class CalsalorGirdiTemizleyici
         }
 
         // An unparsed date is returned as typed, and flagged only when validation is on.
-        return (t, s.Dogrula ? CalsalorGirdiHatasi.TarihHatasi : CalsalorGirdiHatasi.Yok);
+        return (t, s.Dogrula ? CalsalorGirdiHatasi.TarihGecersiz : CalsalorGirdiHatasi.Yok);
     }
 
     /// <summary>

@@ -1,0 +1,10 @@
+namespace Calsalor.Blazor;
+
+/// <summary>Pano kartının gövde durumu.</summary>
+public enum CalsalorPanoDurum
+{
+    Hazir,
+    Yukleniyor,
+    Bos,
+    Hata,
+}
