@@ -2,6 +2,9 @@ namespace Erp.Onay.Istemci;
 
 public sealed class ErpOnayAyarlari
 {
+    /// <summary>Onay'ın nerede verileceği; LogoSurec seçili değilse onay uygulama içindedir.</summary>
+    public OnayModu Mod { get; set; } = OnayModu.UygulamaIci;
+
     public string? TabanAdres { get; set; }
 
     public string Urun { get; set; } = "";
@@ -11,4 +14,8 @@ public sealed class ErpOnayAyarlari
 
     /// <summary>Webhook imzası için zaman farkı toleransı (dk). 0 veya negatifse 10 dk varsayılır.</summary>
     public int ImzaToleransDk { get; set; } = 10;
+
+    /// <summary>Adres, ürün ve ürün sırrı tanımlıysa LogoSurec'e bağlanılabilir.</summary>
+    public bool LogoSurecHazir => !string.IsNullOrWhiteSpace(TabanAdres)
+        && !string.IsNullOrWhiteSpace(Urun) && !string.IsNullOrWhiteSpace(UrunSirri);
 }

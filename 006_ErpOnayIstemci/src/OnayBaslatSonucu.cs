@@ -14,21 +14,6 @@ public enum OnayBaslatTuru
     GeriDusmeyenUygulamaOnayi
 }
 
-public enum GeriDusmeNedeni
-{
-    /// <summary>Neden yok.</summary>
-    Yok,
-
-    OnayliYol,
-
-    AktifYol,
-
-    KullaniciYok,
-
-    /// <summary>Başka nedenler.</summary>
-    Diger
-}
-
 /// <summary>
 /// Eklentinin onay gerektiren işlemden döndüğü sonuç.
 /// </summary>

@@ -131,7 +131,7 @@ public class OnayAyarKarti : ComponentBase
         __builder.OpenElement(62, "dd");
         __builder.AddAttribute(63, "class", "col-7 font-monospace text-break");
         // An empty or whitespace-only address is shown as a dash rather than as a blank cell.
-        __builder.AddContent(64, string.IsNullOrWhiteSpace(a.LogoSurecUrl) ? "—" : a.LogoSurecUrl);
+        __builder.AddContent(64, string.IsNullOrWhiteSpace(a.TabanAdres) ? "—" : a.TabanAdres);
         __builder.CloseElement();
         __builder.AddMarkupContent(65, "\r\n        ");
         __builder.OpenElement(66, "dt");
@@ -143,7 +143,7 @@ public class OnayAyarKarti : ComponentBase
         __builder.AddAttribute(71, "class", "col-7");
         // Only whether the key is set is rendered, never its value; the same applies to the secret
         // below.
-        __builder.AddContent(72, Durum(!string.IsNullOrWhiteSpace(a.ApiAnahtari)));
+        __builder.AddContent(72, Durum(!string.IsNullOrWhiteSpace(a.UrunSirri)));
         __builder.CloseElement();
         __builder.AddMarkupContent(73, "\r\n        ");
         __builder.OpenElement(74, "dt");
