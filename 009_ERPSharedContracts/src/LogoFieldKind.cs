@@ -17,5 +17,20 @@ public enum LogoFieldKind
     DateTime = 6,
     Memo = 7,
     Collection = 8,
-    Reference = 9
+    Reference = 9,
+    // Names the Logo objects' field types go by; names of the same kind share its value.
+    Unknown = Other,
+    Text = String,
+    Char = String,
+    WideString = 10,
+    Numeric = Number,
+    SInt16 = Number,
+    SInt32 = 11,
+    Double = 12,
+    Logical = Boolean,
+    Bool = Boolean,
+    Bitmask = 13,
+    MemoBuffer = Memo,
+    SubGrp = Collection,
+    Binary = 14
 }

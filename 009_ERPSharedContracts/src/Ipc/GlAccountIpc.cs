@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using ERP.Core.Models;
 using ERP.Core.Models.Entities;
-using ERP.Core.Services;
 
 namespace ERP.Shared.Contracts.Ipc;
 

@@ -102,3 +102,33 @@ public sealed record SalesInvoiceDeleteResult
     /// </summary>
     public string? ErrorMessage { get; init; }
 }
+
+/// <summary>
+/// Client request payload for :: reading one sales invoice by its number.
+/// </summary>
+public sealed record SalesInvoiceGetRequest
+{
+    public required string Number { get; init; }
+}
+
+/// <summary>
+/// Server response for :: reading one sales invoice. Found = false with a null ErrorMessage means
+/// the invoice does not exist.
+/// </summary>
+public sealed record SalesInvoiceGetResult
+{
+    public required bool Found { get; init; }
+    public ErpSalesInvoice? Invoice { get; init; }
+    public string? ErrorMessage { get; init; }
+}
+
+/// <summary>
+/// Client request payload for :: listing sales invoices with optional filtering.
+/// </summary>
+public sealed record SalesInvoiceQueryRequest
+{
+    public ErpSalesInvoiceFilter Filter { get; init; } = new();
+
+    /// <summary>Defaults to 500 invoices; the result sets TruncatedByHardCap when cut.</summary>
+    public int HardCap { get; init; } = 500;
+}

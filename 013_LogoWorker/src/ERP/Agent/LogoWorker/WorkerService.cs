@@ -91,7 +91,7 @@ internal sealed class WorkerService
     /// <summary>
     /// Returns 0 on a normal end or cancellation and 1 on any other exception. The finally block
     /// runs in both cases, so cleanup always happens and the state always ends as Stopped. Stopped
-    /// also overwrites the Faulted value set just before the return.
+    /// also overwrites the Crashed value set just before the return.
     /// </summary>
     public async Task<int> RunAsync(CancellationToken stoppingToken)
     {
@@ -163,7 +163,7 @@ internal sealed class WorkerService
         catch (Exception ex)
         {
             _logger.LogError(ex, "Worker {WorkerId} fatal hata.", _args.WorkerId);
-            _state = WorkerState.Faulted;
+            _state = WorkerState.Crashed;
             return 1;
         }
         finally
