@@ -290,7 +290,7 @@ public class AjanCalismaGecmisi : ComponentBase, IDisposable
                 // Text gives the displayed and searched string, while Value gives a local DateTime
                 // so sorting and date-range filtering work on real dates.
                 Key = "bas", Title = L["Gecmis.Baslangic"].Value, Width = "150px",
-                Type = GridColType.Date, Format = "dd.MM.yyyy HH:mm", Filter = CalsalorColFilterKind.DateRange,
+                Type = GridColType.Date, Format = "dd.MM.yyyy HH:mm", Filter = CalsalorColFilterKind.Date,
                 Text = k => k.Baslangic.ToLocalTime().ToString("dd.MM.yyyy HH:mm"),
                 Value = k => k.Baslangic.LocalDateTime,
                 CssClass = "text-nowrap"
@@ -298,13 +298,13 @@ public class AjanCalismaGecmisi : ComponentBase, IDisposable
             new CalsalorColumn<CalismaKaydi>
             {
                 Key = "is", Title = L["Gecmis.Is"].Value, Width = "170px",
-                Filter = CalsalorColFilterKind.Select,
+                Filter = CalsalorColFilterKind.Set,
                 Text = k => IsAdi(k.IsKodu)
             },
             new CalsalorColumn<CalismaKaydi>
             {
                 Key = "durum", Title = L["Gecmis.Durum"].Value, Width = "120px",
-                Filter = CalsalorColFilterKind.Select,
+                Filter = CalsalorColFilterKind.Set,
                 Text = k => DurumMetni(k.Durum),
                 Template = k => b =>
                 {
@@ -318,13 +318,13 @@ public class AjanCalismaGecmisi : ComponentBase, IDisposable
             new CalsalorColumn<CalismaKaydi>
             {
                 Key = "tetik", Title = L["Gecmis.Tetik"].Value, Width = "110px",
-                Filter = CalsalorColFilterKind.Select,
+                Filter = CalsalorColFilterKind.Set,
                 Text = k => TetikMetni(k.Tetik)
             },
             new CalsalorColumn<CalismaKaydi>
             {
                 Key = "eposta", Title = L["Gecmis.Eposta"].Value, Width = "130px",
-                Filter = CalsalorColFilterKind.Select,
+                Filter = CalsalorColFilterKind.Set,
                 Text = k => EpostaMetni(k.EpostaDurumu)
             },
             new CalsalorColumn<CalismaKaydi>

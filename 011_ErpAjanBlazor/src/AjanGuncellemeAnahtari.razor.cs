@@ -57,7 +57,7 @@ public partial class AjanGuncellemeAnahtari
         // Removal runs only when the confirm dialog returns true; otherwise nothing is written.
         if (!await CalsalorOnayKapisi.SorAsync(Onay, Toast, L["Ortak.OnayHazirDegil"].Value,
                 o => o.AskAsync(L["GAnahtar.ElleKaldirSoru"].Value, L["GAnahtar.ElleKaldir"].Value,
-                    L["GAnahtar.ElleKaldir"].Value, L["Ortak.Vazgec"].Value, destructive: true)))
+                    L["GAnahtar.ElleKaldir"].Value, L["Ortak.Vazgec"].Value, danger: true)))
             return;
         await Is(() => Yazici.ElleAnahtarKaldirAsync());
     }

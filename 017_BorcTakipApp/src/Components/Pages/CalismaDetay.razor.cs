@@ -90,7 +90,7 @@ public class CalismaDetay : ComponentBase
         {
             new() { Key = "kod",    Title = L["Detay.CariKodu"],  Width = "140px", Text = o => o.CariKodu,  Value = o => o.CariKodu },
             new() { Key = "unvan",  Title = L["Detay.Unvan"],      Text = o => o.CariUnvan, Value = o => o.CariUnvan },
-            new() { Key = "doviz",  Title = L["Detay.Doviz"],      Width = "80px",  Filter = CalsalorColFilterKind.MultiSelect, Text = o => Doviz(o.Doviz), Value = o => Doviz(o.Doviz) },
+            new() { Key = "doviz",  Title = L["Detay.Doviz"],      Width = "80px",  Filter = CalsalorColFilterKind.Set, Text = o => Doviz(o.Doviz), Value = o => Doviz(o.Doviz) },
             new() { Key = "islem",  Title = L["Detay.Islem"],      Width = "80px",  Type = GridColType.Number, Format = "N0", Aggregate = GridAggregate.Sum, Text = o => o.IslemSayisi.ToString(), Value = o => o.IslemSayisi, CssClass = SagSinif },
             new() { Key = "kapanan", Title = kapanan,              Width = "150px", Type = GridColType.Number, Format = "N2", Aggregate = GridAggregate.Sum, Text = o => CalismaGosterim.Para(o.KapatilanToplam), Value = o => o.KapatilanToplam, CssClass = SagSinif },
             new() { Key = "borc",   Title = L["Detay.KalanBorc"],   Width = "150px", Type = GridColType.Number, Format = "N2", Aggregate = GridAggregate.Sum, Text = o => CalismaGosterim.Para(o.KalanAcikBorc), Value = o => o.KalanAcikBorc, CssClass = SagSinif },
@@ -101,14 +101,14 @@ public class CalismaDetay : ComponentBase
         {
             new() { Key = "cari",   Title = L["Detay.CariKodu"], Width = "140px", Text = i => i.CariKodu, Value = i => i.CariKodu },
             new() { Key = "unvan",  Title = L["Detay.Unvan"],     DefaultHidden = true, Text = i => i.CariUnvan, Value = i => i.CariUnvan },
-            new() { Key = "yon",    Title = L["Detay.Yon"],       Width = "90px",  Filter = CalsalorColFilterKind.MultiSelect, Text = i => YonMetni(i.Yon), Value = i => YonMetni(i.Yon) },
-            new() { Key = "tarih",  Title = L["Detay.IslemTarihi"], Width = "120px", Type = GridColType.Date, Format = "dd.MM.yyyy", Filter = CalsalorColFilterKind.Period, Text = i => Tarih(i.IslemTarihi), Value = i => i.IslemTarihi, CssClass = "text-nowrap" },
-            new() { Key = "vade",   Title = L["Detay.Vade"],       Width = "120px", Type = GridColType.Date, Format = "dd.MM.yyyy", Filter = CalsalorColFilterKind.Period, Text = i => Tarih(i.Vade), Value = i => i.Vade, CssClass = "text-nowrap" },
+            new() { Key = "yon",    Title = L["Detay.Yon"],       Width = "90px",  Filter = CalsalorColFilterKind.Set, Text = i => YonMetni(i.Yon), Value = i => YonMetni(i.Yon) },
+            new() { Key = "tarih",  Title = L["Detay.IslemTarihi"], Width = "120px", Type = GridColType.Date, Format = "dd.MM.yyyy", Filter = CalsalorColFilterKind.Date, Text = i => Tarih(i.IslemTarihi), Value = i => i.IslemTarihi, CssClass = "text-nowrap" },
+            new() { Key = "vade",   Title = L["Detay.Vade"],       Width = "120px", Type = GridColType.Date, Format = "dd.MM.yyyy", Filter = CalsalorColFilterKind.Date, Text = i => Tarih(i.Vade), Value = i => i.Vade, CssClass = "text-nowrap" },
             new() { Key = "fis",    Title = L["Detay.ModulFis"], Width = "130px", Text = i => i.ModulNo is null ? "" : $"{i.ModulNo}/{i.FisRef}", Value = i => i.ModulNo is null ? "" : $"{i.ModulNo}/{i.FisRef}", CssClass = "text-nowrap tabular-nums" },
             new() { Key = "tutar",  Title = L["Detay.Tutar"],   Width = "140px", Type = GridColType.Number, Format = "N2", Text = i => i.Toplam is { } t ? CalismaGosterim.Para(t) : "", Value = i => i.Toplam, CssClass = SagSinif },
             new() { Key = "kapanan", Title = kapanan, Width = "140px", Type = GridColType.Number, Format = "N2", Text = i => CalismaGosterim.Para(i.KapananTutar), Value = i => i.KapananTutar, CssClass = SagSinif },
             new() { Key = "kalan",  Title = L["Detay.Kalan"],  Width = "140px", Type = GridColType.Number, Format = "N2", Text = i => i.KalanAcik is { } d ? CalismaGosterim.Para(d) : "", Value = i => i.KalanAcik, CssClass = SagSinif },
-            new() { Key = "bayrak", Title = L["Detay.Bayrak"], Width = "120px", Filter = CalsalorColFilterKind.MultiSelect, Text = i => Bayrak(i), Value = i => Bayrak(i),
+            new() { Key = "bayrak", Title = L["Detay.Bayrak"], Width = "120px", Filter = CalsalorColFilterKind.Set, Text = i => Bayrak(i), Value = i => Bayrak(i),
                 Template = i => b => { b.OpenElement(0, "span"); b.AddAttribute(1, "class", i.PlanDisi ? "badge bg-danger-subtle text-danger-emphasis" : i.Bolunme ? "badge bg-warning-subtle text-warning-emphasis" : ""); b.AddContent(2, Bayrak(i)); b.CloseElement(); b.AddContent(3, " "); } },
         };
 
@@ -117,14 +117,14 @@ public class CalismaDetay : ComponentBase
             new() { Key = "kod",   Title = L["Detay.CariKodu"],  Width = "140px", Text = s => s.CariKodu, Value = s => s.CariKodu },
             new() { Key = "unvan", Title = L["Detay.Unvan"],        Text = s => s.CariUnvan, Value = s => s.CariUnvan },
             new() { Key = "ref",   Title = L["Detay.AlacakSatiri"], Width = "120px", Text = s => s.AlacakRef.ToString(), Value = s => s.AlacakRef, CssClass = "tabular-nums" },
-            new() { Key = "durum", Title = L["Calismalar.Durum"], Width = "210px", Filter = CalsalorColFilterKind.MultiSelect, Text = s => L["Satir.Durum." + s.Durum].Value, Value = s => L["Satir.Durum." + s.Durum].Value },
+            new() { Key = "durum", Title = L["Calismalar.Durum"], Width = "210px", Filter = CalsalorColFilterKind.Set, Text = s => L["Satir.Durum." + s.Durum].Value, Value = s => L["Satir.Durum." + s.Durum].Value },
             new() { Key = "neden", Title = L["Detay.Neden"],        Text = s => s.Aciklama ?? "", Value = s => s.Aciklama },
         };
 
         _atlananKolon = new()
         {
             new() { Key = "kod",   Title = L["Detay.CariKodu"],  Width = "160px", Text = a => a.CariKodu, Value = a => a.CariKodu },
-            new() { Key = "doviz", Title = L["Detay.Doviz"],      Width = "90px",  Filter = CalsalorColFilterKind.MultiSelect, Text = a => Doviz(a.Doviz), Value = a => Doviz(a.Doviz) },
+            new() { Key = "doviz", Title = L["Detay.Doviz"],      Width = "90px",  Filter = CalsalorColFilterKind.Set, Text = a => Doviz(a.Doviz), Value = a => Doviz(a.Doviz) },
             new() { Key = "neden", Title = L["Detay.Neden"],        Text = a => a.Neden, Value = a => a.Neden },
         };
 
@@ -133,7 +133,7 @@ public class CalismaDetay : ComponentBase
             new() { Key = "deneme", Title = L["Detay.Deneme"],   Width = "90px", Type = GridColType.Number, Text = g => "#" + g.Deneme, Value = g => g.Deneme },
             new() { Key = "kod",    Title = L["Detay.CariKodu"], Width = "140px", Text = g => g.G.Cari.CariKodu, Value = g => g.G.Cari.CariKodu },
             new() { Key = "unvan",  Title = L["Detay.Unvan"],     Text = g => g.G.Cari.CariUnvan, Value = g => g.G.Cari.CariUnvan },
-            new() { Key = "durum",  Title = L["Calismalar.Durum"], Width = "170px", Filter = CalsalorColFilterKind.MultiSelect, Text = g => L["Geri.Durum." + g.G.Durum].Value, Value = g => L["Geri.Durum." + g.G.Durum].Value },
+            new() { Key = "durum",  Title = L["Calismalar.Durum"], Width = "170px", Filter = CalsalorColFilterKind.Set, Text = g => L["Geri.Durum." + g.G.Durum].Value, Value = g => L["Geri.Durum." + g.G.Durum].Value },
             new() { Key = "geri",   Title = L["Detay.GeriAlinan"], Width = "110px", Type = GridColType.Number, Format = "N0", Aggregate = GridAggregate.Sum, Text = g => g.G.GeriAlinanSatir.ToString(), Value = g => g.G.GeriAlinanSatir, CssClass = SagSinif },
             new() { Key = "aciklama", Title = L["Detay.Aciklama"], Text = g => g.G.Aciklama ?? "", Value = g => g.G.Aciklama },
         };

@@ -173,7 +173,7 @@ public class Calismalar : ComponentBase
             // against the local wall clock rather than the stored offset.
             Key = "tarih", Title = L["Calismalar.Tarih"].Value,
             Width = "150px", Type = GridColType.Date, Format = "dd.MM.yyyy HH:mm",
-            Filter = CalsalorColFilterKind.DateRange,
+            Filter = CalsalorColFilterKind.Date,
             Text  = c => c.Olusturma.ToLocalTime().ToString("dd.MM.yyyy HH:mm"),
             Value = c => c.Olusturma.ToLocalTime().DateTime,
             CssClass = "text-nowrap"
@@ -193,19 +193,19 @@ public class Calismalar : ComponentBase
         new CalsalorColumn<KapamaCalismasi>
         {
             Key = "tetik", Title = L["Calismalar.Tetik"].Value, Width = "110px",
-            Filter = CalsalorColFilterKind.Select,
+            Filter = CalsalorColFilterKind.Set,
             Text  = c => TetikMetni(c.Tetik), Value = c => TetikMetni(c.Tetik)
         },
         new CalsalorColumn<KapamaCalismasi>
         {
             Key = "kip", Title = L["Calismalar.Kip"].Value, Width = "130px",
-            Filter = CalsalorColFilterKind.Select,
+            Filter = CalsalorColFilterKind.Set,
             Text  = c => KipMetni(c.Kip), Value = c => KipMetni(c.Kip)
         },
         new CalsalorColumn<KapamaCalismasi>
         {
             Key = "durum", Title = L["Calismalar.Durum"].Value, Width = "170px",
-            Filter = CalsalorColFilterKind.Select,
+            Filter = CalsalorColFilterKind.Set,
             FilterValue = c => DurumMetni(c.Durum),
             Text  = c => DurumMetni(c.Durum),
             Value = c => DurumMetni(c.Durum),
