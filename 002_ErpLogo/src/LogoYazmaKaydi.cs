@@ -23,6 +23,9 @@ public enum LogoYazmaDurumu
 
     /// <summary>Yapısal red — yeniden gönderilmemeli.</summary>
     KaliciHata,
+
+    /// <summary>Yazma deftere açıldı, Logo'ya gönderiliyor; sonucu henüz bilinmiyor.</summary>
+    Basladi,
 }
 
 /// <summary>

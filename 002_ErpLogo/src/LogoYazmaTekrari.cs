@@ -9,4 +9,8 @@ public sealed class LogoYazmaTekrari : InvalidOperationException
 {
     /// <summary>Önceki, yapısal redde uğramış kayıt.</summary>
     public LogoYazmaKaydi Onceki { get; }
+
+    public LogoYazmaTekrari(LogoYazmaKaydi onceki)
+        : base($"Bu yazma defterde kayıtlı (#{onceki.Id}, {onceki.Durum}, kayıt no {onceki.KayitNo ?? "-"}): kayda bakın.") =>
+        Onceki = onceki;
 }

@@ -113,26 +113,26 @@ public sealed class DefterliLobjectsCagirici : ILobjectsCagirici, System.IAsyncD
     /// </summary>
     public static LogoYazmaDurumu Siniflandir(Exception ex) => ex switch
     {
-        LogoYazmaReddi => LogoYazmaDurumu.Reddedildi,
-        LobjectsHatasi h when h.WorkerYenilenmeli => LogoYazmaDurumu.Belirsiz,
-        LobjectsHatasi => LogoYazmaDurumu.Reddedildi,
+        LogoYazmaReddi => LogoYazmaDurumu.KaliciHata,
+        LobjectsHatasi h when h.WorkerYenilenmeli => LogoYazmaDurumu.GeciciHata,
+        LobjectsHatasi => LogoYazmaDurumu.KaliciHata,
         System.Net.Http.HttpRequestException or System.TimeoutException
-            or OperationCanceledException or System.IO.IOException => LogoYazmaDurumu.Belirsiz,
-        _ => LogoYazmaDurumu.Reddedildi,      // geri kalan mutlak hatadır
+            or OperationCanceledException or System.IO.IOException => LogoYazmaDurumu.GeciciHata,
+        _ => LogoYazmaDurumu.KaliciHata,      // geri kalan mutlak hatadır
     };
 
     /// <summary>
-    /// Dönüşten kayıt numarası türet: sırayla <c>number</c>/<c>ficheNo</c>/<c>code</c>/
-    /// <c>logicalRef</c>/<c>ref</c>/<c>id</c> adaylarından ilk boş olmayan metin ya da sayı.
+    /// Dönüşten kayıt numarası türet: sırayla <c>Number</c>/<c>ficheNo</c>/<c>code</c>/
+    /// <c>LogicalRef</c>/<c>ref</c>/<c>id</c> adaylarından ilk boş olmayan metin ya da sayı.
     /// </summary>
     public static string? KayitNo(System.Text.Json.JsonElement sonuc)
     {
         // A non-object response, such as an array or a scalar, yields no record number.
         if (sonuc.ValueKind != System.Text.Json.JsonValueKind.Object)
             return null;
-        // Order sets priority: for a response with both "number" and "id", "number" wins. Case
+        // Order sets priority: for a response with both "Number" and "id", "Number" wins. Case
         // variants are listed because the property lookup is case-sensitive.
-        foreach (var aday in new[] { "number", "ficheNo", "ficheno", "code", "logicalRef", "logicalref", "LOGICALREF", "ref", "id" })
+        foreach (var aday in new[] { "Number", "ficheNo", "ficheno", "code", "LogicalRef", "logicalref", "LOGICALREF", "ref", "id" })
         {
             if (!sonuc.TryGetProperty(aday, out var v))
                 continue;

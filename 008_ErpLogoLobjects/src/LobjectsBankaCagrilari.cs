@@ -77,7 +77,7 @@ public static class LobjectsBankaCagrilari
 
     /// <summary>
     /// Undoes a voucher: finds it, tries to delete it, and cancels it only when deletion fails. A
-    /// voucher that does not exist yields Yok with no remote delete or cancel call.
+    /// voucher that does not exist yields Bulunamadi with no remote delete or cancel call.
     /// </summary>
     public static async Task<LogoBankaGeriAlma> BankaFisiGeriAlAsync(this ILobjectsCagirici c, LogoBaglantiAyari a,
         string numara, CancellationToken ct = default)
@@ -85,7 +85,7 @@ public static class LobjectsBankaCagrilari
         var bul = await c.BankaFisiBulAsync(a, numara, ct);
         if (!bul.Bulundu)
         {
-            return new LogoBankaGeriAlma(LogoGeriAlmaSonucu.Yok, null, Array.Empty<string>());
+            return new LogoBankaGeriAlma(LogoGeriAlmaSonucu.Bulunamadi, null, Array.Empty<string>());
         }
 
         var denetimler = (IReadOnlyList<string>)Array.Empty<string>();
@@ -101,16 +101,16 @@ public static class LobjectsBankaCagrilari
             neden = sil.Neden;
             denetimler = sil.Denetimler;
         }
-        catch (LobjectsHatasi h) when (h.Kod != LogoSonucKodu.Basarili)
+        catch (LobjectsHatasi h) when (h.Kod != 0)
         {
             neden = h.Message;
         }
 
-        // A voucher already cancelled is not cancelled again. The result is still Iptal, with the
+        // A voucher already cancelled is not cancelled again. The result is still IptalEdildi, with the
         // delete reason attached.
         if (bul.Iptal)
         {
-            return new LogoBankaGeriAlma(LogoGeriAlmaSonucu.Iptal, "Silinemedi; fiş zaten iptal. " + neden,
+            return new LogoBankaGeriAlma(LogoGeriAlmaSonucu.IptalEdildi, "Silinemedi; fiş zaten iptal. " + neden,
                 denetimler);
         }
 
@@ -118,12 +118,12 @@ public static class LobjectsBankaCagrilari
         {
             var idi = await c.BankaFisiIptalAsync(a, numara, ct);
             return idi.Basarili
-                ? new LogoBankaGeriAlma(LogoGeriAlmaSonucu.Iptal, "Silinemedi: " + neden,
+                ? new LogoBankaGeriAlma(LogoGeriAlmaSonucu.IptalEdildi, "Silinemedi: " + neden,
                     denetimler.Concat(idi.Denetimler).ToArray())
                 : new LogoBankaGeriAlma(LogoGeriAlmaSonucu.Basarisiz, neden + " · İptal: " + (idi.Neden ?? ""),
                     denetimler.Concat(idi.Denetimler).ToArray());
         }
-        catch (LobjectsHatasi h) when (h.Kod != LogoSonucKodu.Basarili)
+        catch (LobjectsHatasi h) when (h.Kod != 0)
         {
             return new LogoBankaGeriAlma(LogoGeriAlmaSonucu.Basarisiz, neden + " · İptal: " + h.Message, denetimler);
         }

@@ -11,19 +11,19 @@ public static class LobjectsBankaGovde
     /// </summary>
     public static object Fis(LogoBankaFisi f) => new
     {
-        numara = string.IsNullOrWhiteSpace(f.Numara) ? "~" : f.Numara.Trim(),
-        tarih = f.Tarih,
-        bankaHesapKodu = f.BankaHesapKodu.Trim(),
-        aciklama = LogoBankaKurallari.Kirp(f.Aciklama, 50),
-        tur = f.Tur,
-        satirlar = f.Satirlar.Select(s => new
+        Number = string.IsNullOrWhiteSpace(f.Numara) ? "~" : f.Numara.Trim(),
+        Date = f.Tarih,
+        BankAccountCode = f.BankaHesapKodu.Trim(),
+        Description = LogoBankaKurallari.Kirp(f.Aciklama, 50) ?? "",
+        TrCode = f.Tur,
+        Lines = f.Satirlar.Select(s => new
         {
-            cariKodu = s.CariKodu.Trim(),
-            tutar = s.Tutar,
-            aciklama = LogoBankaKurallari.Kirp(s.Aciklama, 200),
-            iban = LogoBankaKurallari.Kirp(s.Iban, 50),
-            valor = s.Valor,
-            belgeNo = LogoBankaKurallari.Kirp(s.BelgeNo, 32),
+            ArpCode = s.CariKodu.Trim(),
+            Amount = s.Tutar,
+            Description = LogoBankaKurallari.Kirp(s.Aciklama, 200),
+            Iban = LogoBankaKurallari.Kirp(s.Iban, 50),
+            DueDate = s.Valor,
+            DocumentNumber = LogoBankaKurallari.Kirp(s.BelgeNo, 32),
         }).ToArray(),
     };
 
@@ -32,5 +32,5 @@ public static class LobjectsBankaGovde
     /// (varsayılan <c>4</c>).
     /// </summary>
     public static object Anahtar(string? numara, int? logicalRef = null, int tur = 4) =>
-        new { numara = string.IsNullOrWhiteSpace(numara) ? null : numara.Trim(), logicalRef, tur };
+        new { Number = string.IsNullOrWhiteSpace(numara) ? null : numara.Trim(), LogicalRef = logicalRef, TrCode = tur };
 }

@@ -24,8 +24,8 @@ public static class LobjectsBorcKapama
             throw new ArgumentException("Tarih aralığı ters (başlangıç bitişten sonra).", nameof(baslangic));
         return Ayristir(await c.CagirAsync(a, "lobjects.debt.close_fifo", new
         {
-            paytransRef, start = Gun(baslangic), end = Gun(bitis),
-            cariRef = beklenen?.CariRef, isaret = beklenen?.Isaret, acik = beklenen?.Acik, doviz = beklenen?.Doviz,
+            TransRef = paytransRef, StartDate = Gun(baslangic), EndDate = Gun(bitis),
+            ExpectedCardRef = beklenen?.CariRef, ExpectedSign = beklenen?.Isaret, ExpectedOpen = beklenen?.Acik, ExpectedCurrency = beklenen?.Doviz,
         }, ct));
     }
 
@@ -39,7 +39,7 @@ public static class LobjectsBorcKapama
         RefDenetle(paytransRef);
         return Ayristir(await c.CagirAsync(a, "lobjects.debt.rollback", new
         {
-            paytransRef, cariRef = beklenen?.CariRef, isaret = beklenen?.Isaret, doviz = beklenen?.Doviz,
+            TransRef = paytransRef, ExpectedCardRef = beklenen?.CariRef, ExpectedSign = beklenen?.Isaret, ExpectedCurrency = beklenen?.Doviz,
         }, ct));
     }
 

@@ -5,14 +5,6 @@ using Microsoft.Extensions.Logging;
 namespace Erp.Logo.Lobjects;
 
 /// <summary>
-/// LObjects worker'ı üzerinden yapılan LOGO işlem çağrılarının yüzeyi.
-/// </summary>
-public interface ILobjectsCagirici
-{
-    Task<JsonElement> CagirAsync(LogoBaglantiAyari a, string metod, object? prm, CancellationToken ct = default);
-}
-
-/// <summary>
 /// LObjects worker yaşamı. Aynı bağlantı parmak izi (sunucu, kimlik, firma, dönem, worker yolu) için tek bir
 /// worker süreci kullanılır. Worker; azami ömür, azami çağrı sayısı veya boşta kalma süresi aşıldığında,
 /// ya da bağlantı bilgisi değiştiğinde kapatılır ve gerektiğinde yeniden açılır. Çağrılar sırayla işlenir.
@@ -105,10 +97,9 @@ public sealed class LobjectsOturumYoneticisi : ILobjectsCagirici, IAsyncDisposab
         if (YazmaMi(metod))
         {
             // Lisans kontrolü, eşzamanlılıktan önce.
-            if (!_lisans.YazmaIcinLisansVar())
-                throw new LobjectsHatasi(0, "Yazma için LOGO Lisans Dosyası gerekli. Önce orm/cas doctor kullanın; lisans veya anahtar otomatik ayarlanmaz.");
-            if (!_lisans.YazmaIcinOtomatikLisans(LogoYazmaAnahtarlari.Lobjects))
-                throw new LobjectsHatasi(0, "Yazma için LObjects lisans anahtarı gerekli (-UnlockCodes).");
+            var (yazabilir, neden) = await _lisans.DenetleAsync(ct);
+            if (!yazabilir)
+                throw new LobjectsHatasi(0, neden ?? "Yazma için LOGO Lisans Dosyası gerekli. Önce orm/cas doctor kullanın; lisans veya anahtar otomatik ayarlanmaz.");
         }
 
         await _kilit.WaitAsync(ct);

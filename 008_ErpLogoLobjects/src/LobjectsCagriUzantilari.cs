@@ -18,13 +18,13 @@ public static class LobjectsCagriUzantilari
         => c.CagirAsync(a, "worker.ping", new { }, ct);
 
     public static Task<LobjectsYazimSonucu> CariYazAsync(this ILobjectsCagirici c, LogoBaglantiAyari a, LogoCariKart k, CancellationToken ct = default)
-        => YazAsync(c, a, "lobjects.arp.upsert", new { Arps = LobjectsGovde.Cari(k) }, "Arp", ct);
+        => YazAsync(c, a, "lobjects.arp.upsert", new { Arp = LobjectsGovde.Cari(k) }, "Arp", ct);
 
     public static Task<LobjectsYazimSonucu> MuhasebeYazAsync(this ILobjectsCagirici c, LogoBaglantiAyari a, LogoMuhasebeHesabi h, CancellationToken ct = default)
-        => YazAsync(c, a, "lobjects.gl_account.upsert", new { Accounts = LobjectsGovde.Muhasebe(h) }, "Account", ct);
+        => YazAsync(c, a, "lobjects.gl_account.upsert", new { Account = LobjectsGovde.Muhasebe(h) }, "Account", ct);
 
     public static Task<LobjectsYazimSonucu> CariFisOlusturAsync(this ILobjectsCagirici c, LogoBaglantiAyari a, LogoCariFis f, CancellationToken ct = default)
-        => YazAsync(c, a, "lobjects.arap_voucher.create", new { Vouchers = LobjectsGovde.CariFis(f) }, "Voucher", ct);
+        => YazAsync(c, a, "lobjects.arap_voucher.create", new { Voucher = LobjectsGovde.CariFis(f) }, "Voucher", ct);
 
     private static async Task<LobjectsYazimSonucu> YazAsync(ILobjectsCagirici c, LogoBaglantiAyari a, string metod, object prm, string varlikAdi, CancellationToken ct)
     {
@@ -70,7 +70,7 @@ public static class LobjectsCagriUzantilari
     /// <summary>lobjects.diag.inspect satirlarini metin olarak dondurur; tani icindir.</summary>
     public static async Task<IReadOnlyList<string>> IncelAsync(this ILobjectsCagirici c, LogoBaglantiAyari a, int veriTuru, int? logicalRef = null, CancellationToken ct = default)
     {
-        JsonElement d = await c.CagirAsync(a, "lobjects.diag.inspect", new { veriTuru, logicalRef }, ct);
+        JsonElement d = await c.CagirAsync(a, "lobjects.diag.inspect", new { DataObjectType = veriTuru, LogicalRef = logicalRef }, ct);
         return LobjectsJson.Dizi(d, "Lines").Select(static e => e.ValueKind == JsonValueKind.String ? e.GetString() ?? "" : e.GetRawText()).ToList();
     }
 
@@ -114,7 +114,7 @@ public static class LobjectsCagriUzantilari
     }
 
     public static async Task<bool> VeriVarMiAsync(this ILobjectsCagirici c, LogoBaglantiAyari a, int veriTuru, int logicalRef, CancellationToken ct = default)
-        => LobjectsJson.Bool(await c.CagirAsync(a, "lobjects.data.get", new { veriTuru, logicalRef }, ct), "Found");
+        => LobjectsJson.Bool(await c.CagirAsync(a, "lobjects.data.get", new { DataObjectType = veriTuru, LogicalRef = logicalRef }, ct), "Found");
 
     /// <summary>
     /// Sayfa sayfa okur; sayfa buyuklugu 500'dur. Tam dolmayan bir sayfa geldiginde ya da

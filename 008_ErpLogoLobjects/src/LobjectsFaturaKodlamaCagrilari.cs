@@ -76,10 +76,10 @@ public static class LobjectsFaturaKodlamaCagrilari
     public static object Govde(LogoFaturaKodlama k)
         => new
         {
-            invoiceType = "purchase",
-            InvoiceLogicalRef = k.FaturaRef,
+            Kind = "purchase",
+            InvoiceRef = k.FaturaRef,
             InvoiceNumber = string.IsNullOrWhiteSpace(k.FaturaNo) ? null : k.FaturaNo.Trim(),
-            Lines = k.Satirlar.Select(s => new { LineRef = s.SatirRef, s.Alanlar, s.Beklenen }).ToArray(),
+            Lines = k.Satirlar.Select(s => new { LineRef = s.SatirRef, Fields = s.Alanlar, Expected = s.Beklenen }).ToArray(),
         };
 
     private static IReadOnlyList<string> Metinler(JsonElement r, string ad)

@@ -13,21 +13,19 @@ public static class LobjectsGovde
     /// </summary>
     public static object Cari(LogoCariKart k) => new
     {
-        TanimKodu = k.Kod, Unvan = k.Unvan, Ad = k.Ad, Soyad = k.Soyad, HesapTuru = k.Tur, TcKimlikNo = k.TcKimlikNo,
-        Ulke = k.Ulke, IlKodu = k.Il, IlceKodu = k.Ilce, Adres1 = k.Adres, Telefon1 = k.Telefon, EMail1 = k.EPosta,
-        OzelKod2 = k.OzelKod2, OzelKod3 = k.OzelKod3, OzelKod4 = k.OzelKod4, MuhasebeHesapKodu = k.MuhasebeKodu,
-        SahisSirketi = k.SahisSirketi,
-        TcknVkn = B(k.VergiNo), TaxOffice = B(k.VergiDairesi), TaxOfficeCode = B(k.VergiDairesiKodu),
-        EFaturaKullanicisi = k.EFaturaKullanicisi, EFaturaSenaryosu = k.EFaturaSenaryosu, EFaturaPostaKutusu = B(k.EFaturaPostaKutusu),
-        EArsivEMailAddress = B(k.EArsivEPosta), OzelKod1 = B(k.OzelKod1), OzelKod5 = B(k.OzelKod5),
-        YetkiKodu = B(k.YetkiKodu), PaymentPlanCode = B(k.OdemePlaniKodu),
-        RiskLimit = k.RiskLimiti, Adres2 = B(k.Adres2), Semt = B(k.Semt), PostaKodu = B(k.PostaKodu), UlkeKodu = B(k.UlkeKodu),
-        Telefon2 = B(k.Telefon2), GsmTel1 = B(k.CepTelefonu), Fax1 = B(k.Faks), WebAddress = B(k.WebAdresi), ContactInfo = B(k.IlgiliKisi),
-        Pasif = k.Pasif != false ? 1 : 0,
-        Alis = k.KullanimYeri?.Alis, Satis = k.KullanimYeri?.Satis, Ithalat = k.KullanimYeri?.Ithalat,
-        Ihracat = k.KullanimYeri?.Ihracat, Finans = k.KullanimYeri?.Finans,
-        UserDef = LobjectsHazirlik.BosUzanti(),
-        Ek = (object?)null,
+        Code = k.Kod, Title = k.Unvan, Name = k.Ad, Surname = k.Soyad, Kind = k.Tur, IdentityNo = k.TcKimlikNo,
+        CountryName = k.Ulke, City = k.Il, Town = k.Ilce, Address1 = k.Adres, Phone1 = k.Telefon, Email = k.EPosta,
+        SpecialCode2 = k.OzelKod2, SpecialCode3 = k.OzelKod3, SpecialCode4 = k.OzelKod4, AccountingCode = k.MuhasebeKodu,
+        IsPersonCompany = k.SahisSirketi,
+        TaxNumber = B(k.VergiNo), TaxOffice = B(k.VergiDairesi), TaxOfficeCode = B(k.VergiDairesiKodu),
+        EInvoiceUser = k.EFaturaKullanicisi, EInvoiceProfile = k.EFaturaSenaryosu, EInvoicePostLabel = B(k.EFaturaPostaKutusu),
+        EArchiveEmail = B(k.EArsivEPosta), SpecialCode1 = B(k.OzelKod1), SpecialCode5 = B(k.OzelKod5),
+        AuthCode = B(k.YetkiKodu), PaymentPlanCode = B(k.OdemePlaniKodu),
+        RiskLimit = k.RiskLimiti, Address2 = B(k.Adres2), District = B(k.Semt), PostalCode = B(k.PostaKodu), CountryCode = B(k.UlkeKodu),
+        Phone2 = B(k.Telefon2), CellPhone = B(k.CepTelefonu), Fax = B(k.Faks), WebAddress = B(k.WebAdresi), Contact = B(k.IlgiliKisi),
+        Status = k.Pasif ? "Passive" : "Active",
+        PurchaseBrowse = k.KullanimYeri?.Alis, SalesBrowse = k.KullanimYeri?.Satis, ImportBrowse = k.KullanimYeri?.Ithalat,
+        ExportBrowse = k.KullanimYeri?.Ihracat, FinanceBrowse = k.KullanimYeri?.Finans,
     };
 
     /// <summary>Bos/bos-benzeri alanlar null — Logo'da "deger yok" semantigi.</summary>
@@ -38,19 +36,16 @@ public static class LobjectsGovde
     /// </summary>
     public static object Muhasebe(LogoMuhasebeHesabi h) => new
     {
-        TanimKodu = h.Kod, Adi = h.Ad, UserDef = LobjectsHazirlik.BosUzanti(), Ek = (object?)null,
+        Code = h.Kod, Name = h.Ad,
     };
 
     public static object CariFis(LogoCariFis f) => new
     {
-        Numara = string.IsNullOrWhiteSpace(f.Numara) ? "~" : f.Numara!.Trim(),
-        BelgeNo = f.BelgeNo, Tarih = f.Tarih, Tur = f.Tur, Aciklama = f.Aciklama,
-        Satirlar = f.Satirlar.Select((s, i) => new
+        Number = string.IsNullOrWhiteSpace(f.Numara) ? "~" : f.Numara!.Trim(),
+        DocumentNumber = f.BelgeNo, Date = f.Tarih, Type = f.Tur, Description = f.Aciklama,
+        Lines = f.Satirlar.Select((s, i) => new
         {
-            Sira = i + 1, CariKod = s.CariKod, Borc = s.Borc, Alacak = s.Alacak, Aciklama = s.Aciklama,
-            UserDef = LobjectsHazirlik.BosUzanti(),
+            LineNumber = i + 1, ArpCode = s.CariKod, Debit = s.Borc, Credit = s.Alacak, Description = s.Aciklama,
         }).ToArray(),
-        UserDef = LobjectsHazirlik.BosUzanti(),
-        Ek = (object?)null,
     };
 }

@@ -41,7 +41,7 @@ public static class LobjectsGuncellemeFaturaCagrilari
         var cevap = await c.CagirAsync(a, metod,
             new
             {
-                Type = LogoKartGuncellemeKurallari.TurAdi(g.Tur),
+                Kind = LogoKartGuncellemeKurallari.TurAdi(g.Tur),
                 Code = string.IsNullOrWhiteSpace(g.Kod) ? null : g.Kod.Trim(),
                 g.LogicalRef,
                 Fields = g.Alanlar,
@@ -76,10 +76,8 @@ public static class LobjectsGuncellemeFaturaCagrilari
         LogoBaglantiAyari a, LogoIrsaliyeTuru tur, IReadOnlyList<int> irsaliyeRefleri,
         CancellationToken ct = default)
     {
-        // The ref list is passed under the C# name irsaliyeRefleri, so the JSON key depends on how
-        // the caller serializes it.
         var cevap = await c.CagirAsync(a, "lobjects.dispatch_invoice.preview",
-            new { Type = LogoFaturaKurallari.TurAdi(tur), irsaliyeRefleri }, ct);
+            new { Kind = LogoFaturaKurallari.TurAdi(tur), DispatchRefs = irsaliyeRefleri }, ct);
 
         return new LogoFaturaOnizleme(
             LobjectsJson.Bool(cevap, "Success"),
@@ -98,17 +96,17 @@ public static class LobjectsGuncellemeFaturaCagrilari
         var cevap = await c.CagirAsync(a, "lobjects.dispatch_invoice.create",
             new
             {
-                Type = LogoFaturaKurallari.TurAdi(f.Tur),
-                irsaliyeRefleri = f.IrsaliyeRefleri,
+                Kind = LogoFaturaKurallari.TurAdi(f.Tur),
+                DispatchRefs = f.IrsaliyeRefleri,
                 Number = string.IsNullOrWhiteSpace(f.Numara) ? "~"
                     : f.Numara.Trim(),
-                f.Tarih,
-                BelgeNo = B(f.BelgeNo),
-                OzelKod = B(f.OzelKod),
-                YetkiKodu = B(f.YetkiKodu),
-                f.Aciklamalar,
-                CokluIrsaliye = f.CokluIrsaliye,
-                ProjeKodu = B(f.ProjeKodu)
+                Date = f.Tarih,
+                DocumentNumber = B(f.BelgeNo),
+                SpecialCode = B(f.OzelKod),
+                AuthCode = B(f.YetkiKodu),
+                Notes = f.Aciklamalar ?? [],
+                AllowMultiDispatch = f.CokluIrsaliye,
+                ProjectCode = B(f.ProjeKodu)
             }, ct);
 
         bool ok = LobjectsJson.Bool(cevap, "Success");
@@ -141,10 +139,10 @@ public static class LobjectsGuncellemeFaturaCagrilari
         var cevap = await c.CagirAsync(a, "lobjects.dispatch_invoice.undo",
             new
             {
-                Type = LogoFaturaKurallari.TurAdi(tur),
+                Kind = LogoFaturaKurallari.TurAdi(tur),
                 InvoiceRef = faturaRef,
-                irsaliyeRefleri,
-                CancelIfCannotDelete = silinemezseIptal
+                DispatchRefs = irsaliyeRefleri,
+                CancelIfDeleteFails = silinemezseIptal
             }, ct);
 
         return new LogoFaturaGeriAlmaSonucu(
@@ -161,23 +159,23 @@ public static class LobjectsGuncellemeFaturaCagrilari
         ArgumentNullException.ThrowIfNull(i);
         var cevap = await c.CagirAsync(a, "lobjects.dispatch.create", new
         {
-            Type = LogoFaturaKurallari.TurAdi(i.Tur),
+            Kind = LogoFaturaKurallari.TurAdi(i.Tur),
             Number = string.IsNullOrWhiteSpace(i.Numara) ? "~"
                 : i.Numara.Trim(),
-            i.Tarih,
-            i.CariKodu,
+            Date = i.Tarih,
+            ArpCode = i.CariKodu,
             i.TrCode,
-            BelgeNo = B(i.BelgeNo),
-            Aciklama = B(i.Aciklama),
-            ProjeKodu = B(i.ProjeKodu),
+            DocumentNumber = B(i.BelgeNo),
+            Note = B(i.Aciklama),
+            ProjectCode = B(i.ProjeKodu),
             Lines = i.Satirlar.Select(s => new
             {
-                MalzemeKodu = s.MalzemeKodu,
-                Qty = s.Miktar,
+                ItemCode = s.MalzemeKodu,
+                Quantity = s.Miktar,
                 Price = s.Fiyat,
                 VatRate = s.KdvOrani,
                 UnitCode = B(s.BirimKodu),
-                ProjeKodu = B(s.ProjeKodu)
+                ProjectCode = B(s.ProjeKodu)
             }).ToArray()
         }, ct);
         // LogicalRef and Number are read on failure too, so a partial result can still carry them.
@@ -192,7 +190,7 @@ public static class LobjectsGuncellemeFaturaCagrilari
         LogoBaglantiAyari a, LogoIrsaliyeTuru tur, int irsaliyeRef, CancellationToken ct = default)
     {
         var cevap = await c.CagirAsync(a, "lobjects.dispatch.delete",
-            new { Type = LogoFaturaKurallari.TurAdi(tur), irsaliyeRef }, ct);
+            new { Kind = LogoFaturaKurallari.TurAdi(tur), LogicalRef = irsaliyeRef }, ct);
         // The returned ref is always the one passed in, never a value from the response.
         return LobjectsJson.Bool(cevap, "Success")
             ? new LobjectsYazimSonucu(true, irsaliyeRef, null, null)

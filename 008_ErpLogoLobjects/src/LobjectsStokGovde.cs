@@ -45,7 +45,7 @@ public static class LobjectsStokCagrilari
 {
     public static async Task<LobjectsYazimSonucu> StokYazAsync(this ILobjectsCagirici c, LogoBaglantiAyari a, LogoStokKart k, CancellationToken ct = default)
     {
-        var y = await c.CagirAsync(a, "lobjects.item.upsert", new { item = LobjectsStokGovde.Stok(k) }, ct);
+        var y = await c.CagirAsync(a, "lobjects.item.upsert", new { Item = LobjectsStokGovde.Stok(k) }, ct);
         // If Success is false, the logical ref is left null and only the worker's error text is
         // returned.
         if (!LobjectsJson.Bool(y, "Success"))
@@ -61,7 +61,7 @@ public static class LobjectsStokCagrilari
 
     public static async Task<LobjectsBulmaSonucu> StokBulAsync(this ILobjectsCagirici c, LogoBaglantiAyari a, string kod, CancellationToken ct = default)
     {
-        var y = await c.CagirAsync(a, "lobjects.item.get", new { code = kod }, ct);
+        var y = await c.CagirAsync(a, "lobjects.item.get", new { Code = kod }, ct);
         return LobjectsJson.Bool(y, "Found")
             ? new LobjectsBulmaSonucu(true, LobjectsJson.LogicalRef(LobjectsJson.Obj(y, "Item")))
             : new LobjectsBulmaSonucu(false, null);
@@ -69,7 +69,7 @@ public static class LobjectsStokCagrilari
 
     public static async Task<LobjectsYazimSonucu> StokSilAsync(this ILobjectsCagirici c, LogoBaglantiAyari a, string kod, bool bagliKayitlar = false, CancellationToken ct = default)
     {
-        var y = await c.CagirAsync(a, "lobjects.item.delete", new { code = kod, deleteChildren = bagliKayitlar }, ct);
+        var y = await c.CagirAsync(a, "lobjects.item.delete", new { Code = kod, Cascade = bagliKayitlar }, ct);
         return LobjectsJson.Bool(y, "Success")
             ? new LobjectsYazimSonucu(true, null, null, null)
             : new LobjectsYazimSonucu(false, null, null, LobjectsJson.Hata(y));

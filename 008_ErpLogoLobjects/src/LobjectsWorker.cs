@@ -150,12 +150,12 @@ public sealed class LobjectsWorker : IAsyncDisposable
 
         var cevap = await _rpc.CagirAsync("lobjects.login", new
         {
-            user = a.LogoKullanici,
-            password = a.LogoParola,
-            firmNr = a.Firma,
-            termNr = a.Donem,
-            lpCode = a.LoginUzantisi.Trim(),
-            sqlConnectionString = LogoSqlBaglantisi.Dize(a)
+            UserName = a.LogoKullanici,
+            Password = a.LogoParola,
+            FirmNumber = a.Firma,
+            PeriodNumber = a.Donem,
+            LobjectsExtension = a.LoginUzantisi.Trim(),
+            LogoSqlConnectionString = LogoSqlBaglantisi.Dize(a)
         }, GirisSuresi, ct);
 
         // Only a literal JSON true counts as success. A missing field or a "true" string is

@@ -20,11 +20,11 @@ public static class LobjectsMuhasebeCagrilari
                 false, null, null, string.Join(" · ", hatalar));
         }
 
-        // Strict is always sent as true with the upsert; the voucher body is built by
+        // ForceCreate is always sent as true, so the upsert creates; the voucher body is built by
         // LobjectsMuhasebeGovde.Fis.
         System.Text.Json.JsonElement govde = await c.CagirAsync(ayar,
             "lobjects.gl_voucher.upsert",
-            new { Voucher = LobjectsMuhasebeGovde.Fis(fis), Strict = true },
+            new { Voucher = LobjectsMuhasebeGovde.Fis(fis), ForceCreate = true },
             ct);
         if (!LobjectsJson.Bool(govde, "Success"))
         {
@@ -98,7 +98,7 @@ public static class LobjectsMuhasebeCagrilari
         LogoMuhasebeFisBilgisi bul = await c.MuhasebeFisiBulAsync(ayar, numara, ct);
         if (!bul.Bulundu)
         {
-            return (LogoGeriAlmaSonucu.BulunamadiSilindi, null);
+            return (LogoGeriAlmaSonucu.Bulunamadi, null);
         }
 
         string? neden;
@@ -120,15 +120,15 @@ public static class LobjectsMuhasebeCagrilari
         // cancel is sent.
         if (bul.Iptal)
         {
-            return (LogoGeriAlmaSonucu.Silinemedi, "Silinemedi; fiş zaten iptal. " + neden);
+            return (LogoGeriAlmaSonucu.IptalEdildi, "Silinemedi; fiş zaten iptal. " + neden);
         }
 
         try
         {
             LobjectsYazimSonucu iptal = await c.MuhasebeFisiIptalAsync(ayar, numara, ct);
-            // A successful cancel still reports Silinemedi with the delete error, because the
+            // A successful cancel still reports IptalEdildi with the delete error, because the
             // voucher record remains.
-            return iptal.Basarili ? (LogoGeriAlmaSonucu.Silinemedi, "Silinemedi: " + neden) : (LogoGeriAlmaSonucu.Basarisiz, neden + " · İptal: " + iptal.Hata);
+            return iptal.Basarili ? (LogoGeriAlmaSonucu.IptalEdildi, "Silinemedi: " + neden) : (LogoGeriAlmaSonucu.Basarisiz, neden + " · İptal: " + iptal.Hata);
         }
         catch (LobjectsHatasi h) when (h.Kod != 0)
         {

@@ -6,6 +6,6 @@ public sealed class SerbestLogoYazmaLisansi : ILogoYazmaLisansi
     /// <summary>
     /// It never refuses, so writes are never blocked by a licence check.
     /// </summary>
-    public ValueTask<(bool Tamam, string? Sebep)> DenetleAsync(CancellationToken ct) =>
+    public ValueTask<(bool Yazabilir, string? Neden)> DenetleAsync(CancellationToken ct) =>
         ValueTask.FromResult<(bool, string?)>((true, null));
 }
