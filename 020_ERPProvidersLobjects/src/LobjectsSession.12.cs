@@ -2,14 +2,8 @@ using System.Data;
 using System.Globalization;
 using ERP.Core.Contracts;
 using ERP.Core.Exceptions;
-using ERP.Core.Options;
-using ERP.Providers.Lobjects.FieldMap;
 using ERP.Providers.Lobjects.Mapping;
-using ERP.Providers.Lobjects.Profile;
-using ERP.Providers.Lobjects.Trace;
-using ERP.Providers.Lobjects.Unity;
 using ERP.Providers.Lobjects.Worker;
-using ERP.Shared.Contracts.Enums;
 using ERP.Shared.Contracts.Ipc;
 using Microsoft.Data.SqlClient;
 

@@ -1,8 +1,6 @@
 using ERP.Core.Contracts;
 using ERP.Core.Exceptions;
-using ERP.Providers.Lobjects.Internal;
 using ERP.Providers.Lobjects.Mapping;
-using ERP.Providers.Lobjects.Querying;
 using ERP.Shared.Contracts.Ipc;
 
 namespace ERP.Providers.Lobjects;

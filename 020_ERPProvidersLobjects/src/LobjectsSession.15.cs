@@ -2,7 +2,6 @@ using System.Data;
 using System.Threading.Channels;
 using ERP.Core.Contracts;
 using ERP.Core.Data;
-using ERP.Core.Logging;
 using ERP.Core.Models;
 using ERP.Core.Models.Entities;
 using ERP.Providers.Lobjects.Mapping;

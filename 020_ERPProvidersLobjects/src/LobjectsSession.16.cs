@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Runtime.CompilerServices;
 using ERP.Core.Contracts;
 using ERP.Core.Data;
-using ERP.Core.Errors;
 using ERP.Core.Models;
 using ERP.Core.Models.Entities;
 using ERP.Providers.Lobjects.Mapping;
@@ -151,6 +150,7 @@ ORDER BY L.INVOICELNNO, L.LOGICALREF";
         return has;
     }
 
+#if false // ErpItem/ErpResult baska bir bicimi; kullanilan: LobjectsSession.32.cs, .34.cs, .Item.cs
     // ---------------------------------------------------------------- IErpItems (stok kartları)
 
     /// <summary>Koda göre bir stok kartı — aktif kart öncelikli; bulunamazsa Fail.</summary>
@@ -320,6 +320,7 @@ ORDER BY L.INVOICELNNO, L.LOGICALREF";
         // updated.
         return ErpResult<ErpItem>.Fail(new ErpError(ErpErrorKind.NotFound, $"Stok bulunamadı: {trimCode}"));
     }
+#endif
 
     /// <summary>Koda göre stok kartını siler (hayalet denetimi olmadan).</summary>
     public Task<ErpResult> DeleteItemAsync(string code, CancellationToken cancellationToken)

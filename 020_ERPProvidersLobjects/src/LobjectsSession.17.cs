@@ -9,10 +9,8 @@ using ERP.Core.Contracts;
 using ERP.Core.Data;
 using ERP.Core.Exceptions;
 using ERP.Core.Models;
-using ERP.Core.Models.Contracts;
 using ERP.Core.Models.Entities;
 using ERP.Providers.Lobjects.Data;
-using ERP.Providers.Lobjects.Internal;
 using ERP.Providers.Lobjects.Mapping;
 using ERP.Providers.Lobjects.Worker;
 

@@ -1,5 +1,4 @@
 using ERP.Core.Contracts;
-using ERP.Shared.Contracts.Models;
 using Microsoft.CSharp.RuntimeBinder;
 using Microsoft.Extensions.Configuration;
 

@@ -214,6 +214,7 @@ internal sealed partial class LobjectsSession : IErpSession
         return ErpResult<ErpSalesOrder>.Ok(LobjectsSalesOrderMapper.FromHeaderRow(header, lines, prov));
     }
 
+#if false // QuerySalesOrdersAsync ikinci kopya; kullanilan: LobjectsSession.36.cs
     public async IAsyncEnumerable<ErpSalesOrder> QuerySalesOrdersAsync(
         ErpSalesOrderFilter filter,
         [EnumeratorCancellation] CancellationToken cancellationToken)
@@ -232,6 +233,7 @@ internal sealed partial class LobjectsSession : IErpSession
             yield return LobjectsSalesOrderMapper.FromHeaderRow(row, Array.Empty<ErpSalesOrderLine>(), prov);
         }
     }
+#endif
 
     // ---------- F2 SalesOrder writes (COM ObjectEvents) ----------
 

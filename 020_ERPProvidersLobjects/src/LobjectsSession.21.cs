@@ -188,6 +188,7 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
         string LineUomName,
         string LineUomRef);
 
+#if false // SalesOrderSchema ikinci kopya; kullanilan: LobjectsSession.22.cs
     private sealed partial record SalesOrderSchema(
         string ShipDate,
         string Closed,
@@ -196,4 +197,5 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
         string LineUomName,
         string LineUomRef,
         string LineClosed);
+#endif
 }

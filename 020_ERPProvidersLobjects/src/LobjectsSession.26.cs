@@ -4,8 +4,6 @@ using ERP.Core.Contracts;
 using ERP.Core.Exceptions;
 using ERP.Core.Models;
 using ERP.Core.Models.Entities;
-using ERP.Core.Models.Filters;
-using ERP.Core.Models.Results;
 using ERP.Providers.Lobjects.Mapping;
 using ERP.Shared.Contracts.Ipc;
 

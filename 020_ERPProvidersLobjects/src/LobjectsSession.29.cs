@@ -1,7 +1,6 @@
 using System.Data;
 using System.Threading;
 using ERP.Core.Exceptions;
-using ERP.Core.Transactions;
 using ERP.Shared.Contracts.Ipc;
 using Microsoft.Data.SqlClient;
 

@@ -1,15 +1,11 @@
 using System.Data;
 using System.Data.Common;
 using System.Runtime.CompilerServices;
-using ERP.Core.Abstractions;
-using ERP.Core.Configuration;
 using ERP.Core.Contracts;
 using ERP.Core.Data;
 using ERP.Core.Exceptions;
 using ERP.Core.Models;
 using ERP.Core.Models.Entities;
-using ERP.Core.Models.Requests;
-using ERP.Providers.Lobjects.Configuration;
 using ERP.Providers.Lobjects.Mapping;
 using ERP.Shared.Contracts.Ipc;
 using Microsoft.Extensions.DependencyInjection;
@@ -74,6 +70,7 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
         return ErpResult<ErpGlAccount>.Fail($"GLAccount bulunamadi: code='{code}' firm={Firm.Number}");
     }
 
+#if false // GetItemByCodeAsync ikinci kopya; kullanilan: LobjectsSession.32.cs
     public async Task<ErpResult<ErpItem>> GetItemByCodeAsync(string code, CancellationToken cancellationToken = default)
     {
         ThrowIfDisposed();
@@ -102,6 +99,7 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
 
         return ErpResult<ErpItem>.Fail($"Item bulunamadi: code='{code}' firm={Firm.Number}");
     }
+#endif
 
     // === write ===
 

@@ -5,12 +5,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using ERP.Core.Contracts;
-using ERP.Core.Contracts.Sql;
-using ERP.Core.Extensions;
 using ERP.Core.Models;
-using ERP.Core.Models.Capabilities;
 using ERP.Core.Models.Entities;
-using ERP.Providers.Lobjects.Sql;
 
 namespace ERP.Providers.Lobjects;
 

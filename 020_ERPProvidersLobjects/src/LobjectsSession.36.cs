@@ -9,12 +9,7 @@ using ERP.Core.Contracts;
 using ERP.Core.Data;
 using ERP.Core.Models;
 using ERP.Core.Models.Entities;
-using ERP.Core.Models.Reporting;
-using ERP.Core.Runtime;
-using ERP.Providers.Lobjects.Capabilities;
-using ERP.Providers.Lobjects.Extensions;
 using ERP.Providers.Lobjects.Mapping;
-using ERP.Shared.Contracts.Diagnostics;
 using ERP.Shared.Contracts.Ipc;
 
 namespace ERP.Providers.Lobjects;

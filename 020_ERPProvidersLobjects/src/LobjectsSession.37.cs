@@ -1,9 +1,7 @@
 using System.Data;
 using ERP.Core.Contracts;
 using ERP.Core.Data;
-using ERP.Core.Enums;
 using ERP.Core.Models;
-using ERP.Core.Options;
 using ERP.Providers.Lobjects.Mapping;
 using ERP.Shared.Contracts.Ipc;
 
@@ -16,7 +14,7 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
     /// Fetches header, customer, project and line statistics for up to 500 delivery notes in one
     /// round trip.
     /// </summary>
-    async Task<IReadOnlyList<DispatchInfo>> IErpSession.GetMissingDispatchInfoAsync(IReadOnlyList<long> refs, CancellationToken ct)
+    private async Task<IReadOnlyList<DispatchInfo>> ReadDispatchesAsync(IReadOnlyList<long> refs, CancellationToken ct)
     {
         // Non-positive refs are dropped, duplicates removed and the batch capped at 500, so one IN
         // list never exceeds 500 parameters; refs past the 500th are silently not queried.
@@ -79,7 +77,7 @@ WHERE F.LOGICALREF IN ({string.Join(", ", parms.Select(p => p.Name))})";
     /// <summary>
     /// Returns the invoice number, totals and header project for one invoice.
     /// </summary>
-    async Task<(string Number, decimal NetTotal, decimal VatTotal, decimal GrossTotal, string? Project)> IErpSession.GetInvoiceSummaryAsync(long invoiceRef, CancellationToken ct)
+    private async Task<(string Number, decimal NetTotal, decimal VatTotal, decimal GrossTotal, string? Project)> GetInvoiceSummaryAsync(long invoiceRef, CancellationToken ct)
     {
         var inv = LobjectsTableNames.Invoice(Firm.Number, Period.Number);
         var p = LobjectsTableNames.Project(Firm.Number);
@@ -99,7 +97,7 @@ WHERE F.LOGICALREF IN ({string.Join(", ", parms.Select(p => p.Name))})";
     /// Reads the invoice header state plus its line count, counting lines by INVOICEREF rather than
     /// delivery note ref.
     /// </summary>
-    async Task<LobjectsInvoiceLinePatch.InvoiceState?> IErpSession.GetInvoiceStateAsync(long invoiceRef, CancellationToken ct)
+    private async Task<LobjectsInvoiceLinePatch.InvoiceState?> GetInvoiceStateAsync(long invoiceRef, CancellationToken ct)
     {
         var inv = LobjectsTableNames.Invoice(Firm.Number, Period.Number);
         var l = LobjectsTableNames.StLine(Firm.Number, Period.Number);
@@ -131,7 +129,7 @@ WHERE I.LOGICALREF = @r";
     /// <summary>
     /// Reads a single payment record by its logical ref; null when none exists.
     /// </summary>
-    async Task<PaytransState?> IErpSession.GetPaytransStateAsync(long transRef, CancellationToken ct)
+    private async Task<PaytransState?> GetPaytransStateAsync(long transRef, CancellationToken ct)
     {
         var pay = LobjectsTableNames.PayTrans(Firm.Number, Period.Number);
         var sql = @"SELECT TOP 1 P.LOGICALREF, P.CARDREF, P.SIGN, P.TOTAL, P.PAID, P.CANCELLED, P.TRCURR

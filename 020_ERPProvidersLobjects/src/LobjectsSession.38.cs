@@ -1,10 +1,5 @@
 using System.Data;
 using System.Runtime.CompilerServices;
-using ERP.Core.Adapters;
-using ERP.Core.Adapters.BillOfMaterials;
-using ERP.Core.Adapters.Noop;
-using ERP.Core.Adapters.WorkOrders;
-using ERP.Core.Admin;
 using ERP.Core.Contracts;
 using ERP.Core.Data;
 using ERP.Core.Exceptions;
@@ -14,8 +9,6 @@ using ERP.Shared.Contracts.Ipc;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Logging;
 using ERP.Providers.Lobjects.Mapping;
-using ERP.Providers.Lobjects.Options;
-using ERP.Providers.Lobjects.Persistence;
 
 namespace ERP.Providers.Lobjects;
 

@@ -1,10 +1,7 @@
 using System.Globalization;
 using ERP.Core.Contracts;
 using ERP.Core.Data;
-using ERP.Core.Errors;
-using ERP.Core.Forms;
 using ERP.Core.Models;
-using ERP.Providers.Lobjects.Forms;
 using ERP.Providers.Lobjects.Mapping;
 using System.Data;
 using Microsoft.Extensions.Logging;

@@ -1,8 +1,5 @@
 using System;
-using ERP.Core.Binding;
 using ERP.Core.Contracts;
-using ERP.Core.Entities;
-using ERP.Core.Enums;
 
 namespace ERP.Providers.Lobjects
 {

@@ -1,8 +1,6 @@
 using System;
 using ERP.Core.Contracts;
-using ERP.Core.Domain;
 using ERP.Shared.Contracts;
-using ERP.Shared.Contracts.Models;
 using System.Runtime.InteropServices;
 
 namespace ERP.Providers.Lobjects;

@@ -2,7 +2,6 @@ using Microsoft.Data.SqlClient;
 using ERP.Core.Models;
 using ERP.Core.Models.Entities;
 using ERP.Providers.Lobjects.Mapping;
-using tiger;
 
 namespace ERP.Providers.Lobjects;
 

@@ -18,7 +18,7 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
     private string? _arpIdentityColumn;
     private bool _arpIdentityResolved;
     private readonly StaWorker _sta;
-    private readonly object _unity;
+    private readonly dynamic _unity;
     private readonly LobjectsOptions _options;
     private readonly LobjectsCapabilities _capabilities;
     private readonly ILogger<LobjectsSession> _logger;

@@ -2,7 +2,6 @@ using System.Globalization;
 using ERP.Core.Contracts;
 using ERP.Core.Models;
 using ERP.Core.Models.Entities;
-using ERP.Shared.Contracts.Versioning;
 
 namespace ERP.Providers.Lobjects.Mapping;
 

@@ -36,6 +36,7 @@ public sealed record ErpArapVoucherLine
     public string? Description { get; init; }
     public string? CurrencyCode { get; init; }
     public decimal? ExchangeRate { get; init; }
+    public ErpExtensionBag Extensions { get; init; } = new();
 }
 
 /// <summary>Cari hesap fişi sorgu süzgeci.</summary>

@@ -34,6 +34,7 @@ public sealed record ErpGlAccountFilter
     public string? CodePrefix { get; init; }
     public string? NameContains { get; init; }
     public ErpGlAccountType? AccountType { get; init; }
+    public ErpRecordStatus? Status { get; init; }
     public int Skip { get; init; }
     public int Take { get; init; } = 100;
 }

@@ -35,11 +35,13 @@ public sealed record ErpGlVoucherLine
     public int LineNumber { get; init; }
     public string AccountCode { get; init; } = string.Empty;
     public string? CostCenterCode { get; init; }
+    public string? ProjectCode { get; init; }
     public decimal Debit { get; init; }
     public decimal Credit { get; init; }
     public string? Description { get; init; }
     public string? CurrencyCode { get; init; }
     public decimal? ExchangeRate { get; init; }
+    public ErpExtensionBag Extensions { get; init; } = new();
 }
 
 /// <summary>Muhasebe fişi sorgu süzgeci.</summary>

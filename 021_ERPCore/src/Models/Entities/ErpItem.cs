@@ -20,6 +20,10 @@ public sealed record ErpItem
     public string? AuxilCode { get; init; }
     public ErpItemCardType CardType { get; init; }
     public string? UnitSetCode { get; init; }
+    public string? MainUnitCode { get; init; }
+    public IReadOnlyList<string>? Barcodes { get; init; }
+    public decimal? SalesPrice { get; init; }
+    public decimal? PurchasePrice { get; init; }
     public decimal? VatRate { get; init; }
     public decimal? SalesVatRate { get; init; }
     public decimal? ReturnVatRate { get; init; }

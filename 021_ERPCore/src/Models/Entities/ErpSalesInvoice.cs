@@ -26,7 +26,18 @@ public sealed record ErpSalesInvoice
     public string ArpCode { get; init; } = string.Empty;
     public string? DocumentNumber { get; init; }
     public string? Description { get; init; }
+    public string? AuxilCode { get; init; }
     public string? CurrencyCode { get; init; }
+    public string? Currency { get; init; }
+    public string? TranslationCode { get; init; }
+    public string? Status { get; init; }
+    public string? SubUnitSetCode { get; init; }
+    public string? SalesmanCode { get; init; }
+    public string? BranchCode { get; init; }
+    public string? WarehouseCode { get; init; }
+    public string? ResponsibilityCode { get; init; }
+    /// <summary>Kaydın Logo anahtarı; verilirse kayıt güncellenir.</summary>
+    public long? LogicalRef { get; init; }
     public decimal? ExchangeRate { get; init; }
     public decimal? NetTotal { get; init; }
     public decimal? GrandTotal { get; init; }
@@ -46,6 +57,7 @@ public sealed record ErpSalesInvoiceLine
     public decimal? UnitPrice { get; init; }
     public decimal? VatRate { get; init; }
     public decimal? LineTotal { get; init; }
+    public ErpExtensionBag Extensions { get; init; } = new();
 }
 
 /// <summary>Satış faturası sorgu süzgeci.</summary>
@@ -57,6 +69,8 @@ public sealed record ErpSalesInvoiceFilter
     public ErpSalesInvoiceType? InvoiceType { get; init; }
     public string? ArpCode { get; init; }
     public int? Top { get; init; }
+    /// <summary>Fatura başına okunacak en fazla satır; null ise sınırsız.</summary>
+    public int? MaxDetailRows { get; init; }
     public int Skip { get; init; }
     public int Take { get; init; } = 100;
 }

@@ -34,6 +34,9 @@ public sealed record ErpSalesOrder
     public string ArpCode { get; init; } = string.Empty;
     public string? ClientCode { get; init; }
     public string? DocumentNumber { get; init; }
+    public string? Description { get; init; }
+    public DateOnly? ShipDate { get; init; }
+    public bool? Closed { get; init; }
     public string? CurrencyCode { get; init; }
     public decimal? ExchangeRate { get; init; }
     public decimal? NetTotal { get; init; }
@@ -56,6 +59,7 @@ public sealed record ErpSalesOrderLine
     public decimal? UnitPrice { get; init; }
     public decimal? VatRate { get; init; }
     public ErpSalesOrderLineStatus LineStatus { get; init; }
+    public ErpExtensionBag Extensions { get; init; } = new();
 }
 
 /// <summary>Satış siparişi sorgu süzgeci.</summary>

@@ -1,11 +1,5 @@
 using System.Collections.Concurrent;
 using ERP.Core.Contracts;
-using ERP.Core.Metadata;
-using ERP.Shared.Contracts.DataAccessAbstractions;
-using ERP.Shared.Contracts.DataAccessAbstractions.Models;
-using ERP.Providers.Brilavik.History;
-using ERP.Providers.Brilavik.Mapping;
-using ERP.Providers.Brilavik.Metadata;
 using Microsoft.Extensions.Logging;
 
 namespace ERP.Providers.Brilavik;
