@@ -9,6 +9,7 @@ var app = builder.Build();
 app.MapLogYukleme();
 app.MapPostaApi();
 app.MapWApi();
+app.MapOnayServisi();
 
 app.Run();
 
