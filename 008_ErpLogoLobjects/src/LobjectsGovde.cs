@@ -23,7 +23,7 @@ public static class LobjectsGovde
         AuthCode = B(k.YetkiKodu), PaymentPlanCode = B(k.OdemePlaniKodu),
         RiskLimit = k.RiskLimiti, Address2 = B(k.Adres2), District = B(k.Semt), PostalCode = B(k.PostaKodu), CountryCode = B(k.UlkeKodu),
         Phone2 = B(k.Telefon2), CellPhone = B(k.CepTelefonu), Fax = B(k.Faks), WebAddress = B(k.WebAdresi), Contact = B(k.IlgiliKisi),
-        Status = k.Pasif ? "Passive" : "Active",
+        Status = k.Pasif ? 1 : 0,
         PurchaseBrowse = k.KullanimYeri?.Alis, SalesBrowse = k.KullanimYeri?.Satis, ImportBrowse = k.KullanimYeri?.Ithalat,
         ExportBrowse = k.KullanimYeri?.Ihracat, FinanceBrowse = k.KullanimYeri?.Finans,
     };
