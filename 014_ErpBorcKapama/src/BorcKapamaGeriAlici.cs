@@ -276,7 +276,7 @@ public static class BorcKapamaGeriAlici
 
     /// <summary>Dövizli caride kapama tutarları yalnızca Logo'dan okunan kapama kuruyla doğru yeniden kurulur.</summary>
     private static bool KapamaKolonlariVar(IEnumerable<PaytransSatiri> s) =>
-        s.All(x => x.KapamaKuru is { Value: > 0 });
+        s.All(x => x.KapamaKuru is > 0);
 
     // Karşılaştırma eşiği.
     private const decimal Tolerans = 0.005m;

@@ -97,9 +97,9 @@ public static class FifoPlanlayici
                 alacaklar,
                 eslesmeler,
                 dokunulan,
-                KapatilacakTutar: eslesmeler.Sum(e => e.Tutar),
-                BorcKalanTutar: kalan.Values.Sum(),
-                AlacakKalanTutar: alacakKalan));
+                KapanacakToplam: eslesmeler.Sum(e => e.Tutar),
+                KalanBorc: kalan.Values.Sum(),
+                KalanAlacak: alacakKalan));
         }
 
         return new KapamaPlani(cariler, atlananlar, dovizAyrimi);

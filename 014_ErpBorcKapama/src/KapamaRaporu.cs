@@ -68,7 +68,7 @@ public sealed record KapamaRaporu(
                 ?.Sonra?.ToDictionary(s => s.Ref) ?? new Dictionary<long, PaytransSatiri>();
             var ayar = new Dictionary<long, (int Isaret, decimal Delta, bool Kullanici)>();
 
-            foreach (var ct in grup.Where(s => s.Durum == KapamaSatirDurumu.Kapatildi && s.Logo is not null)
+            foreach (var ct in grup.Where(s => s.Durum == SatirDurumu.Kapandi && s.Logo is not null)
                                     .SelectMany(s => s.Logo!.DegisenSatirlar))
             {
                 var delta = (ct.OdenenSonra ?? 0m) - (ct.OdenenOnce ?? 0m);
@@ -123,7 +123,7 @@ public sealed record KapamaRaporu(
 
         // Every line not closed becomes a problem row keyed by its credit ref, whatever its
         // status.
-        var sorunlar = sonuc.Satirlar.Where(s => s.Durum != KapamaSatirDurumu.Kapatildi)
+        var sorunlar = sonuc.Satirlar.Where(s => s.Durum != SatirDurumu.Kapandi)
                             .Select(s => new SorunSatiri(s.Cari.CariKodu, s.Cari.CariUnvan,
                                                          s.Alacak.Ref, s.Durum, s.Aciklama))
                             .ToList();
