@@ -38,7 +38,7 @@ public sealed class LobjectsProvider : IErpProvider, IAsyncDisposable
         // the assembly has no version.
         Capabilities = new LobjectsCapabilities(
             providerVersion: typeof(LobjectsProvider).Assembly.GetName().Version?.ToString() ?? "0.0.0",
-            targetErpVersion: "unknown");
+            backendVersion: "unknown");
     }
 
     public string Name => "lobjects";

@@ -135,6 +135,7 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
         return ErpResult<ErpGlVoucher>.Ok(LobjectsGlVoucherMapper.FromHeaderRow(header, lines, prov));
     }
 
+#if false // QueryGlVouchersAsync ikinci kopya; kullanilan: LobjectsSession.34.cs
     public async IAsyncEnumerable<ErpGlVoucher> QueryGlVouchersAsync(
         ErpGlVoucherFilter filter,
         [EnumeratorCancellation] CancellationToken cancellationToken)
@@ -156,6 +157,7 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
             yield return LobjectsGlVoucherMapper.FromHeaderRow(header, lines, prov);
         }
     }
+#endif
 
     public async Task<ErpResult<ErpGlVoucher>> CreateGlVoucherAsync(ErpGlVoucher voucher, CancellationToken cancellationToken)
     {
@@ -202,7 +204,7 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
                 var dataObj = _unity.NewDataObject(GlVoucherDataType);
                 try
                 {
-                    ComCrudHelper.ReadForInsert(_unity, dataObj, $"gl_voucher number='{voucher.Number}'");
+                    ComCrudHelper.NewSafely(dataObj);
                     LobjectsGlVoucherMapper.ApplyHeaderToLogo(dataObj, voucher);
                     // An empty Lines list leaves whatever lines the data object already holds.
                     // Only a non-empty list clears them and rewrites the whole set in order, so
@@ -216,16 +218,15 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
                         }
                     }
 
-                    ComCrudHelper.ResolvePostWithRef(_unity, dataObj, voucher.WriteMode, true, $"gl_voucher number='{voucher.Number}'");
-                    LobjectsGlVoucherMapper.ApplyTransCodeFromWriteMode(dataObj, voucher.WriteMode);
+                    ComCrudHelper.InsertOrUpdateThenPost(_unity, dataObj, false, $"gl_voucher number='{voucher.Number}'");
 
                     // Totals are computed from the input voucher, not read back from what was
                     // posted.
-                    return LobjectsGlVoucherMapper.WithComputedTotals(voucher with { Provenance = prov });
+                    return ErpGlVoucherValidator.WithComputedTotals(voucher with { Provenance = prov });
                 }
                 finally
                 {
-                    // The COM object is released even when ReadForInsert or Post throws, so a
+                    // The COM object is released even when NewSafely or Post throws, so a
                     // failed write does not hold it.
                     ComCrudHelper.ReleaseSilently(dataObj);
                 }

@@ -148,6 +148,7 @@ internal sealed partial class LobjectsSession : IErpSession
             LobjectsSalesInvoiceMapper.FromHeaderRow(header, lines, prov));
     }
 
+#if false // QuerySalesInvoicesAsync ikinci kopya; kullanilan: LobjectsSession.35.cs
     public async IAsyncEnumerable<ErpSalesInvoice> QuerySalesInvoicesAsync(
         ErpSalesInvoiceFilter filter,
         [EnumeratorCancellation] CancellationToken cancellationToken)
@@ -230,6 +231,7 @@ internal sealed partial class LobjectsSession : IErpSession
             };
         }
     }
+#endif
 
     public async Task<ErpResult<ErpSalesInvoice>> CreateSalesInvoiceAsync(ErpSalesInvoice invoice, CancellationToken cancellationToken)
     {

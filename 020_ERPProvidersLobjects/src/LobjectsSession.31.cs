@@ -103,7 +103,7 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
 
     // === write ===
 
-    public async Task<DispatchDeleteResult> DispatchDeleteAsync(DispatchDeleteRequest request, CancellationToken cancellationToken = default)
+    public async Task<DispatchDeleteResult> DeleteDispatchAsync(DispatchDeleteRequest request, CancellationToken cancellationToken = default)
     {
         ThrowIfDisposed();
         ArgumentNullException.ThrowIfNull(request);
@@ -145,30 +145,21 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
         var dataType = LobjectsDispatchInvoice.DispatchDataObjectType(kind);
         try
         {
-            // All object-interface work runs on the single STA worker; activation, creating the
-            // data object, reading, beginning the transaction and deleting must stay inside this
-            // one delegate.
+            // All object-interface work runs on the single STA worker; creating the data object,
+            // reading and deleting must stay inside this one delegate.
             await _sta.Submit($"lobjects.dispatch.delete[{request.LogicalRef}]", () =>
             {
-                Activate();
-                _mainDocument = AsLObjectsMainDocument(_model!.NewDataObject(dataType));
-
-                // Read must succeed before Delete, otherwise Delete would act on an empty
-                // document; failure is raised as ErpProviderException so the catch below reports
-                // it as a result.
-                if (!_mainDocument.Read(request.LogicalRef, 0))
+                dynamic document = _unity.NewDataObject(dataType);
+                try
                 {
-                    throw new ErpProviderException(ErpErrorCode.ProviderError, $"Irsaliye LogiceRef={request.LogicalRef} STA okunamadi.");
+                    // Read must succeed before Delete, otherwise Delete would act on an empty
+                    // document; a failure is raised as ErpProviderException so the catch below
+                    // reports it as a result.
+                    ComCrudHelper.ReadDeletePost(_unity, document, request.LogicalRef, $"dispatch.delete ref={request.LogicalRef}");
                 }
-
-                // The transaction is opened only after a successful read, so a failed read leaves
-                // no open transaction depth.
-                _transactionDepth = BeginTransactionOnSta();
-                if (!_mainDocument.Delete())
+                finally
                 {
-                    throw new ErpProviderException(
-                        ErpErrorCode.ProviderError,
-                        $"Irsaliye Delete basarisiz — LObjects doc: {DescribeDocLastError()}");
+                    ComCrudHelper.ReleaseSilently(document);
                 }
             }, cancellationToken).ConfigureAwait(false);
         }

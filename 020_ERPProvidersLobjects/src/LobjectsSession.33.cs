@@ -12,7 +12,7 @@ namespace ERP.Providers.Lobjects;
 
 internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
 {
-    public async IAsyncEnumerable<ErpArp> GetArpAsync(
+    public async IAsyncEnumerable<ErpArp> QueryArpsAsync(
         ErpArpFilter filter,
         CancellationToken cancellationToken = default)
     {
@@ -41,7 +41,7 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
         }
     }
 
-    public async IAsyncEnumerable<ErpArapVoucher> GetArapVouchersAsync(
+    public async IAsyncEnumerable<ErpArapVoucher> QueryArapVouchersAsync(
         ErpArapVoucherFilter filter,
         CancellationToken cancellationToken = default)
     {
@@ -80,6 +80,7 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
         }
     }
 
+#if false // GetGlAccountsAsync ikinci kopya; kullanilan: LobjectsSession.34.cs QueryGlAccountsAsync
     public async IAsyncEnumerable<ErpGlAccount> GetGlAccountsAsync(
         ErpGlAccountFilter filter,
         CancellationToken cancellationToken = default)
@@ -105,4 +106,5 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
             yield return Mapping.LobjectsGlAccountMapper.FromRow(row, provenance);
         }
     }
+#endif
 }

@@ -13,7 +13,7 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
 {
     // ---- GL Accounts ----
 
-    public async IAsyncEnumerable<ErpGlAccount> ListGlAccountsAsync(
+    public async IAsyncEnumerable<ErpGlAccount> QueryGlAccountsAsync(
         ErpGlAccountFilter filter,
         [EnumeratorCancellation] CancellationToken cancellationToken = default)
     {
@@ -41,7 +41,7 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
 
     // ---- GL Vouchers ----
 
-    public async IAsyncEnumerable<ErpGlVoucher> ListGlVouchersAsync(
+    public async IAsyncEnumerable<ErpGlVoucher> QueryGlVouchersAsync(
         ErpGlVoucherFilter filter,
         [EnumeratorCancellation] CancellationToken cancellationToken = default)
     {
@@ -83,6 +83,7 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
 
     // ---- Items ----
 
+#if false // ListItemsAsync ikinci kopya (AUXIL_CODE denetimi yok); kullanilan: LobjectsSession.35.cs QueryItemsAsync
     public async IAsyncEnumerable<ErpItem> ListItemsAsync(
         ErpItemFilter filter,
         [EnumeratorCancellation] CancellationToken cancellationToken = default)
@@ -101,4 +102,5 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
             yield return LobjectsItemMapper.FromRow(row, provenance);
         }
     }
+#endif
 }

@@ -14,7 +14,7 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
     /// <summary>
     /// Asynchronously streams ERP item rows matching the supplied filter.
     /// </summary>
-    public async IAsyncEnumerable<ErpItem> GetLogoItems(
+    public async IAsyncEnumerable<ErpItem> QueryItemsAsync(
         ErpItemFilter filter,
         [EnumeratorCancellation] CancellationToken cancellationToken = default)
     {
@@ -38,7 +38,7 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
     /// <summary>
     /// Streams sales invoices matching the supplied filter, each with its lines.
     /// </summary>
-    public async IAsyncEnumerable<ErpSalesInvoice> GetLogoSalesInvoices(
+    public async IAsyncEnumerable<ErpSalesInvoice> QuerySalesInvoicesAsync(
         ErpSalesInvoiceFilter filter,
         [EnumeratorCancellation] CancellationToken cancellationToken = default)
     {

@@ -56,7 +56,7 @@ internal sealed partial class LobjectsSession : IErpSession
     /// Returns Found = false when no voucher has this reference. Otherwise it returns the header,
     /// the lines ordered by line number, and the count of linked customer account entries.
     /// </summary>
-    public async Task<BankVoucherInfoResult> GetBankVoucherInfoAsync(long ficheRef, CancellationToken ct = default)
+    public async Task<BankVoucherInfoResult> ReadBankVoucherAsync(long ficheRef, CancellationToken ct = default)
     {
         string ficheTable = LobjectsTableNames.BnFiche(Firm.Number, Period.Number);
         string bnflineTable = LobjectsTableNames.BnFLine(Firm.Number, Period.Number);

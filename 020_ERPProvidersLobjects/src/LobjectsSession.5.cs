@@ -87,10 +87,10 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
 
         string kind;
         try { kind = LobjectsCardPatch.Kind(request.Kind); }
-        catch (ArgumentException ex) { return Invalid(ex.Message); }
+        catch (ArgumentException ex) { return FailedCardPatch(ex.Message); }
         if (request.Fields == null || request.Fields.Count == 0)
         {
-            return Invalid("Guncellenecek alan verilmedi.");
+            return FailedCardPatch("Guncellenecek alan verilmedi.");
         }
 
         string table = LobjectsCardPatch.Table(kind, Firm.Number);
@@ -104,11 +104,11 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
                 new[] { ErpSqlParameter.Of("@r", logicalRef.Value, System.Data.DbType.Int64) }, ct: cancellationToken)
                 .ConfigureAwait(false);
             if (found is null)
-                return Invalid($"Kart bulunamadi: ref={logicalRef.Value} ({table}).");
+                return FailedCardPatch($"Kart bulunamadi: ref={logicalRef.Value} ({table}).");
             // CODE is compared after trimming trailing spaces, since fixed-width columns can pad
             // it. The comparison is ordinal and case-sensitive, so "abc" does not match "ABC".
             if (code is not null && !string.Equals(found.TrimEnd(), code, StringComparison.Ordinal))
-                return Invalid($"Kod/ref uyusmuyor: ref {logicalRef.Value} kodu '{found.TrimEnd()}', istenen '{code}'. Guncelleme yapilmadi.");
+                return FailedCardPatch($"Kod/ref uyusmuyor: ref {logicalRef.Value} kodu '{found.TrimEnd()}', istenen '{code}'. Guncelleme yapilmadi.");
             // From here on code holds the database value, so logs and the result report the card's
             // real code even when only a ref was given.
             code = found.TrimEnd();
@@ -120,12 +120,12 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
                 new[] { ErpSqlParameter.Of("@c", code, System.Data.DbType.AnsiString) }, ct: cancellationToken)
                 .ConfigureAwait(false);
             if (found is null)
-                return Invalid($"Kart bulunamadi: kod='{code}' ({table}).");
+                return FailedCardPatch($"Kart bulunamadi: kod='{code}' ({table}).");
             logicalRef = found;
         }
         else
         {
-            return Invalid("Kod ya da LogicalRef verilmeli.");
+            return FailedCardPatch("Kod ya da LogicalRef verilmeli.");
         }
 
         var map = LobjectsCardPatch.Fields(kind);

@@ -336,11 +336,11 @@ internal sealed partial class LobjectsSession : IErpSession
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 var err = (ex as COMException)?.Message ?? ex.Message;
-                return (false, SafeRespNumber(), err);
+                return (false, SonHataKodu(), err);
             }
             // A call that returned false gets the object's last error text, or a generic message
             // when none is available.
-            return (ok, SafeRespNumber(), ok ? null : (SafeGetLastError(_unity) ?? "Islem basarisiz."));
+            return (ok, SonHataKodu(), ok ? null : ((string?)SafeGetLastError(_unity) ?? "Islem basarisiz."));
         }, ct);
 
     public async ValueTask DisposeAsync()

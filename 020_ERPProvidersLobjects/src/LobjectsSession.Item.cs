@@ -53,13 +53,13 @@ internal sealed partial class LobjectsSession
             var rows = new List<(long X2, long X3)>();
             foreach (var ch in variant.Characteristics)
             {
-                var resolved = await LookupCharValueRefsAsync(ch.CharCode, ch.Value, cancellationToken).ConfigureAwait(false);
+                var resolved = await ResolveCharValueAsync(ch.CharCode, ch.Value, cancellationToken).ConfigureAwait(false);
                 // An unresolved characteristic is left out of rows, which makes the count check
                 // below fail for its variant.
                 if (resolved is not { } pair) continue;
-                rows.Add((pair.CharRef, pair.CharValRef));
-                charCodes[pair.CharRef] = pair.CharCode;
-                charVals[pair.CharValRef] = pair.CharVal;
+                rows.Add((pair.CharCodeRef, pair.CharValueRef));
+                charCodes[pair.CharCodeRef] = pair.CharCode;
+                charVals[pair.CharValueRef] = pair.ValueCode;
             }
             // Sadece TUM ozellikler cozulebildiyse varyant yazilir.
             if (rows.Count == variant.Characteristics.Count && rows.Count > 0)
@@ -76,11 +76,18 @@ internal sealed partial class LobjectsSession
         // Write on STA owner thread; ref bos kalirsa kod ile SQL'den sorulur.
         var itemRef2 = await _sta.Submit($"lobjects.item.upsert[{item.Code}]", () =>
         {
-            // The work area is built and written inside the worker-thread delegate, so every touch
-            // of the underlying objects stays on that one thread; the out warning is not reported
-            // anywhere.
-            var workItem = UpdateWorkAreaFactory.TryCreate(_sqlHelper!, item, unitSetRef, mainUnitCode, out var writeSafetyWarning);
-            workItem.Write();
+            // The card is written inside the worker-thread delegate, so every touch of the COM data
+            // object stays on that one thread.
+            dynamic dataObj = _unity.NewDataObject(DoMaterial);
+            try
+            {
+                if (existingRef is { } er) ComCrudHelper.ReadForUpdate(_unity, dataObj, er, $"item code='{item.Code}'");
+                else ComCrudHelper.NewSafely(dataObj);
+                LobjectsItemMapper.ApplyToLogo(dataObj, item, skipped);
+                if (unitSetRef is long set) LobjectsItemMapper.ApplyUnitSet(dataObj, item.UnitSetCode, set);
+                ComCrudHelper.InsertOrUpdateThenPost(_unity, dataObj, existingRef is not null, $"item code='{item.Code}'");
+            }
+            finally { ComCrudHelper.ReleaseSilently(dataObj); }
             // For a new card this returns null, which makes the trailing lookup re-read the
             // reference by code after the write; an update reuses the reference found before the
             // write.
@@ -97,9 +104,7 @@ internal sealed partial class LobjectsSession
         {
             await _sta.Submit($"lobjects.item.subobjects[{item.Code}]", () =>
             {
-                var subs = new LobjectsItemSubObjectsWriteWorkArea(_sqlHelper!, ir,
-                    charCodes, charVals, variantChars, item.Variants, skipped, skipDetails);
-                subs.Write();
+                WriteItemSubObjects(ir, item, charCodes, charVals, variantChars, skipped, skipDetails);
             }, cancellationToken).ConfigureAwait(false);
         }
         else if (hasSubs)

@@ -96,6 +96,7 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
         return ErpResult<ErpArapVoucher>.Ok(LobjectsArapVoucherMapper.FromHeaderRow(header, lines, prov));
     }
 
+#if false // QueryArapVouchersAsync ikinci kopya (eslenecek mapper uyeleri yok); kullanilan: LobjectsSession.33.cs
     /// <inheritdoc />
     public async IAsyncEnumerable<ErpArapVoucher> QueryArapVouchersAsync(
         ErpArapVoucherFilter filter,
@@ -158,6 +159,7 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
             emitted++;
         }
     }
+#endif
 
     /// <summary>
     /// Fisi STA uzerinden Logo COM ile olusturur. '~' otomatik numara disinda ayni fis numarasi

@@ -87,4 +87,10 @@ internal static class LobjectsTableNames
     /// <summary>Returns <c>LG_{firm:D3}_{period:D2}_BNFLINE</c>.</summary>
     public static string BnFLine(int firmNumber, int periodNumber) =>
         $"LG_{firmNumber:D3}_{periodNumber:D2}_BNFLINE";
+
+    /// <summary>Özellik kodları tablosu: <see cref="CharCode"/> ile aynı tablo.</summary>
+    public static string SpecialChars(int firmNumber) => CharCode(firmNumber);
+
+    /// <summary>Özellik değerleri tablosu: <see cref="CharVal"/> ile aynı tablo.</summary>
+    public static string SpecialCharsVals(int firmNumber) => CharVal(firmNumber);
 }

@@ -394,7 +394,7 @@ internal sealed class WorkerService
             {
                 // A result with Success false, such as a missing record, still counts as a
                 // completed job. Only exceptions increase _jobsFailed.
-                var r = await _session.GetItemByRefAsync(req.LogicalRef, ct).ConfigureAwait(false);
+                var r = await _session.GetItemByLogicalRefAsync(req.LogicalRef, ct).ConfigureAwait(false);
                 Interlocked.Increment(ref _jobsCompleted);
                 return new ItemGetResult
                 {
