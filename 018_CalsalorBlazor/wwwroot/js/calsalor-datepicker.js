@@ -7,6 +7,8 @@
         return o;
     }
     function iso(d) { return d ? flatpickr.formatDate(d, 'Y-m-d') : null; }
+    // .NET'ten gelen gün "yyyy-MM-dd"; kutunun gösterim biçimiyle karışmasın diye açıkça çözülür.
+    function gun(s) { return s ? flatpickr.parseDate(s, 'Y-m-d') : null; }
 
     window.calsalorDate = {
         // Tek gün: OnDatePicked(key, isFrom, iso) — boşaltılınca iso boş metin.
@@ -14,7 +16,7 @@
             if (!el || !window.flatpickr) return;
             window.calsalorDate.detach(el);
             flatpickr(el, ayar({
-                defaultDate: value || null,
+                defaultDate: gun(value),
                 onChange: function (d) { ref.invokeMethodAsync('OnDatePicked', key, isFrom, iso(d[0]) || ''); }
             }));
         },
@@ -24,7 +26,7 @@
             window.calsalorDate.detach(el);
             flatpickr(el, ayar({
                 mode: 'range',
-                defaultDate: [bas, bit].filter(function (x) { return x; }),
+                defaultDate: [gun(bas), gun(bit)].filter(function (x) { return x; }),
                 onChange: function (d) { ref.invokeMethodAsync('OnRangePicked', iso(d[0]), iso(d[1])); }
             }));
         },
