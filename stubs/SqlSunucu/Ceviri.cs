@@ -27,12 +27,17 @@ internal sealed class Ceviri(SqlMotoru m, List<Sozcuk> t, int a, int b)
     public KolonTipi? Tip { get; private set; }
 
     /// <summary><c>SELECT @x = ...</c> biçiminde atanan değişkenler.</summary>
-    public List<string>? Atamalar { get; private set; }
+    public List<(string Ad, bool Birikimli)>? Atamalar { get; private set; }
 
     /// <summary>Deyim sonuç kümesi döndüren bir SELECT mi.</summary>
     public bool SecimMi { get; private set; }
 
     public KolonTipi? Ipucu(int i) => i < _ipuclari.Count ? _ipuclari[i] : null;
+
+    private readonly HashSet<int> _adsiz = [];
+
+    /// <summary>Adı (takma adı) olmayan ifade kolonu: SQL Server'daki gibi adı boş gider.</summary>
+    public bool Adsiz(int i) => _adsiz.Contains(i);
 
     public string Ifade()
     {
@@ -154,13 +159,17 @@ internal sealed class Ceviri(SqlMotoru m, List<Sozcuk> t, int a, int b)
             int u = p, v = q;
             if (t[p].Tur == St.Degisken && p + 1 < q && t[p + 1].Op("="))
             {
-                (Atamalar ??= []).Add(t[p].Metin);
+                // SELECT @s = @s + ifade FROM ...: her satırda birikir
+                bool birikimli = p + 3 < q && t[p + 2].Metin.Equals(t[p].Metin, StringComparison.OrdinalIgnoreCase) && t[p + 3].Op("+");
+                (Atamalar ??= []).Add((t[p].Metin, birikimli));
                 _ipuclari.Add(m.DegiskenTuru(t[p].Metin));
                 continue;
             }
             if (q - p > 2 && t[p].Adlik && t[p + 1].Op("=")) u = p + 2;
             else if (q - p > 2 && t[q - 2].Is("AS")) v = q - 2;
             else if (q - p > 1 && t[q - 1].Adlik && !t[q - 2].Op(".") && !t[q - 2].Is("CASE", "END") && !t[q - 1].Is("END")) v = q - 1;
+            if (t[v - 1].Op("*")) { _ipuclari.Clear(); _adsiz.Clear(); break; }
+            if (u == p && v == q && !(q - p == 1 && t[p].Adlik) && !(q - p == 3 && t[p + 1].Op("."))) _adsiz.Add(_ipuclari.Count);
             _ipuclari.Add(TekTip(u, v));
         }
         if (Atamalar is not null)
@@ -168,7 +177,12 @@ internal sealed class Ceviri(SqlMotoru m, List<Sozcuk> t, int a, int b)
             // SELECT @a = x, @b = y FROM ... : yalnız ifadeler seçilir
             var yeni = new List<Sozcuk>(t);
             foreach (var (p, _) in global::SqlSunucu.Deyim.Virgulle(t, x, son).AsEnumerable().Reverse())
-                if (t[p].Tur == St.Degisken && t[p + 1].Op("=")) { yeni.RemoveRange(p, 2); b -= 2; }
+                if (t[p].Tur == St.Degisken && t[p + 1].Op("="))
+                {
+                    int n = Atamalar.Any(x => x.Birikimli && x.Ad.Equals(t[p].Metin, StringComparison.OrdinalIgnoreCase)) ? 4 : 2;
+                    yeni.RemoveRange(p, n);
+                    b -= n;
+                }
             t = yeni;
         }
     }
@@ -193,6 +207,7 @@ internal sealed class Ceviri(SqlMotoru m, List<Sozcuk> t, int a, int b)
         }
         if (s.Is("COUNT")) return KolonTipi.Int;
         if (s.Is("COUNT_BIG")) return KolonTipi.BigInt;
+        if (s.Is("COL_LENGTH")) return new("smallint");
         if (s.Is("SYSDATETIMEOFFSET", "TODATETIMEOFFSET", "SWITCHOFFSET")) return new("datetimeoffset");
         if (s.Is("GETDATE", "GETUTCDATE")) return new("datetime");
         if (s.Is("SYSDATETIME", "SYSUTCDATETIME")) return new("datetime2");
@@ -422,13 +437,15 @@ internal sealed class Ceviri(SqlMotoru m, List<Sozcuk> t, int a, int b)
         return y;
     }
 
-    private static string? SysGorunumu(string ad) => ad.ToLowerInvariant() switch
+    private string? SysGorunumu(string ad) => ad.ToLowerInvariant() switch
     {
         "indexes" => "(SELECT name, OBJECT_ID(tbl_name) AS object_id, CASE WHEN sql LIKE 'CREATE UNIQUE%' THEN 1 ELSE 0 END AS is_unique, 0 AS is_primary_key, 2 AS type FROM sqlite_master WHERE type = 'index')",
         "tables" => "(SELECT name, OBJECT_ID(name) AS object_id, 1 AS schema_id, 'U' AS type FROM sqlite_master WHERE type = 'table' AND name NOT LIKE 'sqlite!_%' ESCAPE '!' AND name <> '__kimlik')",
         "objects" => "(SELECT name, OBJECT_ID(name) AS object_id, 1 AS schema_id, CASE type WHEN 'table' THEN 'U' ELSE 'V' END AS type FROM sqlite_master WHERE type IN ('table', 'view'))",
         "columns" => "(SELECT p.name AS name, OBJECT_ID(s.name) AS object_id, p.cid + 1 AS column_id FROM sqlite_master s JOIN pragma_table_info(s.name) p WHERE s.type = 'table')",
         "schemas" => "(SELECT 'dbo' AS name, 1 AS schema_id)",
+        "databases" => "(SELECT 'master' AS name, 1 AS database_id UNION ALL SELECT 'tempdb', 2 UNION ALL SELECT 'model', 3 UNION ALL SELECT 'msdb', 4"
+            + string.Concat(m.Veritabanlari().Select((v, i) => $" UNION ALL SELECT '{v.Replace("'", "''")}', {i + 5}")) + ")",
         _ => null,
     };
 }

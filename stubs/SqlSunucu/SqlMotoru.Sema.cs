@@ -281,14 +281,58 @@ internal sealed partial class SqlMotoru
         _ => throw new SqlHatasi(155, $"'{parca}' is not a recognized dateadd option."),
     };
 
+    /// <summary>Veritabanı numarası: master 1, tempdb 2, model 3, msdb 4, diğerleri sıralı adla 5'ten.</summary>
+    internal long? VeritabaniNo(string? ad)
+    {
+        if (ad is null) return null;
+        int i = Array.FindIndex(["master", "tempdb", "model", "msdb"], x => x.Equals(ad, StringComparison.OrdinalIgnoreCase));
+        if (i >= 0) return i + 1;
+        i = _s.Veritabanlari().FindIndex(x => x.Equals(ad, StringComparison.OrdinalIgnoreCase));
+        return i < 0 ? null : i + 5;
+    }
+
+    private readonly Dictionary<string, System.Text.RegularExpressions.Regex> _desenler = new();
+
+    /// <summary>T-SQL LIKE: %, _, [abc], [a-z], [^a], büyük/küçük harf duyarsız.</summary>
+    private long? Benzer(string? desen, object? s, string? kacis)
+    {
+        if (desen is null || s is null) return null;
+        var anahtar = desen + "\0" + kacis;
+        if (!_desenler.TryGetValue(anahtar, out var r))
+        {
+            var sb = new System.Text.StringBuilder("^");
+            for (int i = 0; i < desen.Length; i++)
+            {
+                char c = desen[i];
+                if (kacis is { Length: 1 } && c == kacis[0] && i + 1 < desen.Length) { sb.Append(System.Text.RegularExpressions.Regex.Escape(desen[++i].ToString())); continue; }
+                if (c == '%') sb.Append(".*");
+                else if (c == '_') sb.Append('.');
+                else if (c == '[' && desen.IndexOf(']', i + 1) is var k && k > i + 1)
+                {
+                    var ic = desen[(i + 1)..k];
+                    bool degil = ic.StartsWith('^');
+                    if (degil) ic = ic[1..];
+                    sb.Append('[').Append(degil ? "^" : "").Append(ic.Replace("\\", "\\\\").Replace("[", "\\[")).Append(']');
+                    i = k;
+                }
+                else sb.Append(System.Text.RegularExpressions.Regex.Escape(c.ToString()));
+            }
+            sb.Append('$');
+            _desenler[anahtar] = r = new(sb.ToString(), System.Text.RegularExpressions.RegexOptions.IgnoreCase
+                | System.Text.RegularExpressions.RegexOptions.Singleline | System.Text.RegularExpressions.RegexOptions.CultureInvariant);
+        }
+        return r.IsMatch(Convert.ToString(s, CultureInfo.InvariantCulture)!) ? 1 : 0;
+    }
+
     private void Fonksiyonlar(SqliteConnection c)
     {
         c.CreateCollation("CI", (x, y) => string.Compare(x, y, CultureInfo.InvariantCulture, CompareOptions.IgnoreCase));
         c.CreateFunction("OBJECT_ID", (string ad) => NesneNo(ad, null));
         c.CreateFunction("OBJECT_ID", (string ad, string? tur) => NesneNo(ad, tur));
         c.CreateFunction("DB_ID", () => 1L);
-        c.CreateFunction("DB_ID", (string? ad) => ad is null ? null : ad.Equals("tempdb", StringComparison.OrdinalIgnoreCase) ? 2L
-            : _s.VeritabaniVar(ad) ? (long?)(ad.Equals("master", StringComparison.OrdinalIgnoreCase) ? 1 : 5 + (ad.ToLowerInvariant().GetHashCode() & 0x3FFF)) : null);
+        c.CreateFunction("DB_ID", (string? ad) => VeritabaniNo(ad));
+        c.CreateFunction("like", (string? desen, object? s) => Benzer(desen, s, null));
+        c.CreateFunction("like", (string? desen, object? s, string? kacis) => Benzer(desen, s, kacis));
         c.CreateFunction("DB_NAME", () => _vt);
         c.CreateFunction("COL_LENGTH", (string tablo, string kolon) =>
         {

@@ -242,8 +242,16 @@ internal sealed partial class SqlMotoru : IDisposable
         var sonuc = Sorgu(sql);
         if (c.Atamalar is { } atamalar)
         {
-            if (sonuc.Satirlar.Count > 0)
-                for (int i = 0; i < atamalar.Count; i++) _d[atamalar[i]] = Kolon(sonuc, i, c).Cevir(sonuc.Satirlar[^1][i]);
+            foreach (var satir in sonuc.Satirlar)
+                for (int i = 0; i < atamalar.Count; i++)
+                {
+                    var (ad, birikimli) = atamalar[i];
+                    var v = Kolon(sonuc, i, c).Cevir(satir[i]);
+                    var eski = _d.GetValueOrDefault(ad);
+                    _d[ad] = !birikimli ? v : eski is null || v is null ? null
+                        : eski is string || v is string ? Convert.ToString(eski, CultureInfo.InvariantCulture) + Convert.ToString(v, CultureInfo.InvariantCulture)
+                        : Convert.ToDecimal(eski, CultureInfo.InvariantCulture) + Convert.ToDecimal(v, CultureInfo.InvariantCulture);
+                }
             _satirSayisi = sonuc.Satirlar.Count;
             return;
         }
@@ -343,6 +351,8 @@ internal sealed partial class SqlMotoru : IDisposable
     }
 
     // ---- SQLite yürütme ----
+
+    public List<string> Veritabanlari() => _s.Veritabanlari();
 
     internal sealed record SonucKolonu(string Ad, string? Tur, string? Tablo, string? Koken);
     internal sealed record Sonuc(List<SonucKolonu> Kolonlar, List<object?[]> Satirlar, int Degisen);
@@ -467,7 +477,7 @@ internal sealed partial class SqlMotoru : IDisposable
 
     private void Gonder(Sonuc s, Ceviri? c)
     {
-        var kolonlar = s.Kolonlar.Select((k, i) => (k.Ad, Kolon(s, i, c))).ToList();
+        var kolonlar = s.Kolonlar.Select((k, i) => (Ad: c?.Adsiz(i) == true ? "" : k.Ad, Tip: Kolon(s, i, c))).ToList();
         _y.KolonBilgisi(kolonlar);
         foreach (var satir in s.Satirlar)
         {

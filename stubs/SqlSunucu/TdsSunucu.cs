@@ -39,13 +39,20 @@ public sealed class TdsSunucu : IAsyncDisposable
     public string BaglantiDizesi(string veritabani = "master") =>
         $"Server=127.0.0.1,{Port};Database={veritabani};User ID=sa;Password=sa;Encrypt=False;TrustServerCertificate=True";
 
-    /// <summary>Veritabanı adının SQLite dosya yolu.</summary>
+    /// <summary>Veritabanı adının SQLite dosya yolu (ad büyük/küçük harf duyarsız bulunur).</summary>
     public string DosyaYolu(string veritabani)
     {
-        var ad = new string(veritabani.Trim().ToLowerInvariant()
-            .Select(c => char.IsLetterOrDigit(c) || c is '_' or '-' ? c : '_').ToArray());
-        return Path.Combine(Klasor, ad + ".db");
+        var ad = new string(veritabani.Trim().Select(c => char.IsLetterOrDigit(c) || c is '_' or '-' ? c : '_').ToArray());
+        return Directory.EnumerateFiles(Klasor, "*.db")
+            .FirstOrDefault(f => Path.GetFileNameWithoutExtension(f).Equals(ad, StringComparison.OrdinalIgnoreCase))
+            ?? Path.Combine(Klasor, ad + ".db");
     }
+
+    /// <summary>master dışındaki veritabanlarının adları, sıralı (<c>sys.databases</c>, <c>DB_ID</c>).</summary>
+    public List<string> Veritabanlari() => Directory.EnumerateFiles(Klasor, "*.db")
+        .Select(f => Path.GetFileNameWithoutExtension(f)!)
+        .Where(a => !a.Equals("master", StringComparison.OrdinalIgnoreCase))
+        .Order(StringComparer.OrdinalIgnoreCase).ToList();
 
     /// <summary>Veritabanı var mı.</summary>
     public bool VeritabaniVar(string veritabani) => File.Exists(DosyaYolu(veritabani));
