@@ -26,13 +26,13 @@ public static class CevrimdisiIstekUretici
         var utc = (saat ?? TimeProvider.System).GetUtcNow();
         return CevrimdisiIstek.Olustur(
             urun: secenekler.ProductCode,
-            versiyon: Bos(secenekler.AppVersion),
-            lisans: Bos(secenekler.LicenseKey),
-            makine: Bos(secenekler.DeviceName) ?? MakineAdi(),
-            os: RuntimeInformation.OSDescription,
+            urunSurum: Bos(secenekler.UygulamaSurumu),
+            lisansAnahtari: Bos(secenekler.LicenseKey),
+            makine: Bos(secenekler.CihazAdi) ?? MakineAdi(),
+            isletimSistemi: RuntimeInformation.OSDescription,
             pi.Value,
             pi.Parts,
-            zaman: utc,
+            olusturma: utc,
             Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(16)));
     }
 

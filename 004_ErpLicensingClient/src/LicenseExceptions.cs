@@ -45,6 +45,14 @@ public sealed class LicenseProtocolException : LicenseException
 /// </summary>
 public sealed class LicenseApiException : LicenseException
 {
+    public LicenseApiException(int statusCode, string error, string? field)
+        : base($"Lisans sunucusu isteği reddetti (HTTP {statusCode}, {error}{(field is null ? "" : ", " + field)}).")
+    {
+        StatusCode = statusCode;
+        Error = error;
+        Field = field;
+    }
+
     public int StatusCode { get; }
     public string Error { get; }
     public string? Field { get; }

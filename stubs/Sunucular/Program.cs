@@ -7,6 +7,7 @@ var builder = WebApplication.CreateBuilder(args);
 var app = builder.Build();
 
 app.MapLogYukleme();
+app.MapLisansSunucusu();
 app.MapPostaApi();
 app.MapWApi();
 app.MapOnayServisi();

@@ -5,8 +5,8 @@ namespace Erp.Licensing.Client.Gate;
 /// <summary>İptal edilmiş anahtar (kid) durumunun kalıcı deposu.</summary>
 public interface IRevokedKidStore
 {
-    /// <summary>Kayıtlı durumu okur.</summary>
-    RevokedKidState Read();
+    /// <summary>Kayıtlı durumu okur; kullanılabilir kopya yoksa `null`.</summary>
+    RevokedKidState? Read();
 
     /// <summary>Durumu kaydeder.</summary>
     void Write(RevokedKidState state);

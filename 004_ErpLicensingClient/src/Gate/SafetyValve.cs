@@ -75,14 +75,14 @@ public static class SafetyValve
         var dosya = girdi.Offline;
         if (dosya is not null && Gecerli(dosya, girdi.OfflineFingerprintMatches, now))
         {
-            return new LicenseStatus(LicenseState.Offline, LicenseSource.Offline, grant, dosya, now, LastServerTime: null,
+            return new LicenseStatus(LicenseState.Offline, LicenseSource.Offline, grant, dosya, now, GraceUntil: null,
                 "Çevrimdışı lisans dosyası ile çalışılıyor.");
         }
 
         // With no grant at all, the result is LicenseStatus.Yok rather than Locked.
         return grant is null
             ? LicenseStatus.Yok(now, girdi.Reason)
-            : new LicenseStatus(LicenseState.Locked, girdi.GrantSource, grant, null, now, LastServerTime: null,
+            : new LicenseStatus(LicenseState.Locked, girdi.GrantSource, grant, null, now, GraceUntil: null,
                 girdi.GraceEligible
                     ? "Grace süresi doldu ve geçerli çevrimdışı lisans dosyası yok."
                     : girdi.Reason ?? "Sunucu isteği reddetti; önbellekteki kararın süresi de doldu.");

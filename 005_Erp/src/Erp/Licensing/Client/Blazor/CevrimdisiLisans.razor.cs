@@ -163,10 +163,10 @@ public class CevrimdisiLisans : ComponentBase
     private static string Anahtar(CevrimdisiIceAktarma sonuc) => sonuc switch
     {
         CevrimdisiIceAktarma.Tamam => "Lisans_Cevrimdisi_Yuklendi",
-        CevrimdisiIceAktarma.CihazUyusmuyor => "Lisans_Cevrimdisi_BaskaCihaz",
-        CevrimdisiIceAktarma.Suresi => "Lisans_Cevrimdisi_SuresiGecmis",
-        CevrimdisiIceAktarma.DepoHatasi => "Lisans_Cevrimdisi_Yazilamadi",
-        CevrimdisiIceAktarma.Iptal => "Lisans_Cevrimdisi_Iptal",
+        CevrimdisiIceAktarma.BaskaCihaz => "Lisans_Cevrimdisi_BaskaCihaz",
+        CevrimdisiIceAktarma.SuresiGecmis => "Lisans_Cevrimdisi_SuresiGecmis",
+        CevrimdisiIceAktarma.Yazilamadi => "Lisans_Cevrimdisi_Yazilamadi",
+        CevrimdisiIceAktarma.IptalEdilmis => "Lisans_Cevrimdisi_Iptal",
         _ => "Lisans_Cevrimdisi_Bozuk",
     };
 
