@@ -121,6 +121,15 @@ internal sealed partial class SqlMotoru
         }
         l.Add(new(St.Isaret, ")"));
         Sorgu(new Ceviri(this, l, 0, l.Count).Hepsi());
+        // Tarih kolonları tek biçimde saklanır ('2026-01-10' -> '2026-01-10 00:00:00.0000000'), karşılaştırmalar doğru olsun
+        var tarihler = parcalar.Where(p => !t[p.A].Is("CONSTRAINT", "PRIMARY", "UNIQUE", "FOREIGN", "CHECK"))
+            .Select(p => (Kolon: t[p.A].Metin, Tip: KolonTipi.Coz(t[p.A + 1].Metin)?.Ad))
+            .Where(k => k.Tip is "date" or "datetime" or "datetime2" or "datetimeoffset")
+            .Select(k => $"\"{k.Kolon}\" = {(k.Tip == "date" ? "TSQL_DATE" : k.Tip == "datetimeoffset" ? "TSQL_DTO" : "TSQL_DATETIME")}(\"{k.Kolon}\")")
+            .ToList();
+        if (tarihler.Count > 0)
+            foreach (var olay in new[] { "INSERT", "UPDATE" })
+                Sorgu($"CREATE TRIGGER \"__tarih_{tablo}_{olay}\" AFTER {olay} ON \"{tablo}\" BEGIN UPDATE \"{tablo}\" SET {string.Join(", ", tarihler)} WHERE rowid = NEW.rowid; END");
         foreach (var (kolon, tip) in kimlikler)
             Sorgu($"INSERT OR REPLACE INTO __kimlik VALUES ('{tablo.Replace("'", "''")}', '{kolon.Replace("'", "''")}', '{tip}')");
     }
@@ -263,7 +272,7 @@ internal sealed partial class SqlMotoru
     private static object? Tarih(object? v) => v switch
     {
         null => null,
-        string s when s.Length > 26 && (s[^6] is '+' or '-') => DateTimeOffset.Parse(s, CultureInfo.InvariantCulture),
+        string s when s.Length > 6 && (s[^6] is '+' or '-') && s[^3] == ':' => DateTimeOffset.Parse(s, CultureInfo.InvariantCulture),
         string s => DateTime.Parse(s, CultureInfo.InvariantCulture),
         _ => null,
     };
@@ -372,19 +381,19 @@ internal sealed partial class SqlMotoru
         {
             DateTimeOffset o => Metin(o.DateTime.Date),
             DateTime d => Metin(d.Date),
-            _ => null,
+            _ => v,
         });
         c.CreateFunction("TSQL_DATETIME", (object? v) => Tarih(v) switch
         {
             DateTimeOffset o => Metin(o.DateTime),
             DateTime d => Metin(d),
-            _ => null,
+            _ => v,
         });
         c.CreateFunction("TSQL_DTO", (object? v) => Tarih(v) switch
         {
             DateTimeOffset o => Metin(o),
             DateTime d => Metin(new DateTimeOffset(d, TimeSpan.Zero)),
-            _ => null,
+            _ => v,
         });
         c.CreateFunction("TSQL_BIT", (object? v) => v is null ? null : (long?)(Convert.ToDouble(v, CultureInfo.InvariantCulture) != 0 ? 1 : 0));
         c.CreateFunction("DATEADD", (string parca, long n, object? v) => Tarih(v) switch
