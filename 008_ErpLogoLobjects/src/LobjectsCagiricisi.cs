@@ -4,6 +4,16 @@ using Microsoft.Extensions.Logging;
 
 namespace Erp.Logo.Lobjects;
 
+#if false
+/// <summary>
+/// LObjects worker'ı üzerinden yapılan LOGO işlem çağrılarının yüzeyi.
+/// </summary>
+public interface ILobjectsCagirici
+{
+    Task<JsonElement> CagirAsync(LogoBaglantiAyari a, string metod, object? prm, CancellationToken ct = default);
+}
+#endif
+
 /// <summary>
 /// LObjects worker yaşamı. Aynı bağlantı parmak izi (sunucu, kimlik, firma, dönem, worker yolu) için tek bir
 /// worker süreci kullanılır. Worker; azami ömür, azami çağrı sayısı veya boşta kalma süresi aşıldığında,
