@@ -338,7 +338,7 @@ internal sealed partial class SqlMotoru
         c.CreateCollation("CI", (x, y) => string.Compare(x, y, CultureInfo.InvariantCulture, CompareOptions.IgnoreCase));
         c.CreateFunction("OBJECT_ID", (string ad) => NesneNo(ad, null));
         c.CreateFunction("OBJECT_ID", (string ad, string? tur) => NesneNo(ad, tur));
-        c.CreateFunction("DB_ID", () => 1L);
+        c.CreateFunction("DB_ID", () => VeritabaniNo(_vt));
         c.CreateFunction("DB_ID", (string? ad) => VeritabaniNo(ad));
         c.CreateFunction("like", (string? desen, object? s) => Benzer(desen, s, null));
         c.CreateFunction("like", (string? desen, object? s, string? kacis) => Benzer(desen, s, kacis));

@@ -48,9 +48,19 @@ internal sealed partial class SqlMotoru : IDisposable
 
     // ---- istek girişleri ----
 
+    private volatile bool _kesildi;
+
+    /// <summary>Çalışan isteği keser (istemcinin dikkat paketi): SQLite deyimi ve kilit beklemesi biter.</summary>
+    public void Kes()
+    {
+        _kesildi = true;
+        try { if (_c?.Handle is { } h) raw.sqlite3_interrupt(h); } catch (ObjectDisposedException) { }
+        _s.Kilitler.Uyandir();
+    }
+
     public void Toplu(string sql, TdsYazici y)
     {
-        _y = y; _doneTuru = TdsYazici.DONE;
+        _y = y; _doneTuru = TdsYazici.DONE; _kesildi = false;
         try { Calistir(sql, new(StringComparer.OrdinalIgnoreCase)); }
         catch (DonusIstisnasi) { }
         y.Done(0, 0);
@@ -58,7 +68,7 @@ internal sealed partial class SqlMotoru : IDisposable
 
     public void Yordam(string ad, List<(string Ad, object? Deger)> p, TdsYazici y)
     {
-        _y = y; _doneTuru = TdsYazici.DONEINPROC;
+        _y = y; _doneTuru = TdsYazici.DONEINPROC; _kesildi = false;
         int donus = 0;
         var kisa = ad.Split('.').Last().Trim('[', ']').ToLowerInvariant();
         if (kisa == "sp_executesql")
@@ -90,7 +100,7 @@ internal sealed partial class SqlMotoru : IDisposable
             case "sp_getapplock":
                 var mod = A("@LockMode", 1) ?? throw new SqlHatasi(201, "Procedure or function 'sp_getapplock' expects parameter '@LockMode', which was not supplied.");
                 var sure = int.Parse(A("@LockTimeout", 3) ?? "-1", CultureInfo.InvariantCulture);
-                return _s.Kilitler.Al(_vt, kaynak, mod, _id, sahip, sure);
+                return _s.Kilitler.Al(_vt, kaynak, mod, _id, sahip, sure, () => _kesildi);
             case "sp_releaseapplock":
                 var r = _s.Kilitler.Birak(_vt, kaynak, _id, sahip);
                 if (r < 0) throw new SqlHatasi(1223, $"Cannot release the application lock (Database Principal: 'public', Resource: '{kaynak}') because it is not currently held.");
@@ -150,6 +160,7 @@ internal sealed partial class SqlMotoru : IDisposable
         {
             if (t[i].Op(";")) { i++; continue; }
             if (t[i].Is("GO")) { i++; continue; }
+            if (_kesildi) throw new SqlHatasi(0, "İstemci isteği kesti.");
             int j = Math.Min(Deyim.Son(t, i), b);
             Yurut(t, i, j);
             i = j;
@@ -178,7 +189,7 @@ internal sealed partial class SqlMotoru : IDisposable
             int ks = Deyim.KosulSonu(t, a + 1);
             for (int n = 0; Kosul(t, a + 1, ks); n++)
             {
-                if (n > 1_000_000) throw new SqlHatasi(50000, "WHILE döngüsü bitmedi.");
+                if (_kesildi) throw new SqlHatasi(0, "İstemci isteği kesti.");
                 Yurut(t, ks, b);
             }
             return;

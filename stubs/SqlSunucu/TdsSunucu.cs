@@ -111,12 +111,36 @@ internal sealed class TdsOturum : IDisposable
         _motor = new SqlMotoru(sunucu, id);
     }
 
+    private readonly object _gonderim = new();
+    private bool _calisiyor, _dikkat;
+
+    /// <summary>Okuma ayrı bir iş parçacığında: çalışan isteğe gelen dikkat (attention) paketi onu keser.</summary>
     public void Calis()
     {
+        using var kuyruk = new System.Collections.Concurrent.BlockingCollection<(byte Tur, byte Durum, byte[] Govde)>();
+        var okuyucu = new Thread(() =>
+        {
+            try
+            {
+                while (MesajOku(out var tur, out var durum, out var govde))
+                {
+                    if (tur != 0x06) { kuyruk.Add((tur, durum, govde)); continue; }
+                    lock (_gonderim)
+                    {
+                        if (_calisiyor) { _dikkat = true; _motor.Kes(); }
+                        else Gonder(Dikkat().Bitir());
+                    }
+                }
+            }
+            catch (Exception ex) when (ex is IOException or ObjectDisposedException or SocketException) { }
+            finally { kuyruk.CompleteAdding(); }
+        }) { IsBackground = true };
+        okuyucu.Start();
         try
         {
-            while (MesajOku(out var tur, out var durum, out var govde))
+            foreach (var (tur, durum, govde) in kuyruk.GetConsumingEnumerable())
             {
+                lock (_gonderim) _calisiyor = true;
                 var y = new TdsYazici();
                 try { Isle(tur, durum, govde, y); }
                 catch (Exception ex)
@@ -125,13 +149,15 @@ internal sealed class TdsOturum : IDisposable
                     y.Hata(h.Numara, h.Message, h.Sinif);
                     y.Done(TdsYazici.DoneHata, 0, TdsYazici.DONE);
                 }
-                if (tur == 0x06) y = Dikkat();
-                Gonder(y.Bitir());
+                lock (_gonderim)
+                {
+                    _calisiyor = false;
+                    if (_dikkat) { _dikkat = false; y = Dikkat(); }
+                    Gonder(y.Bitir());
+                }
             }
         }
-        catch (IOException) { }
-        catch (ObjectDisposedException) { }
-        catch (SocketException) { }
+        catch (Exception ex) when (ex is IOException or ObjectDisposedException or SocketException) { }
     }
 
     private static TdsYazici Dikkat()
@@ -163,7 +189,6 @@ internal sealed class TdsOturum : IDisposable
                 }
             case 0x03: Rpc(g, y); break;
             case 0x0E: IslemYoneticisi(g, y); break;
-            case 0x06: break;
             default: throw new SqlHatasi(50000, $"Desteklenmeyen TDS paketi: {tur}");
         }
     }

@@ -32,7 +32,7 @@ internal sealed class UygulamaKilitleri
     };
 
     /// <summary>0: hemen verildi, 1: bekleyerek verildi, -1: zaman aşımı.</summary>
-    public int Al(string vt, string kaynak, string mod, int oturum, string tur, int zamanAsimiMs)
+    public int Al(string vt, string kaynak, string mod, int oturum, string tur, int zamanAsimiMs, Func<bool> kesildi)
     {
         mod = Ad(mod);
         var son = zamanAsimiMs < 0 ? DateTime.MaxValue : DateTime.UtcNow.AddMilliseconds(zamanAsimiMs);
@@ -45,6 +45,7 @@ internal sealed class UygulamaKilitleri
             {
                 var kalan = son == DateTime.MaxValue ? Timeout.InfiniteTimeSpan : son - DateTime.UtcNow;
                 if (kalan != Timeout.InfiniteTimeSpan && kalan <= TimeSpan.Zero) return -1;
+                if (kesildi()) throw new SqlHatasi(0, "İstemci isteği kesti.");
                 bekledi = true;
                 Monitor.Wait(_k, kalan);
             }
@@ -54,6 +55,9 @@ internal sealed class UygulamaKilitleri
             return bekledi ? 1 : 0;
         }
     }
+
+    /// <summary>Bekleyenleri uyandırır (kesilen istek beklemeyi bıraksın).</summary>
+    public void Uyandir() { lock (_k) Monitor.PulseAll(_k); }
 
     /// <summary>0: bırakıldı, -999: bu sahip tutmuyordu.</summary>
     public int Birak(string vt, string kaynak, int oturum, string tur)
