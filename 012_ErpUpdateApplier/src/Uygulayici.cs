@@ -53,6 +53,103 @@ public sealed class Uygulayici
   public static bool BildirilmeliMi(string? sebep)
     => sebep is not null && Array.Exists(BozukKunyeSebepleri, s => sebep.StartsWith(s, StringComparison.Ordinal));
 
+  /// <summary>
+  /// Denetle → indir → doğrula → aç → takas (durdur, yedekle, aynala, başlat, sağlık kapısı; olmazsa
+  /// geri al) → bildir. Takastan önceki her hata hiçbir dosyaya dokunmadan <see cref="UygulamaSonucu.Hata"/> döner.
+  /// </summary>
+  public async System.Threading.Tasks.Task<UygulamaSonucu> CalistirAsync(CancellationToken ct = default)
+  {
+    if (File.Exists(_ayar.DeployIsaretYolu()))
+    {
+      _g?.LogInformation("Hedef dağıtım aracıyla yönetiliyor ({Isaret}); güncelleme atlandı.", _ayar.DeployIsaretYolu());
+      return UygulamaSonucu.AtlandiDeployManaged;
+    }
+
+    // Kimliği yalnız lisans verir; lisanssız kurulum sunucuya soramaz.
+    var cred = _kimlik.Oku();
+    if (cred is null)
+    {
+      _g?.LogWarning("Cihaz kimliği yok (kurulum lisanslanmamış); güncelleme denetlenemedi.");
+      return UygulamaSonucu.KimlikYok;
+    }
+
+    var kurulu = SurumOkuyucu.DosyaSurumu(_ayar.ExeYolu());
+    UpdatePayload kunye;
+    try
+    {
+      kunye = await _istemci.KontrolEtAsync(cred, kurulu, ct).ConfigureAwait(false);
+    }
+    catch (LicenseException ex)
+    {
+      _g?.LogError("Güncelleme denetlenemedi: {Hata}", ex.Message);
+      return UygulamaSonucu.Hata;
+    }
+
+    if (!kunye.Available)
+    {
+      _g?.LogInformation("Güncelleme yok ({Sebep}); kurulu sürüm {Surum}.", kunye.Reason, kurulu ?? "bilinmiyor");
+      return UygulamaSonucu.YapilacakYok;
+    }
+    if (kunye.NotBefore is { } once && once > DateTimeOffset.UtcNow)
+    {
+      _g?.LogInformation("{Surum} sürümü {Zaman} öncesinde uygulanmaz.", kunye.Version, once);
+      return UygulamaSonucu.YapilacakYok;
+    }
+    if (!string.Equals(kunye.Product, _secenekler.ProductCode.Trim(), StringComparison.OrdinalIgnoreCase))
+    {
+      _g?.LogError("Künye başka bir ürüne ait ({Gelen}, beklenen {Beklenen}).", kunye.Product, _secenekler.ProductCode);
+      return UygulamaSonucu.Hata;
+    }
+
+    var hedefSurum = kunye.Version;
+    var sebep = PaketAkisi.KunyeSebebi(kunye);
+    if (sebep is null && VersionSort.TryCompute(kurulu, out var eski))
+    {
+      var yeni = VersionSort.Compute(hedefSurum);
+      if (yeni == eski || (yeni < eski && !_secenekler.AllowDowngrade))
+      {
+        _g?.LogInformation("Sunulan {Yeni} sürümü kurulu {Eski} sürümünden yeni değil; uygulanmadı.", hedefSurum, kurulu);
+        return UygulamaSonucu.YapilacakYok;
+      }
+    }
+    if (sebep is not null) return await ReddetAsync(cred, kurulu, hedefSurum, sebep, null, ct).ConfigureAwait(false);
+
+    var saglikAdresi = SaglikAdresiCoz();
+    if (saglikAdresi is null)
+    {
+      _g?.LogError("Sağlık adresi bulunamadı (Uygulayici:SaglikAdresi, listen-url.txt, sc qc --urls); takas yapılmadı.");
+      return UygulamaSonucu.Hata;
+    }
+
+    var zip = Path.Combine(IndirmeKlasoru, $"{Guvenli(_secenekler.ProductCode)}-{Guvenli(hedefSurum)}.zip");
+    _g?.LogInformation("Güncelleme bulundu: {Eski} → {Yeni}; indiriliyor.", kurulu ?? "bilinmiyor", hedefSurum);
+    sebep = await PaketAkisi.IndirAsync(_fabrika.CreateClient(PaketAkisi.HttpClientName), kunye.Package, zip, ct).ConfigureAwait(false);
+    if (sebep is not null) return await ReddetAsync(cred, kurulu, hedefSurum, sebep, zip, ct).ConfigureAwait(false);
+    await BildirAsync(cred, UpdateEventKind.Downloaded, kurulu, hedefSurum, null, ct).ConfigureAwait(false);
+
+    sebep = PaketAkisi.Ac(zip, HazirlikKlasoru, _ayar.UygulamaExe);
+    if (sebep is not null) return await ReddetAsync(cred, kurulu, hedefSurum, sebep, zip, ct).ConfigureAwait(false);
+
+    if (_ayar.KuruDeneme)
+    {
+      _g?.LogInformation("Kuru deneme: paket {Klasor} klasörüne açıldı, takas yapılmadı.", HazirlikKlasoru);
+      return UygulamaSonucu.YapilacakYok;
+    }
+    return await TakasAsync(cred, HazirlikKlasoru, zip, kurulu, hedefSurum, saglikAdresi, ct).ConfigureAwait(false);
+  }
+
+  /// <summary>Takastan önceki ret: paket karantinaya alınır, bozuk künye sunucuya bildirilir.</summary>
+  async System.Threading.Tasks.Task<UygulamaSonucu> ReddetAsync(
+    DeviceCredentials cred, string? kurulu, string hedefSurum, string sebep, string? zip, CancellationToken ct)
+  {
+    _g?.LogError("Paket reddedildi ({Sebep}); takas yapılmadı.", sebep);
+    Karantinala(zip);
+    Sil(HazirlikKlasoru);
+    if (BildirilmeliMi(sebep))
+      await BildirAsync(cred, UpdateEventKind.Failed, kurulu, hedefSurum, sebep, ct).ConfigureAwait(false);
+    return UygulamaSonucu.Hata;
+  }
+
   async System.Threading.Tasks.Task<UygulamaSonucu> TakasAsync(
     DeviceCredentials cred, string kaynak, string zip, string? kurulu, string hedefSurum,
     Uri saglikAdresi, CancellationToken ct)
@@ -111,9 +208,9 @@ public sealed class Uygulayici
     if (!saglik.Saglikli)
       return await GeriAlAsync(cred, yedek, zip, kurulu, hedefSurum, KapiSebebi(saglik), ct).ConfigureAwait(false);
 
-    // `app` alanı olmayan (K40 öncesi) ürün de kapıyı geçer; uyarı loglanır.
+    // `urun` alanı olmayan (K40 öncesi) ürün de kapıyı geçer; uyarı loglanır.
     if (saglik.Uyari is { } uyari)
-      _g?.LogWarning("Sağlık kapısı geçti ama {Uyari}: {Adres} `app` alanı taşımıyor — ürün K40 öncesi; bir sonraki sürümde alan eklenmeli.", uyari, saglikAdresi);
+      _g?.LogWarning("Sağlık kapısı geçti ama {Uyari}: {Adres} `urun` alanı taşımıyor — ürün K40 öncesi; bir sonraki sürümde alan eklenmeli.", uyari, saglikAdresi);
 
     _g?.LogInformation("Güncelleme tamam: {Eski} → {Yeni}", kurulu ?? "bilinmiyor", hedefSurum);
     // The success report goes out before cleanup, so a failed delete or prune can never change the

@@ -60,7 +60,7 @@ public sealed class HealthzSagligi : IGuncellemeSagligi
                 sonuc.Sebep, beklenenUrun ?? "-", beklenenSurum, sonuc.GorulenUrun ?? "-", sonuc.GorulenSurum ?? "-");
         else if (sonuc.Uyari is not null)
             _log.LogWarning(
-                "Sağlık kapısı geçti ama {Uyari}: {Adres} cevabı `app` alanı taşımıyor (K40 öncesi ürün); beklenen {BeklenenUrun}.",
+                "Sağlık kapısı geçti ama {Uyari}: {Adres} cevabı `urun` alanı taşımıyor (K40 öncesi ürün); beklenen {BeklenenUrun}.",
                 sonuc.Uyari, healthz, beklenenUrun ?? "-");
         return sonuc;
     }

@@ -15,9 +15,9 @@ public static class SaglikDegerlendirme
     public const string SebepGovde = "healthz_bad_body";
     public const string SebepDurum = "healthz_status_"; // + status değeri
     public const string SebepSurumUyusmuyor = "version_mismatch";
-    /// <summary>Yanıtta <c>app</c> alanı var ama beklenen ürünle uyuşmuyor.</summary>
+    /// <summary>Yanıtta <c>urun</c> alanı var ama beklenen ürünle uyuşmuyor.</summary>
     public const string SebepUrunUyusmuyor = "app_mismatch";
-    /// <summary>Kapı geçildi ama yanıtta <c>app</c> alanı yoktu; ürün denetlenemedi.</summary>
+    /// <summary>Kapı geçildi ama yanıtta <c>urun</c> alanı yoktu; ürün denetlenemedi.</summary>
     public const string UyariUrunAlaniYok = "app_field_missing";
 
     /// <summary>
@@ -42,9 +42,9 @@ public static class SaglikDegerlendirme
             // A valid JSON value that is not an object, such as an array or string, also counts as
             // a bad body.
             if (json.RootElement.ValueKind != JsonValueKind.Object) return SaglikSonucu.Red(SebepGovde);
-            status = Metin(json.RootElement, "status");
-            surum = Metin(json.RootElement, "version");
-            app = Metin(json.RootElement, "app");
+            status = Metin(json.RootElement, "durum");
+            surum = Metin(json.RootElement, "surum");
+            app = Metin(json.RootElement, "urun");
         }
         catch (JsonException)
         {
