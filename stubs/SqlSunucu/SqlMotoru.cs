@@ -454,6 +454,7 @@ internal sealed partial class SqlMotoru : IDisposable
             5 or 6 or 261 or 517 => new(1222, "Lock request time out period exceeded."),
             _ when m.StartsWith("no such table") => new(208, $"Invalid object name '{Son(":")}'."),
             _ when m.StartsWith("no such column") => new(207, $"Invalid column name '{Son(":")}'."),
+            _ when m.EndsWith("already exists") => new(2714, $"There is already an object named {m.Split(' ')[1]} in the database."),
             _ when m.Contains("syntax error") => new(102, $"Incorrect syntax: {m} [{sql}]"),
             _ => new(50000, $"{m} [{sql}]"),
         };
