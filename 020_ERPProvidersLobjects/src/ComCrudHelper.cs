@@ -91,6 +91,29 @@ namespace ERP.Providers.Lobjects
         }
 
         /// <summary>
+        /// Kaydi tek adimda yazar: guncellemede Data.Read(existingRef), eklemede Data.New(); baslik
+        /// alanlari ve satirlar (guncellemede eski satirlar silinerek) verilen islerle doldurulur,
+        /// sonra Post. Kaydin LOGICALREF'ini doner (okunamazsa null). dumpDeserror ise Post
+        /// hatasina son hata metni (GetLastErrorString) de eklenir.
+        /// </summary>
+        public static long? ReadInsertOrUpdatePost(
+            object unity, object data, long? existingRef, bool isUpdate,
+            Action<dynamic> assignHeaderScalars, Action<dynamic> lineSaver, bool dumpDeserror, string caller)
+        {
+            if (isUpdate) ReadForUpdate(unity, data, existingRef!.Value, caller);
+            else NewSafely(data);
+            assignHeaderScalars(data);
+            if (isUpdate) LobjectsDataAccess.ClearLines(data);
+            lineSaver(data);
+            try { InsertOrUpdateThenPost(unity, data, isUpdate, caller); }
+            catch (ErpProviderException ex) when (dumpDeserror)
+            {
+                throw new ErpProviderException(ex.Message + " LastError='" + SafeGetLastError(unity) + "'", ex);
+            }
+            return TryReadLogicalRef(data);
+        }
+
+        /// <summary>
         /// Data.Post hata detayini olusturur. Public olarak expose edildi ki
         /// diger write path'leri ayni detail builder'i tekrar kullanabilsin.
         /// </summary>

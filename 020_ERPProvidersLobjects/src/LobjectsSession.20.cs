@@ -344,15 +344,66 @@ internal sealed partial class LobjectsSession : IErpSession
                 dynamic dr = unity.NewDataObject(3); // LogoDataModuleType.SalesOrder
                 try
                 {
-                    if (isUpdate) ComCrudHelper.ReadForUpdate(_unity, dr, existingRef!.Value, $"sales_order number='{order.Number}'");
-                    else ComCrudHelper.NewSafely(dr);
-                    LobjectsSalesOrderMapper.ApplyHeaderToLogo(dr, order, clientRef);
-                    // On update the stored lines are replaced by the order's lines, in order.
-                    if (isUpdate) LobjectsDataAccess.ClearLines(dr);
-                    for (var i = 0; i < order.Lines.Count; i++)
-                        LobjectsSalesOrderMapper.AppendLineToLogo(dr, order.Lines[i], stockRefs[i]);
-                    ComCrudHelper.InsertOrUpdateThenPost(_unity, dr, isUpdate, $"sales_order number='{order.Number}'");
-                    return order with { Provenance = prov };
+                    var lastRef = ComCrudHelper.ReadInsertOrUpdatePost(
+                        (object)_unity, (object)dr, existingRef, isUpdate,
+                        assignHeaderScalars: r =>
+                        {
+                            // LogoDataModuleType.SalesOrder PutRef ham field ROOT (= LOGICALREF).
+                            DynamicComHelpers.PutRef(unity, (object)r, clientRef.Value, strict: false, fieldName: "ARP");
+
+                            // FICHENO IO identity sayac varsa ignored; explicit ile Logo bug atar.
+                            var ficheNoField = DynamicComHelpers.TryGetField((object)r, "FICHENO");
+                            // FICHENO is written only when the field exists and is not an identity
+                            // field. A null field from TryGetField counts as not identity, so the
+                            // string set is still attempted.
+                            var ficheNoIsIdentity = ficheNoField is not null && DynamicComHelpers.IsIoIdentityField((object)ficheNoField);
+                            if (!ficheNoIsIdentity && !string.IsNullOrWhiteSpace(order.Number))
+                            {
+                                DynamicComHelpers.TrySetFieldString((object)r, "FICHENO", order.Number!);
+                            }
+
+                            if (order.ShipDate is { } sd)
+                            {
+                                // Only the date part of ShipDate is sent, at midnight. Null
+                                // optional properties leave the COM fields untouched, so an update
+                                // does not clear them.
+                                DynamicComHelpers.TrySetFieldDateTime((object)r, "DELIVERYDATE", sd.ToDateTime(TimeOnly.MinValue));
+                            }
+                            if (order.CurrencyCode is { } cur)
+                            {
+                                DynamicComHelpers.TrySetFieldString((object)r, "TRCURR", cur);
+                            }
+                            if (order.Description is { } desc)
+                            {
+                                DynamicComHelpers.TrySetFieldString((object)r, "DOCODE", desc);
+                            }
+                        },
+                        lineSaver: r => SaveSalesOrderLineInto(unity, r, order.Lines, stockRefs),
+                        dumpDeserror: true,
+                        caller: $"sales_order number='{order.Number}'");
+
+                    // LINENET recalc + COMMIT icin fresh LOGICALREF (insert sonrasi atanan) gerek.
+                    var assignedRef = lastRef is not null && lastRef.Value > 0 ? lastRef.Value : (existingRef ?? 0);
+                    if (assignedRef > 0)
+                    {
+                        RecalcSalesOrderHeaderTotals(unity, assignedRef, order.Number);
+                    }
+
+                    // F1-lok data-mutation sonrasi COMMIT (STINVOICE ile birebir).
+                    SqlTransactionHelper.SafeCommitTransactions(order.Number);
+
+                    // Order'u Logo'ya yansiyan ref ile yeniden yaz.
+                    return new ErpSalesOrder
+                    {
+                        Number = order.Number,
+                        ArpCode = order.ArpCode,
+                        Description = order.Description,
+                        Lines = order.Lines,
+                        ShipDate = order.ShipDate,
+                        Closed = order.Closed,
+                        CurrencyCode = order.CurrencyCode,
+                        Provenance = prov,
+                    };
                 }
                 finally
                 {

@@ -253,4 +253,37 @@ internal sealed partial class LobjectsSession
         }, cancellationToken).ConfigureAwait(false);
         return ErpResult<ErpSalesInvoice>.Ok(saved, isUpdate ? ErpResultKind.Updated : ErpResultKind.Created);
     }
+
+    /// <summary>Siparişin satırlarını sırayla veri nesnesine ekler; stok referansları satırlarla aynı sıradadır.</summary>
+    private static void SaveSalesOrderLineInto(dynamic unity, dynamic data, IReadOnlyList<ErpSalesOrderLine> lines, long?[] stockRefs)
+    {
+        for (var i = 0; i < lines.Count; i++)
+            LobjectsSalesOrderMapper.AppendLineToLogo(data, lines[i], stockRefs[i]);
+    }
+
+    /// <summary>
+    /// Yazılan siparişin satır tutarlarını (LINENET = miktar x fiyat) ve başlık toplamlarını
+    /// (GROSSTOTAL satır toplamı, NETTOTAL KDV dahil) STA'nın SQL işleminde yeniden hesaplar; onay
+    /// <see cref="SqlTransactionHelper.SafeCommitTransactions"/> ile gelir.
+    /// </summary>
+    private void RecalcSalesOrderHeaderTotals(dynamic unity, long orderRef, string number)
+    {
+        SqlTransactionHelper.Begin(_logoSql!.CreateConnection());
+        var tx = SqlTransactionHelper.Current!;
+        using var cmd = tx.Connection!.CreateCommand();
+        cmd.Transaction = tx;
+        var lines = LobjectsTableNames.OrFLine(Firm.Number, Period.Number);
+        cmd.CommandText =
+            $"UPDATE {lines} SET LINENET = AMOUNT * PRICE WHERE ORDFICHEREF = @r; " +
+            $"UPDATE {LobjectsTableNames.OrFiche(Firm.Number, Period.Number)} SET " +
+            $"GROSSTOTAL = (SELECT COALESCE(SUM(LINENET), 0) FROM {lines} WHERE ORDFICHEREF = @r), " +
+            $"NETTOTAL = (SELECT COALESCE(SUM(LINENET * (1 + VAT / 100)), 0) FROM {lines} WHERE ORDFICHEREF = @r) " +
+            "WHERE LOGICALREF = @r";
+        var p = cmd.CreateParameter();
+        p.ParameterName = "@r";
+        p.Value = orderRef;
+        cmd.Parameters.Add(p);
+        if (cmd.ExecuteNonQuery() == 0)
+            _logger.LogWarning("sales_order {Number}: toplamlar yeniden hesaplanamadi (ref {Ref} yok).", number, orderRef);
+    }
 }

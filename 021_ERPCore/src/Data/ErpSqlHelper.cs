@@ -118,6 +118,9 @@ public sealed class ErpSqlHelper
         string sql, IEnumerable<ErpSqlParameter>? parameters = null, int? timeoutSeconds = null, int? maxRows = null, CancellationToken cancellationToken = default)
         => ExecuteScalarAsync<T>(sql, parameters, timeoutSeconds, cancellationToken);
 
+    /// <summary>Yeni, açılmamış bir bağlantı döner (işlemi kendisi yöneten çağıranlar için).</summary>
+    public DbConnection CreateConnection() => _connectionFactory.Create();
+
     private async Task<DbConnection> OpenAsync(Action<string>? onMessage, CancellationToken cancellationToken)
     {
         var connection = _connectionFactory.Create();
