@@ -9,7 +9,10 @@ namespace BorcTakip.Tests.ErpBorcKapama;
 /// <summary>SQL stand-in'inde Logo şeması ve örnek firma (stubs/SqlSunucu/Logo) üzerinde okuyucular ve kilit.</summary>
 public class LogoVeritabaniTestleri(SqlSunucuFixture sql) : IClassFixture<SqlSunucuFixture>
 {
-    private async Task<string> LogoAsync()
+    private Task<string> LogoAsync() => YukleAsync(sql);
+
+    /// <summary>Yeni bir veritabanına Logo şemasını ve örnek firmayı yükler.</summary>
+    internal static async Task<string> YukleAsync(SqlSunucuFixture sql)
     {
         var baglanti = sql.YeniVeritabani("Logo");
         await using var cn = new SqlConnection(baglanti);
