@@ -239,8 +239,8 @@ public class AjanCalismaGecmisi : ComponentBase, IDisposable
             {
                 var ad = System.IO.Path.GetFileName(yol);
                 // Only the file name is used, escaped as a single URL segment. For example, "rapor
-                // 1.html" under Id 42 becomes "/ajan/arsiv/42/rapor%201.html".
-                var adres = $"{ArsivYolu}/{c.Id}/{System.Uri.EscapeDataString(ad)}";
+                // 1.html" becomes "/ajan/arsiv/{id}/rapor%201.html", the id written like its archive folder name.
+                var adres = $"{ArsivYolu}/{c.Id:N}/{System.Uri.EscapeDataString(ad)}";
                 builder.OpenElement(114, "li");
                 builder.AddAttribute(115, "class", "d-flex align-items-center gap-2 py-1");
                 builder.OpenElement(116, "i");

@@ -6,8 +6,8 @@ public enum GonderimKipi { Smtp, Klasor }
 /// <summary>E-posta gönderici.</summary>
 public interface IEpostaGonderici
 {
-    Task GonderAsync(EpostaMesaji m, SmtpProfili p, CancellationToken ct);
+    Task GonderAsync(EpostaMesaji m, SmtpProfili p, CancellationToken ct = default);
 }
 
 /// <summary>SMTP şifreleme kipi.</summary>
-public enum SmtpGuvenligi { Otomatik, StartTls, Ssl, Yok }
+public enum SmtpGuvenligi { Otomatik, StartTls, SslTls, Yok }

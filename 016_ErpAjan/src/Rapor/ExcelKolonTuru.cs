@@ -1,4 +1,4 @@
 namespace Erp.Ajan.Rapor;
 
 /// <summary>Sütunun içeriği.</summary>
-public enum ExcelKolonTuru { Metin, Sayi, Tutar, Tarih }
+public enum ExcelKolonTuru { Metin, Sayi, Tutar, Tarih, TarihSaat, Tamsayi }

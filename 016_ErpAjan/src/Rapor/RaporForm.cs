@@ -3,8 +3,6 @@ using System.Runtime.CompilerServices;
 
 namespace Erp.Ajan.Rapor;
 
-public enum ExcelKolonTuru { Metin, Sayi, Tarih, TarihSaat }
-
 /// <summary>Excel çıktısında tek kolon: başlık, tür ve genişlik.</summary>
 public sealed record ExcelKolon(string Baslik,
     ExcelKolonTuru Tur = ExcelKolonTuru.Metin, double Genislik = 16);

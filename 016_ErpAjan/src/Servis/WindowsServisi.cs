@@ -2,8 +2,6 @@ using System.Diagnostics;
 
 namespace Erp.Ajan.Servis;
 
-public enum ServisDurumu { Yok, Durdu, Calisiyor, Baslatiliyor, Durduruluyor, Bilinmiyor }
-
 /// <summary>Windows Servisi kontrolü <c>sc.exe</c> üzerinden: durum sorgulama,
 /// başlatma, durdurma.</summary>
 public sealed class WindowsServisi
