@@ -105,7 +105,7 @@ public sealed class BorcKapamaIsi : IAjanIsi
         if (t == null) return Hata("Tanım bulunamadı (silinmiş olabilir).");
         // Only manual runs execute inactive definitions. Scheduled runs are skipped and send no
         // e-mail.
-        if (b.Tetik != Tetik.Manuel && !t.Aktif)
+        if (b.Tetik != Tetik.Elle && !t.Aktif)
             return IsSonucu.Atla("«" + t.Ad + "» pasif.") with { EpostaGonderme = true };
 
         var sorunlar = t.Dogrula();
@@ -160,7 +160,7 @@ public sealed class BorcKapamaIsi : IAjanIsi
             // against them.
             await _calismalar.KaydetAsync(cal with { Durum = CalismaDurumu.Onizleme }, new KapamaCalismaVerisi(plan, null, null), ct);
             return Rapor(IsDurumu.Basarili, t, cal, KapamaRaporu.OnizlemeOlustur(plan), plan.Atlananlar, "Önizleme (kapanacak)")
-                with { EpostaGonderme = b.Tetik == Tetik.Manuel };
+                with { EpostaGonderme = b.Tetik == Tetik.Elle };
         }
 
         // The approval deadline is local time plus OnaySuresiGun, for example 14:00 plus 3 days
@@ -662,7 +662,7 @@ public sealed class BorcKapamaIsi : IAjanIsi
     {
         await _calismalar.KaydetAsync(c with { Durum = CalismaDurumu.Bos }, new KapamaCalismaVerisi(plan, null, null), ct);
         return new IsSonucu(IsDurumu.Basarili, "«" + t.Ad + "»: kapatılacak hareket yok.", null, null, null, Degerler(t, c),
-                            null, null, t.EpostaGruplari, b.Tetik == Tetik.Manuel || !t.BosCalismadaEposta);
+                            null, null, t.EpostaGruplari, b.Tetik == Tetik.Elle || !t.BosCalismadaEposta);
     }
 
     private async Task<IsSonucu> HataKaydiAsync(IsBaglami b, KapamaTanimi t, UygulamaKipi kip, string neden)

@@ -20,6 +20,8 @@ public static class CalismaArsiviUcu
                 if (icerik is null) return Results.NotFound();
                 var ad = CalismaArsivi.Guvenli(dosya);
                 if (!Turler.TryGetContentType(ad, out var tur)) tur = "application/octet-stream";
+                // Arşivdeki metin dosyaları UTF-8 yazılır (rapor.html); tarayıcı başka kodlama sanmasın.
+                else if (tur.StartsWith("text/", StringComparison.Ordinal)) tur += "; charset=utf-8";
                 return Results.File(icerik, tur, indir == true ? ad : null);
             });
 }
