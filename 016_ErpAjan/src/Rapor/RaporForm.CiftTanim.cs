@@ -1,0 +1,3 @@
+namespace Erp.Ajan.Rapor;
+
+public enum ExcelKolonTuru { Metin, Sayi, Tarih, TarihSaat }

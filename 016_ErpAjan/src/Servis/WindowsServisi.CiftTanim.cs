@@ -1,0 +1,3 @@
+namespace Erp.Ajan.Servis;
+
+public enum ServisDurumu { Yok, Durdu, Calisiyor, Baslatiliyor, Durduruluyor, Bilinmiyor }
