@@ -11,6 +11,7 @@ app.MapLisansSunucusu();
 app.MapPostaApi();
 app.MapWApi();
 app.MapOnayServisi();
+app.MapGuncellemeSunucusu();
 
 app.Run();
 
