@@ -2,10 +2,13 @@ using Bunit;
 using Erp.Ajan;
 using Erp.Ajan.Ayarlar;
 using Erp.Ajan.Blazor;
+using Erp.Ajan.Calisma;
 using Erp.Ajan.Eposta;
+using Erp.Ajan.Isler;
 using Erp.Ajan.Zamanlama;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 
 namespace BorcTakip.Tests.ErpAjanBlazor;
@@ -62,5 +65,41 @@ public sealed class AjanArayuzTestleri : BunitContext
         var eml = File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(kok, "giden-eposta"), "*.eml")));
         Assert.Contains("ali@firma.com.tr", eml);
         Directory.Delete(kok, true);
+    }
+
+    [Fact]
+    public async Task Calisma_gecmisi_bitince_yenilenir_cekmecede_arsiv_dosyalarini_bagar()
+    {
+        var kok = Path.Combine(Path.GetTempPath(), "ajan-gecmis-" + Guid.NewGuid().ToString("N"));
+        var s = new AjanSecenekleri { UrunKodu = "DENEME", UrunAdi = "Deneme", VeriKlasoru = kok };
+        var ayarlar = new AjanAyarlari(new BellekAyarDeposu(), new DataProtectionSirKoruyucu(new EphemeralDataProtectionProvider()));
+        var depo = new BellekCalismaDeposu();
+        var arsiv = new CalismaArsivi(s);
+        // E-posta ayarı yok: raporlayıcı lisansa hiç sormaz.
+        var calistirici = new AjanCalistirici([new RaporIsi()], depo, arsiv,
+            new EpostaRaporlayici(ayarlar, new EpostaGonderici(s), new BellekEpostaDefteri(), s, null!, NullLogger<EpostaRaporlayici>.Instance),
+            TimeProvider.System, NullLogger<AjanCalistirici>.Instance);
+        Services.AddSingleton(calistirici).AddSingleton<ICalismaDeposu>(depo).AddSingleton(arsiv);
+        var c = Render<AjanCalismaGecmisi>();
+        Assert.Empty(c.FindAll("tr.calsalor-data-row"));
+
+        var k = await calistirici.CalistirAsync("rapor", Tetik.Elle, "ali");
+        c.WaitForAssertion(() => Assert.Single(c.FindAll("tr.calsalor-data-row")));
+        c.Find("tr.calsalor-data-row button[title]").Click();
+
+        var bag = c.FindAll("aside a[href]").Select(a => a.GetAttribute("href")).ToList();
+        Assert.Contains($"/ajan/arsiv/{k.Id:N}/rapor.html", bag);
+        Assert.Contains($"/ajan/arsiv/{k.Id:N}/rapor.html?indir=true", bag);
+        Directory.Delete(kok, true);
+    }
+
+    private sealed class RaporIsi : IAjanIsi
+    {
+        public string Kod => "rapor";
+        public string Ad => "Rapor";
+        public string ZamanlamaModulu => "DENEME.ZAMAN";
+        public ZamanlamaAyari VarsayilanZamanlama => new();
+        public Task<IsSonucu> CalistirAsync(IsBaglami b, CancellationToken ct) =>
+            Task.FromResult(new IsSonucu(IsDurumu.Basarili, "tamam", "<p>rapor</p>"));
     }
 }
