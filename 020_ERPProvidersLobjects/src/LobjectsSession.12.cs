@@ -1,6 +1,7 @@
 using System.Data;
 using System.Globalization;
 using ERP.Core.Contracts;
+using Microsoft.Extensions.Logging;
 using ERP.Core.Exceptions;
 using ERP.Providers.Lobjects.Mapping;
 using ERP.Providers.Lobjects.Worker;
@@ -11,6 +12,7 @@ namespace ERP.Providers.Lobjects;
 
 internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
 {
+#if false // ikinci kopya (baska DispatchDeleteRequest sekli); derlenen: .31
     public async Task<DispatchDeleteResult> DeleteDispatchAsync(DispatchDeleteRequest request, CancellationToken cancellationToken)
     {
         if (request.DispatchRefs == null || request.DispatchRefs.Count == 0)
@@ -52,6 +54,7 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
         }
         return new DispatchDeleteResult { Success = true, Outcomes = Array.Empty<DispatchDeleteOutcome>() };
     }
+#endif
 
     public async Task<DispatchInvoicePreviewResult> PreviewDispatchInvoiceAsync(
         DispatchInvoicePreviewRequest request, CancellationToken cancellationToken)
@@ -77,20 +80,20 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
         var found = await ReadDispatchesAsync(refs, ct).ConfigureAwait(false);
         // Each distinct reference is matched to the row read for it, so the preview keeps the
         // caller's order and a repeated reference shows up only once.
-        var dispatches = refs.Distinct().Select(r => found.First(x => x.Ref == r)).ToList();
+        var dispatches = refs.Distinct().Select(r => found.First(x => x.LogicalRef == r)).ToList();
         var problems = LobjectsDispatchInvoice.RequestProblems(refs, dispatches, allowMulti).ToList();
         // Zero counts as "no type" and is left out, so only two different non-zero types make the
         // set mixed. The common type must be unique because a single invoice carries one TRCODE.
-        if (dispatches.Select(x => x.MultiType).Distinct().Where(t => t > 0).Count() > 1)
+        if (dispatches.Select(x => x.TrCode).Distinct().Where(t => t > 0).Count() > 1)
             problems.Add("Irsaliye turleri karisik (ayni faturada tek TRCODE olmali).");
         return new DispatchInvoicePreviewResult
         {
-            Success = problems.Count == 0 && dispatches.All(d => d.HasAmount),
+            Success = problems.Count == 0 && dispatches.All(d => d.GrossTotal > 0),
             Dispatches = dispatches,
             Problems = problems,
-            NetTotal = dispatches.Sum(d => d.Net),
+            NetTotal = dispatches.Sum(d => d.NetTotal),
             VatTotal = dispatches.Sum(d => d.VatTotal),
-            GrossTotal = dispatches.Sum(d => d.Gross),
+            GrossTotal = dispatches.Sum(d => d.GrossTotal),
         };
     }
 
@@ -102,51 +105,48 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
 
         string kind;
         try { kind = LobjectsDispatchInvoice.Kind(request.Kind); }
-        catch (ArgumentException ex) { return Fail(ex.Message); }
+        catch (ArgumentException ex) { return FailedDispatchInvoiceCreate(ex.Message); }
 
-        if (request.Dispatches == null || request.Dispatches.Count == 0)
-            return Fail("Faturalanacak irsaliye secilmedi.");
-        // Only draft creation is accepted. Any request without CreateDraft is rejected before the
-        // database is touched.
-        if (!request.CreateDraft)
-            return Fail("Lobjects'te aktarim hen\u00fcz desteklenmiyor; sadece taslak olusturulabilir.");
-        if (request.InvoiceDate == default)
-            return Fail("Fatura tarihi girilmelidir.");
+        if (request.DispatchRefs == null || request.DispatchRefs.Count == 0)
+            return FailedDispatchInvoiceCreate("Faturalanacak irsaliye secilmedi.");
+        if (request.Date is not { } invoiceDate)
+            return FailedDispatchInvoiceCreate("Fatura tarihi girilmelidir.");
 
         EnsureSqlHelper();
 
-        var preview = await BuildPreviewAsync(kind, request.Dispatches, request.AllowMulti, cancellationToken)
+        var preview = await BuildPreviewAsync(kind, request.DispatchRefs, request.AllowMultiDispatch, cancellationToken)
             .ConfigureAwait(false);
         if (!preview.Success)
-            return Fail(string.Join(" ", preview.Problems));
+            return FailedDispatchInvoiceCreate(string.Join(" ", preview.Problems));
 
         // The document number is checked before the invoice number is built and validated, so a
         // taken document number fails without a database lookup.
         try { LobjectsDispatchInvoice.EnsureInvoiceNumberAvailable(request.DocumentNumber); }
-        catch (ArgumentException ex) { return Fail(ex.Message); }
+        catch (ArgumentException ex) { return FailedDispatchInvoiceCreate(ex.Message); }
 
         int multiType = LobjectsDispatchInvoice.CommonMultiType(preview.Dispatches);
-        var refs = preview.Dispatches.Select(d => d.Ref).ToList();
-        string number = LobjectsDispatchInvoice.InvoiceNumber(request.InvoiceNo);
+        var refs = preview.Dispatches.Select(d => d.LogicalRef).ToList();
+        string number = LobjectsDispatchInvoice.Number(request.Number ?? "");
 
         var numberCheck = await ValidateInvoiceNumberAsync(number, cancellationToken).ConfigureAwait(false);
         // A non-null result from the validation is already a complete failure response and is
         // returned unchanged.
         if (numberCheck != null) return numberCheck;
 
-        var trace = IpcTrace.Current();
-        if (trace.Enabled)
-            trace.Log($"mal_fatura arsiv={request.ArchiveMonth} ptype={kind} mt={multiType} orders=[{string.Join(",", refs)}]");
+        _logger.LogDebug("mal_fatura ptype={Kind} mt={MultiType} orders=[{Refs}]", kind, multiType, string.Join(",", refs));
 
         var notes = LobjectsDispatchInvoice.Notes(request);
+        long? invoiceRef = null;
         for (int i = 0; i < refs.Count; i++)
         {
             long dispatchRef = refs[i];
             // The last dispatch is tracked so that the header fields are written exactly once.
             bool last = i == refs.Count - 1;
-            var logoFicheRef = await DispatchBillingAsync(dispatchRef, number, request.InvoiceDate, request, notes, cancellationToken);
+            var logoFicheRef = await DispatchBillingAsync(dispatchRef, number, invoiceDate, request, notes, cancellationToken);
+            logoFicheRef ??= (await ReadDispatchesAsync([dispatchRef], cancellationToken).ConfigureAwait(false)).FirstOrDefault()?.InvoiceRef;
             if (logoFicheRef == null || logoFicheRef.Value <= 0)
-                return Fail($"Fatura header ref alinamadi (irsaliye ref {dispatchRef}).");
+                return FailedDispatchInvoiceCreate($"Fatura header ref alinamadi (irsaliye ref {dispatchRef}).");
+#if false // 009'un DispatchInvoiceCreateRequest'inde CariUdf/CariFatura yok
             var udfRaw = new Dictionary<string, object?>();
             if (request.CariUdf != null)
                 foreach (var kv in request.CariUdf)
@@ -177,7 +177,10 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
                 if (trace.Enabled) trace.Log($"fatura_sonrasi: UDF/cari ba\u015far\u0131s\u0131z: {ex.Message}");
             }
         }
-        return new DispatchInvoiceCreateResult { Success = true, InvoiceNumber = number, Numbers = new[] { number }, HeaderCount = refs.Count };
+#endif
+            invoiceRef = logoFicheRef;
+        }
+        return new DispatchInvoiceCreateResult { Success = true, InvoiceRef = invoiceRef, InvoiceNumber = number, NetTotal = preview.NetTotal, VatTotal = preview.VatTotal, GrossTotal = preview.GrossTotal };
     }
 
     private Task<long?> DispatchBillingAsync(

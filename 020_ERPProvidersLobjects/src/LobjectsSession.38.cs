@@ -33,7 +33,7 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
     /// The per-content-kind dispatch-invoice undo on the STA: resolve the invoice, undo it, then re-read
     /// and verify every dispatch row (verify-after-undo).
     /// </summary>
-    private async Task<DispatchInvoiceUndoResult> UndoDispatchInvoiceOnStaAsync(
+    public async Task<DispatchInvoiceUndoResult> UndoDispatchInvoiceAsync(
         DispatchInvoiceUndoRequest request, CancellationToken cancellationToken)
     {
         ThrowIfDisposed();
@@ -106,17 +106,17 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
                 for (; ; )
                 {
                     attempts++;
-                    ILogoObjectsClient? probe = null;
+                    dynamic? probe = null;
                     try
                     {
-                        probe = _clientFactory.CreateClient();
-                        if (!probe.Invoice(dataType, (int)request.InvoiceRef).Get())
+                        probe = _unity.NewDataObject(dataType);
+                        if (!(bool)probe.Read((int)request.InvoiceRef))
                         {
                             return ("failed",
                                 $"Fatura {request.InvoiceRef} OBJECTREF'i {dataType} olarak cozulmedi.");
                         }
 
-                        var dataReference = probe.DynamicProps.GetInt32("DATA_REFERENCE");
+                        int dataReference = Convert.ToInt32(probe.DataFields.FieldByName("DATA_REFERENCE").Value ?? 0, System.Globalization.CultureInfo.InvariantCulture);
 
                         // documents without a data reference go straight to the data-object path
                         bool hard;
@@ -126,26 +126,19 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
                         if (dataReference <= 0)
                         {
                             hard = true;
-                            structureUndo = UndoDataObjectFirst(probe, dataType, request.InvoiceRef);
+                            structureUndo = UndoDataObjectFirst((object)probe, request.InvoiceRef);
                         }
                         else
                         {
                             hard = false;
-                            structureUndo = UpdateStructureFirst();
-                        }
-
-                        // Logoff failures are swallowed so the re-read and result below still run.
-                        try
-                        {
-                            probe.Logoff();
-                        }
-                        catch
-                        {
-                            /* never logged off — the instance dies with its STA job */
+                            structureUndo = UpdateStructureFirst((object)probe);
                         }
 
                         // the hard delete is verified against a re-read, not decided inside the catch
-                        var afterHard = probe.Invoice(dataType, (int)request.InvoiceRef).Get();
+                        dynamic reread = _unity.NewDataObject(dataType);
+                        bool afterHard;
+                        try { afterHard = (bool)reread.Read((int)request.InvoiceRef); }
+                        finally { ComCrudHelper.ReleaseSilently(reread); }
                         // On the hard path a still-readable invoice means the delete did not take
                         // effect, whatever UndoDataObjectFirst reported.
                         if (hard && afterHard)
@@ -166,9 +159,7 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
                     {
                         // The shared _objects instance is dropped as well so the next attempt
                         // starts from a fresh client.
-                        probe?.Dispose();
-                        _objects?.Dispose();
-                        _objects = null;
+                        ComCrudHelper.ReleaseSilently(probe);
                         continue;
                     }
                     catch (Exception exception)
@@ -179,7 +170,7 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
                     {
                         // Runs on every exit, including after the transient branch has already
                         // disposed the probe, so Dispose is called twice there.
-                        probe?.Dispose();
+                        ComCrudHelper.ReleaseSilently(probe);
                     }
                 }
             }, cancellationToken).ConfigureAwait(false);
@@ -218,5 +209,39 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
             Checks = checks,
             ErrorMessage = errorMessage ?? (problems.Count == 0 ? null : string.Join(" | ", problems))
         };
+    }
+
+    /// <summary>Geçici SQL hatasında (kilitlenme kurbanı, zaman aşımı) geri almanın deneme sayısı.</summary>
+    private const int TobjectsUndoAttempts = 3;
+
+    private static bool IsTransient(SqlException ex) => ex.Number is 1205 or -2;
+
+    /// <summary>Veri referansı olmayan faturayı veri nesnesinden siler (Read + Delete + Post).</summary>
+    private (string Outcome, string? Error) UndoDataObjectFirst(dynamic invoice, long invoiceRef)
+    {
+        try
+        {
+            ComCrudHelper.ReadDeletePost(_unity, invoice, invoiceRef, $"dispatch_invoice.undo ref={invoiceRef}");
+            return ("deleted", null);
+        }
+        catch (ErpProviderException ex)
+        {
+            return ("failed", ex.Message);
+        }
+    }
+
+    /// <summary>Veri referanslı faturayı yapısıyla iptal eder: CANCELLED = 1 yazılıp kaydedilir.</summary>
+    private (string Outcome, string? Error) UpdateStructureFirst(dynamic invoice)
+    {
+        try
+        {
+            LobjectsDataAccess.SetShorthand(invoice, "CANCELLED", 1);
+            ComCrudHelper.InsertOrUpdateThenPost(_unity, invoice, true, "dispatch_invoice.undo cancel");
+            return ("cancelled", null);
+        }
+        catch (ErpProviderException ex)
+        {
+            return ("failed", ex.Message);
+        }
     }
 }

@@ -1,3 +1,4 @@
+using ERP.Core.Data;
 using ERP.Core.Exceptions;
 using ERP.Core.Models;
 using ERP.Core.Models.Entities;
@@ -285,5 +286,18 @@ internal sealed partial class LobjectsSession
         cmd.Parameters.Add(p);
         if (cmd.ExecuteNonQuery() == 0)
             _logger.LogWarning("sales_order {Number}: toplamlar yeniden hesaplanamadi (ref {Ref} yok).", number, orderRef);
+    }
+
+    /// <summary>
+    /// Fatura numarası verildiyse ("~" değilse) aynı numaralı fatura var mı bakar; varsa hazır
+    /// başarısız sonuç, yoksa null döner.
+    /// </summary>
+    private async Task<DispatchInvoiceCreateResult?> ValidateInvoiceNumberAsync(string number, CancellationToken ct)
+    {
+        if (number == "~") return null;
+        var count = await _logoSql!.ExecuteScalarAsync<int?>(
+            $"SELECT COUNT(*) FROM {LobjectsTableNames.Invoice(Firm.Number, Period.Number)} WHERE FICHENO = @n",
+            [ErpSqlParameter.Of("@n", number, System.Data.DbType.String)], 10, ct).ConfigureAwait(false);
+        return count > 0 ? FailedDispatchInvoiceCreate($"Fatura numarasi {number} zaten kullaniliyor.") : null;
     }
 }

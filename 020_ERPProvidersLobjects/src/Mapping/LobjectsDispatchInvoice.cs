@@ -188,4 +188,19 @@ internal static class LobjectsDispatchInvoice
         }
         return p;
     }
+
+    /// <summary>Belge numarası Logo'nun DOCODE alanına (32) sığmalı; sığmazsa <see cref="ArgumentException"/>.</summary>
+    public static void EnsureInvoiceNumberAvailable(string? documentNumber)
+    {
+        if (documentNumber is { Length: > 32 })
+            throw new ArgumentException($"Belge numarasi 32 karakterden uzun: '{documentNumber}'.");
+    }
+
+    /// <summary>Faturanın ortak irsaliye türü: ilk sıfırdan büyük TRCODE (yoksa 0).</summary>
+    public static int CommonMultiType(IReadOnlyList<DispatchInfo> dispatches)
+        => dispatches.Select(d => d.TrCode).FirstOrDefault(t => t > 0);
+
+    /// <summary>DispatchBilling'in dört açıklama satırı; eksikler boş metin.</summary>
+    public static string[] Notes(DispatchInvoiceCreateRequest r)
+        => Enumerable.Range(0, 4).Select(i => i < r.Notes.Count ? r.Notes[i] ?? "" : "").ToArray();
 }
