@@ -6,7 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using BorcTakip.Core.Calisma;
 using BorcTakip.Core.Logo;
-using BorcTakip.Core.Logo.LogoKesif;
+using static BorcTakip.Core.Logo.LogoKesif;
 using BorcTakip.Core.Tanimlar;
 using Erp.BorcKapama;
 using Erp.Logo;

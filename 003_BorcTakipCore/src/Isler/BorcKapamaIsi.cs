@@ -11,7 +11,6 @@ using Erp.Ajan.Eposta;
 using Erp.Ajan.Isler;
 using Erp.Ajan.Zamanlama;
 using Erp.BorcKapama;
-using Erp.Logo.Yazim;
 using Microsoft.Extensions.Logging;
 
 /// <summary>
@@ -88,7 +87,7 @@ public sealed class BorcKapamaIsi : IAjanIsi
     public string ZamanlamaModulu => "BORCTAKIP.ZAMAN.001";
 
     public ZamanlamaAyari VarsayilanZamanlama =>
-        new(false, ZamanlamaKipi.Araliklarla, 60, 3, 0, 1, 1, false, 0, -1, -1);
+        new(false, ZamanlamaKipi.Aralik, 60, 3, 0, 1, 1, false, 0, -1, -1);
 
     public async Task<IsSonucu> CalistirAsync(IsBaglami b, CancellationToken ct)
     {
@@ -544,11 +543,11 @@ public sealed class BorcKapamaIsi : IAjanIsi
             }
 
             // The undo counts as complete only when nothing stopped. Every account must be
-            // GeriAlindi or an error whose text contains "zaten", so an account that was already
+            // GeriAlindi or skipped with a text containing "zaten", so an account that was already
             // reverted does not block completion.
             var tamam = !sonuc.Durduruldu &&
                         sonuc.Cariler.All(x => x.Durum == GeriAlmaDurumu.GeriAlindi ||
-                                               x.Durum == GeriAlmaDurumu.Hata &&
+                                               x.Durum == GeriAlmaDurumu.Atlandi &&
                                                (x.Aciklama?.Contains("zaten", StringComparison.Ordinal) ?? false));
 
             // Each undo attempt is appended to GeriAlmalar, never overwriting earlier ones. This

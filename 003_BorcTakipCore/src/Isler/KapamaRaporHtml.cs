@@ -166,18 +166,18 @@ public static class KapamaRaporHtml
     public static string DurumMetni(SatirDurumu d) => d switch
     {
         SatirDurumu.Kapandi => "Kapandı",
-        SatirDurumu.KalanYok => "Kapanmadı (eşleşecek hareket yok)",
+        SatirDurumu.Degismedi => "Kapanmadı (eşleşecek hareket yok)",
         SatirDurumu.Atlandi => "Atlandı (Logo'da değişmiş)",
-        SatirDurumu.Beklenmedi => "Beklenmeyen Logo sonucu",
-        SatirDurumu.Hata => "Hata",
+        SatirDurumu.Beklenmeyen => "Beklenmeyen Logo sonucu",
+        SatirDurumu.Basarisiz => "Hata",
         _ => "Atlandı",
     };
 
     public static string GeriAlmaMetni(GeriAlmaDurumu d) => d switch
     {
-        GeriAlmaDurumu.Geri => "Geri alındı",
-        GeriAlmaDurumu.Sapti => "Doğrulama farkı",
-        GeriAlmaDurumu.Hata => "Hata",
+        GeriAlmaDurumu.GeriAlindi => "Geri alındı",
+        GeriAlmaDurumu.DogrulamaFarki => "Doğrulama farkı",
+        GeriAlmaDurumu.Basarisiz => "Hata",
         _ => "Atlandı",
     };
 

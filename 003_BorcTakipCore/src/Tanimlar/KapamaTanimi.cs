@@ -63,7 +63,7 @@ public sealed record KapamaTanimi
     public Tetikleme Tetikleme { get; init; }
     /// <summary>Yalnız Tetikleme.ZamaniGelince için anlamlı.</summary>
     public ZamanlamaAyari Zamanlama { get; init; } =
-        new(Aktif: true, Tekrar: ZamanlamaKipi.EkAralikla, EkAralikDk: 60);
+        new(Aktif: true, Kip: ZamanlamaKipi.Aralik, AralikDakika: 60);
     /// <summary>Yalnız Tetikleme.Otomatik için izleme aralığı (varsayılan 5 dk).</summary>
     public int IzlemeAraligiDk { get; init; } = 5;
 
@@ -85,8 +85,8 @@ public sealed record KapamaTanimi
     public bool CanliYazmaOnayliMi =>
         CanliOnayFirma is { } onaylanan && onaylanan == Firma;
 
-    /// <summary>Uygulama kipi yalnız izleme değilse true.</summary>
-    public bool YaziyorMu => Uygulama != UygulamaKipi.Izle;
+    /// <summary>Uygulama kipi yalnız rapor değilse true.</summary>
+    public bool YaziyorMu => Uygulama != UygulamaKipi.YalnizRapor;
 
     /// <summary>
     /// Tanımı başka bir Logo firmasına/dönemine taşı: firma değişirse

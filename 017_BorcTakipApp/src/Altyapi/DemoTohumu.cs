@@ -88,20 +88,20 @@ public sealed class DemoTohumu(
         {
             Id = Guid.Parse("b0c00000-0000-4000-8000-000000000001"), Ad = "Ege Gıda — doğrudan kapama",
             Aciklama = "Tek cari: tahsilat en eski vadeli faturalardan başlayarak kapatılır (Geçmiş ekranından geri alınabilir).",
-            Firma = 900, Donem = 1, CariKoduTipi = CariKoduTipi.Esit, CariKodu = "120.01.002", Uygulama = UygulamaKipi.Dogrudan,
+            Firma = 900, Donem = 1, CariKoduTipi = CariKoduTipi.Tek, CariKodu = "120.01.002", Uygulama = UygulamaKipi.DogrudanKapat,
         },
         new()
         {
             Id = Guid.Parse("b0c00000-0000-4000-8000-000000000002"), Ad = "Bayiler — önizleme",
             Aciklama = "120.01.* bayileri: yalnız rapor üretir, Logo'ya dokunmaz (kapanacakları önceden görmek için).",
-            Firma = 900, Donem = 1, CariKoduTipi = CariKoduTipi.DesenPrefiksi, CariKodu = "120.01.*", Uygulama = UygulamaKipi.Yok,
+            Firma = 900, Donem = 1, CariKoduTipi = CariKoduTipi.Joker, CariKodu = "120.01.*", Uygulama = UygulamaKipi.YalnizRapor,
         },
         new()
         {
             Id = Guid.Parse("b0c00000-0000-4000-8000-000000000003"), Ad = "Yedek parça — onaylı",
             Aciklama = "120.02.* grubu: plan hazırlanır, yetkili onaylayınca kapatılır (Onaylar ekranı).",
-            Firma = 900, Donem = 1, CariKoduTipi = CariKoduTipi.DesenPrefiksi, CariKodu = "120.02.*",
-            Uygulama = UygulamaKipi.Onayli, OnaySuresiGun = 7,
+            Firma = 900, Donem = 1, CariKoduTipi = CariKoduTipi.Joker, CariKodu = "120.02.*",
+            Uygulama = UygulamaKipi.OnayBekle, OnaySuresiGun = 7,
         },
     ];
 }

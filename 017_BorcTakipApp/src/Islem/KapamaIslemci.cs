@@ -46,7 +46,7 @@ public sealed class KapamaIslemci(
         if (Mesgul) return;
 
         // Only direct apply asks first; if there is no dialog to ask with, nothing runs.
-        if (t.Uygulama == UygulamaKipi.DogrudanUygula
+        if (t.Uygulama == UygulamaKipi.DogrudanKapat
             && !(onay() is { } o && await o.AskAsync(string.Format(L["Islem.DogrudanSoru"].Value, t.Ad, t.Firma, t.Donem),
             L["Islem.DogrudanBaslik"].Value, L["Tanimlar.Calistir"].Value, L["Ortak.Vazgec"].Value)))
             return;

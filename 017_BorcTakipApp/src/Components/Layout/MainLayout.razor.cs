@@ -381,7 +381,7 @@ public class MainLayout : LayoutComponentBase, IDisposable
             var oturum = await Auth.GetAuthenticationStateAsync();
             if (oturum.User.Identity?.IsAuthenticated != true) return;
             // The badge counts jobs in the Bekliyor (pending) state.
-            var sayi = (await Kapamalar.DurumdakilerAsync(CalismaDurumu.Bekliyor)).Count;
+            var sayi = (await Kapamalar.DurumdakilerAsync(CalismaDurumu.OnayBekliyor)).Count;
             // Re-render only when the count changes. This method runs on every navigation.
             if (sayi == _bekleyen) return;
             _bekleyen = sayi;

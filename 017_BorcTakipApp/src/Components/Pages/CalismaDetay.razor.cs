@@ -78,10 +78,10 @@ public class CalismaDetay : ComponentBase
         // These statuses mean nothing has been applied to the ERP yet, so the amount column is
         // titled "to be closed"; every other status shows "closed". A null run falls into the
         // "closed" heading.
-        var bekleyenmi = _c?.Durum is BorcTakip.Core.Calisma.CalismaDurumu.TaslakOlustu
-            or BorcTakip.Core.Calisma.CalismaDurumu.Denetlendi or BorcTakip.Core.Calisma.CalismaDurumu.Onaylandi
-            or BorcTakip.Core.Calisma.CalismaDurumu.Reddedildi or BorcTakip.Core.Calisma.CalismaDurumu.Iptal
-            or BorcTakip.Core.Calisma.CalismaDurumu.OnayZamanasimi;
+        var bekleyenmi = _c?.Durum is BorcTakip.Core.Calisma.CalismaDurumu.Onizleme
+            or BorcTakip.Core.Calisma.CalismaDurumu.OnayBekliyor or BorcTakip.Core.Calisma.CalismaDurumu.Onaylandi
+            or BorcTakip.Core.Calisma.CalismaDurumu.Reddedildi or BorcTakip.Core.Calisma.CalismaDurumu.PlanDegisti
+            or BorcTakip.Core.Calisma.CalismaDurumu.SuresiDoldu;
         // The heading is captured once here, so it changes only when Kolonlar runs again after a
         // load.
         var kapanan = bekleyenmi ? L["Calismalar.Kapanacak"].Value : L["Calismalar.Kapatilan"].Value;
@@ -268,7 +268,7 @@ public class CalismaDetay : ComponentBase
 
             // The deadline and remaining time only matter while the run is waiting for approval,
             // so they are shown only in the Denetlendi status.
-            if (_c.Durum == BorcTakip.Core.Calisma.CalismaDurumu.Denetlendi && _c.OnaySonTarih is { } sonTarih)
+            if (_c.Durum == BorcTakip.Core.Calisma.CalismaDurumu.OnayBekliyor && _c.OnaySonTarih is { } sonTarih)
             {
                 b.OpenElement(76, "div");
                 b.OpenElement(77, "span");
@@ -312,7 +312,7 @@ public class CalismaDetay : ComponentBase
                 }
                 // The current workflow step is meaningful only while approval is pending; without
                 // a reported step the "waiting" text is shown.
-                if (_c.Durum == BorcTakip.Core.Calisma.CalismaDurumu.Denetlendi)
+                if (_c.Durum == BorcTakip.Core.Calisma.CalismaDurumu.OnayBekliyor)
                 {
                     b.OpenElement(98, "em");
                     b.AddAttribute(99, "class", "text-body-secondary fw-normal d-block");
@@ -469,7 +469,7 @@ public class CalismaDetay : ComponentBase
 
             // Status refresh is offered only while a run waiting for approval is attached to an
             // ERP workflow, the same condition that disables direct approval.
-            if (_c.LogoSurecId is not null && _c.Durum == BorcTakip.Core.Calisma.CalismaDurumu.Denetlendi)
+            if (_c.LogoSurecId is not null && _c.Durum == BorcTakip.Core.Calisma.CalismaDurumu.OnayBekliyor)
             {
                 b.OpenElement(179, "span");
                 b.AddAttribute(180, "title", L["Detay.DurumYenileIpucu"].Value);
@@ -878,7 +878,7 @@ public class CalismaDetay : ComponentBase
     {
         // Approval requires the Denetlendi status; a missing run also fails this check because the
         // null-conditional yields null.
-        if (_c?.Durum != BorcTakip.Core.Calisma.CalismaDurumu.Denetlendi)
+        if (_c?.Durum != BorcTakip.Core.Calisma.CalismaDurumu.OnayBekliyor)
             return L["Neden.OnayDurum"].Value;
         // A run handed to an ERP workflow is approved through that workflow, so direct approval is
         // blocked and the reason names the workflow id.

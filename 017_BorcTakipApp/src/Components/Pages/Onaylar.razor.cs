@@ -155,7 +155,7 @@ public class Onaylar : ComponentBase
     private async Task YukleAsync()
     {
         // A successful load clears any earlier error.
-        try { _liste = await Depo.DurumdakilerAsync(CalismaDurumu.Onay); _hata = null; }
+        try { _liste = await Depo.DurumdakilerAsync(CalismaDurumu.OnayBekliyor); _hata = null; }
         catch (Exception ex) { _liste ??= Array.Empty<KapamaCalismasi>(); _hata = ex.Message; }
         // This is marshalled through InvokeAsync because the processor may call it as a callback
         // from outside the render context.

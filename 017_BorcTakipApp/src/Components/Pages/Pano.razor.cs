@@ -248,8 +248,8 @@ public class Pano : ComponentBase, IDisposable
                 // Runs in a finished state (completed, partly completed, failed or rolled back)
                 // show the amount actually settled; runs in any other state show the amount
                 // planned to be settled.
-                var kapandi = c.Durum is CalismaDurumu.Tamamlandi or CalismaDurumu.KismenTamamlandi
-                    or CalismaDurumu.Hatali or CalismaDurumu.GeriAlindi;
+                var kapandi = c.Durum is CalismaDurumu.Uygulandi or CalismaDurumu.KismiUygulandi
+                    or CalismaDurumu.Hata or CalismaDurumu.GeriAlindi;
                 builder.AddContent(132, CalismaGosterim.Para(kapandi ? c.KapatilanToplam : c.KapanacakToplam));
                 builder.CloseElement();
                 builder.CloseElement();
@@ -555,7 +555,7 @@ public class Pano : ComponentBase, IDisposable
         // whatever value it last held.
         try
         {
-            var bekleyenler = await Kapamalar.DurumdakilerAsync(CalismaDurumu.Bekliyor);
+            var bekleyenler = await Kapamalar.DurumdakilerAsync(CalismaDurumu.OnayBekliyor);
             _bekleyen = bekleyenler.Count;
             _kapamalar = await Kapamalar.ListeAsync(null, 10);
         }

@@ -117,9 +117,9 @@ public partial class Tanimlar : ComponentBase
     {
         var cari = t.CariKoduTipi switch
         {
-            CariKoduTipi.Tam => t.CariKodu ?? "",
+            CariKoduTipi.Tek => t.CariKodu ?? "",
             CariKoduTipi.Aralik => $"{t.CariKodu} – {t.CariKoduBitis}",
-            CariKoduTipi.KodVeDahilEdilenler => t.CariKodu ?? "",
+            CariKoduTipi.Joker => t.CariKodu ?? "",
             _ => L["Tanim.CariTip.Hepsi"].Value,
         };
         // Counts each extra filter group once, not per entry: trade groups, authority codes, each

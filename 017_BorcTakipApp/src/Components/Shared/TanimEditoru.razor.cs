@@ -850,7 +850,7 @@ public class TanimEditoru : ComponentBase
 
         // Only the option chosen in the trigger settings is shown. Switching the trigger type
         // keeps the other option's stored value unchanged.
-        if (_t.Tetikleme == Tetikleme.Zamanli)
+        if (_t.Tetikleme == Tetikleme.ZamaniGelince)
         {
             b.OpenComponent<AjanZamanlamaFormu>(378);
             b.AddComponentParameter(379, "Id", "tanim-zaman");
@@ -860,7 +860,7 @@ public class TanimEditoru : ComponentBase
             b.AddComponentParameter(382, "Disabled", SaltOkur);
             b.CloseComponent();
         }
-        else if (_t.Tetikleme == Tetikleme.Izleme)
+        else if (_t.Tetikleme == Tetikleme.Otomatik)
         {
             b.OpenElement(383, "div");
             b.AddAttribute(384, "style", "max-width:260px");
@@ -934,7 +934,7 @@ public class TanimEditoru : ComponentBase
         b.OpenElement(427, "div");
         b.AddAttribute(428, "class", "row g-3");
 
-        if (_t.Uygulama == UygulamaKipi.Onayli)
+        if (_t.Uygulama == UygulamaKipi.OnayBekle)
         {
             b.OpenElement(429, "div");
             b.AddAttribute(430, "class", "col-md-4");
