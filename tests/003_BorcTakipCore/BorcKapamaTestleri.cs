@@ -132,12 +132,10 @@ public sealed class BorcKapamaTestleri(BorcTakipOrtami o) : IClassFixture<BorcTa
     private async Task<string> LogoAsync()
     {
         var cs = o.Sql.YeniVeritabani("Logo");
-        var kok = AppContext.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(kok, "stubs"))) kok = Path.GetDirectoryName(kok)!;
         await using var con = new Microsoft.Data.SqlClient.SqlConnection(cs);
         await con.OpenAsync();
         foreach (var dosya in new[] { "logo-sema.sql", "ornek-firma.sql" })
-            await new Microsoft.Data.SqlClient.SqlCommand(File.ReadAllText(Path.Combine(kok, "stubs", "SqlSunucu", "Logo", dosya)), con).ExecuteNonQueryAsync();
+            await new Microsoft.Data.SqlClient.SqlCommand(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Logo", dosya)), con).ExecuteNonQueryAsync();
         return cs;
     }
 
