@@ -69,7 +69,10 @@ internal sealed partial class LobjectsSession : IErpSession
             {
                 var sw = System.Diagnostics.Stopwatch.StartNew();
 
-                var type = Type.GetTypeFromCLSID(clsidGuid, throwOnError: true)
+                // COM olmayan yerde (Windows disi) Logo nesneleri yerine stubs/LogoNesneleri'nin sinifi yaratilir.
+                var type = (OperatingSystem.IsWindows()
+                    ? Type.GetTypeFromCLSID(clsidGuid, throwOnError: true)
+                    : Type.GetType("LogoNesneleri.LogoUygulamasi, LogoNesneleri", throwOnError: true))
                     ?? throw new ErpProviderException($"CLSID {clsidGuid} icin Type cozulemedi.");
 
                 var obj = Activator.CreateInstance(type) ??

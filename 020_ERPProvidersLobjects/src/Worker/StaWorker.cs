@@ -48,7 +48,8 @@ internal sealed class StaWorker : IAsyncDisposable
 
         Name = name;
         _thread = new Thread(RunLoop) { Name = name, IsBackground = true };
-        _thread.SetApartmentState(ApartmentState.STA);
+        // COM olmayan yerde (Windows disi) apartman yok; is sirasi ayni tek thread'de duz calisir.
+        if (OperatingSystem.IsWindows()) _thread.SetApartmentState(ApartmentState.STA);
         _thread.Start();
     }
 

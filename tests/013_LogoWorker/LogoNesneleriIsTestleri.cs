@@ -1,0 +1,99 @@
+using System.Text.Json;
+using BorcTakip.Tests.ErpBorcKapama;
+using BorcTakip.Tests.Ortak;
+using Erp.Logo;
+using Erp.Logo.Lobjects;
+using Microsoft.Data.SqlClient;
+using Xunit;
+
+namespace BorcTakip.Tests.LogoWorker;
+
+/// <summary>
+/// Worker sürecinin Logo işleri: SQL stand-in'inde Logo şeması ve örnek firma, Logo nesneleri yerine
+/// stubs/LogoNesneleri. Yazma çağrıları lisans kapısının arkasından (worker'a doğrudan) gider.
+/// </summary>
+public sealed class LogoWorkerOrtami : IAsyncLifetime
+{
+    private readonly SqlSunucuFixture _sql = new();
+
+    public string Baglanti { get; private set; } = "";
+    public LobjectsWorker Worker { get; private set; } = null!;
+    public ILobjectsCagirici Cagirici { get; private set; } = null!;
+
+    public static readonly LogoBaglantiAyari Ayar = new()
+    {
+        Kanal = "LObjects", Firma = 901, Donem = 1, LogoKullanici = "LOGO", LogoParola = "LOGO", LoginUzantisi = "LP",
+    };
+
+    public async Task InitializeAsync()
+    {
+        Baglanti = await LogoVeritabaniTestleri.YukleAsync(_sql);
+        Environment.SetEnvironmentVariable("LOGO_NESNELERI_SQL", Baglanti);
+        Environment.SetEnvironmentVariable("Logo__LogoSqlConnectionString", Baglanti);
+        Environment.SetEnvironmentVariable("Logging__WorkerDirectory", Path.Combine(Path.GetTempPath(), "logo-worker-test"));
+        Worker = await LobjectsWorker.BaslatAsync(LogoWorkerTestleri.WorkerYolu, CancellationToken.None);
+        await Worker.GirisAsync(Ayar, CancellationToken.None);
+        Cagirici = new DogrudanCagirici(Worker);
+    }
+
+    public async Task DisposeAsync()
+    {
+        await Worker.DisposeAsync();
+        _sql.Dispose();
+    }
+
+    /// <summary>Yazma lisansı kapısının arkasından, worker'a doğrudan giden çağırıcı.</summary>
+    private sealed class DogrudanCagirici(LobjectsWorker w) : ILobjectsCagirici
+    {
+        public Task<JsonElement> CagirAsync(LogoBaglantiAyari a, string metod, object? prm, CancellationToken ct = default) =>
+            w.CagirAsync(metod, prm, ct);
+    }
+}
+
+public class LogoNesneleriIsTestleri(LogoWorkerOrtami o) : IClassFixture<LogoWorkerOrtami>
+{
+    private async Task<decimal[]> OdenenAsync(params long[] refler)
+    {
+        await using var cn = new SqlConnection(o.Baglanti);
+        await cn.OpenAsync();
+        var sonuc = new List<decimal>();
+        foreach (var r in refler)
+        {
+            await using var k = new SqlCommand("SELECT PAID FROM LG_901_01_PAYTRANS WHERE LOGICALREF = @r", cn);
+            k.Parameters.AddWithValue("@r", r);
+            sonuc.Add(Convert.ToDecimal(await k.ExecuteScalarAsync()));
+        }
+        return [.. sonuc];
+    }
+
+    [Fact]
+    public async Task Baglanti_testi_firmalari_listeler_yanlis_parola_giris_hatasi_verir()
+    {
+        var test = await new LobjectsBaglantiTesti(o.Cagirici).TestAsync(LogoWorkerOrtami.Ayar);
+        Assert.True(test.Basarili, test.Neden);
+        Assert.Equal([(901, "ORNEK TICARET A.S.")], test.Firmalar.Select(f => (f.No, f.Ad)));
+
+        await using var w = await LobjectsWorker.BaslatAsync(LogoWorkerTestleri.WorkerYolu, CancellationToken.None);
+        var h = await Assert.ThrowsAsync<LobjectsHatasi>(() => w.GirisAsync(LogoWorkerOrtami.Ayar with { LogoParola = "yanlis" }, CancellationToken.None));
+        Assert.Equal(LobjectsHatasi.IslemBasarisiz, h.Kod);
+        Assert.Contains("LoginEx basarisiz", h.Message);
+    }
+
+    [Fact]
+    public async Task Borc_fifo_kapanir_ve_geri_alinir_logo_tablolarindan_okunur()
+    {
+        var kapama = await o.Cagirici.BorcKapatFifoAsync(LogoWorkerOrtami.Ayar, 1, new DateTime(2026, 1, 1), new DateTime(2026, 12, 31),
+            new LogoPaytransBeklenen(CariRef: 1, Isaret: 0, Acik: 1000));
+        Assert.True(kapama.Basarili, kapama.Hata);
+        Assert.Equal("closed", kapama.Sonuc);
+        Assert.Equal([1000m, 800m, 200m], await OdenenAsync(1, 3, 4));
+
+        var tekrar = await o.Cagirici.BorcKapatFifoAsync(LogoWorkerOrtami.Ayar, 1, new DateTime(2026, 1, 1), new DateTime(2026, 12, 31));
+        Assert.Equal("nochange", tekrar.Sonuc);
+
+        var geri = await o.Cagirici.BorcKapamaGeriAlAsync(LogoWorkerOrtami.Ayar, 1, new LogoPaytransBeklenen(CariRef: 1, Isaret: 0));
+        Assert.True(geri.Basarili, geri.Hata);
+        Assert.Equal("rolledback", geri.Sonuc);
+        Assert.Equal([0m, 0m, 0m], await OdenenAsync(1, 3, 4));
+    }
+}
