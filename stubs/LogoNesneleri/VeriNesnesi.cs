@@ -43,6 +43,7 @@ public sealed class VeriNesnesi
 
     private readonly LogoUygulamasi _uygulama;
     private readonly int _tur;
+    private bool _silindi;
 
     internal VeriNesnesi(LogoUygulamasi uygulama, int tur)
     {
@@ -67,6 +68,7 @@ public sealed class VeriNesnesi
     public void New()
     {
         LogicalRef = 0;
+        _silindi = false;
         DataFields.Temizle();
     }
 
@@ -86,12 +88,14 @@ public sealed class VeriNesnesi
                 foreach (var (ad, deger) in s) yeni.FieldByName(ad).Value = deger;
             }
         LogicalRef = (int)logicalRef;
+        _silindi = false;
         return _uygulama.Temiz();
     }
 
-    /// <summary>Alanları tabloya yazar (LogicalRef varsa günceller, yoksa ekler); satırlar yeniden yazılır.</summary>
+    /// <summary>Alanları tabloya yazar (LogicalRef varsa günceller, yoksa ekler); satırlar yeniden yazılır. Silinmiş kayıtta bir şey yapmaz.</summary>
     public bool Post()
     {
+        if (_silindi) return _uygulama.Temiz();
         if (!_uygulama.OturumVar() || !Turler.TryGetValue(_tur, out var t)) return Hatali(1, $"Veri nesnesi türü {_tur} desteklenmiyor.");
         try
         {
@@ -127,6 +131,7 @@ public sealed class VeriNesnesi
         LogoUygulamasi.Calistir(cn, tx, $"DELETE FROM {Tablo(t.Tablo, t.Donemli)} WHERE LOGICALREF = @r", ("@r", LogicalRef));
         tx.Commit();
         LogicalRef = 0;
+        _silindi = true;
         return _uygulama.Temiz();
     }
 

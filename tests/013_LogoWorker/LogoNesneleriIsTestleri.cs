@@ -96,4 +96,31 @@ public class LogoNesneleriIsTestleri(LogoWorkerOrtami o) : IClassFixture<LogoWor
         Assert.Equal("rolledback", geri.Sonuc);
         Assert.Equal([0m, 0m, 0m], await OdenenAsync(1, 3, 4));
     }
+
+    [Fact]
+    public async Task Stok_karti_yazilir_bulunur_guncellenir_silinir()
+    {
+        // 008'in stok gövdesi fiyat ve barkodu nesne olarak gönderir, 021'in ErpItem'ı sayı/metin bekler;
+        // yazım ErpItem biçimindeki gövdeyle yapılır.
+        object Kart(string ad) => new { Item = new { Code = "STK-T1", Name = ad, CardType = 1, VatRate = 20m, Status = 0 } };
+        var yaz = await o.Worker.CagirAsync("lobjects.item.upsert", Kart("Deneme Stok"), CancellationToken.None);
+        Assert.True(LobjectsJson.Bool(yaz, "Success"), LobjectsJson.Hata(yaz));
+        var bul = await o.Cagirici.StokBulAsync(LogoWorkerOrtami.Ayar, "STK-T1");
+        Assert.True(bul.Bulundu);
+        var guncelle = await o.Worker.CagirAsync("lobjects.item.upsert", Kart("Yeni Ad"), CancellationToken.None);
+        Assert.True(LobjectsJson.Bool(guncelle, "WasUpdate"), LobjectsJson.Hata(guncelle));
+        Assert.True((await o.Cagirici.StokSilAsync(LogoWorkerOrtami.Ayar, "STK-T1")).Basarili);
+        Assert.False((await o.Cagirici.StokBulAsync(LogoWorkerOrtami.Ayar, "STK-T1")).Bulundu);
+    }
+
+    [Fact]
+    public async Task Cari_kart_yazilir_bulunur_sorgulanir()
+    {
+        var yaz = await o.Cagirici.CariYazAsync(LogoWorkerOrtami.Ayar, new LogoCariKart { Kod = "120.099", Unvan = "Yeni Cari A.S.", Tur = 1 });
+        Assert.True(yaz.Basarili, yaz.Hata);
+        Assert.True((await o.Cagirici.CariBulAsync(LogoWorkerOrtami.Ayar, "120.099")).Bulundu);
+        var hepsi = await o.Cagirici.CarileriSorgulaAsync(LogoWorkerOrtami.Ayar);
+        Assert.Contains(hepsi, c => LobjectsJson.Str(c, "Code") == "120.099");
+        Assert.Contains(hepsi, c => LobjectsJson.Str(c, "Code") == "120.001");
+    }
 }
