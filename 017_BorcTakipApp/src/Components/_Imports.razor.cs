@@ -3,4 +3,4 @@ namespace BorcTakip.App.Components;
 /// <summary>
 /// Declared empty, with no members.
 /// </summary>
-public class _Imports;
+public partial class _Imports;

@@ -1,3 +1,4 @@
+using BorcTakip.App.Altyapi;
 using BorcTakip.App.Resources;
 using BorcTakip.Core.Calisma;
 using BorcTakip.Core.Tanimlar;

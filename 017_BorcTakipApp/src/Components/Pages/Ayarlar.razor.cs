@@ -4,7 +4,6 @@ using Erp.Ajan.Blazor;
 using Erp.Ajan.Calisma;
 using Erp.Ajan.Isler;
 using Erp.Ajan.Lisans;
-using Erp.Ajan.Onay;
 using Erp.Ajan.Veri;
 using Calsalor.Blazor.Data;
 using Microsoft.AspNetCore.Authorization;

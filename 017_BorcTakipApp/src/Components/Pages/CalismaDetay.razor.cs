@@ -1,4 +1,5 @@
 using BorcTakip.App.Altyapi;
+using BorcTakip.App.Islem;
 using BorcTakip.App.Components.Shared;
 using BorcTakip.App.Resources;
 using BorcTakip.Core.Calisma;

@@ -6,6 +6,7 @@ using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.Localization;
 using BorcTakip.App.Altyapi;
+using BorcTakip.App.Islem;
 using BorcTakip.App.Components.Shared;
 using BorcTakip.App.Resources;
 using BorcTakip.Core.Calisma;

@@ -1,5 +1,6 @@
 using System.Security.Claims;
 using BorcTakip.App.Altyapi;
+using BorcTakip.App.Islem;
 using BorcTakip.App.Resources;
 using BorcTakip.Core.Calisma;
 using BorcTakip.Core.Tanimlar;

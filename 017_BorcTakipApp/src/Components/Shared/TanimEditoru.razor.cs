@@ -94,11 +94,11 @@ public class TanimEditoru : ComponentBase
         {
             _gruplar = await AliciGrubu.OkuAsync(Ayarlar);
 
-            var ayar = await Ortam.LogoAsync();
+            var ayar = await Ortam.LogoAsync(CancellationToken.None);
             _sqlHazir = ayar.SqlHazir;
             if (_sqlHazir)
             {
-                _firmalar = await Ortam.FirmalarAsync(ayar);
+                _firmalar = await Ortam.FirmalarAsync(ayar, CancellationToken.None);
                 // The first company is picked automatically only when none is set yet and the
                 // editor is writable. A read-only view must not change the definition it is
                 // showing.
