@@ -1,0 +1,118 @@
+using System.Net;
+using System.Text.RegularExpressions;
+using BorcTakip.App.Altyapi;
+using BorcTakip.Tests.Ortak;
+using Calsalor.Blazor.Auth;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+
+namespace BorcTakip.Tests.BorcTakipApp;
+
+/// <summary>Uygulama (017) test sunucusunda, SQL stand-in'i üzerinde: açılış, kurulum, giriş, sayfalar, uçlar.</summary>
+public sealed class UygulamaTestleri : IClassFixture<SqlSunucuFixture>, IDisposable
+{
+    private readonly string _veri = Path.Combine(Path.GetTempPath(), "borctakip-" + Guid.NewGuid().ToString("N"));
+    private readonly WebApplicationFactory<KapamaPaneli> _app;
+
+    public UygulamaTestleri(SqlSunucuFixture sql)
+    {
+        var baglanti = sql.YeniVeritabani("Uygulama");
+        _app = new WebApplicationFactory<KapamaPaneli>().WithWebHostBuilder(b => b
+            .UseSetting("ConnectionStrings:Ajan", baglanti)
+            .UseSetting("Ajan:VeriKlasoru", _veri)
+            .UseSetting("ErpLicensing:ServerUrl", "http://127.0.0.1:9"));
+    }
+
+    [Fact]
+    public async Task Acilis_kurulum_ve_saglik()
+    {
+        var http = _app.CreateClient(new() { AllowAutoRedirect = false });
+        var saglik = await http.GetStringAsync("/healthz");
+        Assert.Contains("\"durum\":\"ok\"", saglik);
+        Assert.Contains("\"gecerli\":false", saglik);
+
+        // Kurulum bitmeden menüde yalnız kurulum var; sihirbaz oturumsuz açılır.
+        var kurulum = WebUtility.HtmlDecode(await http.GetStringAsync("/kurulum"));
+        Assert.Contains("İlk kurulum", kurulum);
+        Assert.DoesNotContain("href=\"tanimlar\"", kurulum);
+        Assert.Equal("/giris", (await http.GetAsync("/")).Headers.Location!.AbsolutePath);
+        // İmzasız onay olayı reddedilir.
+        Assert.Equal(HttpStatusCode.Unauthorized, (await http.PostAsync("/api/onay/webhook", new StringContent("{}"))).StatusCode);
+    }
+
+    [Fact]
+    public async Task Giris_sayfalar_ve_cikis()
+    {
+        await KurAsync();
+        var http = _app.CreateClient(new() { AllowAutoRedirect = false });
+        var jeton = Jeton(await http.GetStringAsync("/giris"));
+        var yanlis = await Gonder(http, "/giris", ("username", "admin"), ("password", "yanlis"), ("__RequestVerificationToken", jeton));
+        Assert.Contains("h=GecersizBilgi", yanlis.Headers.Location!.OriginalString);
+        var giris = await Gonder(http, "/giris", ("username", "admin"), ("password", "Parola-12345"), ("__RequestVerificationToken", jeton));
+        Assert.Equal("/", giris.Headers.Location!.OriginalString);
+
+        foreach (var (yol, metin) in new[]
+        {
+            ("/", "Onay bekleyen"), ("/tanimlar", "Kapama tanımları"), ("/calismalar", "Kapama çalışmaları"),
+            ("/onaylar", "Onay bekleyenler"), ("/gecmis", "Çalışma geçmişi"), ("/ayarlar", "Logo bağlantısı"),
+            ("/kullanicilar", "Kullanıcılar"), ("/hesap/iki-adim", "İki adımlı doğrulama"), ("/yenilikler", "Bu sürümde"),
+        })
+        {
+            var yanit = await http.GetAsync(yol);
+            var govde = WebUtility.HtmlDecode(await yanit.Content.ReadAsStringAsync());
+            Assert.True(yanit.StatusCode == HttpStatusCode.OK, yol + ": " + yanit.StatusCode);
+            Assert.Contains(metin, govde);
+            Assert.DoesNotContain("Bir şeyler ters gitti", govde);
+        }
+        // Müşteri paketi: yalnız veri klasöründeki sürüm indirilir.
+        Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync("/dl/borctakip/1.2.3")).StatusCode);
+        var klasor = Directory.CreateDirectory(Path.Combine(_veri, "paketler")).FullName;
+        await File.WriteAllTextAsync(Path.Combine(klasor, "BorcTakipKurulum-1.2.3.exe"), "paket");
+        Assert.Equal("paket", await http.GetStringAsync("/dl/borctakip/1.2.3"));
+
+        var cikis = await Gonder(http, "/cikis", ("__RequestVerificationToken", Jeton(await http.GetStringAsync("/giris"))));
+        Assert.Equal(HttpStatusCode.Redirect, cikis.StatusCode);
+        Assert.Equal("/giris", (await http.GetAsync("/tanimlar")).Headers.Location!.AbsolutePath);
+    }
+
+    [Fact]
+    public async Task Dil_secimi_cereze_yazilir_ve_yalniz_yerel_adrese_doner()
+    {
+        var http = _app.CreateClient(new() { AllowAutoRedirect = false });
+        var yanit = await http.GetAsync("/set-culture?culture=en-US&redirect=%2Fgiris%3Fx%3D1");
+        Assert.Equal("/giris?x=1", yanit.Headers.Location!.OriginalString);
+        Assert.Contains(yanit.Headers.GetValues("Set-Cookie"), c => c.StartsWith(".AspNetCore.Culture=c%3Den-US"));
+        Assert.Contains("Sign in", await http.GetStringAsync("/giris"));
+
+        var dis = await http.GetAsync("/set-culture?culture=xx-XX&redirect=https%3A%2F%2Fornek.test%2F");
+        Assert.Equal("/", dis.Headers.Location!.OriginalString);
+        Assert.False(dis.Headers.Contains("Set-Cookie"));
+    }
+
+    /// <summary>Sihirbazın yaptığı gibi: yönetici hesabı ve kurulumun tamamlanması.</summary>
+    private async Task KurAsync()
+    {
+        _app.CreateClient();
+        var sp = _app.Services;
+        await sp.GetRequiredService<ICalsalorKullaniciDeposu>().KaydetAsync(new CalsalorKullanici
+        {
+            KullaniciAdi = "admin", AdSoyad = "Yönetici", ParolaOzeti = CalsalorKimlikServisi.ParolaOzetle("Parola-12345"),
+            Roller = ["Admin"], ParolaDegismeli = false,
+        });
+        await sp.GetRequiredService<KurulumDurumu>().TamamlaAsync();
+    }
+
+    private static string Jeton(string sayfa) =>
+        Regex.Match(sayfa, "name=\"__RequestVerificationToken\" value=\"([^\"]+)\"").Groups[1].Value;
+
+    private static Task<HttpResponseMessage> Gonder(HttpClient http, string yol, params (string, string)[] alanlar) =>
+        http.PostAsync(yol, new FormUrlEncodedContent(alanlar.Select(a => new KeyValuePair<string, string>(a.Item1, a.Item2))));
+
+    public void Dispose()
+    {
+        _app.Dispose();
+        try { Directory.Delete(_veri, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+    }
+}
