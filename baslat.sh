@@ -1,10 +1,11 @@
 #!/usr/bin/env bash
 # Uygulamayı yerel stand-in'lerle başlatır: SQL stand-in'i (127.0.0.1:14330, Logo örnek firması LOGO
 # veritabanında), dış servisler (stubs/Sunucular, 127.0.0.1:5080) ve uygulama (http://127.0.0.1:5000).
-# Veriler .veri/ altında kalır. Ctrl+C hepsini kapatır. Ek argümanlar uygulamaya geçer (ör. --Demo:Enabled=true).
+# Windows araçlarının betikleri (stubs/bin) PATH'e eklenir. Veriler .veri/ altında kalır. Ctrl+C hepsini kapatır. Ek argümanlar uygulamaya geçer (ör. --Demo:Enabled=true).
 set -euo pipefail
 cd "$(dirname "$0")"
 mkdir -p .veri
+export PATH="$PWD/stubs/bin:$PATH"
 dotnet build stubs/SqlSunucu/SqlSunucu.csproj -v q -nologo
 dotnet build stubs/Sunucular/Sunucular.csproj -v q -nologo
 dotnet build 017_BorcTakipApp/BorcTakip.App.csproj -v q -nologo
