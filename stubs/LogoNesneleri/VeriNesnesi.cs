@@ -24,21 +24,39 @@ public sealed class VeriNesnesi
         [30] = ("CLCARD", false, null, null),
     };
 
-    /// <summary>Projenin yazdığı XML adlarından Logo kolon adlarına.</summary>
-    internal static readonly Dictionary<string, string> Kolonlar = new(StringComparer.OrdinalIgnoreCase)
+    /// <summary>Projenin yazdığı XML adlarından Logo kolon adlarına (tabloda ilk bulunan).</summary>
+    internal static readonly Dictionary<string, string[]> Kolonlar = new(StringComparer.OrdinalIgnoreCase)
     {
-        ["NUMBER"] = "FICHENO",
-        ["DATE"] = "DATE_",
-        ["TITLE"] = "DEFINITION_",
-        ["DESCRIPTION"] = "DEFINITION_",
-        ["AUXIL_CODE"] = "SPECODE",
-        ["TAX_ID"] = "TAXNR",
-        ["TAX_OFFICE"] = "TAXOFFICE",
-        ["RECORD_STATUS"] = "ACTIVE",
-        ["DOC_NUMBER"] = "DOCODE",
-        ["LINE_NUMBER"] = "LINENR",
-        ["DEBIT"] = "DEBIT",
-        ["CREDIT"] = "CREDIT",
+        ["NUMBER"] = ["FICHENO"],
+        ["DATE"] = ["DATE_"],
+        ["TYPE"] = ["TRANSTYPE", "TRCODE"],
+        ["CREDIT"] = ["AMOUNT"],
+        ["TITLE"] = ["DEFINITION_"],
+        ["DESCRIPTION"] = ["DEFINITION_", "LINEEXP"],
+        ["NOTES1"] = ["GENEXP1"],
+        ["AUXIL_CODE"] = ["SPECODE"],
+        ["TAX_ID"] = ["TAXNR"],
+        ["TAX_OFFICE"] = ["TAXOFFICE"],
+        ["RECORD_STATUS"] = ["ACTIVE"],
+        ["DOC_NUMBER"] = ["DOCODE"],
+        ["LINE_NUMBER"] = ["LINENR", "LINENO_"],
+    };
+
+    /// <summary>Kodla verilen alanlar: Logo kodu firma tablosunda arar, referans kolonuna yazar.</summary>
+    private static readonly Dictionary<string, (string Kolon, string Tablo)> Kodlar = new(StringComparer.OrdinalIgnoreCase)
+    {
+        ["GL_CODE"] = ("ACCOUNTREF", "EMUHACC"),
+        ["OHP_CODE"] = ("CENTERREF", "EMCENTER"),
+        ["PROJECT_CODE"] = ("PROJECTREF", "PROJECT"),
+        ["ARP_CODE"] = ("CLIENTREF", "CLCARD"),
+        ["BANKACC_CODE"] = ("BNACCREF", "BANKACC"),
+        ["MASTER_CODE"] = ("STOCKREF", "ITEMS"),
+    };
+
+    /// <summary>Post sonrası Logo'nun satırlardan hesapladığı başlık toplamları: tür → (başlık kolonu, satır ifadesi).</summary>
+    private static readonly Dictionary<int, (string Kolon, string Ifade)[]> Toplamlar = new()
+    {
+        [26] = [("TOTALDEBIT", "DEBIT"), ("TOTALCREDIT", "CREDIT")],
     };
 
     private readonly LogoUygulamasi _uygulama;
@@ -106,9 +124,18 @@ public sealed class VeriNesnesi
             if (t.Satir is not null && DataFields.SatirVar)
             {
                 var satirTablo = Tablo(t.Satir, t.Donemli);
+                CariHareketleriniSil(cn, tx);
                 LogoUygulamasi.Calistir(cn, tx, $"DELETE FROM {satirTablo} WHERE {t.Bag} = @r", ("@r", LogicalRef));
                 foreach (var s in DataFields.Satirlar.Liste)
                     Yaz(cn, tx, satirTablo, s.Degerler(), 0, t.Bag, LogicalRef);
+                if (_tur == 24)
+                    // Banka satırının carisine Logo'nun açtığı cari hareketi (CLFLINE, MODULENR 7, TRCODE 21, borç).
+                    LogoUygulamasi.Calistir(cn, tx,
+                        $"INSERT INTO {_uygulama.DonemOneki}CLFLINE (CLIENTREF, SOURCEFREF, MODULENR, TRCODE, SIGN, AMOUNT, DATE_, LINEEXP) " +
+                        $"SELECT L.CLIENTREF, L.LOGICALREF, 7, 21, 0, L.AMOUNT, F.DATE_, L.LINEEXP FROM {satirTablo} L INNER JOIN {tablo} F ON F.LOGICALREF = L.SOURCEFREF " +
+                        "WHERE L.SOURCEFREF = @r AND L.CLIENTREF > 0", ("@r", LogicalRef));
+                foreach (var (kolon, ifade) in Toplamlar.GetValueOrDefault(_tur, []))
+                    LogoUygulamasi.Calistir(cn, tx, $"UPDATE {tablo} SET {kolon} = (SELECT COALESCE(SUM({ifade}), 0) FROM {satirTablo} WHERE {t.Bag} = @r) WHERE LOGICALREF = @r", ("@r", LogicalRef));
             }
             tx.Commit();
             return _uygulama.Temiz();
@@ -126,6 +153,7 @@ public sealed class VeriNesnesi
         if (LogicalRef <= 0 || !Turler.TryGetValue(_tur, out var t)) return Hatali(4, "Silinecek kayıt okunmadı.");
         using var cn = _uygulama.Ac();
         using var tx = cn.BeginTransaction();
+        CariHareketleriniSil(cn, tx);
         if (t.Satir is not null)
             LogoUygulamasi.Calistir(cn, tx, $"DELETE FROM {Tablo(t.Satir, t.Donemli)} WHERE {t.Bag} = @r", ("@r", LogicalRef));
         LogoUygulamasi.Calistir(cn, tx, $"DELETE FROM {Tablo(t.Tablo, t.Donemli)} WHERE LOGICALREF = @r", ("@r", LogicalRef));
@@ -135,17 +163,35 @@ public sealed class VeriNesnesi
         return _uygulama.Temiz();
     }
 
+    /// <summary>Banka fişinin satırlarına bağlı cari hareketleri siler.</summary>
+    private void CariHareketleriniSil(SqlConnection cn, SqlTransaction tx)
+    {
+        if (_tur == 24 && LogicalRef > 0)
+            LogoUygulamasi.Calistir(cn, tx,
+                $"DELETE FROM {_uygulama.DonemOneki}CLFLINE WHERE MODULENR = 7 AND SOURCEFREF IN (SELECT LOGICALREF FROM {_uygulama.DonemOneki}BNFLINE WHERE SOURCEFREF = @r)",
+                ("@r", LogicalRef));
+    }
+
     private string Tablo(string ad, bool donemli) => (donemli ? _uygulama.DonemOneki : _uygulama.FirmaOneki) + ad;
 
     /// <summary>Tablonun kolonu olan alanları yazar; yeni kayıtta eklenen LOGICALREF döner.</summary>
-    private static int Yaz(SqlConnection cn, SqlTransaction tx, string tablo, IReadOnlyDictionary<string, object?> alanlar,
+    private int Yaz(SqlConnection cn, SqlTransaction tx, string tablo, IReadOnlyDictionary<string, object?> alanlar,
         int logicalRef, string? bag, int bagRef)
     {
         var kolonlar = TabloKolonlari(cn, tx, tablo);
+        var firmaOneki = _uygulama.FirmaOneki;
         var yazilacak = new Dictionary<string, object?>(StringComparer.OrdinalIgnoreCase);
-        foreach (var (ad, deger) in alanlar)
+        // Kolon adıyla yazılan alan, aynı kolona XML adıyla yazılandan önce gelir.
+        foreach (var (ad, alanDegeri) in alanlar.OrderBy(a => kolonlar.Contains(a.Key) ? 0 : 1))
         {
-            var kolon = kolonlar.Contains(ad) ? ad : Kolonlar.TryGetValue(ad, out var k) && kolonlar.Contains(k) ? k : null;
+            var deger = alanDegeri;
+            var kolon = kolonlar.Contains(ad) ? ad : Kolonlar.TryGetValue(ad, out var k) ? k.FirstOrDefault(kolonlar.Contains) : null;
+            if (kolon is null && Kodlar.TryGetValue(ad, out var kod) && kolonlar.Contains(kod.Kolon))
+            {
+                kolon = kod.Kolon;
+                using var bul = LogoUygulamasi.Komut(cn, tx, $"SELECT LOGICALREF FROM {firmaOneki}{kod.Tablo} WHERE CODE = @c", ("@c", deger));
+                deger = bul.ExecuteScalar() ?? 0;
+            }
             if (kolon is not null && !kolon.Equals("LOGICALREF", StringComparison.OrdinalIgnoreCase) && !yazilacak.ContainsKey(kolon))
                 yazilacak[kolon] = deger;
         }

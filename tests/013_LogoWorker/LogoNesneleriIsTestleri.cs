@@ -123,4 +123,34 @@ public class LogoNesneleriIsTestleri(LogoWorkerOrtami o) : IClassFixture<LogoWor
         Assert.Contains(hepsi, c => LobjectsJson.Str(c, "Code") == "120.099");
         Assert.Contains(hepsi, c => LobjectsJson.Str(c, "Code") == "120.001");
     }
+
+    [Fact]
+    public async Task Muhasebe_fisi_yazilir_bulunur_iptal_edilir()
+    {
+        var fis = new LogoMuhasebeFisi("MF-T1", new DateOnly(2026, 3, 10), 4,
+            [new LogoMuhasebeFisSatiri("120", 150m, 0m, "borc"), new LogoMuhasebeFisSatiri("600", 0m, 150m, "alacak")], Aciklama: "deneme");
+        var yaz = await o.Cagirici.MuhasebeFisiOlusturAsync(LogoWorkerOrtami.Ayar, fis);
+        Assert.True(yaz.Basarili, yaz.Hata);
+        var bul = await o.Cagirici.MuhasebeFisiBulAsync(LogoWorkerOrtami.Ayar, "MF-T1");
+        Assert.True(bul.Bulundu);
+        Assert.Equal((150m, 150m, 2), (bul.ToplamBorc, bul.ToplamAlacak, bul.SatirSayisi));
+        var iptal = await o.Cagirici.MuhasebeFisiIptalAsync(LogoWorkerOrtami.Ayar, "MF-T1");
+        Assert.True(iptal.Basarili, iptal.Hata);
+        Assert.True((await o.Cagirici.MuhasebeFisiBulAsync(LogoWorkerOrtami.Ayar, "MF-T1")).Iptal);
+    }
+
+    [Fact]
+    public async Task Banka_fisi_onizlenir_olusturulur_silinir()
+    {
+        var fis = new LogoBankaFisi("BF-T1", new DateOnly(2026, 3, 12), "102.01",
+            [new LogoBankaFisSatiri("120.001", 75m, "havale")], "deneme");
+        var onizle = await o.Cagirici.BankaFisiOnizleAsync(LogoWorkerOrtami.Ayar, fis);
+        Assert.True(onizle.Basarili, string.Join(" · ", onizle.Sorunlar));
+        var yaz = await o.Cagirici.BankaFisiOlusturAsync(LogoWorkerOrtami.Ayar, fis);
+        Assert.True(yaz.Basarili, yaz.Hata);
+        Assert.True((await o.Cagirici.BankaFisiBulAsync(LogoWorkerOrtami.Ayar, "BF-T1")).Bulundu);
+        var sil = await o.Cagirici.BankaFisiSilAsync(LogoWorkerOrtami.Ayar, "BF-T1");
+        Assert.True(sil.Basarili, sil.Neden);
+        Assert.False((await o.Cagirici.BankaFisiBulAsync(LogoWorkerOrtami.Ayar, "BF-T1")).Bulundu);
+    }
 }
