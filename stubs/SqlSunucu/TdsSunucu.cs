@@ -1,6 +1,9 @@
 // SQL Server yerine geçen sunucu (stand-in for Microsoft SQL Server): 127.0.0.1 üzerinde TDS 7.4
-// konuşur (şifresiz), gelen T-SQL'i SQLite üzerinde çalıştırır; her veritabanı adı bir SQLite dosyası.
+// konuşur (istemci isterse TLS ile, yoksa şifresiz), gelen T-SQL'i SQLite üzerinde çalıştırır; her
+// veritabanı adı bir SQLite dosyası.
 using System.Net;
+using System.Net.Security;
+using System.Security.Authentication;
 using System.Net.Sockets;
 using System.Text;
 
@@ -97,7 +100,7 @@ internal sealed class TdsOturum : IDisposable
 {
     private readonly TdsSunucu _sunucu;
     private readonly TcpClient _istemci;
-    private readonly NetworkStream _akis;
+    private Stream _akis;
     private readonly SqlMotoru _motor;
     private int _paketBoyu = 4096;
     private string _girisVeritabani = "master";
@@ -117,6 +120,12 @@ internal sealed class TdsOturum : IDisposable
     /// <summary>Okuma ayrı bir iş parçacığında: çalışan isteğe gelen dikkat (attention) paketi onu keser.</summary>
     public void Calis()
     {
+        try
+        {
+            if (!MesajOku(out var tur0, out _, out var ilk) || tur0 != 0x12) return;
+            OnGiris(ilk);
+        }
+        catch (Exception ex) when (ex is IOException or AuthenticationException or SocketException) { return; }
         using var kuyruk = new System.Collections.Concurrent.BlockingCollection<(byte Tur, byte Durum, byte[] Govde)>();
         var okuyucu = new Thread(() =>
         {
@@ -177,7 +186,6 @@ internal sealed class TdsOturum : IDisposable
         }
         switch (tur)
         {
-            case 0x12: OnGiris(y); break;
             case 0x10: Giris(g, y); break;
             case 0x01: // SQLBatch
                 {
@@ -193,12 +201,21 @@ internal sealed class TdsOturum : IDisposable
         }
     }
 
-    private void OnGiris(TdsYazici y)
+    /// <summary>
+    /// PRELOGIN cevabı. İstemci şifreleme isterse (ENCRYPT_ON/REQ) ENCRYPT_ON der, TLS el sıkışmasını
+    /// PRELOGIN paketlerinde yapar ve oturumun kalanını TLS üzerinden sürdürür; istemez ise
+    /// (ENCRYPT_OFF, <c>Encrypt=False</c>) ENCRYPT_NOT_SUP der ve bağlantı baştan sona şifresiz kalır.
+    /// </summary>
+    private void OnGiris(byte[] g)
     {
-        // VERSION, ENCRYPTION (ENCRYPT_NOT_SUP), INSTOPT, THREADID, MARS
+        byte istenen = 2;
+        for (int i = 0; i + 4 < g.Length && g[i] != 0xFF; i += 5)
+            if (g[i] == 1 && ((g[i + 1] << 8) | g[i + 2]) is var yer && yer < g.Length) istenen = g[yer];
+        bool sifreli = istenen is 1 or 3;
+        // VERSION, ENCRYPTION (ENCRYPT_ON ya da ENCRYPT_NOT_SUP), INSTOPT, THREADID, MARS
         var secenekler = new (byte Tur, byte[] Veri)[]
         {
-            (0, [16, 0, 0x10, 0x00, 0, 0]), (1, [2]), (2, [0]), (3, [0, 0, 0, 0]), (4, [0]),
+            (0, [16, 0, 0x10, 0x00, 0, 0]), (1, [sifreli ? (byte)1 : (byte)2]), (2, [0]), (3, [0, 0, 0, 0]), (4, [0]),
         };
         var ms = new MemoryStream();
         int ofset = secenekler.Length * 5 + 1;
@@ -211,7 +228,16 @@ internal sealed class TdsOturum : IDisposable
         }
         ms.WriteByte(0xFF);
         foreach (var (_, v) in secenekler) ms.Write(v);
+        var y = new TdsYazici();
         y.Ham(ms.ToArray());
+        Gonder(y.Bitir());
+        if (!sifreli) return;
+        // TDS 7.x'te SQL Server gibi TLS 1.2 (TLS 1.3 yalnız TDS 8'de).
+        var ara = new TdsTlsAkisi(_akis);
+        var ssl = new SslStream(ara);
+        ssl.AuthenticateAsServer(TdsTlsAkisi.Sertifika, false, SslProtocols.Tls12, false);
+        ara.ElSikisma = false;
+        _akis = ssl;
     }
 
     private void Giris(byte[] g, TdsYazici y)
