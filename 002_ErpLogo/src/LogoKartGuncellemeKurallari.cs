@@ -25,7 +25,7 @@ public static class LogoKartGuncellemeKurallari
     }
 
     /// <summary>
-    /// Every type other than Cari maps to "item".
+    /// Every type other than Cari maps to "material" (the worker contract's card kinds: "customer" | "material").
     /// </summary>
-    public static string TurAdi(LogoKartTuru t) => t == LogoKartTuru.Cari ? "arp" : "item";
+    public static string TurAdi(LogoKartTuru t) => t == LogoKartTuru.Cari ? "customer" : "material";
 }

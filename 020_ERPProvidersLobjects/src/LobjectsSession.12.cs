@@ -80,8 +80,11 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
         var found = await ReadDispatchesAsync(refs, ct).ConfigureAwait(false);
         // Each distinct reference is matched to the row read for it, so the preview keeps the
         // caller's order and a repeated reference shows up only once.
-        var dispatches = refs.Distinct().Select(r => found.First(x => x.LogicalRef == r)).ToList();
+        // A ref with no row stands as an empty header, which Problem reports as not found.
+        var dispatches = refs.Distinct().Select(r => found.FirstOrDefault(x => x.LogicalRef == r) ?? new DispatchInfo { LogicalRef = r })
+            .Select(d => d with { Problem = LobjectsDispatchInvoice.Problem(d, kind) }).ToList();
         var problems = LobjectsDispatchInvoice.RequestProblems(refs, dispatches, allowMulti).ToList();
+        problems.AddRange(dispatches.Where(d => d.Problem != null).Select(d => $"Irsaliye {d.Number ?? d.LogicalRef.ToString(CultureInfo.InvariantCulture)}: {d.Problem}"));
         // Zero counts as "no type" and is left out, so only two different non-zero types make the
         // set mixed. The common type must be unique because a single invoice carries one TRCODE.
         if (dispatches.Select(x => x.TrCode).Distinct().Where(t => t > 0).Count() > 1)

@@ -141,6 +141,34 @@ public sealed class LogoUygulamasi
         return Temiz();
     }
 
+    /// <summary>
+    /// İrsaliyeyi faturalar: irsaliyenin carisi, türü ve tutarlarıyla fatura başlığı açılır, irsaliye
+    /// ve satırları faturaya bağlanır (BILLED = 1, INVOICEREF). Tarih Logo'nun paketli biçiminde
+    /// (gün + 256 * ay + 65536 * yıl).
+    /// </summary>
+    public bool DispatchBilling(int dispatchRef, string number, int packedDate, string documentNumber, string specialCode,
+        string authCode, string note1, string note2, string note3, string note4, bool checkRights)
+    {
+        if (!OturumVar()) return false;
+        var st = DonemOneki + "STFICHE";
+        using var cn = Ac();
+        using var tx = cn.BeginTransaction();
+        var irsaliye = Satirlar(cn, tx, $"SELECT TRCODE, CLIENTREF, BILLED, NETTOTAL, TOTALVAT, GROSSTOTAL, PROJECTREF FROM {st} WHERE LOGICALREF = @r", ("@r", dispatchRef)).FirstOrDefault();
+        if (irsaliye is null) return Hata(30, $"İrsaliye {dispatchRef} yok.");
+        if (Int(irsaliye["BILLED"]) == 1) return Hata(31, $"İrsaliye {dispatchRef} zaten faturalı.");
+        var tarih = new DateTime(packedDate / 65536, packedDate / 256 % 256, packedDate % 256);
+        using var ekle = Komut(cn, tx,
+            $"INSERT INTO {DonemOneki}INVOICE (TRCODE, FICHENO, DATE_, DOCODE, CLIENTREF, NETTOTAL, TOTALVAT, GROSSTOTAL, PROJECTREF) " +
+            "OUTPUT INSERTED.LOGICALREF VALUES (@t, @n, @d, @doc, @c, @net, @kdv, @brut, @p)",
+            ("@t", Int(irsaliye["TRCODE"])), ("@n", number), ("@d", tarih), ("@doc", documentNumber), ("@c", Int(irsaliye["CLIENTREF"])),
+            ("@net", irsaliye["NETTOTAL"]), ("@kdv", irsaliye["TOTALVAT"]), ("@brut", irsaliye["GROSSTOTAL"]), ("@p", Int(irsaliye["PROJECTREF"])));
+        var faturaRef = Convert.ToInt32(ekle.ExecuteScalar(), CultureInfo.InvariantCulture);
+        Calistir(cn, tx, $"UPDATE {st} SET BILLED = 1, INVOICEREF = @f WHERE LOGICALREF = @r", ("@f", faturaRef), ("@r", dispatchRef));
+        Calistir(cn, tx, $"UPDATE {DonemOneki}STLINE SET INVOICEREF = @f WHERE STFICHEREF = @r", ("@f", faturaRef), ("@r", dispatchRef));
+        tx.Commit();
+        return Temiz();
+    }
+
     /// <summary>Veri nesnesi (kart ya da fiş) yaratır; türün tablosu <see cref="VeriNesnesi"/>'nde.</summary>
     public object NewDataObject(int type) => new VeriNesnesi(this, type);
 

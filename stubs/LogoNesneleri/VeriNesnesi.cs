@@ -29,7 +29,9 @@ public sealed class VeriNesnesi
     {
         ["NUMBER"] = ["FICHENO"],
         ["DATE"] = ["DATE_"],
-        ["TYPE"] = ["TRANSTYPE", "TRCODE"],
+        ["TYPE"] = ["TRANSTYPE", "LINETYPE", "TRCODE"],
+        ["QUANTITY"] = ["AMOUNT"],
+        ["VAT_RATE"] = ["VAT"],
         ["CREDIT"] = ["AMOUNT"],
         ["TITLE"] = ["DEFINITION_"],
         ["DESCRIPTION"] = ["DEFINITION_", "LINEEXP"],
@@ -57,6 +59,8 @@ public sealed class VeriNesnesi
     private static readonly Dictionary<int, (string Kolon, string Ifade)[]> Toplamlar = new()
     {
         [26] = [("TOTALDEBIT", "DEBIT"), ("TOTALCREDIT", "CREDIT")],
+        [16] = [("NETTOTAL", "TOTAL"), ("TOTALVAT", "VATAMNT"), ("GROSSTOTAL", "TOTAL + VATAMNT")],
+        [17] = [("NETTOTAL", "TOTAL"), ("TOTALVAT", "VATAMNT"), ("GROSSTOTAL", "TOTAL + VATAMNT")],
     };
 
     private readonly LogoUygulamasi _uygulama;
@@ -134,6 +138,11 @@ public sealed class VeriNesnesi
                         $"INSERT INTO {_uygulama.DonemOneki}CLFLINE (CLIENTREF, SOURCEFREF, MODULENR, TRCODE, SIGN, AMOUNT, DATE_, LINEEXP) " +
                         $"SELECT L.CLIENTREF, L.LOGICALREF, 7, 21, 0, L.AMOUNT, F.DATE_, L.LINEEXP FROM {satirTablo} L INNER JOIN {tablo} F ON F.LOGICALREF = L.SOURCEFREF " +
                         "WHERE L.SOURCEFREF = @r AND L.CLIENTREF > 0", ("@r", LogicalRef));
+                if (_tur is 16 or 17)
+                    // Logo'nun satır tutarı ve KDV'si, fişin türü satırlara.
+                    LogoUygulamasi.Calistir(cn, tx,
+                        $"UPDATE {satirTablo} SET TRCODE = (SELECT TRCODE FROM {tablo} WHERE LOGICALREF = @r), TOTAL = AMOUNT * PRICE, " +
+                        "VATMATRAH = AMOUNT * PRICE, VATAMNT = AMOUNT * PRICE * VAT / 100 WHERE STFICHEREF = @r", ("@r", LogicalRef));
                 foreach (var (kolon, ifade) in Toplamlar.GetValueOrDefault(_tur, []))
                     LogoUygulamasi.Calistir(cn, tx, $"UPDATE {tablo} SET {kolon} = (SELECT COALESCE(SUM({ifade}), 0) FROM {satirTablo} WHERE {t.Bag} = @r) WHERE LOGICALREF = @r", ("@r", LogicalRef));
             }
@@ -154,6 +163,12 @@ public sealed class VeriNesnesi
         using var cn = _uygulama.Ac();
         using var tx = cn.BeginTransaction();
         CariHareketleriniSil(cn, tx);
+        if (_tur is 18 or 19)
+        {
+            // İrsaliyeden kesilmiş faturanın silinmesi irsaliyeleri faturasız bırakır; irsaliye satırları kalır.
+            LogoUygulamasi.Calistir(cn, tx, $"UPDATE {_uygulama.DonemOneki}STFICHE SET BILLED = 0, INVOICEREF = 0 WHERE INVOICEREF = @r", ("@r", LogicalRef));
+            LogoUygulamasi.Calistir(cn, tx, $"UPDATE {_uygulama.DonemOneki}STLINE SET INVOICEREF = 0 WHERE INVOICEREF = @r AND STFICHEREF > 0", ("@r", LogicalRef));
+        }
         if (t.Satir is not null)
             LogoUygulamasi.Calistir(cn, tx, $"DELETE FROM {Tablo(t.Satir, t.Donemli)} WHERE {t.Bag} = @r", ("@r", LogicalRef));
         LogoUygulamasi.Calistir(cn, tx, $"DELETE FROM {Tablo(t.Tablo, t.Donemli)} WHERE LOGICALREF = @r", ("@r", LogicalRef));

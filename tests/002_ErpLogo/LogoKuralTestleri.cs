@@ -75,8 +75,8 @@ public class LogoKuralTestleri
         Assert.Equal("YENI", geri.Beklenen!["NAME"]);
         Assert.Single(geri.Alanlar);
         Assert.Null(LogoKartGuncellemeKurallari.GeriAlmaIstegi(LogoKartTuru.Cari, sonuc with { Yazildi = false }));
-        Assert.Equal("arp", LogoKartGuncellemeKurallari.TurAdi(LogoKartTuru.Cari));
-        Assert.Equal("item", LogoKartGuncellemeKurallari.TurAdi(LogoKartTuru.Stok));
+        Assert.Equal("customer", LogoKartGuncellemeKurallari.TurAdi(LogoKartTuru.Cari));
+        Assert.Equal("material", LogoKartGuncellemeKurallari.TurAdi(LogoKartTuru.Stok));
         Assert.True(LogoKartGuncellemeKurallari.AnahtarMi(" code "));
     }
 

@@ -153,4 +153,44 @@ public class LogoNesneleriIsTestleri(LogoWorkerOrtami o) : IClassFixture<LogoWor
         Assert.True(sil.Basarili, sil.Neden);
         Assert.False((await o.Cagirici.BankaFisiBulAsync(LogoWorkerOrtami.Ayar, "BF-T1")).Bulundu);
     }
+
+    [Fact]
+    public async Task Irsaliye_olusturulur_faturalanir_fatura_geri_alinir()
+    {
+        await using (var cn = new SqlConnection(o.Baglanti))
+        {
+            await cn.OpenAsync();
+            await new SqlCommand("INSERT INTO LG_901_ITEMS (CODE, NAME, VAT) VALUES ('STK-IRS', 'Irsaliye Stok', 20)", cn).ExecuteNonQueryAsync();
+        }
+        var irs = await o.Cagirici.IrsaliyeOlusturAsync(LogoWorkerOrtami.Ayar,
+            new LogoIrsaliye(LogoIrsaliyeTuru.Satis, "120.003", [new LogoIrsaliyeSatiri("STK-IRS", 2, 50m, 20m)], new DateOnly(2026, 3, 15), "IRS-T1"));
+        Assert.True(irs.Basarili, irs.Hata);
+        int irsRef = irs.LogicalRef!.Value;
+
+        var onizle = await o.Cagirici.IrsaliyeFaturaOnizleAsync(LogoWorkerOrtami.Ayar, LogoIrsaliyeTuru.Satis, [irsRef]);
+        Assert.True(onizle.Uygun, string.Join(" · ", onizle.Sorunlar) + onizle.Hata);
+        Assert.Equal((100m, 20m, 120m), (onizle.Net, onizle.Kdv, onizle.Brut));
+
+        var fatura = await o.Cagirici.IrsaliyedenFaturaAsync(LogoWorkerOrtami.Ayar,
+            new LogoIrsaliyeFaturalama(LogoIrsaliyeTuru.Satis, [irsRef], new DateOnly(2026, 3, 16), "FT-T1"));
+        Assert.True(fatura.Basarili, fatura.Hata);
+        var faturali = await o.Cagirici.IrsaliyeFaturaOnizleAsync(LogoWorkerOrtami.Ayar, LogoIrsaliyeTuru.Satis, [irsRef]);
+        Assert.False(faturali.Uygun);
+
+        var geri = await o.Cagirici.IrsaliyeFaturasiGeriAlAsync(LogoWorkerOrtami.Ayar, LogoIrsaliyeTuru.Satis, fatura.FaturaRef!.Value, [irsRef]);
+        Assert.True(geri.Basarili, geri.Hata);
+        Assert.True((await o.Cagirici.IrsaliyeFaturaOnizleAsync(LogoWorkerOrtami.Ayar, LogoIrsaliyeTuru.Satis, [irsRef])).Uygun);
+    }
+
+    [Fact]
+    public async Task Kart_farki_gosterilir_guncelleme_yazilir()
+    {
+        var istek = new LogoKartGuncelleme(LogoKartTuru.Cari, "120.005", null, new Dictionary<string, string> { ["TAXOFFICE"] = "KADIKOY" });
+        var fark = await o.Cagirici.KartFarkiAsync(LogoWorkerOrtami.Ayar, istek);
+        Assert.True(fark.Basarili && fark.Kuru, fark.Hata);
+        Assert.Equal(1, fark.DegisenSayisi);
+        var yaz = await o.Cagirici.KartGuncelleAsync(LogoWorkerOrtami.Ayar, istek);
+        Assert.True(yaz.Basarili && yaz.Yazildi, yaz.Hata);
+        Assert.Equal(0, (await o.Cagirici.KartFarkiAsync(LogoWorkerOrtami.Ayar, istek)).DegisenSayisi);
+    }
 }
