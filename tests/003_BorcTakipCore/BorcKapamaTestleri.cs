@@ -1,11 +1,13 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.Json;
 using BorcTakip.Core.Calisma;
 using BorcTakip.Core.Demo;
 using BorcTakip.Core.Isler;
 using BorcTakip.Core.Logo;
 using BorcTakip.Core.Tanimlar;
+using BorcTakip.Tests.LogoWorker;
 using BorcTakip.Tests.Ortak;
 using Erp.Ajan;
 using Erp.Ajan.Ayarlar;
@@ -13,6 +15,7 @@ using Erp.Ajan.Calisma;
 using Erp.Ajan.Isler;
 using Erp.Ajan.Veri;
 using Erp.BorcKapama;
+using Erp.Logo;
 using Erp.Logo.Lobjects;
 using Erp.Onay.Istemci;
 using Microsoft.AspNetCore.Builder;
@@ -58,7 +61,15 @@ public sealed class BorcTakipOrtami : IAsyncLifetime
     }
 }
 
+/// <summary>
+/// Logo nesneleri stand-in'inin bağlantısı bir ortam değişkeni (worker süreci onu devralır); onu
+/// değiştiren testler başka worker başlatan testlerle aynı anda koşmaz.
+/// </summary>
+[CollectionDefinition("Logo worker ortamı", DisableParallelization = true)]
+public sealed class LogoWorkerKoleksiyonu;
+
 /// <summary>Borç kapama işi, programın kurduğu gibi: ajan (<c>AddErpAjan</c>), BT_ tabloları, iş koşturucu.</summary>
+[Collection("Logo worker ortamı")]
 public sealed class BorcKapamaTestleri(BorcTakipOrtami o) : IClassFixture<BorcTakipOrtami>, IAsyncLifetime
 {
     private readonly string _kok = Path.Combine(Path.GetTempPath(), "borctakip-test-" + Guid.NewGuid().ToString("N"));
@@ -230,6 +241,57 @@ public sealed class BorcKapamaTestleri(BorcTakipOrtami o) : IClassFixture<BorcTa
         // Geri alma işi de lisanssız yazmaz.
         var geriIs = await CalistirAsync(BorcKapamaIsi.P.GeriAl, c.Id);
         Assert.Contains("lisans", geriIs.Hata);
+    }
+
+    /// <summary>Lisans kapısının arkasından worker'a doğrudan giden çağırıcı; ilk çağrıda worker'ı açıp girişi yapar.</summary>
+    private sealed class DogrudanWorker : ILobjectsCagirici, IAsyncDisposable
+    {
+        private LobjectsWorker? _w;
+
+        public async Task<JsonElement> CagirAsync(LogoBaglantiAyari a, string metod, object? prm, CancellationToken ct = default)
+        {
+            if (_w is null)
+            {
+                _w = await LobjectsWorker.BaslatAsync(LobjectsWorker.YolCoz(a), ct);
+                await _w.GirisAsync(a, ct);
+            }
+            return await _w.CagirAsync(metod, prm, ct);
+        }
+
+        public ValueTask DisposeAsync() => _w?.DisposeAsync() ?? ValueTask.CompletedTask;
+    }
+
+    [Fact]
+    public async Task Logo_ortami_kapinin_ardinda_gercek_worker_ile_uygular_ve_geri_alir()
+    {
+        var cs = await LogoAsync();
+        Environment.SetEnvironmentVariable("LOGO_NESNELERI_SQL", cs);
+        Environment.SetEnvironmentVariable("Logging__WorkerDirectory", Path.Combine(_kok, "worker"));
+        await BaslatAsync();
+        // Worker'a girişte giden bağlantı LogoSqlBaglantisi.Dize'den: Encrypt yok, SqlClient TLS ister.
+        await new LogoAyarlari(cs, "LOGO", "LOGO", "LP", LogoWorkerTestleri.WorkerYolu).YazAsync(Al<AjanAyarlari>());
+        await using var worker = new DogrudanWorker();
+        var ortam = new LogoKapamaOrtami(Al<AjanAyarlari>(), worker);
+        var t = await TanimAsync(new KapamaTanimi { Ad = "Örnek", Firma = 901, Donem = 1, Uygulama = UygulamaKipi.DogrudanKapat });
+        var logo = await ortam.LogoAsync(default);
+        var sql = new AjanSql(new SabitBaglanti(cs));
+        Task<double> Odenen() => sql.TekDegerAsync<double>("SELECT SUM(PAID) FROM LG_901_01_PAYTRANS", default);
+
+        UygulamaSonucu sonuc;
+        var plan = FifoPlanlayici.Planla(await ortam.AdaylarAsync(logo, t, default), t.DovizAyrimi);
+        await using (await ortam.KilitAsync(logo, t, default))
+            sonuc = await BorcKapamaUygulayici.UygulaAsync(plan, t.Firma, t.Donem, ortam.Kapatici(logo, t),
+                new UygulamaSecenekleri(), ortam.Goruntu(logo, t), default);
+        Assert.False(sonuc.Durduruldu, sonuc.DurmaNedeni);
+        Assert.Equal(3, sonuc.KapananSatir);
+        // Her eşleşme iki tarafın PAID'ini artırır: 100 + 2 x 1.400.
+        Assert.Equal(2_900d, await Odenen());
+
+        var geri = await BorcKapamaGeriAlici.GeriAlAsync(sonuc, t.Firma, t.Donem, ortam.Kapatici(logo, t), ortam.Goruntu(logo, t), default);
+        // Geri alma ters sırada; 120.002'nin kapanan satırı önceden kısmen ödenmişti (PAID 100), atlanır.
+        Assert.Equal([("120.002", GeriAlmaDurumu.Atlandi), ("120.001", GeriAlmaDurumu.GeriAlindi)],
+            geri.Cariler.Select(x => (x.Cari.CariKodu, x.Durum)));
+        Assert.Equal(500d, await Odenen());
     }
 
     [Fact]
