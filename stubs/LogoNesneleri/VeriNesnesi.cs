@@ -27,6 +27,7 @@ public sealed class VeriNesnesi
     /// <summary>Projenin yazdığı XML adlarından Logo kolon adlarına (tabloda ilk bulunan).</summary>
     internal static readonly Dictionary<string, string[]> Kolonlar = new(StringComparer.OrdinalIgnoreCase)
     {
+        ["INTERNAL_REFERENCE"] = ["LOGICALREF"],
         ["NUMBER"] = ["FICHENO"],
         ["DATE"] = ["DATE_"],
         ["TYPE"] = ["TRANSTYPE", "LINETYPE", "TRCODE"],
@@ -48,6 +49,8 @@ public sealed class VeriNesnesi
     private static readonly Dictionary<string, (string Kolon, string Tablo)> Kodlar = new(StringComparer.OrdinalIgnoreCase)
     {
         ["GL_CODE"] = ("ACCOUNTREF", "EMUHACC"),
+        ["GL_CODE1"] = ("ACCOUNTREF", "EMUHACC"),
+        ["OHP_CODE1"] = ("CENTERREF", "EMCENTER"),
         ["OHP_CODE"] = ("CENTERREF", "EMCENTER"),
         ["PROJECT_CODE"] = ("PROJECTREF", "PROJECT"),
         ["ARP_CODE"] = ("CLIENTREF", "CLCARD"),
@@ -129,9 +132,13 @@ public sealed class VeriNesnesi
             {
                 var satirTablo = Tablo(t.Satir, t.Donemli);
                 CariHareketleriniSil(cn, tx);
-                LogoUygulamasi.Calistir(cn, tx, $"DELETE FROM {satirTablo} WHERE {t.Bag} = @r", ("@r", LogicalRef));
+                // Okunmuş satırlar yerinde güncellenir, listeden çıkanlar silinir, yeniler eklenir.
+                var kalan = DataFields.Satirlar.Liste.Select(s => LogoUygulamasi.Int(s.Degerler().GetValueOrDefault("LOGICALREF"))).Where(r => r > 0).ToHashSet();
+                foreach (var eski in LogoUygulamasi.Satirlar(cn, tx, $"SELECT LOGICALREF FROM {satirTablo} WHERE {t.Bag} = @r", ("@r", LogicalRef)))
+                    if (!kalan.Contains(LogoUygulamasi.Int(eski["LOGICALREF"])))
+                        LogoUygulamasi.Calistir(cn, tx, $"DELETE FROM {satirTablo} WHERE LOGICALREF = @l", ("@l", LogoUygulamasi.Int(eski["LOGICALREF"])));
                 foreach (var s in DataFields.Satirlar.Liste)
-                    Yaz(cn, tx, satirTablo, s.Degerler(), 0, t.Bag, LogicalRef);
+                    Yaz(cn, tx, satirTablo, s.Degerler(), LogoUygulamasi.Int(s.Degerler().GetValueOrDefault("LOGICALREF")), t.Bag, LogicalRef);
                 if (_tur == 24)
                     // Banka satırının carisine Logo'nun açtığı cari hareketi (CLFLINE, MODULENR 7, TRCODE 21, borç).
                     LogoUygulamasi.Calistir(cn, tx,
@@ -205,7 +212,9 @@ public sealed class VeriNesnesi
             {
                 kolon = kod.Kolon;
                 using var bul = LogoUygulamasi.Komut(cn, tx, $"SELECT LOGICALREF FROM {firmaOneki}{kod.Tablo} WHERE CODE = @c", ("@c", deger));
-                deger = bul.ExecuteScalar() ?? 0;
+                // Kod, okunmuş referans kolonunun yerine geçer.
+                yazilacak[kolon] = bul.ExecuteScalar() ?? 0;
+                continue;
             }
             if (kolon is not null && !kolon.Equals("LOGICALREF", StringComparison.OrdinalIgnoreCase) && !yazilacak.ContainsKey(kolon))
                 yazilacak[kolon] = deger;
@@ -249,8 +258,11 @@ public sealed class Alanlar
 
     public Alan FieldByName(string ad)
     {
-        if (!_alanlar.TryGetValue(ad, out var a)) _alanlar[ad] = a = new Alan(this, ad);
-        return a;
+        if (_alanlar.TryGetValue(ad, out var a)) return a;
+        // Okunmuş kayıtta XML adı, kolon adıyla okunan alanı gösterir.
+        foreach (var kolon in VeriNesnesi.Kolonlar.GetValueOrDefault(ad, []))
+            if (_alanlar.TryGetValue(kolon, out var k)) return k;
+        return _alanlar[ad] = new Alan(this, ad);
     }
 
     public Alan DBFieldByName(string ad) => FieldByName(ad);

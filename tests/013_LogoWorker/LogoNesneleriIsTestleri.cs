@@ -193,4 +193,28 @@ public class LogoNesneleriIsTestleri(LogoWorkerOrtami o) : IClassFixture<LogoWor
         Assert.True(yaz.Basarili && yaz.Yazildi, yaz.Hata);
         Assert.Equal(0, (await o.Cagirici.KartFarkiAsync(LogoWorkerOrtami.Ayar, istek)).DegisenSayisi);
     }
+
+    [Fact]
+    public async Task Fatura_satiri_hesap_kodu_farki_gosterilir_ve_yazilir()
+    {
+        int faturaRef, satirRef;
+        await using (var cn = new SqlConnection(o.Baglanti))
+        {
+            await cn.OpenAsync();
+            faturaRef = Convert.ToInt32(await new SqlCommand(
+                "INSERT INTO LG_901_01_INVOICE (TRCODE, FICHENO, DATE_, CLIENTREF, NETTOTAL, TOTALVAT, GROSSTOTAL) OUTPUT INSERTED.LOGICALREF " +
+                "VALUES (1, 'AF-T1', '2026-03-20 00:00:00.0000000', 2, 100, 20, 120)", cn).ExecuteScalarAsync());
+            var k = new SqlCommand("INSERT INTO LG_901_01_STLINE (LINETYPE, TRCODE, INVOICEREF, INVOICELNNO, ACCOUNTREF, AMOUNT, PRICE, TOTAL) " +
+                "OUTPUT INSERTED.LOGICALREF VALUES (0, 1, @f, 1, 1, 1, 100, 100)", cn);
+            k.Parameters.AddWithValue("@f", faturaRef);
+            satirRef = Convert.ToInt32(await k.ExecuteScalarAsync());
+        }
+        var istek = new LogoFaturaKodlama(faturaRef, [LogoFaturaSatirKodu.Kur(satirRef, "600", null, null)], "AF-T1");
+        var fark = await o.Cagirici.FaturaSatirFarkiAsync(LogoWorkerOrtami.Ayar, istek);
+        Assert.True(fark.Basarili, fark.Hata);
+        Assert.Equal([("ACCOUNT", "120", "600")], fark.Farklar.Where(f => f.Durum == "changed").Select(f => (f.Alan, f.Eski, f.Yeni)));
+        var yaz = await o.Cagirici.FaturaSatirGuncelleAsync(LogoWorkerOrtami.Ayar, istek);
+        Assert.True(yaz.Basarili && yaz.Yazildi, yaz.Hata);
+        Assert.Empty((await o.Cagirici.FaturaSatirFarkiAsync(LogoWorkerOrtami.Ayar, istek)).Farklar.Where(f => f.Durum == "changed"));
+    }
 }
