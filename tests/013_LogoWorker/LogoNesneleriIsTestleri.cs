@@ -20,16 +20,19 @@ public sealed class LogoWorkerOrtami : IAsyncLifetime
     public LobjectsWorker Worker { get; private set; } = null!;
     public ILobjectsCagirici Cagirici { get; private set; } = null!;
 
-    public static readonly LogoBaglantiAyari Ayar = new()
-    {
-        Kanal = "LObjects", Firma = 901, Donem = 1, LogoKullanici = "LOGO", LogoParola = "LOGO", LoginUzantisi = "LP",
-    };
+    /// <summary>Uygulamanın Logo ayarı: SQL sunucusu stand-in (giriş dizesi TLS ile bağlanır), kullanıcı LOGO/LOGO.</summary>
+    public static LogoBaglantiAyari Ayar { get; private set; } = null!;
 
     public async Task InitializeAsync()
     {
         Baglanti = await LogoVeritabaniTestleri.YukleAsync(_sql);
         Environment.SetEnvironmentVariable("LOGO_NESNELERI_SQL", Baglanti);
-        Environment.SetEnvironmentVariable("Logo__LogoSqlConnectionString", Baglanti);
+        var sql = new SqlConnectionStringBuilder(Baglanti);
+        Ayar = new()
+        {
+            Kanal = "LObjects", Firma = 901, Donem = 1, LogoKullanici = "LOGO", LogoParola = "LOGO", LoginUzantisi = "LP",
+            SqlSunucu = sql.DataSource, SqlVeritabani = sql.InitialCatalog, SqlWindowsAuth = false, SqlKullanici = sql.UserID, SqlParola = sql.Password,
+        };
         Environment.SetEnvironmentVariable("Logging__WorkerDirectory", Path.Combine(Path.GetTempPath(), "logo-worker-test"));
         Worker = await LobjectsWorker.BaslatAsync(LogoWorkerTestleri.WorkerYolu, CancellationToken.None);
         await Worker.GirisAsync(Ayar, CancellationToken.None);
