@@ -9,6 +9,9 @@ export PATH="$PWD/stubs/bin:$PATH"
 dotnet build stubs/SqlSunucu/SqlSunucu.csproj -v q -nologo
 dotnet build stubs/Sunucular/Sunucular.csproj -v q -nologo
 dotnet build 017_BorcTakipApp/BorcTakip.App.csproj -v q -nologo
+dotnet build 013_LogoWorker/ErpLogoWorker.csproj -v q -nologo
+# Logo nesneleri stand-in'i (worker'ın içinde) kayıtlarını bu veritabanında tutar.
+export LOGO_NESNELERI_SQL="Server=127.0.0.1,14330;Database=LOGO;User ID=sa;Password=sa;Encrypt=False"
 pids=()
 trap 'kill "${pids[@]}" 2>/dev/null || true' EXIT
 dotnet run --no-build --project stubs/SqlSunucu -- 14330 .veri/sql > .veri/sqlsunucu.log 2>&1 & pids+=($!)
