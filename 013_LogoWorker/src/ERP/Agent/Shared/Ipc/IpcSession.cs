@@ -35,9 +35,6 @@ public sealed class IpcSession : IAsyncDisposable
         _logger = logger;
     }
 
-    /// <summary>Okuma dongusu bittiyse (karsi taraf kapandi) true.</summary>
-    public bool Closed => _okuma.IsCompleted;
-
     /// <summary>Istek handler'i kaydeder; parametreler <typeparamref name="TReq"/> olarak cozulur.</summary>
     public void OnRequest<TReq, TRes>(string method, Func<TReq?, CancellationToken, Task<TRes>> handler)
     {
