@@ -53,6 +53,8 @@ public sealed class LogoWorkerOrtami : IAsyncLifetime
     }
 }
 
+/// <summary>Worker, Logo nesneleri stand-in bağlantısını ortam değişkeninden alır; onu değiştiren testlerle aynı anda koşmaz.</summary>
+[Collection("Logo worker ortamı")]
 public class LogoNesneleriIsTestleri(LogoWorkerOrtami o) : IClassFixture<LogoWorkerOrtami>
 {
     private async Task<decimal[]> OdenenAsync(params long[] refler)
