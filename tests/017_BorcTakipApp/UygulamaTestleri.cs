@@ -1,6 +1,11 @@
 using System.Net;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
 using System.Text.RegularExpressions;
 using BorcTakip.App.Altyapi;
+using BorcTakip.Core.Calisma;
+using BorcTakip.Core.Tanimlar;
 using BorcTakip.Tests.Ortak;
 using Calsalor.Blazor.Auth;
 using Microsoft.AspNetCore.Hosting;
@@ -15,6 +20,7 @@ public sealed class UygulamaTestleri : IClassFixture<SqlSunucuFixture>, IDisposa
 {
     private readonly string _veri = Path.Combine(Path.GetTempPath(), "borctakip-" + Guid.NewGuid().ToString("N"));
     private readonly WebApplicationFactory<KapamaPaneli> _app;
+    private const string Sir = "deneme-webhook-sirri";
 
     public UygulamaTestleri(SqlSunucuFixture sql)
     {
@@ -22,7 +28,8 @@ public sealed class UygulamaTestleri : IClassFixture<SqlSunucuFixture>, IDisposa
         _app = new WebApplicationFactory<KapamaPaneli>().WithWebHostBuilder(b => b
             .UseSetting("ConnectionStrings:Ajan", baglanti)
             .UseSetting("Ajan:VeriKlasoru", _veri)
-            .UseSetting("ErpLicensing:ServerUrl", "http://127.0.0.1:9"));
+            .UseSetting("ErpLicensing:ServerUrl", "http://127.0.0.1:9")
+            .UseSetting("ErpOnay:WebhookSirri", Sir));
     }
 
     [Fact]
@@ -89,6 +96,38 @@ public sealed class UygulamaTestleri : IClassFixture<SqlSunucuFixture>, IDisposa
         var dis = await http.GetAsync("/set-culture?culture=xx-XX&redirect=https%3A%2F%2Fornek.test%2F");
         Assert.Equal("/", dis.Headers.Location!.OriginalString);
         Assert.False(dis.Headers.Contains("Set-Cookie"));
+    }
+
+    [Fact]
+    public async Task Dis_onay_reddi_webhooktan_surecin_calismasina_islenir()
+    {
+        var http = _app.CreateClient();
+        var depo = _app.Services.GetRequiredService<IKapamaCalismaDeposu>();
+        var c = new KapamaCalismasi
+        {
+            Id = Guid.NewGuid(), TanimId = Guid.NewGuid(), TanimAdi = "Dış onaylı", Firma = 901, Donem = 1,
+            Kip = UygulamaKipi.OnayBekle, Durum = CalismaDurumu.OnayBekliyor, Olusturma = DateTimeOffset.Now, LogoSurecId = 7,
+        };
+        await depo.KaydetAsync(c, null);
+
+        // Başka sürecin olayı çalışmaya dokunmaz; eşleşen süreçten gelen red işlenir.
+        Assert.True((await Olay(http, 8, c.Id, "reddedildi")).IsSuccessStatusCode);
+        Assert.Equal(CalismaDurumu.OnayBekliyor, (await depo.GetirAsync(c.Id))!.Durum);
+        Assert.True((await Olay(http, 7, c.Id, "reddedildi")).IsSuccessStatusCode);
+        var sonra = (await depo.GetirAsync(c.Id))!;
+        Assert.Equal(CalismaDurumu.Reddedildi, sonra.Durum);
+        Assert.Equal("LogoSurec: Ayşe", sonra.Onaylayan);
+        Assert.Contains("tutar yanlış", sonra.Not);
+    }
+
+    private static Task<HttpResponseMessage> Olay(HttpClient http, int surec, Guid kayit, string olay)
+    {
+        var govde = JsonSerializer.Serialize(new { olay, surecId = surec, disKayitNo = kayit.ToString(), durum = olay, sonIslemYapan = "Ayşe", sonYorum = "tutar yanlış" });
+        var zaman = DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString();
+        var istek = new HttpRequestMessage(HttpMethod.Post, "/api/onay/webhook") { Content = new StringContent(govde, Encoding.UTF8, "application/json") };
+        istek.Headers.Add("X-Erp-Onay-Zaman", zaman);
+        istek.Headers.Add("X-Erp-Onay-Imza", Convert.ToHexString(HMACSHA256.HashData(Encoding.UTF8.GetBytes(Sir), Encoding.UTF8.GetBytes(zaman + "." + govde))));
+        return http.SendAsync(istek);
     }
 
     /// <summary>Sihirbazın yaptığı gibi: yönetici hesabı ve kurulumun tamamlanması.</summary>
