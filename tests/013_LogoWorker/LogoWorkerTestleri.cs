@@ -47,8 +47,14 @@ public class LogoWorkerTestleri
         await istemci.ConnectAsync(15000);
         await using var rpc = new LobjectsRpc(istemci);
         await rpc.BildirAsync("worker.drain", CancellationToken.None);
-        var m = await rpc.CagirAsync("worker.metrics", null, TimeSpan.FromSeconds(10), CancellationToken.None);
-        Assert.Equal(3, m.GetProperty("State").GetInt32()); // Draining
+        // Bildirim ile sonraki istek ayrı işlenir: durum Draining olana dek sorulur.
+        int durum = 0;
+        for (int i = 0; i < 50 && durum != 3; i++)
+        {
+            if (i > 0) await Task.Delay(100);
+            durum = (await rpc.CagirAsync("worker.metrics", null, TimeSpan.FromSeconds(10), CancellationToken.None)).GetProperty("State").GetInt32();
+        }
+        Assert.Equal(3, durum); // Draining
         Assert.True(surec.WaitForExit(TimeSpan.FromSeconds(20)));
         Assert.Equal(0, surec.ExitCode);
     }

@@ -17,6 +17,7 @@ public class KullaniciYonetimiTestleri : BunitContext, IClassFixture<SqlSunucuFi
     public KullaniciYonetimiTestleri(SqlSunucuFixture sql)
     {
         JSInterop.Mode = JSRuntimeMode.Loose;
+        DefaultWaitTimeout = TimeSpan.FromSeconds(10); // parola özeti ve SQL yük altında 1 sn'yi aşabilir
         string cs = sql.YeniVeritabani("Yonetim");
         var secenekler = new CalsalorKimlikSecenekleri { Roller = [CalsalorKimlikMetinleri.YONETICI, "Kullanici"], DemoAcik = false };
         _depo = new CalsalorSqlKullaniciDeposu(() => cs, "Y");

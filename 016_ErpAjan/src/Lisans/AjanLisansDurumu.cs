@@ -10,9 +10,9 @@ public sealed record AjanLisansDurumu(
     string Kaynak,
     string? Not)
 {
-    /// <summary>Lisans geçerli ve modül lisansta açık mı.</summary>
-    public bool ModulAcik(string modul) =>
-        Gecerli && AcikModuller.Contains(modul, StringComparer.OrdinalIgnoreCase);
+    /// <summary>Modül lisansta açık mı: modül adı boşsa iş lisans modülü istemez; yoksa lisans geçerli ve modül açık olmalı.</summary>
+    public bool ModulAcik(string? modul) =>
+        string.IsNullOrWhiteSpace(modul) || Gecerli && AcikModuller.Contains(modul, StringComparer.OrdinalIgnoreCase);
 }
 
 /// <summary>Kurulumun lisans merkezinde bir lisansla eşleştirilmesini bekleyen kod.</summary>
