@@ -12,31 +12,31 @@ public static class LobjectsStokGovde
         code = k.Kod,
         name = k.Ad,
         name2 = B(k.Ad2),
-        itemType = k.Tur,
+        cardType = k.Tur,
         unitSetCode = B(k.BirimSetiKodu),
         vatRate = k.KdvOrani,
-        specialCode1 = B(k.OzelKod1),
-        authorizationCode = B(k.YetkiKodu),
-        passive = k.Pasif != false ? 1 : 0,
+        specodeDefault = B(k.OzelKod1),
+        cyphCode = B(k.YetkiKodu),
+        status = k.Pasif ? 1 : 0,
         mainUnitCode = B(k.AnaBirimKodu),
         salesVatRate = k.SatisKdvOrani,
-        purchaseVatRate = k.IadeKdvOrani,
+        returnVatRate = k.IadeKdvOrani,
         groupCode = B(k.GrupKodu),
         specialCode2 = B(k.OzelKod2), specialCode3 = B(k.OzelKod3), specialCode4 = B(k.OzelKod4), specialCode5 = B(k.OzelKod5),
         producerCode = B(k.UreticiKodu), gtipCode = B(k.GtipKodu),
-        trackingType = k.TakipTuru, locationTrackingType = k.LokasyonTakibi,
-        barcodes = k.Barkodlar.Count == 0 ? null : k.Barkodlar.Select(b => new { barcode = b.Barkod.Trim(), unitCode = B(b.BirimKodu) }).ToArray(),
+        trackType = k.TakipTuru, locationTracking = k.LokasyonTakibi,
+        barcodes = k.Barkodlar.Count == 0 ? null : k.Barkodlar.Select(b => b.Barkod.Trim()).ToArray(),
         salesPrice = Fiyat(k.SatisFiyati), purchasePrice = Fiyat(k.AlisFiyati),
         variants = k.Varyantlar.Count == 0 ? null : k.Varyantlar.Select(v => new
         {
             code = v.Kod, name = v.Ad,
-            traits = v.Ozellikler.Select(o => new { traitCode = o.OzellikKodu, value = o.Deger }).ToArray(),
+            characteristics = v.Ozellikler.Select(o => new { charCode = o.OzellikKodu, value = o.Deger }).ToArray(),
         }).ToArray(),
         udf = LobjectsHazirlik.BosUzanti(),
         detailFields = (object?)null,
     };
 
-    private static object? Fiyat(LogoStokFiyati? f) => f is null ? null : new { amount = f.Tutar, currencyType = f.DovizTuru, vatIncluded = f.KdvDahil, unitCode = B(f.BirimKodu) };
+    private static decimal? Fiyat(LogoStokFiyati? f) => f?.Tutar;
     private static string? B(string? s) => string.IsNullOrWhiteSpace(s) ? null : s.Trim();
 }
 

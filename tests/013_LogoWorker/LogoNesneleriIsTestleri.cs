@@ -105,15 +105,21 @@ public class LogoNesneleriIsTestleri(LogoWorkerOrtami o) : IClassFixture<LogoWor
     [Fact]
     public async Task Stok_karti_yazilir_bulunur_guncellenir_silinir()
     {
-        // 008'in stok gövdesi fiyat ve barkodu nesne olarak gönderir, 021'in ErpItem'ı sayı/metin bekler;
-        // yazım ErpItem biçimindeki gövdeyle yapılır.
-        object Kart(string ad) => new { Item = new { Code = "STK-T1", Name = ad, CardType = 1, VatRate = 20m, Status = 0 } };
-        var yaz = await o.Worker.CagirAsync("lobjects.item.upsert", Kart("Deneme Stok"), CancellationToken.None);
-        Assert.True(LobjectsJson.Bool(yaz, "Success"), LobjectsJson.Hata(yaz));
-        var bul = await o.Cagirici.StokBulAsync(LogoWorkerOrtami.Ayar, "STK-T1");
-        Assert.True(bul.Bulundu);
-        var guncelle = await o.Worker.CagirAsync("lobjects.item.upsert", Kart("Yeni Ad"), CancellationToken.None);
-        Assert.True(LobjectsJson.Bool(guncelle, "WasUpdate"), LobjectsJson.Hata(guncelle));
+        LogoStokKart Kart(string ad) => new()
+        {
+            Kod = "STK-T1", Ad = ad, KdvOrani = 20m, OzelKod1 = "OK1",
+            Barkodlar = [new LogoStokBarkodu("8690000000001", "AD")], SatisFiyati = new LogoStokFiyati(12.5m, 0, true, "AD"),
+        };
+        var yaz = await o.Cagirici.StokYazAsync(LogoWorkerOrtami.Ayar, Kart("Deneme Stok"));
+        Assert.True(yaz.Basarili && yaz.LogicalRef > 0, yaz.Hata);
+        Assert.Equal(yaz.LogicalRef, (await o.Cagirici.StokBulAsync(LogoWorkerOrtami.Ayar, "STK-T1")).LogicalRef);
+        var guncelle = await o.Cagirici.StokYazAsync(LogoWorkerOrtami.Ayar, Kart("Yeni Ad"));
+        Assert.True(guncelle.Guncellendi, guncelle.Hata);
+        await using (var cn = new SqlConnection(o.Baglanti))
+        {
+            await cn.OpenAsync();
+            Assert.Equal("Yeni Ad|OK1", await new SqlCommand("SELECT NAME + '|' + SPECODE FROM LG_901_ITEMS WHERE CODE = 'STK-T1'", cn).ExecuteScalarAsync());
+        }
         Assert.True((await o.Cagirici.StokSilAsync(LogoWorkerOrtami.Ayar, "STK-T1")).Basarili);
         Assert.False((await o.Cagirici.StokBulAsync(LogoWorkerOrtami.Ayar, "STK-T1")).Bulundu);
     }
