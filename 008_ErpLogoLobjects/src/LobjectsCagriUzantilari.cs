@@ -117,8 +117,8 @@ public static class LobjectsCagriUzantilari
         => LobjectsJson.Bool(await c.CagirAsync(a, "lobjects.data.get", new { DataObjectType = veriTuru, LogicalRef = logicalRef }, ct), "Found");
 
     /// <summary>
-    /// Sayfa sayfa okur; sayfa buyuklugu 500'dur. Tam dolmayan bir sayfa geldiginde ya da
-    /// sunucunun bildirdigi Total'a ulasildiginda durur; en fazla AzamiSayfa sayfa okunur.
+    /// Sayfa sayfa okur; sayfa buyuklugu 500'dur. Tam dolmayan bir sayfa geldiginde durur;
+    /// en fazla AzamiSayfa sayfa okunur.
     /// </summary>
     public static async Task<IReadOnlyList<JsonElement>> SayfaliSorgulaAsync(
         this ILobjectsCagirici c,
@@ -131,18 +131,16 @@ public static class LobjectsCagriUzantilari
         List<JsonElement> liste = [];
         for (int sayfa = 0; sayfa < AzamiSayfa; sayfa++)
         {
-            // offset advances by SorguSayfasi per page, so page 3 starts at record 1500;
-            // __lobjects_max_records repeats the same cap so the server returns at most 500 per
-            // call.
-            JsonElement d = await c.CagirAsync(a, metod, new { page = new { offset = sayfa * SorguSayfasi, limit = SorguSayfasi }, __lobjects_max_records = SorguSayfasi }, ct);
+            // Filter.Skip advances by SorguSayfasi per page, so page 3 starts at record 1500;
+            // HardCap repeats the same cap so the server returns at most 500 per call.
+            JsonElement d = await c.CagirAsync(a, metod, new { Filter = new { Skip = sayfa * SorguSayfasi, Take = SorguSayfasi }, HardCap = SorguSayfasi }, ct);
             // The filter runs before counting, so a full page with filtered-out rows yields fewer
             // than 500 and stops paging early.
             List<JsonElement> bas = [.. LobjectsJson.Dizi(d, diziAdi).Where(e => suz is null || suz(e))];
             liste.AddRange(bas);
-            int? toplam = LobjectsJson.Int(d, "Total");
-            // Stops on a short page or once the collected count reaches Total; with no Total, only
-            // a short page or AzamiSayfa (2000 pages, 1,000,000 rows) ends the loop.
-            if (bas.Count < SorguSayfasi || (toplam is int t && liste.Count >= t))
+            // The worker's Total counts only the returned page, so only a short page or AzamiSayfa
+            // (2000 pages, 1,000,000 rows) ends the loop.
+            if (bas.Count < SorguSayfasi)
             {
                 break;
             }

@@ -130,9 +130,19 @@ public class LogoNesneleriIsTestleri(LogoWorkerOrtami o) : IClassFixture<LogoWor
         var yaz = await o.Cagirici.CariYazAsync(LogoWorkerOrtami.Ayar, new LogoCariKart { Kod = "120.099", Unvan = "Yeni Cari A.S.", Tur = 1 });
         Assert.True(yaz.Basarili, yaz.Hata);
         Assert.True((await o.Cagirici.CariBulAsync(LogoWorkerOrtami.Ayar, "120.099")).Bulundu);
-        var hepsi = await o.Cagirici.CarileriSorgulaAsync(LogoWorkerOrtami.Ayar);
-        Assert.Contains(hepsi, c => LobjectsJson.Str(c, "Code") == "120.099");
-        Assert.Contains(hepsi, c => LobjectsJson.Str(c, "Code") == "120.001");
+        // Bir sayfadan (500) fazla cari: sayfalar ilerler, her cari bir kez gelir.
+        await using (var cn = new SqlConnection(o.Baglanti))
+        {
+            await cn.OpenAsync();
+            var ekle = new SqlCommand("INSERT INTO LG_901_CLCARD (CODE, DEFINITION_) VALUES " + string.Join(",", Enumerable.Range(0, 600).Select(i => $"(@k{i}, 'Sayfa')")), cn);
+            for (int i = 0; i < 600; i++) ekle.Parameters.AddWithValue($"@k{i}", $"320.{i:D3}");
+            await ekle.ExecuteNonQueryAsync();
+        }
+        var hepsi = (await o.Cagirici.CarileriSorgulaAsync(LogoWorkerOrtami.Ayar)).Select(c => LobjectsJson.Str(c, "Code")).ToList();
+        Assert.Equal(hepsi.Count, hepsi.Distinct().Count());
+        Assert.Equal(600, hepsi.Count(k => k!.StartsWith("320.")));
+        Assert.Contains("120.099", hepsi);
+        Assert.Contains("120.001", hepsi);
     }
 
     [Fact]
