@@ -23,7 +23,6 @@ public static class GuncellemeSunucusu
         string Klasor() => Path.GetFullPath(ayar["Klasor"] ?? ".veri/guncelleme");
         var urun = ayar["Urun"] ?? "BORCTAKIP";
         var bildirimDosyasi = ayar["BildirimDosyasi"] ?? ".veri/guncelleme-bildirimleri.jsonl";
-        var kilit = new object();
 
         IResult Hata(int kod, string hata) => Results.Json(new { error = hata, field = (string?)null }, statusCode: kod);
         IResult? Yetkisiz(HttpRequest r) =>
@@ -71,11 +70,7 @@ public static class GuncellemeSunucusu
             var govde = await new StreamReader(r.Body).ReadToEndAsync();
             var bildirim = Canonical.Deserialize<UpdateReportRequest>(govde);
             if (bildirim is null || !UpdateEventKind.BildirilebilirMi(bildirim.Kind)) return Hata(400, "bad_kind");
-            lock (kilit)
-            {
-                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(bildirimDosyasi))!);
-                File.AppendAllText(bildirimDosyasi, Canonical.Serialize(bildirim) + "\n");
-            }
+            await JsonSatirDosyasi.EkleAsync(bildirimDosyasi, Canonical.Serialize(bildirim));
             return Results.Json(new { ok = true });
         });
     }

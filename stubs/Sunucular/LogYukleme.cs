@@ -8,8 +8,6 @@ using System.Text.Json;
 /// <summary>Log batch yükleme uç noktası.</summary>
 public static class LogYukleme
 {
-    private static readonly SemaphoreSlim Kilit = new(1, 1);
-
     /// <summary>POST /api/logs/batch: gövde geçerli JSON ise dosyaya bir satır olarak eklenir.</summary>
     public static void MapLogYukleme(this WebApplication app)
     {
@@ -35,16 +33,7 @@ public static class LogYukleme
                 }
 
                 string satir = JsonSerializer.Serialize(belge.RootElement);
-                await Kilit.WaitAsync();
-                try
-                {
-                    Directory.CreateDirectory(Path.GetDirectoryName(dosya)!);
-                    await File.AppendAllTextAsync(dosya, satir + "\n");
-                }
-                finally
-                {
-                    Kilit.Release();
-                }
+                await JsonSatirDosyasi.EkleAsync(dosya, satir);
 
                 return Results.Ok(new { alindi = batch.GetArrayLength() });
             }

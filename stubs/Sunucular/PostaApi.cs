@@ -8,8 +8,6 @@ using System.Text.Json;
 /// <summary>E-posta gönderme uç noktası.</summary>
 public static class PostaApi
 {
-    private static readonly SemaphoreSlim Kilit = new(1, 1);
-
     /// <summary>POST /api/v1/send: X-Api-Key (ayarda "PostaApi:ApiKey" varsa ona eşit) ve alici/konu dolu olmalı.</summary>
     public static void MapPostaApi(this WebApplication app)
     {
@@ -31,13 +29,7 @@ public static class PostaApi
 
             string id = Guid.NewGuid().ToString("N");
             string satir = JsonSerializer.Serialize(new { id, zaman = DateTimeOffset.UtcNow, idempotencyKey = istek.Headers["Idempotency-Key"].ToString(), ileti = govde });
-            await Kilit.WaitAsync();
-            try
-            {
-                Directory.CreateDirectory(Path.GetDirectoryName(dosya)!);
-                await File.AppendAllTextAsync(dosya, satir + "\n");
-            }
-            finally { Kilit.Release(); }
+            await JsonSatirDosyasi.EkleAsync(dosya, satir);
             return Results.Ok(new { id });
         });
     }

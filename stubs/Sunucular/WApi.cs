@@ -9,8 +9,6 @@ using System.Text.Json;
 /// <summary>WhatsApp metin mesajı gönderme uç noktası.</summary>
 public static class WApi
 {
-    private static readonly SemaphoreSlim Kilit = new(1, 1);
-
     /// <summary>POST /api/sessions/{oturum}/messages/send-text: X-API-Key (ayarda "WApi:ApiKey" varsa ona eşit), to ve body dolu olmalı.</summary>
     public static void MapWApi(this WebApplication app)
     {
@@ -32,13 +30,7 @@ public static class WApi
 
             string id = Guid.NewGuid().ToString("N");
             string satir = JsonSerializer.Serialize(new { id, zaman = DateTimeOffset.UtcNow, oturum, to = to.GetString(), body = body.GetString() });
-            await Kilit.WaitAsync();
-            try
-            {
-                Directory.CreateDirectory(Path.GetDirectoryName(dosya)!);
-                await File.AppendAllTextAsync(dosya, satir + "\n");
-            }
-            finally { Kilit.Release(); }
+            await JsonSatirDosyasi.EkleAsync(dosya, satir);
             return Results.Ok(new { id });
         });
     }

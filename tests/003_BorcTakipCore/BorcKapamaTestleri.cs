@@ -40,10 +40,7 @@ public sealed class BorcTakipOrtami : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        Adres = $"http://127.0.0.1:{((IPEndPoint)l.LocalEndpoint).Port}";
-        l.Stop();
+        Adres = $"http://127.0.0.1:{Ag.BosPort()}";
         var b = WebApplication.CreateBuilder();
         b.WebHost.UseUrls(Adres);
         b.Logging.ClearProviders();

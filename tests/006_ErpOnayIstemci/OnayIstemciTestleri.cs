@@ -1,3 +1,4 @@
+using BorcTakip.Tests.Ortak;
 using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
@@ -24,10 +25,7 @@ public sealed class OnayOrtami : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        Adres = $"http://127.0.0.1:{((IPEndPoint)l.LocalEndpoint).Port}";
-        l.Stop();
+        Adres = $"http://127.0.0.1:{Ag.BosPort()}";
         var b = WebApplication.CreateBuilder();
         b.WebHost.UseUrls(Adres);
         b.Logging.ClearProviders();

@@ -1,3 +1,4 @@
+using BorcTakip.Tests.Ortak;
 using System.Diagnostics;
 using System.IO.Compression;
 using System.Net;
@@ -28,7 +29,7 @@ public sealed class GuncellemeOrtami : IAsyncLifetime
     public string Kok { get; } = Directory.CreateTempSubdirectory("guncelleme-").FullName;
     public string Paketler => Path.Combine(Kok, "paketler");
     public string Bildirimler => Path.Combine(Kok, "bildirimler.jsonl");
-    public string Adres { get; } = $"http://127.0.0.1:{BosPort()}";
+    public string Adres { get; } = $"http://127.0.0.1:{Ag.BosPort()}";
     public string AcikAnahtar { get; }
     /// <summary>Programın kendi çıktı klasöründeki uygulayıcı (testlerinkiyle aynı yapılandırma).</summary>
     public string Uygulayici { get; }
@@ -45,13 +46,6 @@ public sealed class GuncellemeOrtami : IAsyncLifetime
             Path.GetRelativePath(Path.Combine(kok.FullName, "tests"), AppContext.BaseDirectory), "Erp.Update.Applier");
         Environment.SetEnvironmentVariable("PATH", Path.Combine(kok.FullName, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
         Environment.SetEnvironmentVariable("SC_DURUM_KLASORU", Path.Combine(Kok, "sc"));
-    }
-
-    public static int BosPort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        try { return ((IPEndPoint)l.LocalEndpoint).Port; } finally { l.Stop(); }
     }
 
     public async Task InitializeAsync()
@@ -93,7 +87,7 @@ public class GuncellemeUygulayiciTestleri(GuncellemeOrtami o) : IClassFixture<Gu
     private readonly string _servis = "erp-test-" + Guid.NewGuid().ToString("N")[..8];
     private string Hedef => Path.Combine(o.Kok, _servis);
     private string Calisma => Hedef + "-calisma";
-    private readonly int _port = GuncellemeOrtami.BosPort();
+    private readonly int _port = Ag.BosPort();
 
     public void Dispose() => Sc("delete", _servis);
 
