@@ -78,6 +78,7 @@ sv.AddCalsalorKimlik("BorcTakip.Oturum", k =>
 sv.AddCalsalorSqlKimlikDeposu(sp => sp.GetRequiredService<IAjanBaglanti>().BaglantiDizesi, Onek);
 sv.AddSingleton<ICalsalorIkinciAdim, BorcTakipIkinciAdim>();
 sv.AddCalsalorPostaEposta(builder.Configuration);
+sv.AddCalsalorWApiMesaj(builder.Configuration);
 sv.AddAuthorizationBuilder()
     .AddPolicy("Admin", p => p.RequireRole("Admin"))
     .AddPolicy("Yonetim", p => p.RequireRole("Admin", "Operator"));

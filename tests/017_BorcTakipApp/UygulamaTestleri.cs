@@ -8,9 +8,12 @@ using BorcTakip.Core.Calisma;
 using BorcTakip.Core.Tanimlar;
 using BorcTakip.Tests.Ortak;
 using Calsalor.Blazor.Auth;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using Sunucular;
 using Xunit;
 
 namespace BorcTakip.Tests.BorcTakipApp;
@@ -21,6 +24,7 @@ public sealed class UygulamaTestleri : IClassFixture<SqlSunucuFixture>, IDisposa
     private readonly string _veri = Path.Combine(Path.GetTempPath(), "borctakip-" + Guid.NewGuid().ToString("N"));
     private readonly WebApplicationFactory<KapamaPaneli> _app;
     private const string Sir = "deneme-webhook-sirri";
+    private readonly string _wapi = $"http://127.0.0.1:{Ag.BosPort()}";
 
     public UygulamaTestleri(SqlSunucuFixture sql)
     {
@@ -29,7 +33,9 @@ public sealed class UygulamaTestleri : IClassFixture<SqlSunucuFixture>, IDisposa
             .UseSetting("ConnectionStrings:Ajan", baglanti)
             .UseSetting("Ajan:VeriKlasoru", _veri)
             .UseSetting("ErpLicensing:ServerUrl", "http://127.0.0.1:9")
-            .UseSetting("ErpOnay:WebhookSirri", Sir));
+            .UseSetting("ErpOnay:WebhookSirri", Sir)
+            .UseSetting("WApi:BaseUrl", _wapi).UseSetting("WApi:ApiKey", "wapi-anahtari")
+            .UseSetting("WApi:SessionId", "3f2b8c1e-6d4a-4e9b-9a7c-2d5e8f1a0b34"));
     }
 
     [Fact]
@@ -118,6 +124,36 @@ public sealed class UygulamaTestleri : IClassFixture<SqlSunucuFixture>, IDisposa
         Assert.Equal(CalismaDurumu.Reddedildi, sonra.Durum);
         Assert.Equal("LogoSurec: Ayşe", sonra.Onaylayan);
         Assert.Contains("tutar yanlış", sonra.Not);
+    }
+
+    [Fact]
+    public async Task Sifremi_unuttum_WhatsApp_baglantisi_mesaj_api_stand_inine_gider()
+    {
+        var dosya = Path.Combine(_veri, "wapi.jsonl");
+        var b = WebApplication.CreateBuilder();
+        b.WebHost.UseUrls(_wapi);
+        b.Logging.ClearProviders();
+        b.Configuration["WApi:Dosya"] = dosya;
+        b.Configuration["WApi:ApiKey"] = "wapi-anahtari";
+        await using var wapi = b.Build();
+        wapi.MapWApi();
+        await wapi.StartAsync();
+        await KurAsync();
+        await _app.Services.GetRequiredService<ICalsalorKullaniciDeposu>().KaydetAsync(new CalsalorKullanici
+        {
+            KullaniciAdi = "ayse", AdSoyad = "Ayşe", Telefon = "0532 123 45 67",
+            ParolaOzeti = CalsalorKimlikServisi.ParolaOzetle("Parola-12345"), Roller = ["Operator"], ParolaDegismeli = false,
+        });
+
+        var http = _app.CreateClient(new() { AllowAutoRedirect = false });
+        var sayfa = await http.GetStringAsync("/sifremi-unuttum");
+        Assert.Contains("value=\"whatsapp\"", sayfa);
+        var yanit = await Gonder(http, "/sifremi-unuttum", ("identity", "ayse"), ("kanal", "whatsapp"), ("__RequestVerificationToken", Jeton(sayfa)));
+        Assert.Contains("c=whatsapp", yanit.Headers.Location!.OriginalString);
+        await _app.Services.GetRequiredService<CalsalorKimlikServisi>().SonGonderim;
+        var mesaj = JsonDocument.Parse(File.ReadAllLines(dosya).Single()).RootElement;
+        Assert.Equal("905321234567", mesaj.GetProperty("to").GetString());
+        Assert.Contains("/sifre-sifirla?t=", mesaj.GetProperty("body").GetString());
     }
 
     private static Task<HttpResponseMessage> Olay(HttpClient http, int surec, Guid kayit, string olay)
