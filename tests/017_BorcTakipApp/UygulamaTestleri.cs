@@ -105,6 +105,26 @@ public sealed class UygulamaTestleri : IClassFixture<SqlSunucuFixture>, IDisposa
     }
 
     [Fact]
+    public async Task Ayarlar_EN_secilince_uc_kaynagin_Ingilizce_metnini_TR_secilince_Turkcesini_gosterir()
+    {
+        await KurAsync();
+        var http = _app.CreateClient(new() { AllowAutoRedirect = false });
+        await Gonder(http, "/giris", ("username", "admin"), ("password", "Parola-12345"), ("__RequestVerificationToken", Jeton(await http.GetStringAsync("/giris"))));
+
+        // 017 AppStrings, 011 AjanMetinleri (lisans kartı), 005 LisansStrings (çevrimdışı lisans bölümü).
+        await http.GetAsync("/set-culture?culture=en-US&redirect=%2F");
+        var en = WebUtility.HtmlDecode(await http.GetStringAsync("/ayarlar"));
+        Assert.Contains("Logo connection, scheduled jobs, e-mail, approval and licence.", en);
+        Assert.Contains("Without a licence, previews and reports work", en);
+        Assert.Contains("Download request file", en);
+        await http.GetAsync("/set-culture?culture=tr-TR&redirect=%2F");
+        var tr = WebUtility.HtmlDecode(await http.GetStringAsync("/ayarlar"));
+        Assert.Contains("Logo bağlantısı, zamanlanmış işler, e-posta, onay ve lisans.", tr);
+        Assert.Contains("Lisans olmadan önizleme ve raporlar çalışır", tr);
+        Assert.Contains("İstek dosyasını indir", tr);
+    }
+
+    [Fact]
     public async Task Dis_onay_reddi_webhooktan_surecin_calismasina_islenir()
     {
         var http = _app.CreateClient();
