@@ -194,6 +194,9 @@ public class CalsalorLookup<TItem, TKey> : ComponentBase, IDisposable
             builder.AddAttribute(17, "placeholder", Readonly ? null : Placeholder ?? E.YazIpucu);
             builder.AddAttribute(18, "disabled", Disabled);
             builder.AddAttribute(19, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, YazildiAsync));
+            // The box's value follows what the browser sent, so typed text is not written back
+            // over keys pressed since (fast typing would lose characters).
+            builder.SetUpdatesAttributeName("value");
             builder.AddAttribute(20, "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, OneriTusAsync));
             builder.AddAttribute(21, "onfocusout", EventCallback.Factory.Create<FocusEventArgs>(this, OdakGittiAsync));
             builder.AddAttribute(22, "title", SeciliMetin);
