@@ -219,10 +219,14 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
                     }
 
                     ComCrudHelper.InsertOrUpdateThenPost(_unity, dataObj, false, $"gl_voucher number='{voucher.Number}'");
+                    long? postRef = ComCrudHelper.TryReadLogicalRef(dataObj);
 
                     // Totals are computed from the input voucher, not read back from what was
                     // posted.
-                    return ErpGlVoucherValidator.WithComputedTotals(voucher with { Provenance = prov });
+                    var posted = ErpGlVoucherValidator.WithComputedTotals(voucher with { Provenance = prov });
+                    if (postRef is not null)
+                        posted.Extensions["LOBJECTS:LOGICALREF"] = new ErpFieldValue { Name = "LOGICALREF", Kind = ErpFieldKind.Identifier, Origin = ErpFieldOrigin.ProviderCapability, Value = postRef.Value };
+                    return posted;
                 }
                 finally
                 {
@@ -233,7 +237,7 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
             },
             cancellationToken).ConfigureAwait(false);
 
-        // Post may have placed the logical ref in Extensions already. If it did not, the ref is
+        // The ref read back after Post is in Extensions when Logo gave one. If it did not, the ref is
         // looked up by number after the insert has committed. If that lookup finds nothing, the
         // voucher is still returned as Created, without the ref.
         if (!created.Extensions.Contains("LOBJECTS:LOGICALREF") && created.Number != "~")

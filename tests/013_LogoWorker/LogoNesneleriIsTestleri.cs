@@ -127,7 +127,7 @@ public class LogoNesneleriIsTestleri(LogoWorkerOrtami o) : IClassFixture<LogoWor
     [Fact]
     public async Task Cari_kart_yazilir_bulunur_sorgulanir()
     {
-        var yaz = await o.Cagirici.CariYazAsync(LogoWorkerOrtami.Ayar, new LogoCariKart { Kod = "120.099", Unvan = "Yeni Cari A.S.", Tur = 1 });
+        var yaz = await o.Cagirici.CariYazAsync(LogoWorkerOrtami.Ayar, new LogoCariKart { Kod = "120.099", Unvan = "Yeni Cari A.S.", Tur = 1, EFaturaSenaryosu = 2 });
         Assert.True(yaz.Basarili, yaz.Hata);
         Assert.True((await o.Cagirici.CariBulAsync(LogoWorkerOrtami.Ayar, "120.099")).Bulundu);
         // Bir sayfadan (500) fazla cari: sayfalar ilerler, her cari bir kez gelir.
@@ -158,6 +158,15 @@ public class LogoNesneleriIsTestleri(LogoWorkerOrtami o) : IClassFixture<LogoWor
         var iptal = await o.Cagirici.MuhasebeFisiIptalAsync(LogoWorkerOrtami.Ayar, "MF-T1");
         Assert.True(iptal.Basarili, iptal.Hata);
         Assert.True((await o.Cagirici.MuhasebeFisiBulAsync(LogoWorkerOrtami.Ayar, "MF-T1")).Iptal);
+    }
+
+    [Fact]
+    public async Task Numarasi_logodan_muhasebe_fisi_referansiyla_doner()
+    {
+        var yaz = await o.Cagirici.MuhasebeFisiOlusturAsync(LogoWorkerOrtami.Ayar, new LogoMuhasebeFisi("~", new DateOnly(2026, 3, 11), 4,
+            [new LogoMuhasebeFisSatiri("120", 90m, 0m, "borc"), new LogoMuhasebeFisSatiri("600", 0m, 90m, "alacak")]));
+        Assert.True(yaz.Basarili && yaz.LogicalRef > 0, yaz.Hata);
+        Assert.Equal(yaz.LogicalRef, (await o.Cagirici.MuhasebeFisiBulAsync(LogoWorkerOrtami.Ayar, yaz.Numara!)).LogicalRef);
     }
 
     [Fact]

@@ -49,7 +49,7 @@ public sealed record ErpArp
     public bool? IsPersonCompany { get; init; }
     public decimal? RiskLimit { get; init; }
     public bool? EInvoiceUser { get; init; }
-    public string? EInvoiceProfile { get; init; }
+    public int? EInvoiceProfile { get; init; }
     public string? EInvoicePostLabel { get; init; }
     public string? EArchiveEmail { get; init; }
     /// <summary>Alış/satış/ithalat/ihracat/finans kullanımı; null ise yeni kartta <see cref="ErpArpUsage.Default"/>.</summary>
