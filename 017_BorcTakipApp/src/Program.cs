@@ -32,6 +32,8 @@ var secenekler = builder.AddErpAjan(s =>
     s.ServisAdi = "ERP BorcTakip";
     s.TabloOneki = Onek;
     builder.Configuration.GetSection("Ajan").Bind(s);
+    // Göreli veri klasörü (appsettings: .veri/borctakip) tam yola çevrilir; Results.File göreli yolu web kökünde arar.
+    if (s.VeriKlasoru is { Length: > 0 } k) s.VeriKlasoru = Path.GetFullPath(k);
 });
 var sv = builder.Services;
 sv.AddAjanSemasi(TanimDeposu.Semasi(Onek));

@@ -31,7 +31,7 @@ public sealed class UygulamaTestleri : IClassFixture<SqlSunucuFixture>, IDisposa
         var baglanti = sql.YeniVeritabani("Uygulama");
         _app = new WebApplicationFactory<KapamaPaneli>().WithWebHostBuilder(b => b
             .UseSetting("ConnectionStrings:Ajan", baglanti)
-            .UseSetting("Ajan:VeriKlasoru", _veri)
+            .UseSetting("Ajan:VeriKlasoru", Path.GetRelativePath(Directory.GetCurrentDirectory(), _veri)) // appsettings'teki gibi göreli
             .UseSetting("ErpLicensing:ServerUrl", "http://127.0.0.1:9")
             .UseSetting("ErpOnay:WebhookSirri", Sir)
             .UseSetting("WApi:BaseUrl", _wapi).UseSetting("WApi:ApiKey", "wapi-anahtari")
