@@ -1,6 +1,6 @@
 // SQL Server yerine geçen sunucu (stand-in for Microsoft SQL Server): 127.0.0.1 üzerinde TDS 7.4
 // konuşur (istemci isterse TLS ile, yoksa şifresiz), gelen T-SQL'i SQLite üzerinde çalıştırır; her
-// veritabanı adı bir SQLite dosyası.
+// veritabanı adı bir SQLite dosyası. Girişte yalnız kendi kullanıcı/parolasını kabul eder (varsayılan sa/sa).
 using System.Net;
 using System.Net.Security;
 using System.Security.Authentication;
@@ -19,14 +19,19 @@ public sealed class TdsSunucu : IAsyncDisposable
     /// <summary>SQLite dosyalarının tutulduğu klasör.</summary>
     public string Klasor { get; }
 
+    /// <summary>Girişte kabul edilen kullanıcı adı ve parola (SQL Server kimlik doğrulaması).</summary>
+    public string Kullanici { get; }
+    public string Parola { get; }
+
     /// <summary>Dinlenen port.</summary>
     public int Port => ((IPEndPoint)_dinleyici.LocalEndpoint).Port;
 
     /// <summary>Oturumlar arası uygulama kilitleri (<c>sp_getapplock</c>).</summary>
     internal UygulamaKilitleri Kilitler { get; } = new();
 
-    private TdsSunucu(string klasor, int port)
+    private TdsSunucu(string klasor, int port, string kullanici, string parola)
     {
+        (Kullanici, Parola) = (kullanici, parola);
         Klasor = Path.GetFullPath(klasor);
         Directory.CreateDirectory(Klasor);
         VeritabaniOlustur("master");
@@ -36,11 +41,11 @@ public sealed class TdsSunucu : IAsyncDisposable
     }
 
     /// <summary>Sunucuyu başlatır; port 0 ise boş bir port seçilir.</summary>
-    public static TdsSunucu Baslat(string klasor, int port = 0) => new(klasor, port);
+    public static TdsSunucu Baslat(string klasor, int port = 0, string kullanici = "sa", string parola = "sa") => new(klasor, port, kullanici, parola);
 
     /// <summary>Verilen veritabanı adı için bağlantı dizesi (SqlClient, <c>Encrypt=False</c>).</summary>
     public string BaglantiDizesi(string veritabani = "master") =>
-        $"Server=127.0.0.1,{Port};Database={veritabani};User ID=sa;Password=sa;Encrypt=False;TrustServerCertificate=True";
+        $"Server=127.0.0.1,{Port};Database={veritabani};User ID={Kullanici};Password={Parola};Encrypt=False;TrustServerCertificate=True";
 
     /// <summary>Veritabanı adının SQLite dosya yolu (ad büyük/küçük harf duyarsız bulunur).</summary>
     public string DosyaYolu(string veritabani)
@@ -104,6 +109,7 @@ internal sealed class TdsOturum : IDisposable
     private readonly SqlMotoru _motor;
     private int _paketBoyu = 4096;
     private string _girisVeritabani = "master";
+    private bool _kapat;
 
     public TdsOturum(TdsSunucu sunucu, TcpClient istemci, int id)
     {
@@ -163,6 +169,7 @@ internal sealed class TdsOturum : IDisposable
                     _calisiyor = false;
                     if (_dikkat) { _dikkat = false; y = Dikkat(); }
                     Gonder(y.Bitir());
+                    if (_kapat) _istemci.Close();
                 }
             }
         }
@@ -248,7 +255,18 @@ internal sealed class TdsOturum : IDisposable
         {
             int yer = 36 + sira * 4;
             int ofs = BitConverter.ToUInt16(g, yer), uz = BitConverter.ToUInt16(g, yer + 2);
-            return uz == 0 ? "" : Encoding.Unicode.GetString(g, ofs, uz * 2);
+            if (uz == 0) return "";
+            var b = g[ofs..(ofs + uz * 2)];
+            // Parola (2. alan) TDS'nin karıştırmasıyla gelir: yarım baytları yer değiştirip 0xA5 ile XOR'lanmış.
+            if (sira == 2) for (int i = 0; i < b.Length; i++) b[i] = (byte)(((b[i] ^ 0xA5) << 4) | ((b[i] ^ 0xA5) >> 4));
+            return Encoding.Unicode.GetString(b);
+        }
+        // SQL Server gibi: yanlış kullanıcı ya da parolada 18456 (durum 1, sınıf 14), ardından bağlantı kapanır.
+        var kullanici = Alan(1);
+        if (!kullanici.Equals(_sunucu.Kullanici, StringComparison.OrdinalIgnoreCase) || Alan(2) != _sunucu.Parola)
+        {
+            _kapat = true;
+            throw new SqlHatasi(18456, $"Login failed for user '{kullanici}'.", 14);
         }
         var vt = Alan(8);
         if (vt.Length == 0) vt = "master";

@@ -1,5 +1,5 @@
 // Logo veritabanı yerine geçen şemayı ve örnek firmayı SQL stand-in'ine (stubs/SqlSunucu) yükler:
-//   dotnet run stubs/SqlSunucu/Logo/yukle.cs -- "Server=127.0.0.1,14330;Database=LOGO;User Id=sa;Password=x;Encrypt=False"
+//   dotnet run stubs/SqlSunucu/Logo/yukle.cs -- "Server=127.0.0.1,14330;Database=LOGO;User Id=sa;Password=sa;Encrypt=False"
 // Veritabanı yoksa master üzerinden oluşturulur; şema ve örnek firma sırayla çalıştırılır.
 #:package Microsoft.Data.SqlClient
 using Microsoft.Data.SqlClient;
