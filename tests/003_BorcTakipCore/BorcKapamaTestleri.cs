@@ -41,14 +41,8 @@ public sealed class BorcTakipOrtami : IAsyncLifetime
     public async Task InitializeAsync()
     {
         Adres = $"http://127.0.0.1:{Ag.BosPort()}";
-        var b = WebApplication.CreateBuilder();
-        b.WebHost.UseUrls(Adres);
-        b.Logging.ClearProviders();
-        b.Configuration["OnayServisi:Anahtar"] = "urun-sirri";
-        _app = b.Build();
-        _app.MapLisansSunucusu();
-        _app.MapOnayServisi();
-        await _app.StartAsync();
+        _app = await Ag.SunucuBaslatAsync(Adres, new() { ["OnayServisi:Anahtar"] = "urun-sirri" },
+            a => { a.MapLisansSunucusu(); a.MapOnayServisi(); });
     }
 
     public async Task DisposeAsync()

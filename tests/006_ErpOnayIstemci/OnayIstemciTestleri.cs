@@ -6,10 +6,8 @@ using System.Security.Cryptography;
 using System.Text;
 using Erp.Onay.Istemci;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging;
 using Sunucular;
 using Xunit;
 
@@ -26,19 +24,15 @@ public sealed class OnayOrtami : IAsyncLifetime
     public async Task InitializeAsync()
     {
         Adres = $"http://127.0.0.1:{Ag.BosPort()}";
-        var b = WebApplication.CreateBuilder();
-        b.WebHost.UseUrls(Adres);
-        b.Logging.ClearProviders();
-        b.Configuration.AddInMemoryCollection(new Dictionary<string, string?>
+        _app = await Ag.SunucuBaslatAsync(Adres, new()
         {
             ["OnayServisi:Anahtar"] = Anahtar, ["OnayServisi:WebhookSirri"] = Sir, ["OnayServisi:UygulamaAdresi"] = Adres,
             ["ErpOnay:WebhookSirri"] = Sir,
-        });
-        b.Services.AddErpOnayIstemcisi(b.Configuration);
-        _app = b.Build();
-        _app.MapOnayServisi();
-        _app.MapErpOnayWebhook((o, _, _) => { lock (Olaylar) Olaylar.Add(o); return Task.CompletedTask; });
-        await _app.StartAsync();
+        }, a =>
+        {
+            a.MapOnayServisi();
+            a.MapErpOnayWebhook((o, _, _) => { lock (Olaylar) Olaylar.Add(o); return Task.CompletedTask; });
+        }, b => b.Services.AddErpOnayIstemcisi(b.Configuration));
     }
 
     public Task DisposeAsync() => _app.DisposeAsync().AsTask();

@@ -10,10 +10,7 @@ using Erp.Licensing.Client;
 using Erp.Update.Applier;
 using Erp.Update.Client;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging;
 using Sunucular;
 using Xunit;
 
@@ -50,17 +47,11 @@ public sealed class GuncellemeOrtami : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        var b = WebApplication.CreateBuilder();
-        b.WebHost.UseUrls(Adres);
-        b.Logging.ClearProviders();
-        b.Configuration.AddInMemoryCollection(new Dictionary<string, string?>
+        _app = await Ag.SunucuBaslatAsync(Adres, new()
         {
             ["GuncellemeSunucusu:Klasor"] = Paketler, ["GuncellemeSunucusu:Kid"] = Kid,
             ["GuncellemeSunucusu:OzelAnahtar"] = _ozelAnahtar, ["GuncellemeSunucusu:BildirimDosyasi"] = Bildirimler,
-        });
-        _app = b.Build();
-        _app.MapGuncellemeSunucusu();
-        await _app.StartAsync();
+        }, a => a.MapGuncellemeSunucusu());
     }
 
     public async Task DisposeAsync()

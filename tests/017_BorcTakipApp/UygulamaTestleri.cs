@@ -8,11 +8,9 @@ using BorcTakip.Core.Calisma;
 using BorcTakip.Core.Tanimlar;
 using BorcTakip.Tests.Ortak;
 using Calsalor.Blazor.Auth;
-using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging;
 using Sunucular;
 using Xunit;
 
@@ -150,14 +148,7 @@ public sealed class UygulamaTestleri : IClassFixture<SqlSunucuFixture>, IDisposa
     public async Task Sifremi_unuttum_WhatsApp_baglantisi_mesaj_api_stand_inine_gider()
     {
         var dosya = Path.Combine(_veri, "wapi.jsonl");
-        var b = WebApplication.CreateBuilder();
-        b.WebHost.UseUrls(_wapi);
-        b.Logging.ClearProviders();
-        b.Configuration["WApi:Dosya"] = dosya;
-        b.Configuration["WApi:ApiKey"] = "wapi-anahtari";
-        await using var wapi = b.Build();
-        wapi.MapWApi();
-        await wapi.StartAsync();
+        await using var wapi = await Ag.SunucuBaslatAsync(_wapi, new() { ["WApi:Dosya"] = dosya, ["WApi:ApiKey"] = "wapi-anahtari" }, a => a.MapWApi());
         await KurAsync();
         await _app.Services.GetRequiredService<ICalsalorKullaniciDeposu>().KaydetAsync(new CalsalorKullanici
         {
