@@ -20,12 +20,12 @@ public static class LogoMuhasebeFisTuru
     public static int IsciTuru(int trcode) => trcode switch
     {
         1 => Acilis,
-        4 => Tahsil,
-        2 => Tediye,
-        3 => Mahsup,
-        7 => Ozel,
-        5 => KurFarki,
-        6 => Kapanis,
+        2 => Tahsil,
+        3 => Tediye,
+        4 => Mahsup,
+        5 => Ozel,
+        6 => KurFarki,
+        7 => Kapanis,
         _ => throw new ArgumentOutOfRangeException(nameof(trcode), trcode, "Logo muhasebe fiş türü 1–7 olmalı."),
     };
 

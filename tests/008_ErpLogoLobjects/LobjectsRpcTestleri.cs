@@ -144,7 +144,7 @@ public class LobjectsRpcTestleri
         var fis = c.MuhasebeFisiOlusturAsync(Ayar, new LogoMuhasebeFisi("M1", new DateOnly(2026, 1, 5), 4,
             [new("120", 10m, 0m), new("600", 0m, 10m)]));
         var gl = await YanitlaAsync(w, _ => new() { ["result"] = JsonNode.Parse("""{"Success":true,"Voucher":{"Number":"M1","Extensions":{"LOBJECTS:LOGICALREF":{"Value":55}}}}""")! });
-        Assert.Equal((true, 2, "600"), ((bool)gl["params"]!["ForceCreate"]!, (int)gl["params"]!["Voucher"]!["Type"]!, (string?)gl["params"]!["Voucher"]!["Lines"]![1]!["AccountCode"]));
+        Assert.Equal((true, 4, "600"), ((bool)gl["params"]!["ForceCreate"]!, (int)gl["params"]!["Voucher"]!["Type"]!, (string?)gl["params"]!["Voucher"]!["Lines"]![1]!["AccountCode"]));
         Assert.Equal(55, (await fis).LogicalRef);
 
         var dengesiz = await c.MuhasebeFisiOlusturAsync(Ayar, new LogoMuhasebeFisi(null, new DateOnly(2026, 1, 5), 4, [new("120", 10m, 0m)]));
