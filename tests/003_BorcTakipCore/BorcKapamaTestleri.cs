@@ -229,6 +229,13 @@ public sealed class BorcKapamaTestleri(BorcTakipOrtami o) : IClassFixture<BorcTa
         Assert.All(geri.Cariler, x => Assert.Equal(GeriAlmaDurumu.GeriAlindi, x.Durum));
         Assert.Equal(ilk, demo.Satirlar());
 
+        // İki alacak aynı borcu kapatır; ilkinin geri alınması yalnız kendi payını geri verir.
+        var yazici = demo.Kapatici(logo, t);
+        var alacaklar = ilk.Where(s => s.CariRef == 6 && s.Isaret == 1).Select(s => s.Ref).ToList();
+        foreach (var r in alacaklar) await yazici.KapatAsync(r, default, default, new LogoPaytransBeklenen(), default);
+        await yazici.GeriAlAsync(alacaklar[0], new LogoPaytransBeklenen(), default);
+        Assert.Equal(7_500m, demo.Satirlar().Single(s => s.CariRef == 6 && s.Isaret == 0).Odenen);
+
         // Geri alma işi de lisanssız yazmaz.
         var geriIs = await CalistirAsync(BorcKapamaIsi.P.GeriAl, c.Id);
         Assert.Contains("lisans", geriIs.Hata);

@@ -31,7 +31,7 @@ public sealed class DemoKapamaOrtami : IKapamaOrtami
     private readonly Lock _kilit = new();                      // _satirlar ve _kapamalar için
     private readonly ConcurrentDictionary<string, SemaphoreSlim> _firmaKilitleri = new();
     private List<PaytransSatiri> _satirlar = [];
-    private readonly Dictionary<long, List<(long Ref, decimal Onceki)>> _kapamalar = new();
+    private readonly Dictionary<long, List<(long Ref, decimal Verilen)>> _kapamalar = new();
 
     /// <summary>
     /// Tests can pass their own TimeProvider so the sample dates and the period year are fixed.
@@ -187,7 +187,7 @@ public sealed class DemoKapamaOrtami : IKapamaOrtami
                 return Task.FromResult(new LogoBorcKapamaSonucu(true, "nochange", null, null, 0, null, null, [], []));
 
             var d = new List<LogoPaytransDegisimi>();
-            var onceki = new List<(long Ref, decimal Onceki)>();
+            var verilenler = new List<(long Ref, decimal Verilen)>();
             // For cari 1 the 15,000 credit pays the 12,000 debt in full, then 3,000 of the 8,500
             // debt, and leaves kalan at 0.
             decimal kalan = alacak.Acik;
@@ -196,18 +196,18 @@ public sealed class DemoKapamaOrtami : IKapamaOrtami
             {
                 if (kalan <= 0) break;
                 decimal ver = Math.Min(kalan, x.Acik);
-                // The prior Odenen of each touched row is kept so GeriAlAsync can put it back
-                // exactly.
-                onceki.Add((x.Ref, x.Odenen));
+                // The amount applied to each touched row is kept so GeriAlAsync can take back
+                // exactly that amount.
+                verilenler.Add((x.Ref, ver));
                 env.Degistir(x, x.Odenen + ver, d);
                 kalan -= ver;
             }
             decimal tamamlanan = alacak.Acik - kalan;   // borçlara dağıtılan toplam
-            onceki.Add((alacak.Ref, alacak.Odenen));
+            verilenler.Add((alacak.Ref, tamamlanan));
             env.Degistir(alacak, alacak.Odenen + tamamlanan, d);
             // This is stored even when nothing was distributed. It replaces any earlier record for
             // the same credit.
-            env._kapamalar[alacakRef] = onceki;
+            env._kapamalar[alacakRef] = verilenler;
             return Task.FromResult(new LogoBorcKapamaSonucu(true, tamamlanan > 0 ? "closed" : "nochange", null, null, tamamlanan, null, null, [], d));
         }
 
@@ -216,15 +216,15 @@ public sealed class DemoKapamaOrtami : IKapamaOrtami
             ct.ThrowIfCancellationRequested();
             using Lock.Scope _ = env._kilit.EnterScope();
             // Removing the record means a second undo of the same credit returns "nochange".
-            if (!env._kapamalar.Remove(alacakRef, out List<(long Ref, decimal Onceki)>? onceki))
+            if (!env._kapamalar.Remove(alacakRef, out List<(long Ref, decimal Verilen)>? verilenler))
                 return Task.FromResult(new LogoBorcKapamaSonucu(true, "nochange", null, null, 0, null, null, [], []));
             var d = new List<LogoPaytransDegisimi>();
-            foreach ((long Ref, decimal Onceki) in onceki)
+            foreach ((long Ref, decimal Verilen) in verilenler)
             {
                 PaytransSatiri? s = env._satirlar.SingleOrDefault(x => x.Ref == Ref);
                 // Rows that disappeared, for example after Sifirla, are skipped.
                 if (s is not null)
-                    env.Degistir(s, Onceki, d);
+                    env.Degistir(s, s.Odenen - Verilen, d);
             }
             return Task.FromResult(new LogoBorcKapamaSonucu(true, "rolledback", null, null, 0, null, null, [], d));
         }
