@@ -92,7 +92,7 @@ public sealed class LobjectsRpc : IAsyncDisposable
         if (koku.TryGetProperty("error", out var hata) && hata.ValueKind == JsonValueKind.Object)
         {
             // A missing or non-integer error code becomes IcHata, which does not renew the worker.
-            var kod = hata.TryGetProperty("code", out var kEl) && kEl.TryGetInt32(out var k) ? k : LobjectsHatasi.IcHata;
+            var kod = hata.TryGetProperty("code", out var kEl) && kEl.ValueKind == JsonValueKind.Number && kEl.TryGetInt32(out var k) ? k : LobjectsHatasi.IcHata;
             var gd = hata.TryGetProperty("message", out var gEl) ? gEl.GetString() ?? "" : "";
             tcs.TrySetException(new LobjectsHatasi(kod, gd));
         }

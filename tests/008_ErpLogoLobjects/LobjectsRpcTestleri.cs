@@ -162,6 +162,10 @@ public class LobjectsRpcTestleri
         var h = await Assert.ThrowsAsync<LobjectsHatasi>(() => ping);
         Assert.True(h.WorkerYenilenmeli);
         Assert.Equal((LobjectsHatasi.OturumYok, "Login degil"), (h.Kod, h.Message));
+        // Sayı olmayan hata kodu iç hata sayılır; bağlantı açık kalır.
+        var metinKod = worker.CagirAsync("worker.ping", new { }, CancellationToken.None);
+        await YanitlaAsync(w, _ => new() { ["error"] = new JsonObject { ["code"] = "x", ["message"] = "kod metin" } });
+        Assert.Equal(LobjectsHatasi.IcHata, (await Assert.ThrowsAsync<LobjectsHatasi>(() => metinKod)).Kod);
 
         // Çok baytlı UTF-8 gövde uzunluğu bayt olarak yazılır ve okunur.
         var metin = "çağrı — ığüşöÇ";
