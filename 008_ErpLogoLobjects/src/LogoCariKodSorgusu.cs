@@ -53,12 +53,13 @@ public sealed class LogoCariKodSorgusu
         await c.OpenAsync(ct);
 
         var tpl = new System.Text.StringBuilder();
-        // The TOP limit means the result may be truncated when more than 5000 codes share the
-        // prefix.
+        // When more than 5000 codes share the prefix, the longest and highest are kept, as in
+        // LogoStokSorgusu.
         tpl.Append("SELECT TOP ")
            .Append(AzamiKod)
            .Append(" CODE FROM ").Append(Tablo)
-           .Append(" WHERE CODE LIKE @o + '%'");
+           .Append(" WHERE CODE LIKE @o + '%'")
+           .Append(" ORDER BY LEN(CODE) DESC, CODE DESC");
         await using var cmd = new SqlCommand(tpl.ToString(), c);
         return await CekAsync(cmd, onEk, ct);
     }
