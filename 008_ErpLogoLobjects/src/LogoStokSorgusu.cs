@@ -63,7 +63,8 @@ public sealed class LogoStokSorgusu
         await using var cn = Baglanti();
         await cn.OpenAsync(ct);
         await using var cmd = new SqlCommand(
-            $"SELECT TOP {AzamiKod} CODE FROM {LogoStokTablo.Stok(_firma)} WHERE CODE LIKE @o + '%'", cn);
+            $"SELECT TOP {AzamiKod} CODE FROM {LogoStokTablo.Stok(_firma)} WHERE CODE LIKE @o + '%' " +
+            "ORDER BY LEN(CODE) DESC, CODE DESC", cn);
         // LikeKacis escapes the prefix so that its own % or _ are not read as wildcards. The 25+35
         // length leaves room for the added escape characters.
         cmd.Parameters.Add(new SqlParameter("@o", SqlDbType.VarChar, 25 + 35) { Value = LogoKodu.LikeKacis(onEk) });
