@@ -69,7 +69,8 @@ internal static class Program
                 .Build();
             yapilandirma.GetSection("Uygulayici").Bind(ayar);
         }
-        catch (Exception ex) when (ex is IOException or InvalidDataException or FormatException)
+        catch (Exception ex) when (ex is IOException or InvalidDataException or FormatException
+                                   or InvalidOperationException)
         {
             Console.Error.WriteLine($"Ayar dosyası okunamadı ({ayarYolu}): {ex.Message}");
             return CikisYapilandirma;

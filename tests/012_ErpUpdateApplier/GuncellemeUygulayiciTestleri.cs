@@ -192,6 +192,9 @@ public class GuncellemeUygulayiciTestleri(GuncellemeOrtami o) : IClassFixture<Gu
     public void Program_cikis_kodlari_ayar_yok_baska_ornek_kimlik_yok()
     {
         Assert.Equal(1, Program(Path.Combine(o.Kok, "yok.json")));
+        var bozuk = Hedef + "-bozuk.json";
+        File.WriteAllText(bozuk, """{"Uygulayici":{"SaglikBeklemeSn":"iki"}}""");
+        Assert.Equal(1, Program(bozuk));
 
         var ayar = Hedef + "-ayar.json";
         File.WriteAllText(ayar, System.Text.Json.JsonSerializer.Serialize(new
