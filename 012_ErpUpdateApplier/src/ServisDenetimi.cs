@@ -34,7 +34,7 @@ public static partial class ServisDurumAyristirma
         1                => ServisDurumu.Durduruldu,
         4                => ServisDurumu.Calisiyor,
         2 or 3 or 5 or 6 => ServisDurumu.Gecis,
-        7                => ServisDurumu.Durduruldu,
+        7                => ServisDurumu.Gecis,
         _                => ServisDurumu.Bilinmiyor,
     };
 
