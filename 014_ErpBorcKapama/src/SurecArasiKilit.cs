@@ -66,7 +66,7 @@ public sealed class SurecArasiKilit : IAsyncDisposable, IKilitIzleme
                 }
             }
         }
-        catch (OperationCanceledException) when (_dur.IsCancellationRequested) { }
+        catch (Exception) when (_dur.IsCancellationRequested) { }
         catch (Exception) when (!_dur.IsCancellationRequested) { Kaybet(); }
     }
 
