@@ -1,6 +1,7 @@
 namespace ERP.Logging;
 
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 
 /// <summary>
@@ -10,8 +11,8 @@ using System.Threading;
 internal sealed class ErpLoggerScope
 {
     /// <summary>
-    /// Each async flow sees its own value, but a child flow inherits the same Stack instance, so
-    /// pushes and pops in one flow are seen by the other.
+    /// Each async flow sees its own value; a stack is replaced with a copy rather than changed
+    /// in place, so pushes and pops in one flow are not seen by another.
     /// </summary>
     private static readonly AsyncLocal<Stack<object>?> _stack = new();
 
@@ -38,8 +39,10 @@ internal sealed class ErpLoggerScope
 
     public static IDisposable Push(object state)
     {
-        _stack.Value ??= new Stack<object>();
-        _stack.Value.Push(state);
+        Stack<object>? current = _stack.Value;
+        var next = current is null ? new Stack<object>() : new Stack<object>(current.Reverse());
+        next.Push(state);
+        _stack.Value = next;
         // The disposer pops whatever is on top, not the state it pushed, so scopes must be
         // disposed in reverse order.
         return new PopOnDispose();
@@ -53,7 +56,9 @@ internal sealed class ErpLoggerScope
             // Extra or late disposals on an empty or missing stack are ignored.
             if (stack is not null && stack.Count > 0)
             {
-                stack.Pop();
+                var next = new Stack<object>(stack.Reverse());
+                next.Pop();
+                _stack.Value = next;
             }
         }
     }
