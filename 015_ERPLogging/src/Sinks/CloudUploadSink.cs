@@ -195,7 +195,7 @@ public sealed class CloudUploadSink : IErpLogSink, IAsyncDisposable
                 await SpoolToDiskAsync(payload, cancellationToken).ConfigureAwait(false);
             }
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             await SpoolToDiskAsync(payload, cancellationToken).ConfigureAwait(false);
         }
