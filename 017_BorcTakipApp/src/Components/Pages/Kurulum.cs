@@ -154,9 +154,9 @@ public class Kurulum : ComponentBase
     private void BaglantiAdimi(RenderTreeBuilder b)
     {
         b.OpenComponent<AjanBaglantiAdimi>(28);
-        // The connection step reports readiness by asking this page to re-render, which re-reads
-        // Sema.Hazir for the step flags and the create button.
-        b.AddComponentParameter(29, "OnHazir", EventCallback.Factory.Create(this, StateHasChanged));
+        // The connection step reports readiness by asking this page to re-read its state and
+        // re-render, which re-reads Sema.Hazir for the step flags and the create button.
+        b.AddComponentParameter(29, "OnHazir", EventCallback.Factory.Create(this, DurumOkuAsync));
         b.CloseComponent();
     }
 
