@@ -1385,7 +1385,7 @@ public partial class CalsalorGrid<TItem> : ComponentBase, IDisposable
             {
                 builder.OpenElement(3, "td");
                 builder.AddAttribute(4, "colspan", ilkAgg);
-                builder.AddAttribute(5, "style", "padding-left:" + Indent(v.Level).ToString() + "rem");
+                builder.AddAttribute(5, "style", "padding-left:" + Indent(v.Level).ToString(CultureInfo.InvariantCulture) + "rem");
                 builder.AddMarkupContent(6, "<span class=\"calsalor-group-toggle calsalor-group-toggle--closed\">▶</span> ");
                 builder.OpenElement(7, "b");
                 builder.AddContent(8, v.Label);
@@ -1412,7 +1412,7 @@ public partial class CalsalorGrid<TItem> : ComponentBase, IDisposable
             {
                 builder.OpenElement(19, "td");
                 builder.AddAttribute(20, "colspan", VisibleCols.Count);
-                builder.AddAttribute(21, "style", "padding-left:" + Indent(v.Level).ToString() + "rem");
+                builder.AddAttribute(21, "style", "padding-left:" + Indent(v.Level).ToString(CultureInfo.InvariantCulture) + "rem");
                 builder.OpenElement(22, "span");
                 builder.AddAttribute(23, "class", "calsalor-group-toggle " + (kapali ? "calsalor-group-toggle--closed" : "calsalor-group-toggle--open"));
                 builder.AddContent(24, kapali ? "▶" : "▼");
@@ -1445,7 +1445,7 @@ public partial class CalsalorGrid<TItem> : ComponentBase, IDisposable
             {
                 builder.OpenElement(36, "td");
                 builder.AddAttribute(37, "colspan", ilkAgg);
-                builder.AddAttribute(38, "style", "padding-left:" + (Indent(v.Level) + 0.9).ToString() + "rem");
+                builder.AddAttribute(38, "style", "padding-left:" + (Indent(v.Level) + 0.9).ToString(CultureInfo.InvariantCulture) + "rem");
                 builder.AddMarkupContent(39, "<span class=\"calsalor-sum-sym\">Σ</span>");
                 builder.AddContent(40, v.Label);
                 builder.CloseElement();
