@@ -256,7 +256,9 @@ public static class CalsalorGridEngine
             if (nb == null) return -1;
             return na.Value.CompareTo(nb.Value);
         }
-        // Diğer türler: GroupKeyOf metni üzerinden (tarihler TR yerel biçimde).
+        // Tarihler kronolojik; diğer türler: GroupKeyOf metni üzerinden.
+        if (va is DateTime ta && vb is DateTime tb) return ta.CompareTo(tb);
+        if (va is DateOnly oa && vb is DateOnly ob) return oa.CompareTo(ob);
         var sa = GroupKeyOf(va);
         var sb = GroupKeyOf(vb);
         return string.Compare(sa, sb, StringComparison.OrdinalIgnoreCase);

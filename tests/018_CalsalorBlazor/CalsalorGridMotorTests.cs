@@ -27,6 +27,9 @@ public class CalsalorGridMotorTests
         // Sayısal kolonda boş değer artan sırada sona düşer; eşitlikte özgün sıra korunur.
         Assert.Equal(["Ankara", "Aydın", "İzmir", "Çorum"], CalsalorGridEngine.Sort(Veri, Kolon, [("tutar", false)]).Select(r => r.Sehir));
         Assert.Equal(["İzmir", "Aydın", "Ankara", "Çorum"], CalsalorGridEngine.Sort(Veri, Kolon, [("bolge", false)]).Select(r => r.Sehir));
+        // Tarihler takvim sırasıyla dizilir, gün.ay metniyle değil.
+        DateOnly yeni = new(2025, 1, 1), eski = new(2024, 12, 31);
+        Assert.Equal([eski, yeni], CalsalorGridEngine.Sort([yeni, eski], [new CalsalorGridEngine.ColumnSpec<DateOnly>("t", d => d, GridColType.Date)], [("t", false)]));
     }
 
     [Fact]
