@@ -41,6 +41,7 @@ public class CalsalorLookup<TItem, TKey> : ComponentBase, IDisposable
     private int? _gozatToplam;
     private bool _dahaVar;
     private bool _gozatYukleniyor;
+    private int _gozatSurum;
 
     /// <summary>Giriş kutusunun kimliği; öneri listesinin ve anahtarın kimliği de bundan türer.</summary>
     [Parameter] public string? Id { get; set; }
@@ -645,6 +646,7 @@ public class CalsalorLookup<TItem, TKey> : ComponentBase, IDisposable
     {
         _gozatArama = CalsalorLookupArama.Normallestir(arama);
         _gozatYukleniyor = true;
+        var surum = ++_gozatSurum;
         try
         {
             if (OnBrowse is not null)
@@ -652,6 +654,7 @@ public class CalsalorLookup<TItem, TKey> : ComponentBase, IDisposable
                 // Each new browse search restarts at offset 0 and replaces the list, unlike
                 // DahaFazlaAsync, which appends.
                 var sayfa = await OnBrowse(new CalsalorLookupSorgu(_gozatArama, 0, PageSize), ct);
+                if (surum != _gozatSurum) return;
                 _gozatListe = sayfa.Items ?? [];
                 _gozatToplam = sayfa.Toplam;
                 // Here the page and the list are the same, so the loaded count is passed twice;
@@ -663,8 +666,8 @@ public class CalsalorLookup<TItem, TKey> : ComponentBase, IDisposable
             {
                 var (guncel, sonuc) = await _gozatKosucu.AraAsync(_gozatArama, 0, OnSearch);
                 // Return before GorunenYenile so an outdated result does not replace rows already
-                // shown for the newer query; finally still clears the loading flag.
-                if (!guncel) return;   // daha yeni bir arama başladı
+                // shown for the newer query; the newest search's finally clears the loading flag.
+                if (!guncel || surum != _gozatSurum) return;   // daha yeni bir arama başladı
                 _gozatListe = sonuc;
                 _gozatToplam = null;
                 _dahaVar = false;
@@ -672,7 +675,7 @@ public class CalsalorLookup<TItem, TKey> : ComponentBase, IDisposable
             GorunenYenile();
         }
         catch (OperationCanceledException) { }
-        finally { _gozatYukleniyor = false; }
+        finally { if (surum == _gozatSurum) _gozatYukleniyor = false; }
     }
 
     private async Task DahaFazlaAsync()
