@@ -76,9 +76,9 @@ public static class CalsalorSayiBicimi
         {
             // Belirsiz: sonrasında tam 3 hane varsa binlik (1.234), aksi halde (ör. 12.3) ondalık.
             var ondalikAyraci = t.IndexOf('.');
-            // Exactly three digits after a single dot preceded by a digit means thousands: "1.234"
-            // → 1234, but "12.3" → 12.3 and ".123" → 0.123.
-            cekirdek = t.Length - ondalikAyraci - 1 == 3 && ondalikAyraci > 0 && char.IsAsciiDigit(t[ondalikAyraci - 1])
+            // Exactly three digits after a single dot preceded by a 1–3 digit group means thousands:
+            // "1.234" → 1234, but "12.3" → 12.3 and ".123" → 0.123.
+            cekirdek = t.Length - ondalikAyraci - 1 == 3 && ondalikAyraci > 0 && char.IsAsciiDigit(t[ondalikAyraci - 1]) && BinlikGecerli(t)
                 ? t.Replace(".", "")
                 : t;
         }
