@@ -169,7 +169,7 @@ ORDER BY L.INVOICELNNO, L.LOGICALREF";
         try
         {
             var rows = _logoSql!.QueryAsync(
-                $"SELECT TOP 1 I.LOGICALREF, I.CODE, I.NAME{auxSel}, I.UNIT_PRICE\r\nFROM {items} I WITH (NOLOCK) WHERE I.CODE = @c ORDER BY I.ACTIVE DESC",
+                $"SELECT TOP 1 I.LOGICALREF, I.CODE, I.NAME{auxSel}, I.UNIT_PRICE\r\nFROM {items} I WITH (NOLOCK) WHERE I.CODE = @c ORDER BY I.ACTIVE ASC",
                 [ErpSqlParameter.Of("@c", code!.Trim(), System.Data.DbType.AnsiString, 100)],
                 timeoutSeconds: 15, cancellationToken: cancellationToken);
             await foreach (var row in rows)
@@ -271,7 +271,7 @@ ORDER BY L.INVOICELNNO, L.LOGICALREF";
 
         // The same template serves the code and name lookups: {0} is the optional AUXIL_CODE
         // column and {1} is the table name.
-        const string select = "SELECT TOP 1 I.LOGICALREF, I.CODE, I.NAME{0}, I.UNIT_PRICE\r\nFROM {1} I WITH (NOLOCK) WHERE I.CODE = @c ORDER BY I.ACTIVE DESC";
+        const string select = "SELECT TOP 1 I.LOGICALREF, I.CODE, I.NAME{0}, I.UNIT_PRICE\r\nFROM {1} I WITH (NOLOCK) WHERE I.CODE = @c ORDER BY I.ACTIVE ASC";
         // Sırayla koda, ada ve barkoda göre aranır.
         string sqlCode = string.Format(select, auxSel, items);
         try
@@ -302,7 +302,7 @@ ORDER BY L.INVOICELNNO, L.LOGICALREF";
             if (!string.IsNullOrWhiteSpace(bc) && hasAux)
             {
                 const string sqlBc = "SELECT TOP 1 I.LOGICALREF, I.CODE, I.NAME, I.AUXIL_CODE, I.UNIT_PRICE\r\n" +
-                    "FROM {U} I WITH (NOLOCK) WHERE I.AUXIL_CODE = @c ORDER BY I.ACTIVE DESC";
+                    "FROM {U} I WITH (NOLOCK) WHERE I.AUXIL_CODE = @c ORDER BY I.ACTIVE ASC";
                 string sql = sqlBc.Replace("{U}", items);
                 var rowsBc = _logoSql.QueryAsync(sql, [ErpSqlParameter.Of("@c", bc.Trim(), System.Data.DbType.AnsiString, 50)],
                     timeoutSeconds: 15, cancellationToken: cancellationToken);
