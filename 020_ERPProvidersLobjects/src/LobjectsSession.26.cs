@@ -24,6 +24,11 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
                         && order.Number != LobjectsSalesOrderMapper.NewOrderSentinel;
         long? existingRef = isUpdate
             ? LobjectsDataAccess.FindSalesOrderRef(context, order.Number)
+              ?? throw new ErpNotFoundException(ErpBackend.Lobjects, nameof(WriteSalesOrderAsync),
+                  $"Sales order '{order.Number}' was not found; it could not be updated.")
+              {
+                  Reason = ErpFailureReason.MappingFailed
+              }
             : null;
 
         // An empty client code writes no client reference. A code that is given but not found
