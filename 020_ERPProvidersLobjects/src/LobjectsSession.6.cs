@@ -90,47 +90,65 @@ internal sealed partial class LobjectsSession : IErpSession
             version, connectElapsed);
 
         // 2) LoginEx → CompanyLogin (firma + dönem)
-        await sta.Submit(
-            "lobjects.login_ex",
-            () =>
-            {
-                // Late binding is used because the member calls are resolved only at run time on
-                // the COM object.
-                dynamic unitySnapshot = unity;
-                var sw = System.Diagnostics.Stopwatch.StartNew();
-                var ok = (bool)unitySnapshot.LoginEx(
-                    request.UserName,
-                    request.Password,
-                    request.FirmNumber,
-                    effectiveExtension);
-                sw.Stop();
-
-                // On a failed LoginEx the last error is read before the object is released, since
-                // it cannot be queried afterwards. The instance is released here because no
-                // session exists yet to dispose it.
-                if (!ok)
+        try
+        {
+            await sta.Submit(
+                "lobjects.login_ex",
+                () =>
                 {
-                    var err = SafeGetLastError(unity);
-                    ReleaseSilently(unity);
-                    throw new ErpAuthenticationException(
-                        $"LOBJECTS LoginEx basarisiz. firm={request.FirmNumber} user='{request.UserName}' err='{err}'");
-                }
+                    // Late binding is used because the member calls are resolved only at run time on
+                    // the COM object.
+                    dynamic unitySnapshot = unity;
+                    var sw = System.Diagnostics.Stopwatch.StartNew();
+                    var ok = (bool)unitySnapshot.LoginEx(
+                        request.UserName,
+                        request.Password,
+                        request.FirmNumber,
+                        effectiveExtension);
+                    sw.Stop();
 
-                var sw2 = System.Diagnostics.Stopwatch.StartNew();
-                // CompanyLogin runs only after LoginEx succeeded and selects the firm and period
-                // for all later calls.
-                unitySnapshot.CompanyLogin(request.FirmNumber, request.PeriodNumber);
-                sw2.Stop();
+                    // On a failed LoginEx the last error is read before the object is released, since
+                    // it cannot be queried afterwards. The instance is released here because no
+                    // session exists yet to dispose it.
+                    if (!ok)
+                    {
+                        var err = SafeGetLastError(unity);
+                        ReleaseSilently(unity);
+                        throw new ErpAuthenticationException(
+                            $"LOBJECTS LoginEx basarisiz. firm={request.FirmNumber} user='{request.UserName}' err='{err}'");
+                    }
 
-                logger.LogInformation(
-                    "LOBJECTS login OK. user='{User}' firm={Firm} period={Period} login={LoginMs}ms company={CompanyMs}ms",
-                    request.UserName,
-                    request.FirmNumber,
-                    request.PeriodNumber,
-                    sw.ElapsedMilliseconds,
-                    sw2.ElapsedMilliseconds);
-            },
-            cancellationToken).ConfigureAwait(false);
+                    var sw2 = System.Diagnostics.Stopwatch.StartNew();
+                    // CompanyLogin runs only after LoginEx succeeded and selects the firm and period
+                    // for all later calls.
+                    unitySnapshot.CompanyLogin(request.FirmNumber, request.PeriodNumber);
+                    sw2.Stop();
+
+                    logger.LogInformation(
+                        "LOBJECTS login OK. user='{User}' firm={Firm} period={Period} login={LoginMs}ms company={CompanyMs}ms",
+                        request.UserName,
+                        request.FirmNumber,
+                        request.PeriodNumber,
+                        sw.ElapsedMilliseconds,
+                        sw2.ElapsedMilliseconds);
+                },
+                cancellationToken).ConfigureAwait(false);
+        }
+        catch
+        {
+            try
+            {
+                await sta.Submit(
+                    "lobjects.release",
+                    () => ReleaseSilently(unity),
+                    CancellationToken.None).ConfigureAwait(false);
+            }
+            catch
+            {
+                // sessizce yut
+            }
+            throw;
+        }
 
         var capabilities = new LobjectsCapabilities(
             typeof(LobjectsSession).Assembly.GetName().Version?.ToString() ?? "0.0.0",
