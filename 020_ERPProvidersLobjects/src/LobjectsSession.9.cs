@@ -172,7 +172,7 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
         {
             try
             {
-                var result = (data.GetType().InvokeMember(name,
+                object? result = (data.GetType().InvokeMember(name,
                     System.Reflection.BindingFlags.InvokeMethod,
                     binder: null, target: data,
                     args: Array.Empty<object?>(),
