@@ -22,7 +22,7 @@ public class LobjectsKuralTestleri
     {
         var item = LobjectsItemMapper.FromRow(Satir(("LOGICALREF", 42), ("CODE", "M-1   "), ("NAME", "Vida"), ("CARDTYPE", 2),
             ("VAT", 20.0), ("ACTIVE", 0), ("UNITSETREF", 0), ("AUXIL_CODE", DBNull.Value)), Kaynak);
-        Assert.Equal(("M-1", ErpItemCardType.Service, ErpRecordStatus.Passive, 20m), (item.Code, item.CardType, item.Status, item.VatRate));
+        Assert.Equal(("M-1", ErpItemCardType.Service, ErpRecordStatus.Active, 20m), (item.Code, item.CardType, item.Status, item.VatRate));
         Assert.Null(item.AuxilCode);
         Assert.Equal(42L, item.Extensions["LOBJECTS:LOGICALREF"].Value);
         Assert.False(item.Extensions.Contains("LOBJECTS:UNITSETREF"));

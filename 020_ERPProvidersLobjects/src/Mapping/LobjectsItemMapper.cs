@@ -137,8 +137,8 @@ internal static class LobjectsItemMapper
         LobjectsDataAccess.SetShorthand(dataObj, "CardType", (int)item.CardType);
         if (item.VatRate is { } vat)
             LobjectsDataAccess.SetShorthand(dataObj, "Vat", vat);
-        // Any status other than Active, including Unknown-like values, is written as 0.
-        LobjectsDataAccess.SetShorthand(dataObj, "Active", item.Status == ErpRecordStatus.Active ? 1 : 0);
+        // Any status other than Active, including Unknown-like values, is written as 1.
+        LobjectsDataAccess.SetShorthand(dataObj, "Active", item.Status == ErpRecordStatus.Active ? 0 : 1);
         if (item.SpecodeDefault is not null)
             LobjectsDataAccess.SetShorthand(dataObj, "Specode", item.SpecodeDefault);
         if (item.CyphCode is not null)
@@ -405,11 +405,11 @@ internal static class LobjectsItemMapper
         };
     }
 
-    // ACTIVE: 1 = active, anything else = passive.
+    // ACTIVE: 0 = active, anything else = passive.
     private static ErpRecordStatus ParseStatus(ErpRow row)
     {
         var active = AsLong(row, "ACTIVE");
-        // A missing or unparsable ACTIVE is treated as passive, since null never equals 1.
-        return active == 1 ? ErpRecordStatus.Active : ErpRecordStatus.Passive;
+        // A missing or unparsable ACTIVE is treated as passive, since null never equals 0.
+        return active == 0 ? ErpRecordStatus.Active : ErpRecordStatus.Passive;
     }
 }
