@@ -130,8 +130,8 @@ internal static class LobjectsArpMapper
                 "NatIdentNo", "TCKNO");
         }
         if (arp.CountryCode is not null) LobjectsDataAccess.SetShorthand(dataObj, "Country", arp.CountryCode);
-        // Only Active writes 1. Every other status writes 0.
-        LobjectsDataAccess.SetFirst(dataObj, arp.Status == ErpRecordStatus.Active ? 1 : 0, "Active", "RECORD_STATUS"); // Kanonik Active <-> 1
+        // Only Active writes 0. Every other status writes 1.
+        LobjectsDataAccess.SetFirst(dataObj, arp.Status == ErpRecordStatus.Active ? 0 : 1, "Active", "RECORD_STATUS"); // Kanonik Active <-> 0
 
         // Istege bagli alanlar: aday adlardan ilk yazilabilene yazilir, olmazsa skipped'e eklenir.
         TrySet(dataObj, skipped, nameof(arp.Address1), arp.Address1,    // basit metin alanlari
@@ -305,8 +305,8 @@ internal static class LobjectsArpMapper
     }
 
     /// <summary>
-    /// Only an ACTIVE value of exactly 1 means Active. A null, 0 or any other number is Passive.
+    /// Only an ACTIVE value of exactly 0 means Active. A null, 1 or any other number is Passive.
     /// </summary>
     private static ErpRecordStatus ParseStatus(ErpRow row) =>
-        AsLong(row, "ACTIVE") == 1 ? ErpRecordStatus.Active : ErpRecordStatus.Passive;
+        AsLong(row, "ACTIVE") == 0 ? ErpRecordStatus.Active : ErpRecordStatus.Passive;
 }
