@@ -137,9 +137,9 @@ internal static class LobjectsGlAccountMapper
             LobjectsDataAccess.SetFirst(dataObj, account.CurrencyCode, "Currency", "CCURRENCY");
         }
 
-        // Status is written back as 1 for Active and 0 for every other status, matching the rule
-        // that only 1 reads back as active.
-        LobjectsDataAccess.SetShorthand(dataObj, "Active", account.Status == ErpRecordStatus.Active ? 1 : 0);
+        // Status is written back as 0 for Active and 1 for every other status, matching the rule
+        // that only 0 reads back as active.
+        LobjectsDataAccess.SetShorthand(dataObj, "Active", account.Status == ErpRecordStatus.Active ? 0 : 1);
     }
 
     /// <summary>
@@ -173,11 +173,11 @@ internal static class LobjectsGlAccountMapper
     }
 
     /// <summary>
-    /// Only an ACTIVE value of exactly 1 counts as active; null, a missing column, 0 or any other
+    /// Only an ACTIVE value of exactly 0 counts as active; null, a missing column, 1 or any other
     /// number all read as Inactive.
     /// </summary>
     private static ErpRecordStatus ParseStatus(ErpRow row)
-        => AsLong(row, "ACTIVE") == 1 ? ErpRecordStatus.Active : ErpRecordStatus.Inactive;
+        => AsLong(row, "ACTIVE") == 0 ? ErpRecordStatus.Active : ErpRecordStatus.Inactive;
 
     private static string? AsString(ErpRow row, string col)
     {
