@@ -480,8 +480,10 @@ public static partial class CalsalorGirdiTemizleyici
             var sagdaki = ussuz.Length - ussuz.IndexOf(f) - 1;
             // Example in tr-TR (decimal ','): "1.234" becomes 1234, because '.' is not the
             // culture's separator and is followed by exactly 3 digits. "1.5" becomes 1.5. "1,234"
-            // becomes 1.234, because ',' is the culture's separator.
-            ondalik = kulturOndalik == f.ToString() || sagdaki != 3 || ust.Length > 0 ? f : null; // kültürün ayırıcısı değilse ve arkasında tam 3 rakam varsa binlik ayırıcıdır
+            // becomes 1.234, because ',' is the culture's separator. "1234.567" stays 1234.567,
+            // because a thousands group has at most 3 digits before it.
+            ondalik = kulturOndalik == f.ToString() || sagdaki != 3 || ust.Length > 0
+                || ussuz[..ussuz.IndexOf(f)].TrimStart('-', '+').Length > 3 ? f : null; // kültürün ayırıcısı değilse ve arkasında tam 3 rakam varsa binlik ayırıcıdır
         }
 
         // Seçilenden başkaları kaldırılır

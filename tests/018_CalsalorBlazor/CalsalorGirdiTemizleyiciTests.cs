@@ -48,10 +48,18 @@ public class CalsalorGirdiTemizleyiciTests
     [InlineData("1.234,56", "1234,56")]
     [InlineData("1,234.56", "1234,56")]
     [InlineData("1.234", "1234")]
+    [InlineData("1234.567", "1234,567")]
     [InlineData("(12,5)", "-12,5")]
     [InlineData("12-", "-12")]
     public void Sayi_ayiricilari_duzeltilir(string girdi, string beklenen)
         => Assert.Equal(beklenen, T(girdi, CalsalorAlanTuru.Sayi).Metin);
+
+    [Fact]
+    public void Sayi_kutusu_noktayi_binlik_ya_da_ondalik_okur()
+    {
+        Assert.Equal(1234m, CalsalorSayiBicimi.Ayristir("1.234"));
+        Assert.Equal(1234.567m, CalsalorSayiBicimi.Ayristir("1234.567"));
+    }
 
     [Theory]
     [InlineData("45000", "15.03.2023")]
