@@ -1,7 +1,7 @@
 namespace Erp.Licensing.Client.Gate;
 
 /// <summary>
-/// Steady-state rhythm (§9.2.4) + circuit breaker (§9.2.5): pure functions — easy to test,
+/// Steady-state rhythm + circuit breaker: pure functions — easy to test,
 /// jitter is provided from outside.
 /// </summary>
 public static class Backoff
@@ -11,7 +11,7 @@ public static class Backoff
     /// <summary>Max backoff interval.</summary>
     public static readonly TimeSpan MaxDelay = TimeSpan.FromMinutes(30);
     /// <summary>
-    /// Number of consecutive failures to trip the circuit (§9.2.5). An open circuit is an
+    /// Number of consecutive failures to trip the circuit. An open circuit is an
     /// observable flag; polling does not stop.
     /// </summary>
     public const int CircuitThreshold = 5;
