@@ -55,7 +55,7 @@ public static class SaglikDegerlendirme
             return SaglikSonucu.Red(SebepGovde); // iki zorunlu üyeden biri yok
 
         // Ürün önce denetlenir: farklı ürün, sürüm uyuşmazlığı olarak raporlanmaz.
-        var urunUyari = (string?)null;
+        string? urunUyari = null;
         // Product mismatch is checked before status and version, so a different product answering
         // "ok" is reported as app_mismatch and not version_mismatch.
         if (!string.IsNullOrWhiteSpace(beklenenUrun))
