@@ -69,22 +69,22 @@ public static partial class SurumOkuyucu
 
         var kalan = aday[(ser + 3)..];
         // Yetki kısmı ilk '/', '?' ya da '#' işaretinde biter; gerisi yol olarak korunur.
-        var sonUrunAyraclari = kalan.IndexOfAny(['/', '?', '#']);
-        var yetki  = sonUrunAyraclari < 0 ? kalan : kalan[..sonUrunAyraclari];
-        var yol    = sonUrunAyraclari < 0 ? "" : kalan[sonUrunAyraclari..];
+        var yetkiSonu = kalan.IndexOfAny(['/', '?', '#']);
+        var yetki  = yetkiSonu < 0 ? kalan : kalan[..yetkiSonu];
+        var yol    = yetkiSonu < 0 ? "" : kalan[yetkiSonu..];
 
         if (yetki.Length == 0) return null;
         string host;
         var port = "";
         // Son ':' port ayracıdır; köşeli parantezli IPv6 yetkide yalnız `]`
         // işaretinden sonra gelen ':' port sayılır.
-        var sonSemi = yetki.LastIndexOf(':');
+        var sonIkiNokta = yetki.LastIndexOf(':');
         // For "[::1]:5000" the last colon follows "]" and is a port; for "[::1]" it sits inside
         // the brackets and is not.
-        if (sonSemi > 0 && yetki.IndexOf(']') < sonSemi)
+        if (sonIkiNokta > 0 && yetki.IndexOf(']') < sonIkiNokta)
         {
-            host = yetki[..sonSemi];
-            port = yetki[(sonSemi + 1)..];
+            host = yetki[..sonIkiNokta];
+            port = yetki[(sonIkiNokta + 1)..];
         }
         else
         {
