@@ -107,11 +107,11 @@ internal static class Program
             };
 
             // Vekil (proxy) ayarı burada yalnız günlükte özetlenir.
-            var ciktiEtiketi = new VekilAyari();
+            var vekil = new VekilAyari();
             // Bound from a separate section than the one AddErpUpdate reads; it is used here only
             // for the summary line.
-            yapilandirma.GetSection("ErpUpdate:Vekil").Bind(ciktiEtiketi);
-            Log.Information("Çıkış yolu: {Vekil}", ciktiEtiketi.Ozet);
+            yapilandirma.GetSection("ErpUpdate:Vekil").Bind(vekil);
+            Log.Information("Çıkış yolu: {Vekil}", vekil.Ozet);
 
             var hizmetler = new ServiceCollection();
             // dispose false keeps the static logger alive after the provider is disposed, so the
