@@ -196,10 +196,10 @@ public sealed class GuncellemeIstemcisi : IGuncellemeIstemcisi
         {
             // An error body is optional; when it is missing or not JSON, the code falls back to
             // "http_" plus the status, for example "http_404".
-            var env = Canonical.Deserialize<ApiHata>(await MetinAsync(resp, ct).ConfigureAwait(false));
-            hata = env?.Error;
+            var hataGovdesi = Canonical.Deserialize<ApiHata>(await MetinAsync(resp, ct).ConfigureAwait(false));
+            hata = hataGovdesi?.Error;
             // Field takes precedence over Scope when both are present.
-            alan = env?.Field ?? env?.Scope;
+            alan = hataGovdesi?.Field ?? hataGovdesi?.Scope;
         }
         catch (JsonException) { /* gövde JSON değil — "http_NNN" koduyla devam */ }
         catch (CanonicalJsonException) { }
