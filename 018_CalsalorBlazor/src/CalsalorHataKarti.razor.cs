@@ -5,11 +5,11 @@ using Microsoft.AspNetCore.Components.Rendering;
 namespace Calsalor.Blazor;
 
 /// <summary>
-/// Sayfa düzeyi sunum kabuğu (yaklaşım.md §19.3.7, §23 eylem 21) — hata sayfaları (ör. 404),
+/// Sayfa düzeyi sunum kabuğu — hata sayfaları (ör. 404),
 /// bakımda / kapalı bırakıcı (503) ve route-not-found için. Sol şerit temamızla uyum.
 /// <para>Bilinçli olarak <c>CalsalorResult/CalsalorFault</c>'tan bağımsız bir display türüdür —
 /// çağıran <c>Kod</c> verip ya da yok sayıp tek hata çerçevesine bağlar. Kod → ikon/ton/ana sayfa
-/// önermesi <see cref="CalsalorHataEtiketleri"/>'nden gelir (yaklaşım §17; içerik kütüphanede ASLA sabit değil).</para>
+/// önermesi <see cref="CalsalorHataEtiketleri"/>'nden gelir (içerik kütüphanede ASLA sabit değil).</para>
 /// </summary>
 public class CalsalorHataKarti : ComponentBase
 {

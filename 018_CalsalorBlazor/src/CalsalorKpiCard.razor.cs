@@ -5,7 +5,7 @@ using Microsoft.AspNetCore.Components.Web;
 namespace Calsalor.Blazor;
 
 /// <summary>
-/// Gösterge kartı (spec/calsalor-grafik-yaklasim.md §3) — "dashboard da bu sidebar'da kullanılıyor"
+/// Gösterge kartı — "dashboard da bu sidebar'da kullanılıyor"
 /// kararındaki üye: etiket, büyük değer, değişim göstergesi, ISTEGE BAĞLI küçük çizgi grafik
 /// (<see cref="CalsalorSpark"/>'a delege eder), ISTEGE BAĞLı detay butonu.
 /// </summary>
@@ -30,7 +30,7 @@ public class CalsalorKpiCard : ComponentBase
     /// de doğru tasarım).</summary>
     [Parameter] public IReadOnlyList<double>? Spark { get; set; }
 
-    /// <summary>Spark rengi paletten (yaklaşım.md §11).</summary>
+    /// <summary>Spark rengi paletten.</summary>
     [Parameter] public int RenkSirasi { get; set; }
 
     /// <summary>Detay butonuna basılınca.</summary>

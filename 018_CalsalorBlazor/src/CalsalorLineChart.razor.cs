@@ -6,7 +6,7 @@ using Microsoft.AspNetCore.Components.Rendering;
 namespace Calsalor.Blazor;
 
 /// <summary>
-/// SVG çizgi grafik (spec/calsalor-grafik-yaklasim.md §4) — KÜTÜPHANEDE PLOTLY.JS YOK:
+/// SVG çizgi grafik — KÜTÜPHANEDE PLOTLY.JS YOK:
 /// render noktaları bileşen <b>parametresi</b> olarak gelir.
 /// </summary>
 public class CalsalorLineChart : ComponentBase
@@ -26,7 +26,7 @@ public class CalsalorLineChart : ComponentBase
     /// <summary>Hedef/eşik — verilirse ve değer aralığındaysa yatay dashed çizgi (ör. %70).</summary>
     [Parameter] public double? Hedef { get; set; }
 
-    /// <summary>Paletten renk sırası (yaklaşım.md §11).</summary>
+    /// <summary>Paletten renk sırası.</summary>
     [Parameter] public int RenkSirasi { get; set; }
 
     /// <summary>Değer→dize biçimi (tooltip'te) — null → <c>N0</c>.</summary>
