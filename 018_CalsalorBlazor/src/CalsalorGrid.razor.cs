@@ -30,8 +30,8 @@ public partial class CalsalorGrid<TItem> : ComponentBase, IDisposable
        giden sorguyu besler. ServerSearchDelayMs/ServerSearchMinLength istemci
        tarafı girdi disiplini içindir. */
     [Parameter] public Func<string, CancellationToken, Task> OnServerSearch { get; set; }
-    [Parameter] public int ServerSearchDelayMs { get; set; } = 400;
-    [Parameter] public int ServerSearchMinLength { get; set; } = 2;
+    [Parameter] public int ServerSearchDelayMs { get; set; } = CalsalorGridArama.VarsayilanBeklemeMs;
+    [Parameter] public int ServerSearchMinLength { get; set; } = CalsalorGridArama.VarsayilanEnAzKarakter;
     [Parameter] public string GridKey { get; set; } = "grid";
     [Parameter] public string Title2 { get; set; } = "Liste";
     [Parameter] public bool RememberSort { get; set; } = true;

@@ -118,10 +118,10 @@ public class CalsalorLookup<TItem, TKey> : ComponentBase, IDisposable
     [Parameter, EditorRequired] public Func<TItem, string> TextOf { get; set; } = _ => "";
 
     /// <summary>Yazıdan sonra öneri sorgusuna kadar bekleme (ms).</summary>
-    [Parameter] public int SearchDelayMs { get; set; } = 250;
+    [Parameter] public int SearchDelayMs { get; set; } = CalsalorLookupArama.VarsayilanBeklemeMs;
 
     /// <summary>Gözat sayfa boyu.</summary>
-    [Parameter] public int PageSize { get; set; } = 50;
+    [Parameter] public int PageSize { get; set; } = CalsalorLookupArama.VarsayilanSayfaBoyu;
 
     /// <summary>Gözat Grid'inin anahtarı.</summary>
     [Parameter] public string GridKey { get; set; } = "kayit";
