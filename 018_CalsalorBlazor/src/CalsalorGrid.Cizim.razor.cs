@@ -259,13 +259,12 @@ public partial class CalsalorGrid<TItem>
                 b.AddContent(8, _e.GorunumYok);
                 b.CloseElement();
             }
-            foreach (var s in _sablonlar)
+            foreach (var sablon in _sablonlar)
             {
-                var sablon = s;
                 b.OpenElement(9, "div");
-                b.SetKey(s.Id);
-                b.AddAttribute(10, "class", "calsalor-gorunum" + (_aktif?.Id == s.Id ? " calsalor-gorunum--aktif" : ""));
-                if (_adlandirId == s.Id)
+                b.SetKey(sablon.Id);
+                b.AddAttribute(10, "class", "calsalor-gorunum" + (_aktif?.Id == sablon.Id ? " calsalor-gorunum--aktif" : ""));
+                if (_adlandirId == sablon.Id)
                 {
                     b.OpenElement(11, "input");
                     b.AddAttribute(12, "class", "calsalor-input calsalor-input--sm");
@@ -286,18 +285,18 @@ public partial class CalsalorGrid<TItem>
                     b.AddAttribute(22, "type", "button");
                     b.AddAttribute(23, "class", "dropdown-item calsalor-gorunum__ad");
                     b.AddAttribute(24, "onclick", Tik(() => UygulaAsync(sablon)));
-                    if (s.Varsayilan) { b.AddMarkupContent(25, "<i class=\"bi bi-star-fill me-1\" aria-hidden=\"true\"></i>"); }
-                    b.AddContent(26, s.Ad);
+                    if (sablon.Varsayilan) { b.AddMarkupContent(25, "<i class=\"bi bi-star-fill me-1\" aria-hidden=\"true\"></i>"); }
+                    b.AddContent(26, sablon.Ad);
                     b.CloseElement();
-                    Ikon(b, 27, s.Varsayilan ? _e.GorunumVarsayilanKaldir : _e.GorunumVarsayilan, s.Varsayilan ? "bi-star-fill" : "bi-star", Tik(() => VarsayilanAsync(sablon)));
+                    Ikon(b, 27, sablon.Varsayilan ? _e.GorunumVarsayilanKaldir : _e.GorunumVarsayilan, sablon.Varsayilan ? "bi-star-fill" : "bi-star", Tik(() => VarsayilanAsync(sablon)));
                     Ikon(b, 28, _e.GorunumYenidenAdlandir, "bi-pencil", Tik(() => { _adlandirId = sablon.Id; _adlandirAd = sablon.Ad; _silBekleyen = null; }));
                     Ikon(b, 29, _e.GorunumSil, "bi-trash", Tik(() => SilAsync(sablon)));
                 }
-                if (_silBekleyen == s.Id)
+                if (_silBekleyen == sablon.Id)
                 {
                     b.OpenElement(30, "div");
                     b.AddAttribute(31, "class", "calsalor-gorunum__sil");
-                    b.AddContent(32, string.Format(_e.GorunumSilOnay, s.Ad));
+                    b.AddContent(32, string.Format(_e.GorunumSilOnay, sablon.Ad));
                     b.OpenElement(33, "button");
                     b.AddAttribute(34, "type", "button");
                     b.AddAttribute(35, "class", "calsalor-btn calsalor-btn--sm calsalor-btn--danger");
@@ -438,14 +437,13 @@ public partial class CalsalorGrid<TItem>
         b.AddAttribute(2, "class", "calsalor-head-row");
         foreach (var col in cols)
         {
-            var c = col;
             var key = col.ResolvedKey;
             b.OpenElement(3, "th");
             b.AddAttribute(4, "data-col", key);
             b.AddAttribute(5, "style", col.Width == null ? null : "width:" + col.Width);
             b.AddAttribute(6, "class", (col.ActionOnly || EnableTree ? "" : "calsalor-sortable ") + NumCls(col));
             b.AddAttribute(7, "draggable", col.ActionOnly ? null : "true");
-            b.AddAttribute(8, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, e => OnHeaderClick(c, e)));
+            b.AddAttribute(8, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, e => OnHeaderClick(col, e)));
             b.AddAttribute(9, "ondragstart", EventCallback.Factory.Create<DragEventArgs>(this, () => { _dragColKey = key; }));
             b.AddAttribute(10, "ondragover", EventCallback.Factory.Create<DragEventArgs>(this, () => { }));
             b.AddEventPreventDefaultAttribute(11, "ondragover", true);
@@ -522,13 +520,12 @@ public partial class CalsalorGrid<TItem>
             b.AddAttribute(22, "class", "calsalor-setfilter-list");
             foreach (var v in values)
             {
-                var deger = v;
                 b.OpenElement(23, "label");
                 b.AddAttribute(24, "class", "dropdown-item calsalor-row calsalor-gap-2");
                 b.OpenElement(25, "input");
                 b.AddAttribute(26, "type", "checkbox");
                 b.AddAttribute(27, "checked", secili.Contains(v));
-                b.AddAttribute(28, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, () => ToggleSetValue(key, deger)));
+                b.AddAttribute(28, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, () => ToggleSetValue(key, v)));
                 b.CloseElement();
                 b.OpenElement(29, "span");
                 b.AddAttribute(30, "class", "calsalor-truncate");

@@ -283,12 +283,11 @@ public class CalsalorLookup<TItem, TKey> : ComponentBase, IDisposable
                 for (var i = 0; i < _oneriler.Count; i++)
                 {
                     var x = _oneriler[i];
-                    var sira = i;
                     builder.OpenElement(69, "li");
-                    builder.AddAttribute(70, "id", $"{ListeId}-{sira}");
+                    builder.AddAttribute(70, "id", $"{ListeId}-{i}");
                     builder.AddAttribute(71, "role", "option");
-                    builder.AddAttribute(72, "aria-selected", sira == _vurgu ? "true" : "false");
-                    builder.AddAttribute(73, "class", "calsalor-lookup-liste__oge " + (sira == _vurgu ? "is-aktif" : null) + " "
+                    builder.AddAttribute(72, "aria-selected", i == _vurgu ? "true" : "false");
+                    builder.AddAttribute(73, "class", "calsalor-lookup-liste__oge " + (i == _vurgu ? "is-aktif" : null) + " "
                         + (IsActive is not null && !IsActive(x) ? "calsalor-lookup-liste__oge--pasif" : null));
                     builder.AddAttribute(74, "onmousedown", EventCallback.Factory.Create<MouseEventArgs>(this, () => SecAsync(x)));
                     // Prevent the default mousedown so the input keeps focus and focusout does not
