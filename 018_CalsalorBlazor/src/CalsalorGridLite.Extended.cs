@@ -62,5 +62,5 @@ public class CalsalorColumn<TItem>
 
     /// <summary>Kolonun DOGAL TIPLI degeri: Value verilmisse o, yoksa Text'in
     /// ham sonucu.</summary>
-    public object RawValue(TItem item) => Value != null ? Value(item) : (object)Text(item);
+    public object RawValue(TItem item) => Value != null ? Value(item) : Text(item);
 }

@@ -221,7 +221,7 @@ public static class CalsalorKimlikUzantilari
             var kok = string.IsNullOrWhiteSpace(secenekler.GenelAdres)
                 ? $"{ctx.Request.Scheme}://{ctx.Request.Host}{ctx.Request.PathBase}"
                 : secenekler.GenelAdres.TrimEnd('/');
-            var kanal = string.Equals((string?)form["kanal"], "whatsapp", StringComparison.OrdinalIgnoreCase)
+            var kanal = string.Equals(form["kanal"], "whatsapp", StringComparison.OrdinalIgnoreCase)
                 ? CalsalorSifirlamaKanali.WhatsApp : CalsalorSifirlamaKanali.Eposta;
             await servis.SifremiUnuttumAsync(form["identity"], kanal, Ip(ctx),
                 jeton => kok + "/sifre-sifirla?t=" + Uri.EscapeDataString(jeton), ctx.RequestAborted);

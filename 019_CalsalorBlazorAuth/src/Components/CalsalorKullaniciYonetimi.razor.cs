@@ -61,7 +61,7 @@ public class CalsalorKullaniciYonetimi : ComponentBase
         // Izgara.
         b.OpenElement(0, "div"); b.AddAttribute(1, "class", "calsalor-kullanici");
         b.OpenComponent<CalsalorGrid<CalsalorKullanici>>(2);
-        b.AddComponentParameter(3, "Items", (IReadOnlyList<CalsalorKullanici>)_liste);
+        b.AddComponentParameter(3, "Items", _liste);
         b.AddComponentParameter(4, "Columns", _kolonlar);
         b.AddComponentParameter(5, "GridKey", "calsalor-kullanicilar");
         b.AddComponentParameter(6, "Title2", CalsalorKimlikMetinleri.Al("y_Baslik"));

@@ -36,9 +36,9 @@ public class CalsalorParolaAlani : ComponentBase
         // Odak is written as a boolean attribute, so only a true value renders autofocus; with
         // several fields set true the browser picks just one.
         builder.AddAttribute(16, "autofocus", Odak);
-        // The cast to object lets a null EnAz drop the minlength attribute entirely, so leaving
-        // EnAz unset means no length limit is sent to the browser.
-        builder.AddAttribute(17, "minlength", (object?)EnAz);
+        // A null EnAz drops the minlength attribute entirely, so leaving EnAz unset means no
+        // length limit is sent to the browser.
+        builder.AddAttribute(17, "minlength", EnAz);
         builder.CloseElement();
         builder.AddMarkupContent(18, "\r\n        ");
 
