@@ -112,17 +112,17 @@ public class CalsalorAralikCipleri : ComponentBase, IAsyncDisposable
         {
             // The "Diğer" toggle shows as pressed and takes the label of the chosen range whenever
             // Value comes from its menu.
-            var gümüm = CalsalorTarihAraligi.GenisMi(Value);
+            var genisSecili = CalsalorTarihAraligi.GenisMi(Value);
             b.OpenElement(15, "button");
             b.AddAttribute(16, "type", "button");
-            b.AddAttribute(17, "class", "btn " + (gümüm ? "btn-primary" : "btn-outline-secondary") + " dropdown-toggle");
+            b.AddAttribute(17, "class", "btn " + (genisSecili ? "btn-primary" : "btn-outline-secondary") + " dropdown-toggle");
             b.AddAttribute(18, "aria-haspopup", "menu");
             b.AddAttribute(19, "aria-expanded", _menuAcik ? "true" : "false");
-            b.AddAttribute(20, "aria-pressed", gümüm ? "true" : "false");
+            b.AddAttribute(20, "aria-pressed", genisSecili ? "true" : "false");
             b.AddAttribute(21, "data-calsalor-aralik-diger");
             b.AddAttribute(22, "disabled", Disabled);
             b.AddAttribute(23, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, MenuDegistir));
-            b.AddContent(24, gümüm ? E.Etiket(Value) : E.Diger);
+            b.AddContent(24, genisSecili ? E.Etiket(Value) : E.Diger);
             b.CloseElement();
         }
 

@@ -108,10 +108,10 @@ public class CalsalorBarChart : ComponentBase
         b.AddAttribute(46, "class", "calsalor-chart__eksen");
         // Only the indexes returned by EksenSiralari get an axis label, so a long series does not
         // print every label.
-        foreach (var say in CalsalorChartGeometry.EksenSiralari(Noktalar.Count))
+        foreach (var sira in CalsalorChartGeometry.EksenSiralari(Noktalar.Count))
         {
             b.OpenElement(47, "span");
-            b.AddContent(48, Noktalar[say].Etiket);
+            b.AddContent(48, Noktalar[sira].Etiket);
             b.CloseElement();
         }
         b.CloseElement();

@@ -90,9 +90,9 @@ public partial class CalsalorGrid<TItem>
         b.CloseElement(); // calsalor-grid
     }
 
-    private EventCallback<MouseEventArgs> Tik(Action is_) => EventCallback.Factory.Create<MouseEventArgs>(this, is_);
+    private EventCallback<MouseEventArgs> Tik(Action islem) => EventCallback.Factory.Create<MouseEventArgs>(this, islem);
 
-    private EventCallback<MouseEventArgs> Tik(Func<Task> is_) => EventCallback.Factory.Create<MouseEventArgs>(this, is_);
+    private EventCallback<MouseEventArgs> Tik(Func<Task> islem) => EventCallback.Factory.Create<MouseEventArgs>(this, islem);
 
     /// <summary>Açılır menüyü açan düğme (dış tıklama dinleyicisi bu düğmeleri yok sayar).</summary>
     private static void MenuDugmesi(RenderTreeBuilder b, string metin, bool acik, EventCallback<MouseEventArgs> tik, string? ek = null)

@@ -1076,14 +1076,14 @@ public partial class CalsalorGrid<TItem> : ComponentBase, IDisposable
             });
 
     /// <summary>Depo işlemini çalıştırır, hatayı gösterir ve listeyi yeniler.</summary>
-    private async Task DepoIslemAsync(Func<Task> is_)
+    private async Task DepoIslemAsync(Func<Task> islem)
     {
         // Every store operation reloads the list afterwards, even when it fails, so the menu shows
         // what the store actually holds.
         _gorHata = null;
         try
         {
-            await is_();
+            await islem();
         }
         catch
         {

@@ -69,7 +69,7 @@ public sealed class CalsalorBellekGridSablonDeposu : ICalsalorGridSablonDeposu
     /// Each entry pairs the screen code with its template, so every lookup below filters by screen
     /// first and the same Id never crosses screens.
     /// </summary>
-    private readonly List<(string Ekran, CalsalorGridSablon Sablon)> _k = [];
+    private readonly List<(string Ekran, CalsalorGridSablon Sablon)> _kayitlar = [];
     private readonly object _kilit = new();
     /// <summary>
     /// Ids come from this counter and are shared by all screens; it only grows, so an Id freed by a
@@ -83,7 +83,7 @@ public sealed class CalsalorBellekGridSablonDeposu : ICalsalorGridSablonDeposu
         // sort as Turkish users expect.
         lock (_kilit)
             return Task.FromResult<IReadOnlyList<CalsalorGridSablon>>(
-                _k.Where(x => x.Ekran == ekranKodu)
+                _kayitlar.Where(x => x.Ekran == ekranKodu)
                   .Select(x => x.Sablon)
                   .OrderBy(s => s.Ad, StringComparer.Create(
                       System.Globalization.CultureInfo.GetCultureInfo("tr-TR"), ignoreCase: true))
@@ -114,10 +114,10 @@ public sealed class CalsalorBellekGridSablonDeposu : ICalsalorGridSablonDeposu
             {
                 // The record is replaced at its original index, so the list order and the Id stay
                 // the same on overwrite.
-                var i = _k.FindIndex(x => x.Ekran == ekranKodu && x.Sablon.Id == mevcut.Id);
-                _k[i] = (ekranKodu, kayit);
+                var i = _kayitlar.FindIndex(x => x.Ekran == ekranKodu && x.Sablon.Id == mevcut.Id);
+                _kayitlar[i] = (ekranKodu, kayit);
             }
-            else _k.Add((ekranKodu, kayit));
+            else _kayitlar.Add((ekranKodu, kayit));
 
             return Task.FromResult(kayit);
         }
@@ -138,10 +138,10 @@ public sealed class CalsalorBellekGridSablonDeposu : ICalsalorGridSablonDeposu
             if (cakisan is not null && cakisan.Id != id)
                 throw new CalsalorGridSablonAdCakismasi(temiz);
 
-            var i = _k.FindIndex(x => x.Ekran == ekranKodu && x.Sablon.Id == id);
+            var i = _kayitlar.FindIndex(x => x.Ekran == ekranKodu && x.Sablon.Id == id);
             // An unknown id is ignored without error once the name check has passed.
             if (i >= 0)
-                _k[i] = (ekranKodu, _k[i].Sablon with { Ad = temiz, Guncellendi = DateTimeOffset.Now });
+                _kayitlar[i] = (ekranKodu, _kayitlar[i].Sablon with { Ad = temiz, Guncellendi = DateTimeOffset.Now });
         }
         return Task.CompletedTask;
     }
@@ -153,29 +153,29 @@ public sealed class CalsalorBellekGridSablonDeposu : ICalsalorGridSablonDeposu
             // A null or unknown id still clears the default, which leaves the screen with no
             // default.
             VarsayilaniKaldir(ekranKodu);
-            var i = _k.FindIndex(x => x.Ekran == ekranKodu && x.Sablon.Id == id);
-            if (i >= 0) _k[i] = (ekranKodu, _k[i].Sablon with { Varsayilan = true });
+            var i = _kayitlar.FindIndex(x => x.Ekran == ekranKodu && x.Sablon.Id == id);
+            if (i >= 0) _kayitlar[i] = (ekranKodu, _kayitlar[i].Sablon with { Varsayilan = true });
         }
         return Task.CompletedTask;
     }
 
     public Task SilAsync(string ekranKodu, long id, CancellationToken ct = default)
     {
-        lock (_kilit) _k.RemoveAll(x => x.Ekran == ekranKodu && x.Sablon.Id == id);
+        lock (_kilit) _kayitlar.RemoveAll(x => x.Ekran == ekranKodu && x.Sablon.Id == id);
         return Task.CompletedTask;
     }
 
     private CalsalorGridSablon? Bul(string ekran, string ad)
     {
-        var i = _k.FindIndex(x => x.Ekran == ekran
+        var i = _kayitlar.FindIndex(x => x.Ekran == ekran
                                   && string.Equals(x.Sablon.Ad, ad, StringComparison.OrdinalIgnoreCase));
-        return i < 0 ? null : _k[i].Sablon;
+        return i < 0 ? null : _kayitlar[i].Sablon;
     }
 
     private void VarsayilaniKaldir(string ekran)
     {
-        for (var i = 0; i < _k.Count; i++)
-            if (_k[i].Ekran == ekran && _k[i].Sablon.Varsayilan)
-                _k[i] = (ekran, _k[i].Sablon with { Varsayilan = false });
+        for (var i = 0; i < _kayitlar.Count; i++)
+            if (_kayitlar[i].Ekran == ekran && _kayitlar[i].Sablon.Varsayilan)
+                _kayitlar[i] = (ekran, _kayitlar[i].Sablon with { Varsayilan = false });
     }
 }

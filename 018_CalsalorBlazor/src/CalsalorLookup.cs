@@ -509,19 +509,19 @@ public class CalsalorLookup<TItem, TKey> : ComponentBase, IDisposable
     {
         // Keyboard moves follow what the grid currently shows after its own filtering, falling
         // back to Gorunen before the grid reference is captured.
-        var kutular = _grid?.FilteredItems ?? Gorunen;
+        var satirlar = _grid?.FilteredItems ?? Gorunen;
         if (e.Key == "Enter")
         {
             // The highlight is stored as a key, not an index, so it survives the grid
             // re-filtering; Enter does nothing if that key is no longer among the shown rows.
             if (_gozatVurguVar
-                && CalsalorLookupSecim.Bul<TItem, TKey>(kutular, KeyOf, _gozatVurgu!) is (true, var secilen))
+                && CalsalorLookupSecim.Bul<TItem, TKey>(satirlar, KeyOf, _gozatVurgu!) is (true, var secilen))
                 await SecAsync(secilen!);
         }
-        else if (CalsalorLookupArama.GozatVurgu(kutular, KeyOf, _gozatVurguVar, _gozatVurgu, Value, e.Key) is { } gidilen)
+        else if (CalsalorLookupArama.GozatVurgu(satirlar, KeyOf, _gozatVurguVar, _gozatVurgu, Value, e.Key) is { } gidilen)
         {
             _gozatVurguVar = true;
-            _gozatVurgu = KeyOf(kutular[gidilen]);
+            _gozatVurgu = KeyOf(satirlar[gidilen]);
             _gozatKaydir = true;               // vurgulanan satır görünür olsun
         }
     }

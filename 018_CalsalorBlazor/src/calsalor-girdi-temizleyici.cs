@@ -345,14 +345,14 @@ public static partial class CalsalorGirdiTemizleyici
 
         // 9 digits usually means Excel dropped a leading zero, 10 is checked as a tax number and
         // 11 as an identity number. Any other length is an error.
-        var yanlisSay = t.Length switch
+        var hata = t.Length switch
         {
             9 => CalsalorGirdiHatasi.KimlikBastakiSifir, // Baştaki sıfır düşmüş
             10 => CalsalorKimlikDogrulayici.VknGecerli(t) ? CalsalorGirdiHatasi.Yok : CalsalorGirdiHatasi.VknSaglama,
             11 => CalsalorKimlikDogrulayici.TcknGecerli(t) ? CalsalorGirdiHatasi.Yok : CalsalorGirdiHatasi.TcknSaglama,
             _ => CalsalorGirdiHatasi.KimlikUzunluk,
         };
-        return (t, yanlisSay);
+        return (t, hata);
     }
 
     private static (string G, CalsalorGirdiHatasi H) IbanIsle(string t, CalsalorTemizlikSecenekleri s, Sayac say)

@@ -221,8 +221,8 @@ public sealed class CalsalorKimlikServisi
         if (CalsalorKimlikSecenekleri.DemoHesabiMi(k.KullaniciAdi)) return CalsalorKimlikSonuc.Hata("DemoHesabi");
         if (!ParolaDogruMu(k, mevcut)) return CalsalorKimlikSonuc.Hata("MevcutParolaYanlis");
 
-        CalsalorKimlikSonuc yenidenKur = YeniParolaDenetle(k, yeni, yeniTekrar);
-        if (!yenidenKur.Basarili) return yenidenKur;
+        CalsalorKimlikSonuc sonuc = YeniParolaDenetle(k, yeni, yeniTekrar);
+        if (!sonuc.Basarili) return sonuc;
 
         ParolaAta(k, yeni, degismeli: false);
         await _depo.KaydetAsync(k, ct);
@@ -296,8 +296,8 @@ public sealed class CalsalorKimlikServisi
             await DenetleAsync("RESET_DONE", "?", false, "Geçersiz/süresi dolmuş/kullanılmış jeton", ip, ct: ct);
             return CalsalorKimlikSonuc.Hata("JetonGecersiz");
         }
-        CalsalorKimlikSonuc yenidenKur = YeniParolaDenetle(k, yeni, yeniTekrar);
-        if (!yenidenKur.Basarili) return yenidenKur;
+        CalsalorKimlikSonuc sonuc = YeniParolaDenetle(k, yeni, yeniTekrar);
+        if (!sonuc.Basarili) return sonuc;
 
         ParolaAta(k, yeni, degismeli: false);
         await _depo.KaydetAsync(k, ct);

@@ -153,17 +153,17 @@ public static class CalsalorKimlikUzantilari
 
             // The remember-me choice and return URL come from the ticket, not the form, so they
             // cannot be changed between the two steps.
-            var (ad, secret, donus, beni) = cozuldu.Value;
+            var (ad, damga, donus, hatirla) = cozuldu.Value;
             var geri = "/giris/dogrula?t=" + Uri.EscapeDataString(bilet);
             if (!await af.IsRequestValidAsync(ctx))
             {
                 return Git(ctx, geri + "&h=oturum");
             }
 
-            var s = await servis.IkinciAdimAsync(ad, secret, form["code"], adim, Ip(ctx), ctx.RequestAborted);
+            var s = await servis.IkinciAdimAsync(ad, damga, form["code"], adim, Ip(ctx), ctx.RequestAborted);
             if (s.Basarili)
             {
-                return await OturumAcAsync(ctx, servis, s, donus, beni);
+                return await OturumAcAsync(ctx, servis, s, donus, hatirla);
             }
 
             // yanlis kod: ayni bilet yeniden denenebilsin; diger hata/kilit: giris
