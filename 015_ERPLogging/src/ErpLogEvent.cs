@@ -6,7 +6,7 @@ using Microsoft.Extensions.Logging;
 /// <summary>
 /// ERP logger implementation'in yayina ettigi olay kaydi. enrichment dahil,
 /// immutable POCO — immutable olmasi, drop-oldest kanalinda/fan-out senkronizasyonunda
-/// paylasilan referanslarin orta yerde mutasyon guvenligi icin onemli (Design Spec §4.1).
+/// paylasilan referanslarin orta yerde mutasyon guvenligi icin onemli.
 /// </summary>
 public sealed record ErpLogEvent
 {

@@ -7,7 +7,7 @@ using Microsoft.Extensions.Logging;
 /// <summary>
 /// Tek bir kategori icin ILogger — IsEnabled min-level eslemesi
 /// yapar, Log() scope + enrichment property'leriyle zenginlestirip <see cref="ErpLogChannel"/>'a
-/// yazar (non-blocking — disk I/O yok). Design Spec §4.1.
+/// yazar (non-blocking — disk I/O yok).
 /// </summary>
 internal sealed class ErpLogger : ILogger
 {

@@ -5,7 +5,7 @@ using Microsoft.Extensions.Logging;
 
 /// <summary>
 /// ERP custom logger'inin ayarlari.
-/// CategoryLevels kategori-bazli min level esleme sagliyor (provider agirliklari DEGIL) — Design Spec §4.1.
+/// CategoryLevels kategori-bazli min level esleme sagliyor (provider agirliklari DEGIL).
 /// </summary>
 public sealed class ErpLoggerOptions
 {

@@ -8,7 +8,7 @@ using Microsoft.Extensions.Options;
 
 /// <summary>
 /// ERP logger provider — kategori basina tek <see cref="ErpLogger"/> cache'ler; logger
-/// ciktisini bounded kanala paylasir (Design Spec §4.1).
+/// ciktisini bounded kanala paylasir.
 /// </summary>
 internal sealed class ErpLoggerProvider : ILoggerProvider
 {

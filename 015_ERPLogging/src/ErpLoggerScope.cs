@@ -6,7 +6,7 @@ using System.Threading;
 
 /// <summary>
 /// Async-aware log scope yigini (AsyncLocal).
-/// Scope'lar ToString ile serilesen etiketler olarak per-log yakalanir (Design Spec §4.1).
+/// Scope'lar ToString ile serilesen etiketler olarak per-log yakalanir.
 /// </summary>
 internal sealed class ErpLoggerScope
 {
