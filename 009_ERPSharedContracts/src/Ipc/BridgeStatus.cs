@@ -44,7 +44,7 @@ public sealed record BridgeWorkerInfo
 
 /// <summary>
 /// <c>logo.list_periods</c> command'ı için IPC request.
-/// Default (firm sabit, sadece period iter) — WI-383 v2.
+/// Default (firm sabit, sadece period iter).
 /// </summary>
 public sealed record BridgeListPeriodsRequest
 {

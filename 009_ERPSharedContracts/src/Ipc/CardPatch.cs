@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace ERP.Shared.Contracts.Ipc;
 
 /// <summary>
-/// Generic LOGO cari/malzeme kart patch isteği. WI-83 picker self-heal
+/// Generic LOGO cari/malzeme kart patch isteği. Picker self-heal
 /// badge'i bu tipi kullanır. <see cref="Kind"/> "customer" veya "material"
 /// değerlerinden birini alır (sınıf ve KPS/yurtdışı uyarıları UI tarafında
 /// sabit; backend gerçek kaydı PATCH'ler).
