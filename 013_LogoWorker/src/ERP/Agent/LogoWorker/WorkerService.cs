@@ -270,7 +270,7 @@ internal sealed class WorkerService
         {
             if (_session is null)
             {
-                throw new IpcException(-32001, "Login degil");
+                throw new IpcException(IpcErrorCodes.WorkerNotReady, "Login degil");
             }
             // Busy stops a drain from finishing while this call runs. Every backend handler
             // follows the same pattern of Busy, then the call, then Idle or Draining.
@@ -298,11 +298,11 @@ internal sealed class WorkerService
         {
             if (_session is null)
             {
-                throw new IpcException(-32001, "Login degil");
+                throw new IpcException(IpcErrorCodes.WorkerNotReady, "Login degil");
             }
             if (req is null)
             {
-                throw new IpcException(-32602, "request null");
+                throw new IpcException(IpcErrorCodes.InvalidParams, "request null");
             }
             _state = WorkerState.Busy;
             try
@@ -326,11 +326,11 @@ internal sealed class WorkerService
         {
             if (_session is null)
             {
-                throw new IpcException(-32001, "Login degil");
+                throw new IpcException(IpcErrorCodes.WorkerNotReady, "Login degil");
             }
             if (req is null)
             {
-                throw new IpcException(-32602, "request null");
+                throw new IpcException(IpcErrorCodes.InvalidParams, "request null");
             }
             _state = WorkerState.Busy;
             try
@@ -358,11 +358,11 @@ internal sealed class WorkerService
             {
                 if (_session is null)
                 {
-                    throw new IpcException(-32001, "Login degil");
+                    throw new IpcException(IpcErrorCodes.WorkerNotReady, "Login degil");
                 }
                 if (req is null)
                 {
-                    throw new IpcException(-32602, "request null");
+                    throw new IpcException(IpcErrorCodes.InvalidParams, "request null");
                 }
                 _state = WorkerState.Busy;
                 try
@@ -387,8 +387,8 @@ internal sealed class WorkerService
 
         session.OnRequest<ItemGetByRefRequest, ItemGetResult>("lobjects.item.get_by_ref", async (req, ct) =>
         {
-            if (_session is null) throw new IpcException(-32001, "Login degil");
-            if (req is null) throw new IpcException(-32602, "request null");
+            if (_session is null) throw new IpcException(IpcErrorCodes.WorkerNotReady, "Login degil");
+            if (req is null) throw new IpcException(IpcErrorCodes.InvalidParams, "request null");
             _state = WorkerState.Busy;
             try
             {
@@ -409,8 +409,8 @@ internal sealed class WorkerService
 
         session.OnRequest<ItemGetRequest, ItemGetResult>("lobjects.item.get", async (req, ct) =>
         {
-            if (_session is null) throw new IpcException(-32001, "Login degil");
-            if (req is null) throw new IpcException(-32602, "request null");
+            if (_session is null) throw new IpcException(IpcErrorCodes.WorkerNotReady, "Login degil");
+            if (req is null) throw new IpcException(IpcErrorCodes.InvalidParams, "request null");
             _state = WorkerState.Busy;
             try
             {
@@ -429,8 +429,8 @@ internal sealed class WorkerService
 
         session.OnRequest<ItemQueryRequest, ItemQueryResult>("lobjects.item.query", async (req, ct) =>
         {
-            if (_session is null) throw new IpcException(-32001, "Login degil");
-            if (req is null) throw new IpcException(-32602, "request null");
+            if (_session is null) throw new IpcException(IpcErrorCodes.WorkerNotReady, "Login degil");
+            if (req is null) throw new IpcException(IpcErrorCodes.InvalidParams, "request null");
             _state = WorkerState.Busy;
             try
             {
@@ -465,9 +465,9 @@ internal sealed class WorkerService
 
         session.OnRequest<ItemUpsertRequest, ItemUpsertResult>("lobjects.item.upsert", async (req, ct) =>
         {
-            if (_session is null) throw new IpcException(-32001, "Login degil");
+            if (_session is null) throw new IpcException(IpcErrorCodes.WorkerNotReady, "Login degil");
             // Upsert needs a non-null Item as well as a request.
-            if (req is null || req.Item is null) throw new IpcException(-32602, "request null");
+            if (req is null || req.Item is null) throw new IpcException(IpcErrorCodes.InvalidParams, "request null");
             _state = WorkerState.Busy;
             try
             {
@@ -488,10 +488,10 @@ internal sealed class WorkerService
 
         session.OnRequest<ItemDeleteRequest, ItemDeleteResult>("lobjects.item.delete", async (req, ct) =>
         {
-            if (_session is null) throw new IpcException(-32001, "Login degil");
+            if (_session is null) throw new IpcException(IpcErrorCodes.WorkerNotReady, "Login degil");
             // A blank Code is rejected before reaching the backend. Cascade is passed through as
             // given.
-            if (req is null || string.IsNullOrWhiteSpace(req.Code)) throw new IpcException(-32602, "request null veya Code bos");
+            if (req is null || string.IsNullOrWhiteSpace(req.Code)) throw new IpcException(IpcErrorCodes.InvalidParams, "request null veya Code bos");
             _state = WorkerState.Busy;
             try
             {
@@ -510,8 +510,8 @@ internal sealed class WorkerService
         // ------- ARP (Cari Hesap) -------
         session.OnRequest<LobjectsArpGetReq, LobjectsArpGetRes>("lobjects.arp.get", async (req, ct) =>
         {
-            if (_session is null) throw new IpcException(-32001, "Login degil");
-            if (req is null) throw new IpcException(-32602, "request null");
+            if (_session is null) throw new IpcException(IpcErrorCodes.WorkerNotReady, "Login degil");
+            if (req is null) throw new IpcException(IpcErrorCodes.InvalidParams, "request null");
             _state = WorkerState.Busy;
             try
             {
@@ -530,8 +530,8 @@ internal sealed class WorkerService
 
         session.OnRequest<LobjectsArpQueryReq, LobjectsArpQueryRes>("lobjects.arp.query", async (req, ct) =>
         {
-            if (_session is null) throw new IpcException(-32001, "Login degil");
-            if (req is null) throw new IpcException(-32602, "request null");
+            if (_session is null) throw new IpcException(IpcErrorCodes.WorkerNotReady, "Login degil");
+            if (req is null) throw new IpcException(IpcErrorCodes.InvalidParams, "request null");
             _state = WorkerState.Busy;
             try
             {
@@ -559,8 +559,8 @@ internal sealed class WorkerService
 
         session.OnRequest<LobjectsArpUpsertReq, LobjectsArpUpsertRes>("lobjects.arp.upsert", async (req, ct) =>
         {
-            if (_session is null) throw new IpcException(-32001, "Login degil");
-            if (req is null || req.Arp is null) throw new IpcException(-32602, "request null");
+            if (_session is null) throw new IpcException(IpcErrorCodes.WorkerNotReady, "Login degil");
+            if (req is null || req.Arp is null) throw new IpcException(IpcErrorCodes.InvalidParams, "request null");
             _state = WorkerState.Busy;
             try
             {
@@ -581,9 +581,9 @@ internal sealed class WorkerService
 
         session.OnRequest<LobjectsArpDeleteReq, LobjectsArpDeleteRes>("lobjects.arp.delete", async (req, ct) =>
         {
-            if (_session is null) throw new IpcException(-32001, "Login degil");
+            if (_session is null) throw new IpcException(IpcErrorCodes.WorkerNotReady, "Login degil");
             // Unlike item delete, there is no Cascade option for accounts.
-            if (req is null || string.IsNullOrWhiteSpace(req.Code)) throw new IpcException(-32602, "request null veya Code bos");
+            if (req is null || string.IsNullOrWhiteSpace(req.Code)) throw new IpcException(IpcErrorCodes.InvalidParams, "request null veya Code bos");
             _state = WorkerState.Busy;
             try
             {
@@ -602,8 +602,8 @@ internal sealed class WorkerService
         // ------- Sales Invoice (Satis Faturasi) -------
         session.OnRequest<LobjectsSalesInvoiceGetReq, LobjectsSalesInvoiceGetRes>("lobjects.sales_invoice.get", async (req, ct) =>
         {
-            if (_session is null) throw new IpcException(-32001, "Login degil");
-            if (req is null) throw new IpcException(-32602, "request null");
+            if (_session is null) throw new IpcException(IpcErrorCodes.WorkerNotReady, "Login degil");
+            if (req is null) throw new IpcException(IpcErrorCodes.InvalidParams, "request null");
             _state = WorkerState.Busy;
             try
             {
@@ -617,8 +617,8 @@ internal sealed class WorkerService
 
         session.OnRequest<LobjectsSalesInvoiceQueryReq, LobjectsSalesInvoiceQueryRes>("lobjects.sales_invoice.query", async (req, ct) =>
         {
-            if (_session is null) throw new IpcException(-32001, "Login degil");
-            if (req is null) throw new IpcException(-32602, "request null");
+            if (_session is null) throw new IpcException(IpcErrorCodes.WorkerNotReady, "Login degil");
+            if (req is null) throw new IpcException(IpcErrorCodes.InvalidParams, "request null");
             _state = WorkerState.Busy;
             try
             {
@@ -642,8 +642,8 @@ internal sealed class WorkerService
         // ------- ARAP Voucher (Cari Fis) -------
         session.OnRequest<LobjectsArapVoucherGetReq, LobjectsArapVoucherGetRes>("lobjects.arap_voucher.get", async (req, ct) =>
         {
-            if (_session is null) throw new IpcException(-32001, "Login degil");
-            if (req is null) throw new IpcException(-32602, "request null");
+            if (_session is null) throw new IpcException(IpcErrorCodes.WorkerNotReady, "Login degil");
+            if (req is null) throw new IpcException(IpcErrorCodes.InvalidParams, "request null");
             _state = WorkerState.Busy;
             try
             {
@@ -657,8 +657,8 @@ internal sealed class WorkerService
 
         session.OnRequest<LobjectsArapVoucherQueryReq, LobjectsArapVoucherQueryRes>("lobjects.arap_voucher.query", async (req, ct) =>
         {
-            if (_session is null) throw new IpcException(-32001, "Login degil");
-            if (req is null) throw new IpcException(-32602, "request null");
+            if (_session is null) throw new IpcException(IpcErrorCodes.WorkerNotReady, "Login degil");
+            if (req is null) throw new IpcException(IpcErrorCodes.InvalidParams, "request null");
             _state = WorkerState.Busy;
             try
             {
@@ -681,8 +681,8 @@ internal sealed class WorkerService
         // ------- Sales Order (Satis Siparisi) -------
         session.OnRequest<LobjectsSalesOrderGetReq, LobjectsSalesOrderGetRes>("lobjects.sales_order.get", async (req, ct) =>
         {
-            if (_session is null) throw new IpcException(-32001, "Login degil");
-            if (req is null) throw new IpcException(-32602, "request null");
+            if (_session is null) throw new IpcException(IpcErrorCodes.WorkerNotReady, "Login degil");
+            if (req is null) throw new IpcException(IpcErrorCodes.InvalidParams, "request null");
             _state = WorkerState.Busy;
             try
             {
@@ -696,8 +696,8 @@ internal sealed class WorkerService
 
         session.OnRequest<LobjectsSalesOrderQueryReq, LobjectsSalesOrderQueryRes>("lobjects.sales_order.query", async (req, ct) =>
         {
-            if (_session is null) throw new IpcException(-32001, "Login degil");
-            if (req is null) throw new IpcException(-32602, "request null");
+            if (_session is null) throw new IpcException(IpcErrorCodes.WorkerNotReady, "Login degil");
+            if (req is null) throw new IpcException(IpcErrorCodes.InvalidParams, "request null");
             _state = WorkerState.Busy;
             try
             {
@@ -720,9 +720,9 @@ internal sealed class WorkerService
         // ------- GL Account (Hesap Plani) -------
         session.OnRequest<LobjectsGlAccountGetReq, LobjectsGlAccountGetRes>("lobjects.gl_account.get", async (req, ct) =>
         {
-            if (_session is null) throw new IpcException(-32001, "Login degil");
+            if (_session is null) throw new IpcException(IpcErrorCodes.WorkerNotReady, "Login degil");
             // Unlike the item and account get handlers, a blank Code is rejected here with -32602.
-            if (req is null || string.IsNullOrWhiteSpace(req.Code)) throw new IpcException(-32602, "request null");
+            if (req is null || string.IsNullOrWhiteSpace(req.Code)) throw new IpcException(IpcErrorCodes.InvalidParams, "request null");
             _state = WorkerState.Busy;
             try
             {
@@ -736,8 +736,8 @@ internal sealed class WorkerService
 
         session.OnRequest<LobjectsGlAccountQueryReq, LobjectsGlAccountQueryRes>("lobjects.gl_account.query", async (req, ct) =>
         {
-            if (_session is null) throw new IpcException(-32001, "Login degil");
-            if (req is null) throw new IpcException(-32602, "request null");
+            if (_session is null) throw new IpcException(IpcErrorCodes.WorkerNotReady, "Login degil");
+            if (req is null) throw new IpcException(IpcErrorCodes.InvalidParams, "request null");
             _state = WorkerState.Busy;
             try
             {
@@ -759,8 +759,8 @@ internal sealed class WorkerService
 
         session.OnRequest<LobjectsGlAccountUpsertReq, LobjectsGlAccountUpsertRes>("lobjects.gl_account.upsert", async (req, ct) =>
         {
-            if (_session is null) throw new IpcException(-32001, "Login degil");
-            if (req is null || req.Account is null) throw new IpcException(-32602, "request null");
+            if (_session is null) throw new IpcException(IpcErrorCodes.WorkerNotReady, "Login degil");
+            if (req is null || req.Account is null) throw new IpcException(IpcErrorCodes.InvalidParams, "request null");
             _state = WorkerState.Busy;
             try
             {
@@ -781,8 +781,8 @@ internal sealed class WorkerService
 
         session.OnRequest<LobjectsGlAccountDeleteReq, LobjectsGlAccountDeleteRes>("lobjects.gl_account.delete", async (req, ct) =>
         {
-            if (_session is null) throw new IpcException(-32001, "Login degil");
-            if (req is null || string.IsNullOrWhiteSpace(req.Code)) throw new IpcException(-32602, "request null");
+            if (_session is null) throw new IpcException(IpcErrorCodes.WorkerNotReady, "Login degil");
+            if (req is null || string.IsNullOrWhiteSpace(req.Code)) throw new IpcException(IpcErrorCodes.InvalidParams, "request null");
             _state = WorkerState.Busy;
             try
             {
@@ -797,9 +797,9 @@ internal sealed class WorkerService
         // ------- GL Voucher (Muhasebe Fisi) -------
         session.OnRequest<LobjectsGlVoucherGetReq, LobjectsGlVoucherGetRes>("lobjects.gl_voucher.get", async (req, ct) =>
         {
-            if (_session is null) throw new IpcException(-32001, "Login degil");
+            if (_session is null) throw new IpcException(IpcErrorCodes.WorkerNotReady, "Login degil");
             // A blank Number is rejected before any backend call.
-            if (req is null || string.IsNullOrWhiteSpace(req.Number)) throw new IpcException(-32602, "request null");
+            if (req is null || string.IsNullOrWhiteSpace(req.Number)) throw new IpcException(IpcErrorCodes.InvalidParams, "request null");
             _state = WorkerState.Busy;
             try
             {
@@ -813,8 +813,8 @@ internal sealed class WorkerService
 
         session.OnRequest<LobjectsGlVoucherQueryReq, LobjectsGlVoucherQueryRes>("lobjects.gl_voucher.query", async (req, ct) =>
         {
-            if (_session is null) throw new IpcException(-32001, "Login degil");
-            if (req is null) throw new IpcException(-32602, "request null");
+            if (_session is null) throw new IpcException(IpcErrorCodes.WorkerNotReady, "Login degil");
+            if (req is null) throw new IpcException(IpcErrorCodes.InvalidParams, "request null");
             _state = WorkerState.Busy;
             try
             {
@@ -836,8 +836,8 @@ internal sealed class WorkerService
 
         session.OnRequest<LobjectsGlVoucherUpsertReq, LobjectsGlVoucherUpsertRes>("lobjects.gl_voucher.upsert", async (req, ct) =>
         {
-            if (_session is null) throw new IpcException(-32001, "Login degil");
-            if (req is null || req.Voucher is null) throw new IpcException(-32602, "request null");
+            if (_session is null) throw new IpcException(IpcErrorCodes.WorkerNotReady, "Login degil");
+            if (req is null || req.Voucher is null) throw new IpcException(IpcErrorCodes.InvalidParams, "request null");
             _state = WorkerState.Busy;
             try
             {
@@ -862,8 +862,8 @@ internal sealed class WorkerService
 
         session.OnRequest<LobjectsGlVoucherDeleteReq, LobjectsGlVoucherDeleteRes>("lobjects.gl_voucher.delete", async (req, ct) =>
         {
-            if (_session is null) throw new IpcException(-32001, "Login degil");
-            if (req is null || string.IsNullOrWhiteSpace(req.Number)) throw new IpcException(-32602, "request null");
+            if (_session is null) throw new IpcException(IpcErrorCodes.WorkerNotReady, "Login degil");
+            if (req is null || string.IsNullOrWhiteSpace(req.Number)) throw new IpcException(IpcErrorCodes.InvalidParams, "request null");
             _state = WorkerState.Busy;
             try
             {
@@ -878,10 +878,10 @@ internal sealed class WorkerService
         // ------- GL Voucher Cancel (Muhasebe Fisi Iptal) -------
         session.OnRequest<LobjectsGlVoucherCancelReq, LobjectsGlVoucherCancelRes>("lobjects.gl_voucher.cancel", async (req, ct) =>
         {
-            if (_session is null) throw new IpcException(-32001, "Login degil");
+            if (_session is null) throw new IpcException(IpcErrorCodes.WorkerNotReady, "Login degil");
             // The response uses the delete result shape, which holds only Success and
             // ErrorMessage.
-            if (req is null || string.IsNullOrWhiteSpace(req.Number)) throw new IpcException(-32602, "request null");
+            if (req is null || string.IsNullOrWhiteSpace(req.Number)) throw new IpcException(IpcErrorCodes.InvalidParams, "request null");
             _state = WorkerState.Busy;
             try
             {
@@ -978,9 +978,9 @@ internal sealed class WorkerService
             async (req, ct) =>
             {
                 if (_session is null)
-                    throw new IpcException(-32001, "Login degil");
+                    throw new IpcException(IpcErrorCodes.WorkerNotReady, "Login degil");
                 if (req is null || req.Invoice is null)
-                    throw new IpcException(-32602, "request null");
+                    throw new IpcException(IpcErrorCodes.InvalidParams, "request null");
                 _state = WorkerState.Busy;
                 try
                 {
@@ -1017,9 +1017,9 @@ internal sealed class WorkerService
             async (req, ct) =>
             {
                 if (_session is null)
-                    throw new IpcException(-32001, "Login degil");
+                    throw new IpcException(IpcErrorCodes.WorkerNotReady, "Login degil");
                 if (req is null || string.IsNullOrWhiteSpace(req.Number))
-                    throw new IpcException(-32602, "request null");
+                    throw new IpcException(IpcErrorCodes.InvalidParams, "request null");
                 _state = WorkerState.Busy;
                 try
                 {
@@ -1048,9 +1048,9 @@ internal sealed class WorkerService
             async (req, ct) =>
             {
                 if (_session is null)
-                    throw new IpcException(-32001, "Login degil");
+                    throw new IpcException(IpcErrorCodes.WorkerNotReady, "Login degil");
                 if (req is null || req.Voucher is null)
-                    throw new IpcException(-32602, "request null");
+                    throw new IpcException(IpcErrorCodes.InvalidParams, "request null");
                 _state = WorkerState.Busy;
                 try
                 {
@@ -1083,9 +1083,9 @@ internal sealed class WorkerService
             async (req, ct) =>
             {
                 if (_session is null)
-                    throw new IpcException(-32001, "Login degil");
+                    throw new IpcException(IpcErrorCodes.WorkerNotReady, "Login degil");
                 if (req is null || req.Voucher is null)
-                    throw new IpcException(-32602, "request null");
+                    throw new IpcException(IpcErrorCodes.InvalidParams, "request null");
                 _state = WorkerState.Busy;
                 try
                 {
@@ -1119,9 +1119,9 @@ internal sealed class WorkerService
             async (req, ct) =>
             {
                 if (_session is null)
-                    throw new IpcException(-32001, "Login degil");
+                    throw new IpcException(IpcErrorCodes.WorkerNotReady, "Login degil");
                 if (req is null || string.IsNullOrWhiteSpace(req.Number))
-                    throw new IpcException(-32602, "request null");
+                    throw new IpcException(IpcErrorCodes.InvalidParams, "request null");
                 _state = WorkerState.Busy;
                 try
                 {
@@ -1150,9 +1150,9 @@ internal sealed class WorkerService
             async (req, ct) =>
             {
                 if (_session is null)
-                    throw new IpcException(-32001, "Login degil");
+                    throw new IpcException(IpcErrorCodes.WorkerNotReady, "Login degil");
                 if (req is null || req.Order is null)
-                    throw new IpcException(-32602, "request null");
+                    throw new IpcException(IpcErrorCodes.InvalidParams, "request null");
                 _state = WorkerState.Busy;
                 try
                 {
@@ -1188,9 +1188,9 @@ internal sealed class WorkerService
             async (req, ct) =>
             {
                 if (_session is null)
-                    throw new IpcException(-32001, "Login degil");
+                    throw new IpcException(IpcErrorCodes.WorkerNotReady, "Login degil");
                 if (req is null || string.IsNullOrWhiteSpace(req.Number))
-                    throw new IpcException(-32602, "request null");
+                    throw new IpcException(IpcErrorCodes.InvalidParams, "request null");
                 _state = WorkerState.Busy;
                 try
                 {
@@ -1259,9 +1259,9 @@ internal sealed class WorkerService
         session.OnRequest<TReq, TRes>(method, async (req, ct) =>
         {
             if (_session is null)
-                throw new IpcException(-32001, "Login degil");
+                throw new IpcException(IpcErrorCodes.WorkerNotReady, "Login degil");
             if (req is null)
-                throw new IpcException(-32602, "request null");
+                throw new IpcException(IpcErrorCodes.InvalidParams, "request null");
             _state = WorkerState.Busy;
             try
             {
