@@ -742,7 +742,7 @@ internal sealed class WorkerService
             try
             {
                 // This uses the same 500 and 2000 limits as the other document queries.
-                int hardCap = req.HardCap <= 0 ? 500 : Math.Min(req.HardCap, 2000);
+                int hardCap = req.HardCap <= 0 ? ErpGlAccountFilter.DefaultHardCap : Math.Min(req.HardCap, 2000);
                 var list = new List<ErpGlAccount>(Math.Min(hardCap, req.Filter.Take <= 0 ? 100 : req.Filter.Take));
                 bool truncated = false;
                 await foreach (var c in _session.QueryGlAccountsAsync(req.Filter, ct).ConfigureAwait(false))
