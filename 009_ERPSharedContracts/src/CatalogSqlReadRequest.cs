@@ -60,7 +60,7 @@ public sealed record CatalogSqlReadRequest
     }
 
     /// <summary>Okuma batch boyu (default 1000).</summary>
-    public int BatchSize { get; init; } = 1000;
+    public int BatchSize { get; init; } = SyncBatchSize.Default;
 
     /// <summary>SQL command timeout sn (default 60).</summary>
     public int CommandTimeoutSeconds { get; init; } = 60;
