@@ -232,10 +232,9 @@ internal sealed class WorkerService
                     PeriodNumber = req.PeriodNumber,
                     ProviderOptions = providerOptions,
                 };
-                var session2 = await _provider.LoginAsync(erpReq, ct).ConfigureAwait(false);
                 // The cast assumes this provider always returns a LobjectsSession. Any other
                 // session type would throw here and be counted as a failed login.
-                _session = (LobjectsSession)session2;
+                _session = (LobjectsSession)await _provider.LoginAsync(erpReq, ct).ConfigureAwait(false);
                 _state = WorkerState.Idle;
                 // A successful login counts as a completed job in the metrics.
                 Interlocked.Increment(ref _jobsCompleted);
