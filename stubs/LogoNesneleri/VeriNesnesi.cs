@@ -204,9 +204,8 @@ public sealed class VeriNesnesi
         var firmaOneki = _uygulama.FirmaOneki;
         var yazilacak = new Dictionary<string, object?>(StringComparer.OrdinalIgnoreCase);
         // Kolon adıyla yazılan alan, aynı kolona XML adıyla yazılandan önce gelir.
-        foreach (var (ad, alanDegeri) in alanlar.OrderBy(a => kolonlar.Contains(a.Key) ? 0 : 1))
+        foreach (var (ad, deger) in alanlar.OrderBy(a => kolonlar.Contains(a.Key) ? 0 : 1))
         {
-            var deger = alanDegeri;
             var kolon = kolonlar.Contains(ad) ? ad : Kolonlar.TryGetValue(ad, out var k) ? k.FirstOrDefault(kolonlar.Contains) : null;
             if (kolon is null && Kodlar.TryGetValue(ad, out var kod) && kolonlar.Contains(kod.Kolon))
             {

@@ -187,7 +187,7 @@ internal sealed partial class SqlMotoru : IDisposable
         if (k.Is("WHILE"))
         {
             int ks = Deyim.KosulSonu(t, a + 1);
-            for (int n = 0; Kosul(t, a + 1, ks); n++)
+            while (Kosul(t, a + 1, ks))
             {
                 if (_kesildi) throw new SqlHatasi(0, "İstemci isteği kesti.");
                 Yurut(t, ks, b);
@@ -337,7 +337,6 @@ internal sealed partial class SqlMotoru : IDisposable
         }
         string? donus = null;
         if (t[a].Tur == St.Degisken && t[a + 1].Op("=")) { donus = t[a].Metin; a += 2; }
-        int ad = a;
         while (a + 1 < b && t[a + 1].Op(".")) a += 2;
         var yordam = t[a].Metin.ToLowerInvariant();
         var p = new List<(string Ad, object? Deger)>();
@@ -357,7 +356,6 @@ internal sealed partial class SqlMotoru : IDisposable
             catch (DonusIstisnasi) { }
         }
         else r = SistemYordami(yordam, p);
-        _ = ad;
         if (donus is not null) _d[donus] = r;
     }
 

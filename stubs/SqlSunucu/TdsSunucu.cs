@@ -249,7 +249,6 @@ internal sealed class TdsOturum : IDisposable
 
     private void Giris(byte[] g, TdsYazici y)
     {
-        var o = new TdsOkuyucu(g);
         _paketBoyu = Math.Clamp(BitConverter.ToInt32(g, 8), 512, 32767);
         string Alan(int sira)
         {
