@@ -219,7 +219,7 @@ public sealed class VeriNesnesi
                 yazilacak[kolon] = deger;
         }
         if (bag is not null) yazilacak[bag] = bagRef;
-        var p = yazilacak.Select((kv, i) => ("@p" + i.ToString(CultureInfo.InvariantCulture), (object?)kv.Value)).ToArray();
+        var p = yazilacak.Select((kv, i) => ("@p" + i.ToString(CultureInfo.InvariantCulture), kv.Value)).ToArray();
         if (logicalRef > 0)
         {
             if (yazilacak.Count > 0)
