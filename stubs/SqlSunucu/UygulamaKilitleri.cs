@@ -49,9 +49,9 @@ internal sealed class UygulamaKilitleri
                 bekledi = true;
                 Monitor.Wait(_k, kalan);
             }
-            var var = l.FirstOrDefault(s => s.Oturum == oturum && s.Tur == tur && s.Mod == mod);
-            if (var is null) l.Add(new Sahip { Oturum = oturum, Tur = tur, Mod = mod, Sayac = 1 });
-            else var.Sayac++;
+            var mevcut = l.FirstOrDefault(s => s.Oturum == oturum && s.Tur == tur && s.Mod == mod);
+            if (mevcut is null) l.Add(new Sahip { Oturum = oturum, Tur = tur, Mod = mod, Sayac = 1 });
+            else mevcut.Sayac++;
             return bekledi ? 1 : 0;
         }
     }

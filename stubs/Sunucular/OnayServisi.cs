@@ -72,8 +72,8 @@ public static class OnayServisi
             lock (surecler)
             {
                 // Aynı dış kayıt için sürmekte olan süreç varsa yenisi açılmaz, o döner.
-                var var_ = surecler.Values.FirstOrDefault(s => s.Durum == "devam" && s.DisKayitTuru == tur && s.DisKayitNo == no);
-                if (var_ is not null) return Results.Json(var_);
+                var suren = surecler.Values.FirstOrDefault(s => s.Durum == "devam" && s.DisKayitTuru == tur && s.DisKayitNo == no);
+                if (suren is not null) return Results.Json(suren);
                 var s = new Surec { SurecId = ++sonId, SablonKodu = tip, Urun = urun, DisKayitTuru = tur, DisKayitNo = no };
                 surecler[s.SurecId] = s;
                 return Results.Json(s with { Yeni = true }, statusCode: 201);
