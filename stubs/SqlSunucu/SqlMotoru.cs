@@ -494,10 +494,10 @@ internal sealed partial class SqlMotoru : IDisposable
             var d = new object?[satir.Length];
             for (int i = 0; i < d.Length; i++)
             {
-                try { d[i] = kolonlar[i].Item2.Cevir(satir[i]); }
+                try { d[i] = kolonlar[i].Tip.Cevir(satir[i]); }
                 catch (Exception ex) when (ex is FormatException or InvalidCastException or OverflowException)
                 {
-                    throw new SqlHatasi(241, $"Conversion failed for column '{kolonlar[i].Ad}' ({kolonlar[i].Item2.Ad}): '{satir[i]}'.");
+                    throw new SqlHatasi(241, $"Conversion failed for column '{kolonlar[i].Ad}' ({kolonlar[i].Tip.Ad}): '{satir[i]}'.");
                 }
             }
             _y.Satir(kolonlar, d);
