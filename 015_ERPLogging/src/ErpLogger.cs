@@ -40,8 +40,7 @@ internal sealed class ErpLogger : ILogger
 
         // Resolved again on every call from the shared options, so edits to CategoryLevels take
         // effect without recreating loggers.
-        var minimum = ResolveMinimumLevel();
-        return logLevel >= minimum;
+        return logLevel >= ResolveMinimumLevel();
     }
 
     public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception, Func<TState, Exception?, string> formatter)
