@@ -96,7 +96,7 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
         return ErpResult<ErpArapVoucher>.Ok(LobjectsArapVoucherMapper.FromHeaderRow(header, lines, prov));
     }
 
-#if false // QueryArapVouchersAsync ikinci kopya (eslenecek mapper uyeleri yok); kullanilan: LobjectsSession.33.cs
+#if false // QueryArapVouchersAsync ikinci kopya (eslenecek mapper uyeleri yok); kullanilan: LobjectsSession.ArpAndArapVoucherQueries.cs
     /// <inheritdoc />
     public async IAsyncEnumerable<ErpArapVoucher> QueryArapVouchersAsync(
         ErpArapVoucherFilter filter,

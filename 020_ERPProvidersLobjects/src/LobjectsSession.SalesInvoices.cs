@@ -148,7 +148,7 @@ internal sealed partial class LobjectsSession : IErpSession
             LobjectsSalesInvoiceMapper.FromHeaderRow(header, lines, prov));
     }
 
-#if false // QuerySalesInvoicesAsync ikinci kopya; kullanilan: LobjectsSession.35.cs
+#if false // QuerySalesInvoicesAsync ikinci kopya; kullanilan: LobjectsSession.ItemAndSalesInvoiceQueries.cs
     public async IAsyncEnumerable<ErpSalesInvoice> QuerySalesInvoicesAsync(
         ErpSalesInvoiceFilter filter,
         [EnumeratorCancellation] CancellationToken cancellationToken)

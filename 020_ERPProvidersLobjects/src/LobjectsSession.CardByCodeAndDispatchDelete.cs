@@ -70,7 +70,7 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
         return ErpResult<ErpGlAccount>.Fail($"GLAccount bulunamadi: code='{code}' firm={Firm.Number}");
     }
 
-#if false // GetItemByCodeAsync ikinci kopya; kullanilan: LobjectsSession.32.cs
+#if false // GetItemByCodeAsync ikinci kopya; kullanilan: LobjectsSession.ItemReads.cs
     public async Task<ErpResult<ErpItem>> GetItemByCodeAsync(string code, CancellationToken cancellationToken = default)
     {
         ThrowIfDisposed();

@@ -214,7 +214,7 @@ internal sealed partial class LobjectsSession : IErpSession
         return ErpResult<ErpSalesOrder>.Ok(LobjectsSalesOrderMapper.FromHeaderRow(header, lines, prov));
     }
 
-#if false // QuerySalesOrdersAsync ikinci kopya; kullanilan: LobjectsSession.36.cs
+#if false // QuerySalesOrdersAsync ikinci kopya; kullanilan: LobjectsSession.SalesOrderQueryAndBankVoucherRead.cs
     public async IAsyncEnumerable<ErpSalesOrder> QuerySalesOrdersAsync(
         ErpSalesOrderFilter filter,
         [EnumeratorCancellation] CancellationToken cancellationToken)

@@ -83,7 +83,7 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
 
     // ---- Items ----
 
-#if false // ListItemsAsync ikinci kopya (AUXIL_CODE denetimi yok); kullanilan: LobjectsSession.35.cs QueryItemsAsync
+#if false // ListItemsAsync ikinci kopya (AUXIL_CODE denetimi yok); kullanilan: LobjectsSession.ItemAndSalesInvoiceQueries.cs QueryItemsAsync
     public async IAsyncEnumerable<ErpItem> ListItemsAsync(
         ErpItemFilter filter,
         [EnumeratorCancellation] CancellationToken cancellationToken = default)

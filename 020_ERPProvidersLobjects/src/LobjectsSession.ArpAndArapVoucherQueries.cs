@@ -80,7 +80,7 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
         }
     }
 
-#if false // GetGlAccountsAsync ikinci kopya; kullanilan: LobjectsSession.34.cs QueryGlAccountsAsync
+#if false // GetGlAccountsAsync ikinci kopya; kullanilan: LobjectsSession.GlQueries.cs QueryGlAccountsAsync
     public async IAsyncEnumerable<ErpGlAccount> GetGlAccountsAsync(
         ErpGlAccountFilter filter,
         CancellationToken cancellationToken = default)

@@ -135,7 +135,7 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
         return ErpResult<ErpGlVoucher>.Ok(LobjectsGlVoucherMapper.FromHeaderRow(header, lines, prov));
     }
 
-#if false // QueryGlVouchersAsync ikinci kopya; kullanilan: LobjectsSession.34.cs
+#if false // QueryGlVouchersAsync ikinci kopya; kullanilan: LobjectsSession.GlQueries.cs
     public async IAsyncEnumerable<ErpGlVoucher> QueryGlVouchersAsync(
         ErpGlVoucherFilter filter,
         [EnumeratorCancellation] CancellationToken cancellationToken)

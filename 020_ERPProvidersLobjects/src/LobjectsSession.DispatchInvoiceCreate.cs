@@ -12,7 +12,7 @@ namespace ERP.Providers.Lobjects;
 
 internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
 {
-#if false // ikinci kopya (baska DispatchDeleteRequest sekli); derlenen: .31
+#if false // ikinci kopya (baska DispatchDeleteRequest sekli); derlenen: .CardByCodeAndDispatchDelete
     public async Task<DispatchDeleteResult> DeleteDispatchAsync(DispatchDeleteRequest request, CancellationToken cancellationToken)
     {
         if (request.DispatchRefs == null || request.DispatchRefs.Count == 0)

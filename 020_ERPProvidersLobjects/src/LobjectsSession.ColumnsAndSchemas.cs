@@ -188,7 +188,7 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
         string LineUomName,
         string LineUomRef);
 
-#if false // SalesOrderSchema ikinci kopya; kullanilan: LobjectsSession.22.cs
+#if false // SalesOrderSchema ikinci kopya; kullanilan: LobjectsSession.SalesOrderSchema.cs
     private sealed partial record SalesOrderSchema(
         string ShipDate,
         string Closed,
