@@ -150,7 +150,7 @@ ORDER BY L.INVOICELNNO, L.LOGICALREF";
         return has;
     }
 
-#if false // ErpItem/ErpResult baska bir bicimi; kullanilan: LobjectsSession.ItemReads.cs, .GlQueries.cs, .Item.cs
+#if false // ErpItem/ErpResult baska bir bicimi; kullanilan: LobjectsSession.ItemReads.cs, .ItemAndSalesInvoiceQueries.cs, .Item.cs
     // ---------------------------------------------------------------- IErpItems (stok kartları)
 
     /// <summary>Koda göre bir stok kartı — aktif kart öncelikli; bulunamazsa Fail.</summary>
