@@ -7,13 +7,12 @@ namespace ERP.Providers.Lobjects.Worker;
 
 /// <summary>
 /// LObjects COM cagrilari icin threading modeli — tek STA thread + ordered queue.
-/// Tasarim: <c>codes/0.9.53-LOBJECTS.md</c> §7.1, ADR-0002.
 /// </summary>
 /// <remarks>
 /// Tum COM operasyonlari tek STA thread (<see cref="ApartmentState.STA"/>) uzerinde
 /// <see cref="Channel{T}"/> tabanli FIFO kuyruk ile sirayla calistirilir.
 /// <para>
-/// Queue capacity default 64: kuyruk dolu ya da kapali ise Writer TryWrite false doner
+/// Queue capacity default 64: kuyruk dolu ya da kapali ise Writer TryWrite false doner
 /// ve is <see cref="InvalidOperationException"/> ile fail eder (fail-fast).
 /// </para>
 /// </remarks>
@@ -98,7 +97,6 @@ internal sealed class StaWorker : IAsyncDisposable
 
     /// <summary>
     /// Idempotent dispose — queue kapanir, kuyruktaki isler bitince STA thread join edilir.
-    /// Bkz <c>0.9.53-LOBJECTS.md</c> §7.1 ADR-0002.
     /// </summary>
     public async ValueTask DisposeAsync()
     {
