@@ -23,7 +23,7 @@ internal sealed partial class LobjectsSession
         {
             // The data object is a COM resource, so everything after this point runs inside the
             // try and is always released in the finally, even when mapping or posting throws.
-            dynamic data = ((dynamic)session._unity).NewDataObject(31);
+            dynamic data = session._unity.NewDataObject(31);
             try
             {
                 ComCrudHelper.NewSafely(data);

@@ -76,7 +76,7 @@ internal sealed partial class LobjectsSession : IErpSession
             () =>
             {
                 // ARP veri nesnesi (COM UnityApp'ten)
-                dynamic unity = (dynamic)_unity;
+                dynamic unity = _unity;
                 // The data object is created on the worker thread because COM calls must only run
                 // there; it is released in the finally block on every path, including failed reads
                 // and posts.

@@ -167,7 +167,7 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
         var setErrors = await _sta.Submit("lobjects.card.update[" + kind + ":" + code + "]", () =>
         {
             var errors = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            dynamic obj = ((dynamic)_unity).NewDataObject(dataType);
+            dynamic obj = _unity.NewDataObject(dataType);
             try
             {
                 ComCrudHelper.ReadForUpdate(_unity, obj, logicalRef!.Value,

@@ -123,7 +123,7 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
             object? data = null;
             try
             {
-                data = ((dynamic)unity).NewDataObject(dataObjectType);
+                data = unity.NewDataObject(dataObjectType);
                 _ = ((dynamic)data!).TableName;
             }
             catch (Exception ex)
@@ -244,7 +244,7 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
                 var unity = _unity;
                 // NewDataObject runs before the try, so if it throws there is no RCW to release.
                 // If Read or the export throws, the finally still releases the object.
-                object data = ((dynamic)unity).NewDataObject(dataObjectType);
+                object data = unity.NewDataObject(dataObjectType);
                 try
                 {
                     var read = (bool)((dynamic)data!).Read(logicalRef);
@@ -304,7 +304,7 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
                     $"scan.table[{type}]",
                     () =>
                     {
-                        object dyn = ((dynamic)_unity).NewDataObject(type);
+                        object dyn = _unity.NewDataObject(type);
                         try
                         {
                             return (string)((dynamic)dyn).TableName;

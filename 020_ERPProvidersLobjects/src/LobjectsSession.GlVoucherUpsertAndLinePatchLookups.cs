@@ -23,7 +23,7 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
         // Logo calls.
         return Task.Run(() =>
         {
-            dynamic dobj = ((dynamic)_unity).NewDataObject(GlVoucherDataType);
+            dynamic dobj = _unity.NewDataObject(GlVoucherDataType);
             try
             {
                 ComCrudHelper.NewSafely(dobj);

@@ -20,7 +20,7 @@ internal sealed partial class LobjectsSession
         {
             // The data object is released in the finally block even when reading, matching or
             // saving throws.
-            dynamic dataObject = ((dynamic)_unity).NewDataObject(18);
+            dynamic dataObject = _unity.NewDataObject(18);
             try
             {
                 ComCrudHelper.ReadForUpdate(_unity, dataObject, inv.Ref,

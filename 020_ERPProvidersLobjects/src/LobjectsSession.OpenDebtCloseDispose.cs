@@ -285,7 +285,7 @@ internal sealed partial class LobjectsSession : IErpSession
         var (ok, code, error) = await ComAsync($"lobjects.debt.close_fifo[{(int)request.TransRef}]", () =>
         {
             // The dates are cut to their date part, so any time of day is ignored.
-            return (bool)((dynamic)_unity).DebtCloseFIFO((int)request.TransRef, request.StartDate.Date, request.EndDate.Date);
+            return (bool)_unity.DebtCloseFIFO((int)request.TransRef, request.StartDate.Date, request.EndDate.Date);
         }, cancellationToken).ConfigureAwait(false);
 
         // Sonuç her halükârda gerçek satırlardan okunur.
@@ -328,7 +328,7 @@ internal sealed partial class LobjectsSession : IErpSession
 
         var (ok, code, error) = await ComAsync($"lobjects.debt.rollback[{(int)request.TransRef}]", () =>
         {
-            return (bool)((dynamic)_unity).RollBackDebtClose((int)request.TransRef);
+            return (bool)_unity.RollBackDebtClose((int)request.TransRef);
         }, cancellationToken).ConfigureAwait(false);
 
         // Read with CancellationToken.None so that, once the COM call has run, cancellation cannot
@@ -382,7 +382,7 @@ internal sealed partial class LobjectsSession : IErpSession
                 {
                     try
                     {
-                        ((dynamic)_unity).Disconnect();
+                        _unity.Disconnect();
                     }
                     catch (Exception ex)
                     {

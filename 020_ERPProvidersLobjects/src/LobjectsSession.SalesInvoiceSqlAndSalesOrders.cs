@@ -265,8 +265,8 @@ internal sealed partial class LobjectsSession : IErpSession
         // the data object is released even if the post throws.
         await _sta.Submit($"lobjects.sales_order.delete[{number}]", () =>
         {
-            var unity = (dynamic)_unity!;
-            var dr = (dynamic)(object)unity.NewDataObject(3); // sales_order module
+            var unity = _unity;
+            var dr = unity.NewDataObject(3); // sales_order module
             try
             {
                 ComCrudHelper.ReadDeletePost(_unity, dr, existingRef.Value, $"sales_order number='{number}'");
@@ -340,7 +340,7 @@ internal sealed partial class LobjectsSession : IErpSession
         var resultOrder = await _sta.Submit($"lobjects.sales_order.upsert[{order.Number}]",
             () =>
             {
-                var unity = (dynamic)_unity!;
+                var unity = _unity;
                 dynamic dr = unity.NewDataObject(3); // LogoDataModuleType.SalesOrder
                 try
                 {

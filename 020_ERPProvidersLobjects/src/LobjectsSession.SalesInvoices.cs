@@ -259,7 +259,7 @@ internal sealed partial class LobjectsSession : IErpSession
         // release all run inside this one submitted job.
         await _sta.Submit($"lobjects.sales_invoice.delete[{number}]", () =>
         {
-            var inv = ((dynamic)_unity).NewDataObject(19);
+            var inv = _unity.NewDataObject(19);
             try
             {
                 ComCrudHelper.ReadDeletePost(_unity, inv, existingRef.Value, $"sales_invoice number='{number}'");

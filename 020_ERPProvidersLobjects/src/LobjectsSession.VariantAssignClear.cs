@@ -15,7 +15,7 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
         dynamic? unity = null;
         try
         {
-            unity = ((dynamic)_unity).NewDataObject(DoVariant);
+            unity = _unity.NewDataObject(DoVariant);
             if (!(bool)unity.Read(variantRef))
                 return (-1, -1, "Read: " + SafeGetLastError(this._unity));
 
@@ -53,7 +53,7 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
         dynamic? unity = null;
         try
         {
-            unity = ((dynamic)_unity).NewDataObject(type);
+            unity = _unity.NewDataObject(type);
             if ((bool)unity.Read(logicalRef))
             {
                 unity.Delete();

@@ -203,7 +203,7 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
             {
                 // Data object type 31 is the customer/supplier voucher used by Create, Update and
                 // Delete alike.
-                dynamic dataObj = ((dynamic)_unity).NewDataObject(31);
+                dynamic dataObj = _unity.NewDataObject(31);
                 try
                 {
                     LobjectsArapVoucherMapper.ApplyHeaderToLogo(dataObj, voucher);
@@ -277,7 +277,7 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
             $"lobjects.arap_voucher.update[{voucher.Number}]",
             () =>
             {
-                dynamic dataObj = ((dynamic)_unity).NewDataObject(31);
+                dynamic dataObj = _unity.NewDataObject(31);
                 try
                 {
                     // The existing record is loaded first so header fields the mapper does not set
@@ -339,7 +339,7 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
             $"lobjects.arap_voucher.delete[{number}]",
             () =>
             {
-                dynamic dataObj = ((dynamic)_unity).NewDataObject(31);
+                dynamic dataObj = _unity.NewDataObject(31);
                 try
                 {
                     ComCrudHelper.ReadDeletePost(_unity, dataObj, existingRef.Value, $"arap_voucher number='{number}'");
