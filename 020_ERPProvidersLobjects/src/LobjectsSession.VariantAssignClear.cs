@@ -10,16 +10,16 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
     /// Clears every characteristic assignment on one variant and posts it. Returns (lines before,
     /// lines after, error); -1 in both counts means the variant or collection could not be reached.
     /// </summary>
-    private (int PostResult, int Count, string? PostError) ClearVariantAssigns(long variantRef)
+    private (int Before, int After, string? Error) ClearVariantAssigns(long variantRef)
     {
-        dynamic? unity = null;
+        dynamic? data = null;
         try
         {
-            unity = _unity.NewDataObject(DoVariant);
-            if (!(bool)unity.Read(variantRef))
-                return (-1, -1, "Read: " + SafeGetLastError(this._unity));
+            data = _unity.NewDataObject(DoVariant);
+            if (!(bool)data.Read(variantRef))
+                return (-1, -1, "Read: " + SafeGetLastError(_unity));
 
-            dynamic? assigns = LobjectsDataAccess.TryGetSubLines(unity, "VRNT_ASSIGNS", "CHARACTERISTICS", "CHAR_ASSIGNS");
+            dynamic? assigns = LobjectsDataAccess.TryGetSubLines(data, "VRNT_ASSIGNS", "CHARACTERISTICS", "CHAR_ASSIGNS");
             if (assigns is null)
                 return (-1, -1, "VRNT_ASSIGNS koleksiyonu yok");
 
@@ -36,13 +36,13 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
 
             // Posts only when something was removed; an empty collection returns (0, 0, null)
             // without saving.
-            if (before > 0 && !(bool)unity.Post())
-                return (before, after, "Post: " + ComCrudHelper.PostErrorDetail(unity, this._unity));
+            if (before > 0 && !(bool)data.Post())
+                return (before, after, "Post: " + ComCrudHelper.PostErrorDetail(data, _unity));
 
             return (before, after, null);
         }
         catch (Exception ex) { return (-1, -1, Ozet(ex)); }
-        finally { Release(unity); }
+        finally { Release(data); }
     }
 
     /// <summary>
@@ -50,18 +50,18 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
     /// </summary>
     private void TryDeleteDataObject(int type, long logicalRef)
     {
-        dynamic? unity = null;
+        dynamic? data = null;
         try
         {
-            unity = _unity.NewDataObject(type);
-            if ((bool)unity.Read(logicalRef))
+            data = _unity.NewDataObject(type);
+            if ((bool)data.Read(logicalRef))
             {
-                unity.Delete();
-                try { unity.Post(); } catch { }
+                data.Delete();
+                try { data.Post(); } catch { }
             }
         }
         catch { }
-        finally { Release(unity); }
+        finally { Release(data); }
     }
 
     private static void Skip(List<string> skipped, List<string> details, string field, string reason)
