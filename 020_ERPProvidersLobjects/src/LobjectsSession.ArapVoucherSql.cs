@@ -35,7 +35,7 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
         // modules, so the MODULENR filter keeps rows from other sources that carry the same
         // reference out.
         var extraPredicate = string.Equals(schema.LineParentRef, "SOURCEFREF", StringComparison.OrdinalIgnoreCase)
-            ? $" AND L.MODULENR = {5}"
+            ? $" AND L.MODULENR = {LobjectsArapVoucherMapper.CariModuleNr}"
             : string.Empty;
 
         // Without a line-number column, LOGICALREF gives a deterministic line order.

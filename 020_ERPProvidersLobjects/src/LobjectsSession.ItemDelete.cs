@@ -86,7 +86,7 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
             {
                 // The data object is created inside the STA lambda so it is only touched on that
                 // thread. The finally block releases it whether the read or the delete fails.
-                object data = _unity.NewDataObject(0);
+                object data = _unity.NewDataObject(DoMaterial);
                 try
                 {
                     bool readOk;

@@ -16,7 +16,7 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
     {
         internal void Run()
         {
-            dynamic data = zr._unity.NewDataObject(24);
+            dynamic data = zr._unity.NewDataObject(LobjectsBankVoucher.DataObjectType);
             try
             {
                 // The existing voucher has to be loaded by its reference first, so that posting
