@@ -63,7 +63,7 @@ internal sealed partial class LobjectsSession
         var bfRef = await ResolveBankVoucherRefAsync(request, cancellationToken).ConfigureAwait(false);
         if (!bfRef.HasValue || bfRef.Value <= 0)
             return new BankVoucherDeleteResult { Success = false, ErrorMessage = "Banka fisi bulunamadi." };
-        var state = new BankVoucherCancelState { zr = this, r = bfRef, written = [] };
+        var state = new BankVoucherCancelState { session = this, logicalRef = bfRef, written = [] };
         try
         {
             await _sta.Submit($"lobjects.bank_voucher.cancel[{bfRef}]", state.Run, cancellationToken).ConfigureAwait(false);
@@ -84,8 +84,8 @@ internal sealed partial class LobjectsSession
     /// <summary>İptal işinin girdileri: oturum, fişin LOGICALREF'i ve yazılan alanların listesi.</summary>
     private sealed partial class BankVoucherCancelState
     {
-        public LobjectsSession zr = null!;
-        public long? r;
+        public LobjectsSession session = null!;
+        public long? logicalRef;
         public List<string> written = null!;
     }
 

@@ -16,17 +16,17 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
     {
         internal void Run()
         {
-            dynamic data = zr._unity.NewDataObject(LobjectsBankVoucher.DataObjectType);
+            dynamic data = session._unity.NewDataObject(LobjectsBankVoucher.DataObjectType);
             try
             {
                 // The existing voucher has to be loaded by its reference first, so that posting
                 // updates that record instead of inserting a new one.
-                ComCrudHelper.ReadForUpdate(zr._unity, data, r.Value, $"bank_voucher.cancel ref={r}");
+                ComCrudHelper.ReadForUpdate(session._unity, data, logicalRef.Value, $"bank_voucher.cancel ref={logicalRef}");
                 new LobjectsFieldWriter(data.DataFields, written, new List<string>())
                     .Write("baslik.CANCELLED", 1, true, "CANCELLED", new[] { "CANCELLED" }, false);
                 // The true flag here differs from the false used when saving a new ARAP voucher,
                 // which matches this being an update of a loaded record.
-                ComCrudHelper.InsertOrUpdateThenPost(zr._unity, data, true, $"bank_voucher.cancel ref={r}");
+                ComCrudHelper.InsertOrUpdateThenPost(session._unity, data, true, $"bank_voucher.cancel ref={logicalRef}");
             }
             finally
             {
