@@ -101,7 +101,7 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
             (string Outcome, string? Error) undo = await _sta.Submit<(string Outcome, string? Error)>($"lobjects.dispatch_invoice.undo[{request.InvoiceRef}]", () =>
             {
                 // Counts tries across the loop; only transient SQL errors below
-                // TobjectsUndoAttempts loop again, every other path returns.
+                // UndoAttempts loop again, every other path returns.
                 var attempts = 0;
                 for (; ; )
                 {
@@ -155,7 +155,7 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
                     {
                         return ("failed", exception.Message);
                     }
-                    catch (SqlException exception) when (attempts < TobjectsUndoAttempts && IsTransient(exception))
+                    catch (SqlException exception) when (attempts < UndoAttempts && IsTransient(exception))
                     {
                         // The shared _objects instance is dropped as well so the next attempt
                         // starts from a fresh client.
@@ -212,7 +212,7 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
     }
 
     /// <summary>Geçici SQL hatasında (kilitlenme kurbanı, zaman aşımı) geri almanın deneme sayısı.</summary>
-    private const int TobjectsUndoAttempts = 3;
+    private const int UndoAttempts = 3;
 
     private static bool IsTransient(SqlException ex) => ex.Number is 1205 or -2;
 
