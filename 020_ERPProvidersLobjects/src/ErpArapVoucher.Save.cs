@@ -4,7 +4,7 @@ using ERP.Providers.Lobjects.Mapping;
 
 namespace ERP.Providers.Lobjects;
 
-/// <summary>D.9 (v0.9.9) — <see cref="LobjectsSession"/> ARAP fiş kaydetme.</summary>
+/// <summary><see cref="LobjectsSession"/> ARAP fiş kaydetme.</summary>
 internal sealed partial class LobjectsSession
 {
     /// <summary>ARAP fişi kaydetme adımı; oturum, fiş ve köken bilgisini taşır.</summary>

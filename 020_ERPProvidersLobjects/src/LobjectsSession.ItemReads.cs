@@ -56,7 +56,7 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
 
     /// <summary>
     /// LOGO <c>LG_{firm}_ITEMS.LOGICALREF</c> (BIGINT) alanina gore tek ITEMS
-    /// satiri getirir (ERP-2295, v0.9.44). <c>logicalRef &lt;= 0</c> argumentu
+    /// satiri getirir. <c>logicalRef &lt;= 0</c> argumentu
     /// <see cref="ErpResult{T}.Fail(string, IReadOnlyList{ErpValidationError}?)"/>
     /// ile siniflandirilmis sekilde reddedilir (provider exception firlatilmaz).
     /// Parametrize <see cref="SqlCommand"/> read-only. Kesif zamani

@@ -174,7 +174,7 @@ internal sealed partial class LobjectsSession : IErpSession
         _ => new[] { 0 },
     };
 
-    // ---------- F2 SalesOrder reads ----------
+    // ---------- SalesOrder reads ----------
 
     public async Task<ErpResult<ErpSalesOrder>> GetSalesOrderByNumberAsync(string number, CancellationToken cancellationToken)
     {
@@ -235,7 +235,7 @@ internal sealed partial class LobjectsSession : IErpSession
     }
 #endif
 
-    // ---------- F2 SalesOrder writes (COM ObjectEvents) ----------
+    // ---------- SalesOrder writes (COM ObjectEvents) ----------
 
     public async Task<ErpResult<ErpSalesOrder>> CreateSalesOrderAsync(ErpSalesOrder order, CancellationToken cancellationToken)
     {

@@ -28,7 +28,7 @@ internal sealed class StaWorker : IAsyncDisposable
     /// <summary>STA worker'i baslatir. Thread.Start dondugunde hazir.</summary>
     /// <param name="name">Diagnostic name (log + thread name).</param>
     /// <param name="logger">Operasyonel log; null ise sessiz.</param>
-    /// <param name="queueCapacity">Q-11: default 64. Dolu durumda yeni is TryWrite false doner.</param>
+    /// <param name="queueCapacity">Default 64. Dolu durumda yeni is TryWrite false doner.</param>
     public StaWorker(string name, ILogger<StaWorker>? logger = null, int queueCapacity = 64)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(name);
