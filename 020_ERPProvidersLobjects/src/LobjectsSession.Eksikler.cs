@@ -154,7 +154,7 @@ internal sealed partial class LobjectsSession
     /// özellikleri çözülmüş varyantlar. Yazılamayan her alt kayıt atlananlara nedeniyle eklenir.
     /// </summary>
     private void WriteItemSubObjects(long itemRef, ErpItem item, Dictionary<long, string> charCodes, Dictionary<long, string> charVals,
-        Dictionary<string, List<(long X2, long X3)>> variantChars, List<string> skipped, List<string> skipDetails)
+        Dictionary<string, List<(long CharRef, long ValueRef)>> variantChars, List<string> skipped, List<string> skipDetails)
     {
         foreach (var (sales, price) in new[] { (true, item.SalesPrice), (false, item.PurchasePrice) })
         {

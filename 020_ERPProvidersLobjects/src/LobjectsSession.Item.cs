@@ -45,12 +45,12 @@ internal sealed partial class LobjectsSession
 
         // Varyant ozellik/deger referanslari onceden cozulur; Logo firmasinda tanimli olmayan
         // varyant atlanir ve skipDetails'e eklenir, geri kalan varyantlar yazilir.
-        var variantChars = new Dictionary<string, List<(long X2, long X3)>>(StringComparer.Ordinal);
+        var variantChars = new Dictionary<string, List<(long CharRef, long ValueRef)>>(StringComparer.Ordinal);
         var charCodes = new Dictionary<long, string>();
         var charVals = new Dictionary<long, string>();
         foreach (var variant in item.Variants ?? Array.Empty<ErpItemVariant>())
         {
-            var rows = new List<(long X2, long X3)>();
+            var rows = new List<(long CharRef, long ValueRef)>();
             foreach (var ch in variant.Characteristics)
             {
                 var resolved = await ResolveCharValueAsync(ch.CharCode, ch.Value, cancellationToken).ConfigureAwait(false);
@@ -74,7 +74,7 @@ internal sealed partial class LobjectsSession
         }
 
         // Write on STA owner thread; ref bos kalirsa kod ile SQL'den sorulur.
-        var itemRef2 = await _sta.Submit($"lobjects.item.upsert[{item.Code}]", () =>
+        var itemRef = await _sta.Submit($"lobjects.item.upsert[{item.Code}]", () =>
         {
             // The card is written inside the worker-thread delegate, so every touch of the COM data
             // object stays on that one thread.
@@ -100,7 +100,7 @@ internal sealed partial class LobjectsSession
             || (item.Variants?.Count ?? 0) > 0;
         // Sub-objects need the card's reference; without it they are reported as skipped instead
         // of written.
-        if (itemRef2 is { } ir && hasSubs)
+        if (itemRef is { } ir && hasSubs)
         {
             await _sta.Submit($"lobjects.item.subobjects[{item.Code}]", () =>
             {
@@ -118,7 +118,7 @@ internal sealed partial class LobjectsSession
         // "Variants:A,Variants:B".
         if (skipped.Count > 0) result.Extensions["LOBJECTS:SKIPPED"] = new ErpFieldValue { Name = "SKIPPED", Kind = ErpFieldKind.Text, Origin = ErpFieldOrigin.Provider, Value = string.Join(",", skipped) };
         if (skipDetails.Count > 0) result.Extensions["LOBJECTS:SKIPPED_DETAIL"] = new ErpFieldValue { Name = "SKIPPED_DETAIL", Kind = ErpFieldKind.Text, Origin = ErpFieldOrigin.Provider, Value = string.Join(" | ", skipDetails) };
-        if (itemRef2 is { } ref2) result.Extensions["LOBJECTS:LOGICALREF"] = new ErpFieldValue { Name = "LOGICALREF", Kind = ErpFieldKind.Reference, Origin = ErpFieldOrigin.Provider, Value = ref2 };
+        if (itemRef is { } logicalRef) result.Extensions["LOBJECTS:LOGICALREF"] = new ErpFieldValue { Name = "LOGICALREF", Kind = ErpFieldKind.Reference, Origin = ErpFieldOrigin.Provider, Value = logicalRef };
         return ErpResult<ErpItem>.Ok(result, isUpdate ? ErpResultKind.Updated : ErpResultKind.Created);
     }
 }
