@@ -224,8 +224,7 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
                     // The returned voucher is the caller's input with provenance attached, not a
                     // reread of what the package stored, so package-assigned values such as a "~"
                     // number are not reflected.
-                    ErpArapVoucher result = voucher with { Provenance = prov };
-                    return result;
+                    return voucher with { Provenance = prov };
                 }
                 finally
                 {
