@@ -6,7 +6,7 @@ namespace ERP.Providers.Lobjects.Mapping;
 /// <summary>
 /// Banka fisi (TrCode 4, gonderilen havale/EFT) kurallari, tek yerde.
 ///
-/// <para>ANAHTAR (runtime-dogrulanmis, acik kurallarda yok, MUHUNALSIS.md B2 Asama 2):
+/// <para>ANAHTAR (runtime-dogrulanmis, acik kurallarda yok):
 /// banka hareketi <c>BNFLINE</c> + BELIRTECI'SIZ KALEM <c>CLFLINE</c> (karsi
 /// muavin, TRANSTYPE 1, TRCODE 21, SIGN 0 borc). Satir<c>LINEEXP</c>,
 /// <c>DOCODE</c>, <c>IBAN</c> de BNFLINE'da — ayni fisle LogoDesk'te 4-5daki
