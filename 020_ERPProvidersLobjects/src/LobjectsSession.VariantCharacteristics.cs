@@ -1,10 +1,11 @@
 using System.Collections.Concurrent;
 using ERP.Core.Contracts;
+using ERP.Providers.Lobjects.Mapping;
 using Microsoft.Extensions.Logging;
 
-namespace ERP.Providers.Brilavik;
+namespace ERP.Providers.Lobjects;
 
-internal sealed partial class BrilavikSession : IErpSession, IAsyncDisposable
+internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
 {
     /// <summary>
     /// Writes the variant characteristic lines on a BO write context. No-op when the
@@ -39,9 +40,9 @@ internal sealed partial class BrilavikSession : IErpSession, IAsyncDisposable
         if (byChar.Count == 0) return;
 
         // Mark the item as configurable.
-        BrilavikItemMapper.TrySet(data, skipped, "CANCONFIGURE", 1, "CANCONFIGURE");
+        LobjectsItemMapper.TrySet(data, skipped, "CANCONFIGURE", 1, "CANCONFIGURE");
 
-        var char_h = BrilavikDataAccess.TryGetSubLines(data, "CHARACTERISTICS");
+        var char_h = LobjectsDataAccess.TryGetSubLines(data, "CHARACTERISTICS");
         // Without the characteristics sub-lines nothing further can be written, so the whole
         // variant section is recorded as skipped.
         if (char_h == null) { skipped.Add("Variants:CHARACTERISTICS"); return; }
@@ -51,13 +52,13 @@ internal sealed partial class BrilavikSession : IErpSession, IAsyncDisposable
         {
             dynamic chd = NextLine(char_h);
             if (charCodes.TryGetValue(charRef, out var ccode))
-                BrilavikDataAccess.SetLineField(chd, "CCODE", ccode);
-            try { BrilavikDataAccess.SetLineField(chd, "CHARCODEREF", charRef); } catch { }
+                LobjectsDataAccess.SetLineField(chd, "CCODE", ccode);
+            try { LobjectsDataAccess.SetLineField(chd, "CHARCODEREF", charRef); } catch { }
             // LINENR runs 1, 2, 3 across characteristics in grouping order; the empty catches
             // tolerate fields the context may not accept.
-            try { BrilavikDataAccess.SetLineField(chd, "LINENR", ++testNr); } catch { }
+            try { LobjectsDataAccess.SetLineField(chd, "LINENR", ++testNr); } catch { }
 
-            var vh = BrilavikDataAccess.TryGetLineSubLines(chd, "VALUES");
+            var vh = LobjectsDataAccess.TryGetLineSubLines(chd, "VALUES");
             // Only this characteristic's values are skipped; later characteristics still get their
             // lines.
             if (vh == null) { skipped.Add("Variants:CHARACTERISTICS.VALUES"); continue; }
@@ -68,12 +69,12 @@ internal sealed partial class BrilavikSession : IErpSession, IAsyncDisposable
                 dynamic vd = NextLine(vh);
                 // Each value line repeats its characteristic code alongside its own value code.
                 if (charCodes.TryGetValue(charRef, out var vcode))
-                    BrilavikDataAccess.SetLineField(vd, "CCODE", vcode);
+                    LobjectsDataAccess.SetLineField(vd, "CCODE", vcode);
                 if (valCodes.TryGetValue(valRef, out var vvcode))
-                    BrilavikDataAccess.SetLineField(vd, "VCODE", vvcode);
-                try { BrilavikDataAccess.SetLineField(vd, "CHARCODEREF", charRef); } catch { }
-                try { BrilavikDataAccess.SetLineField(vd, "CHARVALREF", valRef); } catch { }
-                try { BrilavikDataAccess.SetLineField(vd, "LINENR", ++itemNr); } catch { }
+                    LobjectsDataAccess.SetLineField(vd, "VCODE", vvcode);
+                try { LobjectsDataAccess.SetLineField(vd, "CHARCODEREF", charRef); } catch { }
+                try { LobjectsDataAccess.SetLineField(vd, "CHARVALREF", valRef); } catch { }
+                try { LobjectsDataAccess.SetLineField(vd, "LINENR", ++itemNr); } catch { }
             }
         }
     }
