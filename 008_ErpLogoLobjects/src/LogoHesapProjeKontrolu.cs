@@ -12,13 +12,13 @@ public sealed class LogoHesapProjeKontrolu
 {
     public const int EnCok = 200;
 
-    private readonly string op;
-    private readonly int oq;
+    private readonly string _baglantiDizesi;
+    private readonly int _firma;
 
     public LogoHesapProjeKontrolu(string baglantiDizesi, int firma)
     {
-        op = baglantiDizesi;
-        oq = firma;
+        _baglantiDizesi = baglantiDizesi;
+        _firma = firma;
     }
 
     public static string Sql(int firma, int adet) => "SELECT A.CODE, A.PROJECTCTRL FROM LG_"
@@ -39,14 +39,14 @@ public sealed class LogoHesapProjeKontrolu
     {
         // Connects with read-only intent. The connect timeout is capped at 15 seconds, and a
         // smaller value already in the connection string is kept.
-        var csb = new SqlConnectionStringBuilder(op) { ApplicationIntent = ApplicationIntent.ReadOnly };
+        var csb = new SqlConnectionStringBuilder(_baglantiDizesi) { ApplicationIntent = ApplicationIntent.ReadOnly };
         if (csb.ConnectTimeout > 15)
         {
             csb.ConnectTimeout = 15;
         }
         await using var sql = new SqlConnection(csb.ConnectionString);
         await sql.OpenAsync(ct);
-        await using var sorgu = new SqlCommand(SayiSql(oq), sql) { CommandTimeout = 30 };
+        await using var sorgu = new SqlCommand(SayiSql(_firma), sql) { CommandTimeout = 30 };
         object? bulunan = await sorgu.ExecuteScalarAsync(ct);
         // A null scalar counts as 0.
         return Convert.ToInt32(bulunan ?? 0, CultureInfo.InvariantCulture);
@@ -69,14 +69,14 @@ public sealed class LogoHesapProjeKontrolu
         {
             return sonuc;
         }
-        var csb = new SqlConnectionStringBuilder(op) { ApplicationIntent = ApplicationIntent.ReadOnly };
+        var csb = new SqlConnectionStringBuilder(_baglantiDizesi) { ApplicationIntent = ApplicationIntent.ReadOnly };
         if (csb.ConnectTimeout > 15)
         {
             csb.ConnectTimeout = 15;
         }
         await using var sql = new SqlConnection(csb.ConnectionString);
         await sql.OpenAsync(ct);
-        await using var sorgu = new SqlCommand(Sql(oq, kodlar.Count), sql) { CommandTimeout = 30 };
+        await using var sorgu = new SqlCommand(Sql(_firma, kodlar.Count), sql) { CommandTimeout = 30 };
         for (int i = 0; i < kodlar.Count; i++)
         {
             // Each code is sent as VarChar(101) under the same @h index that Sql used for its
