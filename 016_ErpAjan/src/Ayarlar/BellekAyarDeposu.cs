@@ -6,7 +6,7 @@ public sealed class BellekAyarDeposu : IAyarDeposu
     /// <summary>
     /// Each key holds either a plain or a protected value, the same rule the SQL store keeps.
     /// </summary>
-    private readonly Dictionary<string, (string? Deger, string? Koruman)> _d = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, (string? Deger, string? Korunmus)> _d = new(StringComparer.OrdinalIgnoreCase);
     /// <summary>
     /// A plain Dictionary is not thread-safe, so every access takes this lock.
     /// </summary>
@@ -19,7 +19,7 @@ public sealed class BellekAyarDeposu : IAyarDeposu
 
     public Task<string?> KorunmusOkuAsync(string anahtar, CancellationToken ct = default)
     {
-        lock (_kilit) return Task.FromResult(_d.TryGetValue(anahtar, out var x) ? x.Koruman : null);
+        lock (_kilit) return Task.FromResult(_d.TryGetValue(anahtar, out var x) ? x.Korunmus : null);
     }
 
     public Task YazAsync(string anahtar, string deger, CancellationToken ct = default)
