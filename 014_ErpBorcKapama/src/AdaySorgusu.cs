@@ -51,17 +51,17 @@ public static class AdaySorgusu
         // 00:00 and keeps times during the 31st.
         if (s.TarihBitis is { } tbi) { p["@tarihBit"] = tbi.AddDays(1).ToDateTime(TimeOnly.MinValue); ana.Add("P.PROCDATE < @tarihBit"); }
 
-        var carici = new List<string>();
+        var cariKosullari = new List<string>();
         if (s.CariKodu is { } ck)
         {
-            if (ck.Kod is not null) { p["@kod"] = ck.Kod; carici.Add("C.CODE = @kod"); }
-            if (ck.Baslangic is not null) { p["@kodBas"] = ck.Baslangic; carici.Add("C.CODE >= @kodBas"); }
-            if (ck.Bitis is not null) { p["@kodBit"] = ck.Bitis; carici.Add("C.CODE <= @kodBit"); }
-            if (ck.JokerKalip is not null) { p["@kodJoker"] = LikeKalibi(ck.JokerKalip); carici.Add("C.CODE LIKE @kodJoker"); }
+            if (ck.Kod is not null) { p["@kod"] = ck.Kod; cariKosullari.Add("C.CODE = @kod"); }
+            if (ck.Baslangic is not null) { p["@kodBas"] = ck.Baslangic; cariKosullari.Add("C.CODE >= @kodBas"); }
+            if (ck.Bitis is not null) { p["@kodBit"] = ck.Bitis; cariKosullari.Add("C.CODE <= @kodBit"); }
+            if (ck.JokerKalip is not null) { p["@kodJoker"] = LikeKalibi(ck.JokerKalip); cariKosullari.Add("C.CODE LIKE @kodJoker"); }
         }
         if (s.TicariIslemGruplari.Count > 0)
         {
-            carici.Add("C.TRADINGGRP IN (" + Liste(p, "tg", s.TicariIslemGruplari) + ")");
+            cariKosullari.Add("C.TRADINGGRP IN (" + Liste(p, "tg", s.TicariIslemGruplari) + ")");
         }
         // Sorting by code number keeps the SQL text and parameter names the same for the same
         // filter.
@@ -76,11 +76,11 @@ public static class AdaySorgusu
             var kolon = no == 1 ? "SPECODE" : "SPECODE" + no.ToString(CultureInfo.InvariantCulture);
             // The trailing underscore keeps names apart: special code 1's eleventh value is
             // @oz1_10, not @oz110, which could clash with code 11.
-            carici.Add($"C.{kolon} IN ({Liste(p, $"oz{no}_", degerler)})");
+            cariKosullari.Add($"C.{kolon} IN ({Liste(p, $"oz{no}_", degerler)})");
         }
         if (s.YetkiKodlari.Count > 0)
         {
-            carici.Add("C.CYPHCODE IN (" + Liste(p, "yk", s.YetkiKodlari) + ")");
+            cariKosullari.Add("C.CYPHCODE IN (" + Liste(p, "yk", s.YetkiKodlari) + ")");
         }
 
         // Rewriting the alias applies the same line filters inside the EXISTS subqueries. The
@@ -93,7 +93,7 @@ public static class AdaySorgusu
                    P.MODULENR, P.TRCODE, P.FICHEREF, 0 AS IPTAL
             FROM {pay} P
             INNER JOIN {cari} C ON C.LOGICALREF = P.CARDREF
-            WHERE {string.Join(" AND ", ana.Concat(carici))}
+            WHERE {string.Join(" AND ", ana.Concat(cariKosullari))}
               AND EXISTS (SELECT 1 FROM {pay} A
                           WHERE A.LOGICALREF = P.LOGICALREF
                             AND EXISTS (SELECT 1 FROM {pay} Q WHERE Q.CARDREF = A.CARDREF AND Q.SIGN = 0 AND {yapi}{dovizKosulu})
