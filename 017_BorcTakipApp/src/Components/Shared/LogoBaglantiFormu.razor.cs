@@ -350,12 +350,12 @@ public class LogoBaglantiFormu : ComponentBase
         // saving without retyping it does not wipe it.
         if (string.IsNullOrEmpty(parca.Password) && _parolaKayitli && _kayitli.SqlHazir)
             parca = parca with { Password = ConnectionStringBuilder.Parse(_kayitli.SqlBaglanti).Password };
-        string sqlBetsiz = Calsalor.Blazor.Data.ConnectionStringBuilder.Compose(parca);
+        string sqlBaglanti = Calsalor.Blazor.Data.ConnectionStringBuilder.Compose(parca);
 
         // Same keep-if-blank rule for the ERP password and the licence key: an empty field reuses
         // the stored value. The key is trimmed and whitespace-only input counts as blank, while
         // the password is taken as typed.
-        return new LogoAyarlari(sqlBetsiz, _kullanici,
+        return new LogoAyarlari(sqlBaglanti, _kullanici,
             string.IsNullOrEmpty(_parola) ? _kayitli.LogoParola : _parola,
             string.IsNullOrWhiteSpace(_lisansor) ? _kayitli.LoginUzantisi : _lisansor.Trim(),
             _workerYolu);
