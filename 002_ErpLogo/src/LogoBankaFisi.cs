@@ -16,7 +16,7 @@ public sealed record LogoBankaFisi(
     string BankaHesapKodu,
     IReadOnlyList<LogoBankaFisSatiri> Satirlar,
     string? Aciklama = null,
-    int Tur = 4)
+    int Tur = LogoBankaFisTuru.GonderilenHavale)
 {
     /// <summary>Satır tutarlarının toplamı.</summary>
     public decimal Toplam => Satirlar.Sum(s => s.Tutar);

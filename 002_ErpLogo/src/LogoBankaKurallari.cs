@@ -24,7 +24,7 @@ public static class LogoBankaKurallari
         var sorun = new List<string>();
 
         // Yalnız tür 4 = Gönderilen Havale/EFT destekleniyor.
-        if (f.Tur != 4)
+        if (f.Tur != LogoBankaFisTuru.GonderilenHavale)
         {
             sorun.Add(
                 $"Banka fişi türü {f.Tur} desteklenmiyor (yalnız 4 = Gönderilen Havale/EFT).");

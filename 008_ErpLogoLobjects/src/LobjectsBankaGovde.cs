@@ -14,16 +14,16 @@ public static class LobjectsBankaGovde
         Number = string.IsNullOrWhiteSpace(f.Numara) ? "~" : f.Numara.Trim(),
         Date = f.Tarih,
         BankAccountCode = f.BankaHesapKodu.Trim(),
-        Description = LogoBankaKurallari.Kirp(f.Aciklama, 50) ?? "",
+        Description = LogoBankaKurallari.Kirp(f.Aciklama, LogoBankaKurallari.AciklamaAzami) ?? "",
         TrCode = f.Tur,
         Lines = f.Satirlar.Select(s => new
         {
             ArpCode = s.CariKodu.Trim(),
             Amount = s.Tutar,
-            Description = LogoBankaKurallari.Kirp(s.Aciklama, 200),
-            Iban = LogoBankaKurallari.Kirp(s.Iban, 50),
+            Description = LogoBankaKurallari.Kirp(s.Aciklama, LogoBankaKurallari.SatirAciklamaAzami),
+            Iban = LogoBankaKurallari.Kirp(s.Iban, LogoBankaKurallari.IbanAzami),
             DueDate = s.Valor,
-            DocumentNumber = LogoBankaKurallari.Kirp(s.BelgeNo, 32),
+            DocumentNumber = LogoBankaKurallari.Kirp(s.BelgeNo, LogoBankaKurallari.BelgeNoAzami),
         }).ToArray(),
     };
 
@@ -31,6 +31,6 @@ public static class LobjectsBankaGovde
     /// Banka fişi anahtar gövdesi: numara (boşsa <c>null</c>), <paramref name="logicalRef"/> ve tür
     /// (varsayılan <c>4</c>).
     /// </summary>
-    public static object Anahtar(string? numara, int? logicalRef = null, int tur = 4) =>
+    public static object Anahtar(string? numara, int? logicalRef = null, int tur = LogoBankaFisTuru.GonderilenHavale) =>
         new { Number = string.IsNullOrWhiteSpace(numara) ? null : numara.Trim(), LogicalRef = logicalRef, TrCode = tur };
 }

@@ -113,7 +113,7 @@ public sealed class LogoBankaSorgusu
     }
 
     /// <summary>Banka fişini numarasıyla geri okur.</summary>
-    public async Task<LogoBankaFisBilgisi> FisAsync(string numara, int donem, int tur = 4, CancellationToken ct = default)
+    public async Task<LogoBankaFisBilgisi> FisAsync(string numara, int donem, int tur = LogoBankaFisTuru.GonderilenHavale, CancellationToken ct = default)
     {
         await using var baglanti = Baglanti();
         await baglanti.OpenAsync(ct);
