@@ -310,7 +310,7 @@ public sealed class BorcKapamaIsi : IAjanIsi
                 Durum = CalismaDurumu.YaridaKaldi,
                 Not = "Servis Logo'ya yazım sırasında durdu; hangi satırların kapandığı kaydedilemedi. Logo'da elle inceleyin (otomatik geri alma yok)."
             }, CalismaDurumu.Uygulaniyor, ct)) continue;
-            Microsoft.Extensions.Logging.LoggerExtensions.LogWarning(_log, "«{Tanim}» çalışması {Id} yazım sırasında yarıda kalmış.", (object)c.TanimAdi, (object)c.Id);
+            Microsoft.Extensions.Logging.LoggerExtensions.LogWarning(_log, "«{Tanim}» çalışması {Id} yazım sırasında yarıda kalmış.", c.TanimAdi, c.Id);
             sayi++;
         }
 

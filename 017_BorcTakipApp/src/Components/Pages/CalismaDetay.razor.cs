@@ -722,7 +722,7 @@ public class CalismaDetay : ComponentBase
                     b.CloseElement();
                 }
                 b.OpenComponent<CalsalorGrid<GeriSatir>>(318);
-                b.AddComponentParameter(319, "Items", (IReadOnlyList<GeriSatir>)_geriSatirlar);
+                b.AddComponentParameter(319, "Items", _geriSatirlar);
                 b.AddComponentParameter(320, "Columns", _geriKolon);
                 b.AddComponentParameter(321, "GridKey", "calisma-geri");
                 b.AddComponentParameter(322, "EnableGrouping", true);
