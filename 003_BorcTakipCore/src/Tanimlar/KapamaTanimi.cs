@@ -110,7 +110,7 @@ public sealed record KapamaTanimi
         // Special-code keys outside 1–5 are dropped here, as are keys whose lists clean to
         // nothing, so they never reach the engine. For Aralik, both ends are passed as they are
         // and either may be null. Any other CariKoduTipi gives a null code condition.
-        var s = new KapamaSuzgeci
+        return new KapamaSuzgeci
         {
             CariKodu = CariKoduTipi switch
             {
@@ -127,7 +127,6 @@ public sealed record KapamaTanimi
             DovizAyrimi = DovizAyrimi,
             HaricOdemeTurleri = HaricOdemeTurleri,
         };
-        return s;
     }
 
     /// <summary>Kaydetmeden önceki doğrulama; boş liste = geçerli.</summary>
