@@ -22,9 +22,9 @@ public static class ExcelKitabi
         using var ms = new MemoryStream();
         // The document must be disposed before ToArray, otherwise the package is not flushed to
         // the stream.
-        using (var baba = SpreadsheetDocument.Create(ms, SpreadsheetDocumentType.Workbook))
+        using (var belge = SpreadsheetDocument.Create(ms, SpreadsheetDocumentType.Workbook))
         {
-            var wb = baba.AddWorkbookPart();
+            var wb = belge.AddWorkbookPart();
             wb.Workbook = new Workbook();
             wb.AddNewPart<WorkbookStylesPart>().Stylesheet = Stiller();
             var sheets = wb.Workbook.AppendChild(new Sheets());
