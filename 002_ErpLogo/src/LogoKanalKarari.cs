@@ -7,12 +7,12 @@ public static class LogoKanalKarari
     public static string Kart(string istenen, string ayarKanali)
     {
         // Bridge counts as an LObjects request as well.
-        var tuketici = string.Equals(istenen, "Bridge", StringComparison.OrdinalIgnoreCase);
-        var lobjects = tuketici || string.Equals(istenen, "LObjects", StringComparison.OrdinalIgnoreCase);
+        var bridge = string.Equals(istenen, "Bridge", StringComparison.OrdinalIgnoreCase);
+        var lobjects = bridge || string.Equals(istenen, "LObjects", StringComparison.OrdinalIgnoreCase);
         // LObjects is used only when requested and the configured channel is exactly "LObjects";
         // otherwise Bridge requests get Bridge and everything else Excel.
         if (lobjects && ayarKanali == "LObjects") return "LObjects";
-        return !tuketici ? Excel : "Bridge";
+        return !bridge ? Excel : "Bridge";
     }
 
     /// <summary>
