@@ -5,7 +5,7 @@ using System.Security.Principal;
 
 namespace Erp.Ajan.Guncelleme;
 
-// GUN-2 — anahtar dosyası/klasöründeki erişim denetimi. Yalnız okur, hiçbir şeyi değiştirmez.
+// Anahtar dosyası/klasöründeki erişim denetimi. Yalnız okur, hiçbir şeyi değiştirmez.
 public static class GuncelleyiciAcl
 {
     // İzinli SID'ler: SYSTEM, Administrators, TrustedInstaller, Creator Owner

@@ -3,7 +3,7 @@ using Microsoft.Extensions.Hosting;
 
 namespace Erp.Ajan.Guncelleme;
 
-// GUN-3 — güncelleyici ayarını açılışta kısa beklemelerle birkaç kez, sonra periyodik olarak yazar.
+// Güncelleyici ayarını açılışta kısa beklemelerle birkaç kez, sonra periyodik olarak yazar.
 public sealed class GuncelleyiciAyarBaslatici : BackgroundService
 {
     // açılıştaki deneme beklemeleri; sonrası periyodik

@@ -8,7 +8,7 @@ using Microsoft.Extensions.Logging;
 namespace Erp.Ajan.Guncelleme;
 
 /// <summary>
-/// GUN-1 — güncelleyicinin ayar dosyasına (<c>{GuncelleyiciKlasoruYolu}\ayarlar.json</c>, <c>ErpUpdate</c> bölümü)
+/// Güncelleyicinin ayar dosyasına (<c>{GuncelleyiciKlasoruYolu}\ayarlar.json</c>, <c>ErpUpdate</c> bölümü)
 /// güncelleme anahtarını yazar. Anahtarın kaynağı sırayla: ekrandan elle girilen (<c>Guncelleyici.ElleAnahtar</c> sırrı),
 /// ürünün verdiği, otomatik kaydın verdiği; dosyada elle yazılmış anahtar varsa ona dokunulmaz.
 /// </summary>
