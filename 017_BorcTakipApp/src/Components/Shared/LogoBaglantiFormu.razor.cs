@@ -32,7 +32,7 @@ public class LogoBaglantiFormu : ComponentBase
             __builder.AddAttribute(2, "data-testid", "logo-demo");
             __builder.AddMarkupContent(3, "<i class=\"bi bi-info-circle\"></i>");
             __builder.OpenElement(4, "span");
-            __builder.AddContent(5, ((IStringLocalizer)L)["Demo.LogoNotu"]);
+            __builder.AddContent(5, L["Demo.LogoNotu"]);
             __builder.CloseElement();
             __builder.CloseElement();
             return;
@@ -43,23 +43,23 @@ public class LogoBaglantiFormu : ComponentBase
         __builder.AddAttribute(9, "class", "col-xl-7");
         __builder.OpenElement(10, "h4");
         __builder.AddAttribute(11, "class", "ajan-alt-baslik");
-        __builder.AddContent(12, ((IStringLocalizer)L)["Logo.Veritabani"]);
+        __builder.AddContent(12, L["Logo.Veritabani"]);
         __builder.CloseElement();
         __builder.AddMarkupContent(13, "\r\n        ");
         __builder.OpenComponent<CalsalorConnectionBuilder>(14);
-        __builder.AddComponentParameter(15, "TestFunc", (object)new global::System.Func<SqlConnectionParts, global::System.Threading.Tasks.Task<CalsalorConnectionTestResult>>((SqlConnectionParts p) => {
+        __builder.AddComponentParameter(15, "TestFunc", new global::System.Func<SqlConnectionParts, global::System.Threading.Tasks.Task<CalsalorConnectionTestResult>>((SqlConnectionParts p) => {
         return SqlConnectionProbe.TestAsync(p, default(global::System.Threading.CancellationToken));
     } ));
-        __builder.AddComponentParameter(16, "DiscoverFunc", (object)new global::System.Func<SqlConnectionParts, global::System.Threading.Tasks.Task<global::System.Collections.Generic.IReadOnlyList<string>>>((SqlConnectionParts p) => {
+        __builder.AddComponentParameter(16, "DiscoverFunc", new global::System.Func<SqlConnectionParts, global::System.Threading.Tasks.Task<global::System.Collections.Generic.IReadOnlyList<string>>>((SqlConnectionParts p) => {
         // Database listing runs on a discovery form of the entered parts, so the list can be
         // fetched before a database is chosen.
         return SqlConnectionProbe.ListDatabasesAsync(SqlConnectionProbe.ForDiscovery(p), default(global::System.Threading.CancellationToken));
     } ));
         // Tells the connection editor that a password is already stored, even though its password
         // field arrives empty.
-        __builder.AddComponentParameter(17, "PasswordMasked", (object)global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(_parolaKayitli));
-        __builder.AddComponentParameter(18, "Value", (object)global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<SqlConnectionParts>(_parca));
-        __builder.AddComponentParameter(19, "ValueChanged", (object)global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Microsoft.AspNetCore.Components.EventCallback<SqlConnectionParts>>(global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<SqlConnectionParts>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback(this, new global::System.Action<SqlConnectionParts>((SqlConnectionParts __value) => {
+        __builder.AddComponentParameter(17, "PasswordMasked", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(_parolaKayitli));
+        __builder.AddComponentParameter(18, "Value", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<SqlConnectionParts>(_parca));
+        __builder.AddComponentParameter(19, "ValueChanged", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Microsoft.AspNetCore.Components.EventCallback<SqlConnectionParts>>(global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<SqlConnectionParts>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback(this, new global::System.Action<SqlConnectionParts>((SqlConnectionParts __value) => {
         _parca = __value;
         return;
     } ), _parca))));
@@ -68,7 +68,7 @@ public class LogoBaglantiFormu : ComponentBase
         __builder.OpenElement(21, "div");
         __builder.AddAttribute(22, "class", "calsalor-hint mt-2");
         __builder.AddMarkupContent(23, "<i class=\"bi bi-shield-lock me-1\"></i>");
-        __builder.AddContent(24, ((IStringLocalizer)L)["Logo.SaltOkur"]);
+        __builder.AddContent(24, L["Logo.SaltOkur"]);
         __builder.CloseElement();
         __builder.AddMarkupContent(25, "\r\n        ");
         __builder.OpenElement(26, "details");
@@ -76,12 +76,12 @@ public class LogoBaglantiFormu : ComponentBase
         __builder.AddAttribute(28, "data-testid", "salt-okur-betik");
         __builder.OpenElement(29, "summary");
         __builder.AddAttribute(30, "class", "small fw-semibold");
-        __builder.AddContent(31, ((IStringLocalizer)L)["Logo.Betik.Baslik"]);
+        __builder.AddContent(31, L["Logo.Betik.Baslik"]);
         __builder.CloseElement();
         __builder.AddMarkupContent(32, "\r\n            ");
         __builder.OpenElement(33, "p");
         __builder.AddAttribute(34, "class", "calsalor-hint mt-2 mb-2");
-        __builder.AddContent(35, ((IStringLocalizer)L)["Logo.Betik.Ipucu"]);
+        __builder.AddContent(35, L["Logo.Betik.Ipucu"]);
         __builder.CloseElement();
         __builder.AddMarkupContent(36, "\r\n            ");
         __builder.OpenElement(37, "pre");
@@ -100,12 +100,12 @@ public class LogoBaglantiFormu : ComponentBase
         __builder.AddAttribute(43, "class", "col-xl-5");
         __builder.OpenElement(44, "h4");
         __builder.AddAttribute(45, "class", "ajan-alt-baslik");
-        __builder.AddContent(46, ((IStringLocalizer)L)["Logo.Yazim"]);
+        __builder.AddContent(46, L["Logo.Yazim"]);
         __builder.CloseElement();
         __builder.AddMarkupContent(47, "\r\n        ");
         __builder.OpenElement(48, "p");
         __builder.AddAttribute(49, "class", "calsalor-hint");
-        __builder.AddContent(50, ((IStringLocalizer)L)["Logo.Yazim.Ipucu"]);
+        __builder.AddContent(50, L["Logo.Yazim.Ipucu"]);
         __builder.CloseElement();
         __builder.AddMarkupContent(51, "\r\n        ");
         __builder.OpenElement(52, "div");
@@ -115,7 +115,7 @@ public class LogoBaglantiFormu : ComponentBase
         __builder.OpenElement(56, "label");
         __builder.AddAttribute(57, "class", "form-label");
         __builder.AddAttribute(58, "for", "logo-kullanici");
-        __builder.AddContent(59, ((IStringLocalizer)L)["Logo.Kullanici"]);
+        __builder.AddContent(59, L["Logo.Kullanici"]);
         __builder.CloseElement();
         __builder.AddMarkupContent(60, "\r\n                ");
         __builder.OpenElement(61, "input");
@@ -137,7 +137,7 @@ public class LogoBaglantiFormu : ComponentBase
         __builder.OpenElement(71, "label");
         __builder.AddAttribute(72, "class", "form-label");
         __builder.AddAttribute(73, "for", "logo-parola");
-        __builder.AddContent(74, ((IStringLocalizer)L)["Logo.Parola"]);
+        __builder.AddContent(74, L["Logo.Parola"]);
         __builder.CloseElement();
         __builder.AddMarkupContent(75, "\r\n                ");
         __builder.OpenElement(76, "input");
@@ -162,7 +162,7 @@ public class LogoBaglantiFormu : ComponentBase
             __builder.OpenElement(84, "div");
             __builder.AddAttribute(85, "class", "calsalor-hint");
             __builder.AddMarkupContent(86, "<i class=\"bi bi-check-circle me-1\"></i>");
-            __builder.AddContent(87, ((IStringLocalizer)L)["Logo.Kayitli"]);
+            __builder.AddContent(87, L["Logo.Kayitli"]);
             __builder.CloseElement();
         }
         __builder.CloseElement();
@@ -172,7 +172,7 @@ public class LogoBaglantiFormu : ComponentBase
         __builder.OpenElement(91, "label");
         __builder.AddAttribute(92, "class", "form-label");
         __builder.AddAttribute(93, "for", "logo-lisansor");
-        __builder.AddContent(94, ((IStringLocalizer)L)["Logo.Lisansor"]);
+        __builder.AddContent(94, L["Logo.Lisansor"]);
         __builder.CloseElement();
         __builder.AddMarkupContent(95, "\r\n                ");
         __builder.OpenElement(96, "input");
@@ -190,14 +190,14 @@ public class LogoBaglantiFormu : ComponentBase
         __builder.AddMarkupContent(103, "\r\n                ");
         __builder.OpenElement(104, "div");
         __builder.AddAttribute(105, "class", "calsalor-hint");
-        __builder.AddContent(106, ((IStringLocalizer)L)["Logo.Lisansor.Ipucu"]);
+        __builder.AddContent(106, L["Logo.Lisansor.Ipucu"]);
         // Same marker for a saved licence key, appended to the hint line.
         if (_lisansorKayitli)
         {
             __builder.OpenElement(107, "span");
             __builder.AddAttribute(108, "class", "ms-1 text-success");
             __builder.AddMarkupContent(109, "<i class=\"bi bi-check-circle me-1\"></i>");
-            __builder.AddContent(110, ((IStringLocalizer)L)["Logo.Kayitli"]);
+            __builder.AddContent(110, L["Logo.Kayitli"]);
             __builder.CloseElement();
         }
         __builder.CloseElement();
@@ -208,13 +208,13 @@ public class LogoBaglantiFormu : ComponentBase
         __builder.OpenElement(114, "details");
         __builder.OpenElement(115, "summary");
         __builder.AddAttribute(116, "class", "small fw-semibold");
-        __builder.AddContent(117, ((IStringLocalizer)L)["Logo.Gelismis"]);
+        __builder.AddContent(117, L["Logo.Gelismis"]);
         __builder.CloseElement();
         __builder.AddMarkupContent(118, "\r\n                    ");
         __builder.OpenElement(119, "label");
         __builder.AddAttribute(120, "class", "form-label mt-2");
         __builder.AddAttribute(121, "for", "logo-worker");
-        __builder.AddContent(122, ((IStringLocalizer)L)["Logo.WorkerYolu"]);
+        __builder.AddContent(122, L["Logo.WorkerYolu"]);
         __builder.CloseElement();
         __builder.AddMarkupContent(123, "\r\n                    ");
         __builder.OpenElement(124, "input");
@@ -231,7 +231,7 @@ public class LogoBaglantiFormu : ComponentBase
         __builder.AddMarkupContent(130, "\r\n                    ");
         __builder.OpenElement(131, "div");
         __builder.AddAttribute(132, "class", "calsalor-hint");
-        __builder.AddContent(133, ((IStringLocalizer)L)["Logo.WorkerYolu.Ipucu"]);
+        __builder.AddContent(133, L["Logo.WorkerYolu.Ipucu"]);
         __builder.CloseElement();
         __builder.CloseElement();
         __builder.CloseElement();
@@ -247,13 +247,13 @@ public class LogoBaglantiFormu : ComponentBase
         // save is running, so a second click cannot start another write.
         __builder.AddAttribute(140, "disabled", _mesgul || string.IsNullOrWhiteSpace(_parca.Server) || string.IsNullOrWhiteSpace(_parca.Database));
         __builder.AddMarkupContent(141, "<i class=\"bi bi-check2 me-1\"></i>");
-        __builder.AddContent(142, ((IStringLocalizer)L)["Ortak.Kaydet"]);
+        __builder.AddContent(142, L["Ortak.Kaydet"]);
         __builder.CloseElement();
         if (_firmalar.Count > 0)
         {
             __builder.OpenElement(143, "select");
             __builder.AddAttribute(144, "class", "form-select w-auto");
-            __builder.AddAttribute(145, "aria-label", ((IStringLocalizer)L)["Logo.Firma"]);
+            __builder.AddAttribute(145, "aria-label", L["Logo.Firma"]);
             __builder.AddAttribute(146, "value", _testFirma);
             __builder.AddAttribute(147, "onchange", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.ChangeEventArgs>(this, (global::Microsoft.AspNetCore.Components.ChangeEventArgs e) => {
         // Option values are company numbers, so the selected value always parses as an integer.
@@ -286,7 +286,7 @@ public class LogoBaglantiFormu : ComponentBase
         {
             __builder.AddMarkupContent(157, "<i class=\"bi bi-plug me-1\"></i>");
         }
-        __builder.AddContent(158, ((IStringLocalizer)L)["Logo.GirisiDene"]);
+        __builder.AddContent(158, L["Logo.GirisiDene"]);
         __builder.CloseElement();
         if (_mesaj is not null)
         {
@@ -378,7 +378,7 @@ public class LogoBaglantiFormu : ComponentBase
          var r = await t.TestAsync(k);
          // On success the message shows how many companies the login could see; on failure the
          // reason returned by the tester is shown instead.
-         if (r.Basarili) _mesaj = string.Format(((IStringLocalizer)L)["Logo.GirisTamam"].Value, r.Firmalar.Count);
+         if (r.Basarili) _mesaj = string.Format(L["Logo.GirisTamam"].Value, r.Firmalar.Count);
          else _hata = r.Neden;
         }
         catch (Exception ex)
