@@ -115,7 +115,7 @@ public sealed class BridgeLobjectsCagirici : ILobjectsCagirici
                 catch (JsonException)
                 {
                     // Yanlış adres / oturum sayfasına yönlendirme gibi durumlar — -32603 olarak yüzeye çıksın.
-                    throw new LobjectsHatasi(-32603, "Bridge yanıtı JSON değil (adres yanlış ya da oturum sayfasına yönlendirildi).");
+                    throw new LobjectsHatasi(LobjectsHatasi.IcHata, "Bridge yanıtı JSON değil (adres yanlış ya da oturum sayfasına yönlendirildi).");
                 }
             }
 
@@ -135,15 +135,15 @@ public sealed class BridgeLobjectsCagirici : ILobjectsCagirici
 
         if (string.IsNullOrWhiteSpace(metod) || !metod.StartsWith(Onek, StringComparison.Ordinal) || metod.Length == Onek.Length)
         {
-            throw new LobjectsHatasi(-32601, $"'{metod}' Bridge üzerinden çağrılamaz.");
+            throw new LobjectsHatasi(LobjectsHatasi.YontemYok, $"'{metod}' Bridge üzerinden çağrılamaz.");
         }
         if (string.IsNullOrWhiteSpace(a.BridgeAjan))
         {
-            throw new LobjectsHatasi(-32001, "Bridge ajan kimliği girilmemiş (Logo bağlantı ayarları → Bridge).");
+            throw new LobjectsHatasi(LobjectsHatasi.OturumYok, "Bridge ajan kimliği girilmemiş (Logo bağlantı ayarları → Bridge).");
         }
         if (string.IsNullOrWhiteSpace(a.BridgeApiAnahtari))
         {
-            throw new LobjectsHatasi(-32001, "Bridge API anahtarı girilmemiş (Logo bağlantı ayarları → Bridge).");
+            throw new LobjectsHatasi(LobjectsHatasi.OturumYok, "Bridge API anahtarı girilmemiş (Logo bağlantı ayarları → Bridge).");
         }
 
         var taban = string.IsNullOrWhiteSpace(a.BridgeAdresi) ? "https://bridge.example" : a.BridgeAdresi.Trim();
@@ -153,7 +153,7 @@ public sealed class BridgeLobjectsCagirici : ILobjectsCagirici
         if (!Uri.TryCreate(taban, UriKind.Absolute, out var taban0) ||
             (taban0.Scheme != Uri.UriSchemeHttps && !taban0.IsLoopback))
         {
-            throw new LobjectsHatasi(-32001, "Bridge adresi geçersiz (https olmalı).");
+            throw new LobjectsHatasi(LobjectsHatasi.OturumYok, "Bridge adresi geçersiz (https olmalı).");
         }
 
         var uyelik = metod[Onek.Length..];
@@ -197,18 +197,18 @@ public sealed class BridgeLobjectsCagirici : ILobjectsCagirici
 
         return durum switch
         {
-            HttpStatusCode.Unauthorized => (-32004, "Bridge API anahtarı geçersiz."),
-            HttpStatusCode.Forbidden => (-32004, "Bridge API anahtarı bu ajana yetkili değil."),
-            HttpStatusCode.Found => (-32004, "Bridge API anahtarı gönderilmedi."),
-            HttpStatusCode.NotFound => (-32601, mesaj ?? "Bridge bu işlemi desteklemiyor (Bridge 0.9.49+ gerekir)."),
-            HttpStatusCode.BadRequest => (-32602, mesaj ?? "Geçersiz istek."),
+            HttpStatusCode.Unauthorized => (LobjectsHatasi.IslemBasarisiz, "Bridge API anahtarı geçersiz."),
+            HttpStatusCode.Forbidden => (LobjectsHatasi.IslemBasarisiz, "Bridge API anahtarı bu ajana yetkili değil."),
+            HttpStatusCode.Found => (LobjectsHatasi.IslemBasarisiz, "Bridge API anahtarı gönderilmedi."),
+            HttpStatusCode.NotFound => (LobjectsHatasi.YontemYok, mesaj ?? "Bridge bu işlemi desteklemiyor (Bridge 0.9.49+ gerekir)."),
+            HttpStatusCode.BadRequest => (LobjectsHatasi.GecersizParametre, mesaj ?? "Geçersiz istek."),
             HttpStatusCode.ServiceUnavailable =>
-                (kod ?? -32001, mesaj ?? "Bridge ajanı bağlı değil ya da Logo oturumu hazır değil."),
+                (kod ?? LobjectsHatasi.OturumYok, mesaj ?? "Bridge ajanı bağlı değil ya da Logo oturumu hazır değil."),
             HttpStatusCode.GatewayTimeout =>
                 (0, (mesaj ?? "Bridge ajanı zamanında yanıt vermedi.") + " Yazma işlemiyse Logo'da kontrol etmeden tekrar denemeyin."),
-            HttpStatusCode.UnprocessableEntity => (-32004, mesaj ?? "Logo işlemi reddetti."),
-            HttpStatusCode.Conflict => (-32004, mesaj ?? "Bridge ajanı yalnız katalog modunda; Logo'ya yazamaz."),
-            _ => (kod ?? -32603, mesaj ?? $"Bridge hatası (HTTP {(int)durum})."),
+            HttpStatusCode.UnprocessableEntity => (LobjectsHatasi.IslemBasarisiz, mesaj ?? "Logo işlemi reddetti."),
+            HttpStatusCode.Conflict => (LobjectsHatasi.IslemBasarisiz, mesaj ?? "Bridge ajanı yalnız katalog modunda; Logo'ya yazamaz."),
+            _ => (kod ?? LobjectsHatasi.IcHata, mesaj ?? $"Bridge hatası (HTTP {(int)durum})."),
         };
     }
 }

@@ -66,7 +66,7 @@ public sealed class LobjectsWorker : IAsyncDisposable
         {
             // Uses the same -32004 code as a failed login, so callers cannot tell the two apart by
             // code alone.
-            throw new LobjectsHatasi(-32004, "LObjects worker bulunamadı: " + exe +
+            throw new LobjectsHatasi(LobjectsHatasi.IslemBasarisiz, "LObjects worker bulunamadı: " + exe +
                 ". Kurulum paketindeki 'lobjects' klasörü eksik olabilir.");
         }
 
@@ -145,7 +145,7 @@ public sealed class LobjectsWorker : IAsyncDisposable
         // up to GirisSuresi on the worker.
         if (string.IsNullOrWhiteSpace(a.LoginUzantisi))
         {
-            throw new LobjectsHatasi(-32602, "LObjects lisansör dizesi tanımsız (appsettings Logo:LoginUzantisi).");
+            throw new LobjectsHatasi(LobjectsHatasi.GecersizParametre, "LObjects lisansör dizesi tanımsız (appsettings Logo:LoginUzantisi).");
         }
 
         var cevap = await _rpc.CagirAsync("lobjects.login", new
@@ -162,7 +162,7 @@ public sealed class LobjectsWorker : IAsyncDisposable
         // treated as a failed login.
         if (!LobjectsJson.Bool(cevap, "Success"))
         {
-            throw new LobjectsHatasi(-32004, "Logo girişi başarısız: " +
+            throw new LobjectsHatasi(LobjectsHatasi.IslemBasarisiz, "Logo girişi başarısız: " +
                 (LobjectsJson.Str(cevap, "ErrorMessage") ?? "neden bildirilmedi"));
         }
     }
