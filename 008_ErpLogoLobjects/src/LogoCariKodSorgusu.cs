@@ -86,7 +86,7 @@ public sealed class LogoCariKodSorgusu
         var cmdStr = "SELECT COUNT(*) FROM " + Tablo + " WHERE CODE = @k";
         await using var cmd = new SqlCommand(cmdStr, c);
         // Codes longer than 17 characters do not fit the parameter size.
-        cmd.Parameters.Add(new SqlParameter("@k", System.Data.SqlDbType.VarChar, 17) { Value = kod });
+        cmd.Parameters.Add(new SqlParameter("@k", System.Data.SqlDbType.VarChar, LogoKodu.CariAzamiUzunluk) { Value = kod });
         var deger = await cmd.ExecuteScalarAsync(ct);
         return Convert.ToInt32(deger, System.Globalization.CultureInfo.InvariantCulture) > 0;
     }

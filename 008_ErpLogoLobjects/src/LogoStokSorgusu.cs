@@ -50,7 +50,7 @@ public sealed class LogoStokSorgusu
             $"SELECT COUNT(*) FROM {LogoStokTablo.Stok(_firma)} WHERE CODE = @k", cn);
         // The code column is matched as varchar(25), so a longer kod is truncated by the
         // parameter, not rejected.
-        cmd.Parameters.Add(new SqlParameter("@k", SqlDbType.VarChar, 25) { Value = kod });
+        cmd.Parameters.Add(new SqlParameter("@k", SqlDbType.VarChar, LogoStokKurallari.KodAzamiUzunluk) { Value = kod });
 
         var sayi = await cmd.ExecuteScalarAsync(ct);
         // COUNT(*) is never NULL, so the conversion always succeeds, and zero rows give false.
