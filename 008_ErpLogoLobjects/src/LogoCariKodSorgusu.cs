@@ -83,8 +83,7 @@ public sealed class LogoCariKodSorgusu
     {
         await using var c = Baglanti();
         await c.OpenAsync(ct);
-        var cmdStr = "SELECT COUNT(*) FROM " + Tablo + " WHERE CODE = @k";
-        await using var cmd = new SqlCommand(cmdStr, c);
+        await using var cmd = new SqlCommand("SELECT COUNT(*) FROM " + Tablo + " WHERE CODE = @k", c);
         // Codes longer than 17 characters do not fit the parameter size.
         cmd.Parameters.Add(new SqlParameter("@k", System.Data.SqlDbType.VarChar, LogoKodu.CariAzamiUzunluk) { Value = kod });
         var deger = await cmd.ExecuteScalarAsync(ct);
