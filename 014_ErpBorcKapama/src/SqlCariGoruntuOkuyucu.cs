@@ -26,7 +26,7 @@ public sealed class SqlCariGoruntuOkuyucu : ICariGoruntuOkuyucu
         _sql = string.Create(CultureInfo.InvariantCulture, $"""
             SELECT P.LOGICALREF, P.CARDREF, C.CODE, C.DEFINITION_, P.SIGN, P.DATE_, P.PROCDATE, P.TOTAL, P.PAID, P.TRCURR,
                    P.MODULENR, P.TRCODE, P.FICHEREF, P.CROSSREF, P.CROSSTOTAL, P.CLOSINGRATE,
-                   CASE WHEN P.CANCELLED <> 0 OR (P.MODULENR = {4} AND EXISTS
+                   CASE WHEN P.CANCELLED <> 0 OR (P.MODULENR = {AdaySorgusu.FaturaModulu} AND EXISTS
                         (SELECT 1 FROM LG_{firma:D3}_{donem:D2}_INVOICE I WHERE I.LOGICALREF = P.FICHEREF AND I.CANCELLED = 1)) THEN 1 ELSE 0 END AS IPTAL
             FROM LG_{firma:D3}_{donem:D2}_PAYTRANS P
             INNER JOIN LG_{firma:D3}_CLCARD C ON C.LOGICALREF = P.CARDREF
