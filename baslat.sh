@@ -8,7 +8,7 @@ set -euo pipefail
 cd "$(dirname "$0")"
 mkdir -p .veri
 export PATH="$PWD/stubs/bin:$PATH"
-for p in stubs/SqlSunucu/SqlSunucu.csproj stubs/Sunucular/Sunucular.csproj 013_LogoWorker/ErpLogoWorker.csproj 017_BorcTakipApp/BorcTakip.App.csproj; do
+for p in stubs/SqlSunucu/SqlSunucu.csproj stubs/Sunucular/Sunucular.csproj ErpLogoWorker/ErpLogoWorker.csproj BorcTakip.App/BorcTakip.App.csproj; do
   dotnet build "$p" -v q -nologo
 done
 pids=()
@@ -22,5 +22,5 @@ logo="Server=127.0.0.1,14330;Database=LOGO;User ID=sa;Password=sa;Encrypt=False"
 [ -f .veri/sql/LOGO.db ] || dotnet run stubs/SqlSunucu/Logo/yukle.cs -- "$logo"
 export LOGO_NESNELERI_SQL="$logo" Logo__LogoSqlConnectionString="$logo" Logging__WorkerDirectory="$PWD/.veri/worker"
 echo "Borç Takip: http://127.0.0.1:5000  (ilk açılışta http://127.0.0.1:5000/kurulum)"
-echo "Logo aracı (Ayarlar > Logo > Gelişmiş): $PWD/013_LogoWorker/bin/Debug/net10.0/ErpLogoWorker"
-dotnet run --no-build --project 017_BorcTakipApp -- "$@"
+echo "Logo aracı (Ayarlar > Logo > Gelişmiş): $PWD/ErpLogoWorker/bin/Debug/net10.0/ErpLogoWorker"
+dotnet run --no-build --project BorcTakip.App -- "$@"
