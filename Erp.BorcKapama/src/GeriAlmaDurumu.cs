@@ -1,14 +1,14 @@
 namespace Erp.BorcKapama;
 
-/// <summary>Geri alma satńĪrńĪ sonucu.</summary>
+/// <summary>Geri alma satırı sonucu.</summary>
 public enum GeriAlmaDurumu
 {
-    /// <summary>Kapama geri alńĪndńĪ.</summary>
+    /// <summary>Kapama geri alındı.</summary>
     GeriAlindi,
-    /// <summary>Geri alma sonrasńĪ dońürulama beklenenle uyuŇümadńĪ.</summary>
+    /// <summary>Geri alma sonrası doğrulama beklenenle uyuşmadı.</summary>
     DogrulamaFarki,
-    /// <summary>SatńĪr atlandńĪ.</summary>
+    /// <summary>Satır atlandı.</summary>
     Atlandi,
-    /// <summary>Geri alma baŇüarńĪsńĪz oldu.</summary>
+    /// <summary>Geri alma başarısız oldu.</summary>
     Basarisiz,
 }

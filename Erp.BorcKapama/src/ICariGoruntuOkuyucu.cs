@@ -3,6 +3,6 @@ namespace Erp.BorcKapama;
 /// <summary>Bir carinin PAYTRANS hareketlerini okur.</summary>
 public interface ICariGoruntuOkuyucu
 {
-    /// <summary>Carinin hareketlerini referans sńĪrasńĪyla d√∂nd√ľr√ľr.</summary>
+    /// <summary>Carinin hareketlerini referans sırasıyla döndürür.</summary>
     Task<IReadOnlyList<PaytransSatiri>> OkuAsync(long cariRef, CancellationToken ct);
 }

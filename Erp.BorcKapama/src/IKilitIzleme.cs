@@ -1,6 +1,6 @@
 namespace Erp.BorcKapama;
 
-/// <summary>Kapama s√ľreci i√ßin kilit kaybńĪ sinyali.</summary>
+/// <summary>Kapama süreci için kilit kaybı sinyali.</summary>
 public interface IKilitIzleme
 {
     /// <summary>Kilit baglantisi koptugunda veya kilit kayboldugunda tetiklenen iptal tokeni.</summary>

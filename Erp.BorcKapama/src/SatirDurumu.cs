@@ -1,18 +1,18 @@
 namespace Erp.BorcKapama;
 
-/// <summary>Kapama akńĪŇüńĪnda bir satńĪrńĪn sonucu.</summary>
+/// <summary>Kapama akışında bir satırın sonucu.</summary>
 public enum SatirDurumu
 {
-    /// <summary>SatńĪr kapatńĪldńĪ.</summary>
+    /// <summary>Satır kapatıldı.</summary>
     Kapandi,
-    /// <summary>SatńĪrda deńüiŇüiklik olmadńĪ.</summary>
+    /// <summary>Satırda değişiklik olmadı.</summary>
     Degismedi,
-    /// <summary>SatńĪr beklenenle uyuŇümuyor.</summary>
+    /// <summary>Satır beklenenle uyuşmuyor.</summary>
     Uyusmuyor,
-    /// <summary>Beklenmeyen bir durum oluŇütu.</summary>
+    /// <summary>Beklenmeyen bir durum oluştu.</summary>
     Beklenmeyen,
-    /// <summary>ńįŇülem baŇüarńĪsńĪz oldu.</summary>
+    /// <summary>İşlem başarısız oldu.</summary>
     Basarisiz,
-    /// <summary>SatńĪr atlandńĪ.</summary>
+    /// <summary>Satır atlandı.</summary>
     Atlandi,
 }

@@ -3,10 +3,10 @@ namespace Erp.BorcKapama;
 using System.Data.Common;
 using Microsoft.Data.SqlClient;
 
-/// <summary>GeńüerlńĪ veritabanńĪndaki PAYTRANS'ten kapatma adaylarńĪnńĪ okur; sorgu <see cref="AdaySorgusu"/> ile kurulur.</summary>
+/// <summary>Geğerlı veritabanındaki PAYTRANS'ten kapatma adaylarını okur; sorgu <see cref="AdaySorgusu"/> ile kurulur.</summary>
 public static class SqlAdayOkuyucu
 {
-    /// <summary>Firma/d√∂nem ve s√ľzgece g√∂re adaylarńĪ tipli satńĪrlar olarak okur.</summary>
+    /// <summary>Firma/dönem ve süzgece göre adayları tipli satırlar olarak okur.</summary>
     public static async Task<IReadOnlyList<PaytransSatiri>> OkuAsync(string baglanti, int firma, int donem, KapamaSuzgeci suzgec, CancellationToken ct = default)
     {
         // Reject an empty connection string before building the query or opening anything.
@@ -20,7 +20,7 @@ public static class SqlAdayOkuyucu
         return await SatirlarAsync(k, ct).ConfigureAwait(false);
     }
 
-    /// <summary>PAYTRANS sorgusunun sonucunu tipli satńĪrlar olarak okur; kapama alanlarńĪ yalnńĪzca √ľ√ß√ľ de sorguda varsa doldurulur.</summary>
+    /// <summary>PAYTRANS sorgusunun sonucunu tipli satırlar olarak okur; kapama alanları yalnızca üçü de sorguda varsa doldurulur.</summary>
     internal static async Task<IReadOnlyList<PaytransSatiri>> SatirlarAsync(SqlCommand k, CancellationToken ct)
     {
         var liste = new List<PaytransSatiri>();

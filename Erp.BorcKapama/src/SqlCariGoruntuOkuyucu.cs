@@ -10,7 +10,7 @@ public sealed class SqlCariGoruntuOkuyucu : ICariGoruntuOkuyucu
     private readonly string _baglanti;
     private readonly string _sql;
 
-    /// <summary>PAYTRANS firma/d√∂nem tablo adlarńĪnńĪ kurar; sorgu cari referansńĪ √ľzerinden parametrelenir.</summary>
+    /// <summary>PAYTRANS firma/dönem tablo adlarını kurar; sorgu cari referansı üzerinden parametrelenir.</summary>
     public SqlCariGoruntuOkuyucu(string baglanti, int firma, int donem)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(baglanti);
