@@ -3,6 +3,8 @@ using Microsoft.AspNetCore.Antiforgery;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.DependencyInjection;
@@ -208,7 +210,7 @@ public static class CalsalorKimlikUzantilari
         });
 
         var unuttum = kimlik.MapPost("/sifremi-unuttum", async (HttpContext ctx, CalsalorKimlikServisi servis,
-            IAntiforgery af) =>
+            IAntiforgery af, IServer sunucu) =>
         {
             if (!await af.IsRequestValidAsync(ctx))
             {
@@ -216,10 +218,11 @@ public static class CalsalorKimlikUzantilari
             }
 
             var form = await ctx.Request.ReadFormAsync(ctx.RequestAborted);
-            // GenelAdres, when set, is used for the link in the message instead of the request's
-            // own Host header; a trailing slash is trimmed so the path is not doubled.
+            // GenelAdres, when set, is used for the link in the message, else the address the
+            // server listens on, never the request's Host header, which the sender chooses; a
+            // trailing slash is trimmed so the path is not doubled.
             var kok = string.IsNullOrWhiteSpace(secenekler.GenelAdres)
-                ? $"{ctx.Request.Scheme}://{ctx.Request.Host}{ctx.Request.PathBase}"
+                ? $"{sunucu.Features.Get<IServerAddressesFeature>()?.Addresses.FirstOrDefault()}{ctx.Request.PathBase}"
                 : secenekler.GenelAdres.TrimEnd('/');
             var kanal = string.Equals(form["kanal"], "whatsapp", StringComparison.OrdinalIgnoreCase)
                 ? CalsalorSifirlamaKanali.WhatsApp : CalsalorSifirlamaKanali.Eposta;

@@ -164,7 +164,8 @@ public sealed class UygulamaTestleri : IClassFixture<SqlSunucuFixture>, IDisposa
         await _app.Services.GetRequiredService<CalsalorKimlikServisi>().SonGonderim;
         var mesaj = JsonDocument.Parse(File.ReadAllLines(dosya).Single()).RootElement;
         Assert.Equal("905321234567", mesaj.GetProperty("to").GetString());
-        Assert.Contains("/sifre-sifirla?t=", mesaj.GetProperty("body").GetString());
+        // Bağlantı isteğin Host başlığından (localhost) değil, uygulamanın dinlediği adresten (Urls) kurulur.
+        Assert.Contains("http://127.0.0.1:5000/sifre-sifirla?t=", mesaj.GetProperty("body").GetString());
     }
 
     private static Task<HttpResponseMessage> Olay(HttpClient http, int surec, Guid kayit, string olay)
