@@ -3,7 +3,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace Calsalor.Blazor.Auth;
 
-/// Hesap sayfalarının ürün adı / logo / künye / e-posta etiketi çalışma anındaki markadan çözülür.
+/// Hesap sayfalarının ürün adı / logo / e-posta etiketi çalışma anındaki markadan çözülür; künye yereldir.
 /// Boş alan varsayılana düşer; marka sağlanmıyorsa yerel ayarlar kullanılır.
 public static class CalsalorKimlikMarkasi
 {
@@ -29,9 +29,7 @@ public static class CalsalorKimlikMarkasi
         sp.GetService<ICalsalorMarkaBaglami>()?.Aktif.LogoUrl is { Length: > 0 } logo ? logo : s.LogoUrl;
 
     /// <summary>
-    /// Same fallback shape as the product name: the brand context receives the local imprint and
-    /// only a null result drops back to it.
+    /// A brand carries no imprint of its own, so the imprint line is always the local one.
     /// </summary>
-    public static string Kunye(CalsalorKimlikSecenekleri s, IServiceProvider sp) =>
-        sp.GetService<ICalsalorMarkaBaglami>()?.UrunAdi(s.YerelKunye) ?? s.YerelKunye;
+    public static string Kunye(CalsalorKimlikSecenekleri s, IServiceProvider sp) => s.YerelKunye;
 }

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Text.RegularExpressions;
+using Calsalor.Blazor;
 using Calsalor.Blazor.Auth;
 using Calsalor.Blazor.Auth.Components;
 using Calsalor.Blazor.Auth.Sql;
@@ -53,6 +54,21 @@ public class KimlikUclariTestleri(SqlSunucuFixture sql) : IClassFixture<SqlSunuc
         jeton = await JetonAsync(http, "sifre-degistir");   // çıkış düğmesi bu sayfada
         Assert.Equal("/giris?b=cikis", (await PostAsync(http, "cikis", ("__RequestVerificationToken", jeton))).Headers.Location!.OriginalString);
         Assert.StartsWith("http://localhost/giris?ReturnUrl=", (await http.GetAsync("panel")).Headers.Location!.OriginalString);
+    }
+
+    [Fact]
+    public void Marka_urun_adini_verir_kunye_yerel_kalir()
+    {
+        var s = new CalsalorKimlikSecenekleri { UygulamaAdi = "BorcTakip", Kunye = "BorcTakip · v1.0.0" };
+        var sp = new ServiceCollection().AddSingleton<ICalsalorMarkaBaglami, OrnekMarka>().BuildServiceProvider();
+        Assert.Equal("Örnek Ürün", CalsalorKimlikMarkasi.UygulamaAdi(s, sp));
+        Assert.Equal("BorcTakip · v1.0.0", CalsalorKimlikMarkasi.Kunye(s, sp));
+    }
+
+    private sealed class OrnekMarka : ICalsalorMarkaBaglami
+    {
+        public CalsalorMarka Aktif { get; } = new() { Kod = "ORNEK" };
+        public string UrunAdi(string yedek) => "Örnek Ürün";
     }
 
     private static async Task<string> JetonAsync(HttpClient http, string yol)
