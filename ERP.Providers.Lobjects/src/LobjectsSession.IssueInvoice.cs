@@ -14,9 +14,9 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
 		// rather than creating one.
 		var isUpdate = invoice.LogicalRef is not null || !string.IsNullOrWhiteSpace(issueRef);
 		var existingRef = invoice.LogicalRef ?? AccountingRuleRegistry.ExternalIdLogicalRef(issueRef, nameof(ErpSalesInvoice));
-		// The COM calls are blocking, so they run off the caller's thread; the token only stops
-		// work that has not started.
-		return await Task.Run(() =>
+		// The COM calls run on the session's STA worker, one operation at a time like the
+		// session's other COM work; the token only stops work that has not started.
+		return await _sta.Submit($"lobjects.sales_invoice.issue[{invoice.Number}]", () =>
 		{
 			var a = _unity.NewDataObject(19);
 			try
