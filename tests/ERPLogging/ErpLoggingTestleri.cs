@@ -92,6 +92,26 @@ public class ErpLoggingTestleri : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Korelasyon_kapsami_paralel_islerde_ayri_kalir()
+    {
+        using (CorrelationContext.BeginScope("istek"))
+        {
+            using var ikisiBasladi = new Barrier(2);
+            var gorulen = await Task.WhenAll(new[] { "is-1", "is-2" }.Select(id => Task.Run(() =>
+            {
+                using (CorrelationContext.BeginScope(id))
+                {
+                    ikisiBasladi.SignalAndWait();
+                    return CorrelationContext.Current;
+                }
+            })));
+            Assert.Equal("is-1 is-2", string.Join(' ', gorulen));
+            Assert.Equal("istek", CorrelationContext.Current);
+        }
+        Assert.Null(CorrelationContext.Current);
+    }
+
+    [Fact]
     public async Task Dosya_boyut_asinca_yeni_dosyaya_gecer_eskiler_silinir()
     {
         var sink = new RollingFileSink(Options.Create(new RollingFileSinkOptions

@@ -1,3 +1,5 @@
+using System.Collections.Immutable;
+
 namespace ERP.Logging.Enrichers;
 
 /// <summary>
@@ -7,20 +9,19 @@ namespace ERP.Logging.Enrichers;
 public static class CorrelationContext
 {
     /// <summary>
-    /// Each async flow gets its own reference, but the Stack object itself is shared by child flows
-    /// that started after the first push.
+    /// The stack is immutable: a push or pop sets a new one in the current flow only, so child
+    /// flows that begin their own scopes never change their parent's or each other's.
     /// </summary>
-    private static readonly AsyncLocal<Stack<string>?> _stack = new();
+    private static readonly AsyncLocal<ImmutableStack<string>?> _stack = new();
 
     public static string? Current =>
-        _stack.Value is { Count: > 0 } stack ? stack.Peek() : null;
+        _stack.Value is { IsEmpty: false } stack ? stack.Peek() : null;
 
     public static IDisposable BeginScope(string correlationId)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(correlationId);
         // The stack is created lazily per flow. Without it, Current stays null.
-        _stack.Value ??= new Stack<string>();
-        _stack.Value.Push(correlationId);
+        _stack.Value = (_stack.Value ?? ImmutableStack<string>.Empty).Push(correlationId);
         return new PopOnDispose();
     }
 
@@ -32,8 +33,8 @@ public static class CorrelationContext
         {
             // Each dispose pops the top entry whatever it is, so scopes must be disposed in
             // reverse order.
-            if (_stack.Value is { Count: > 0 } stack)
-                stack.Pop();
+            if (_stack.Value is { IsEmpty: false } stack)
+                _stack.Value = stack.Pop();
         }
     }
 }
