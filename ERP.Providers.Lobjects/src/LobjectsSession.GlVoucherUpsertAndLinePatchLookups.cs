@@ -19,9 +19,9 @@ internal sealed partial class LobjectsSession : IErpSession, IAsyncDisposable
     /// Logo reports one, the LOGICALREF.</summary>
     public Task<ErpGlVoucher> UpsertGlVoucherAsync(ErpGlVoucher voucher, ErpProvenance prov)
     {
-        // The COM work runs on a pool thread; the caller gets back a task and never blocks on the
-        // Logo calls.
-        return Task.Run(() =>
+        // The COM work runs on the session's STA worker, one operation at a time like the
+        // session's other COM work; the caller gets back a task and never blocks on the Logo calls.
+        return _sta.Submit($"lobjects.gl_voucher.upsert[{voucher.Number}]", () =>
         {
             dynamic dobj = _unity.NewDataObject(GlVoucherDataType);
             try
